@@ -1,0 +1,58 @@
+using System.Windows.Forms;
+
+using ValleMex.Language;
+namespace ValleMex.MVP
+{
+    public static class UIPages
+    {
+        public static string AppFolderPath,GuiFolderName;
+        public static string SystemScan, Settings, About, SupportFile, TrayNotification,Overview,MainContainer,UpdateFromWeb,Home,Optimize;
+        
+        static UIPages()
+        {
+            AppFolderPath = Application.StartupPath;
+            GuiFolderName = "WebUI";
+            // All page paths are built once, in this static constructor, from the language value
+            // read here, so a language change made later in the session is not reflected in these
+            // fields.
+            string v = Presenter.getValueFromXML;
+            // Each page lives under StartupPath\WebUI\<language>\, for example
+            // ...\WebUI\<v>\settings.html, so every language folder must ship the same set of file
+            // names.
+            Settings = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\settings.html";
+            About = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\about.html";
+            SupportFile = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\support.chm";
+            TrayNotification = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\notification1.html";
+            Overview = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\overview.html";
+            SystemScan = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\system_scan.html";
+            MainContainer = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\main.html";
+            Home = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\home.html";
+            UpdateFromWeb = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\toasters\\updatefromweb.html";
+            Optimize = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\optimizer.html";
+        }
+        /// <summary>
+        /// Query strings meant to be appended to the Settings page path to open a given tab.
+        /// </summary>
+        public static class SettingsTabs
+        {
+            public static string ScanAreas = "?param1=dataTab1";
+            public static string Scheduler = "?param1=dataTab2";
+            public static string General = "?param1=dataTab3";
+        }
+    }
+
+    /// <summary>
+    /// Element names for the navigation entries in the HTML pages; they must match the names used
+    /// in the page markup.
+    /// </summary>
+    public static class Tabs
+    {
+        public static string SystemScan = "nav_sys_scan";
+        public static string Overview = "nav_overview";
+        public static string Settings = "nav_settings";
+        public static string About = "abouttab";
+        public static string Optimize = "nav_optimizer";
+        public static string Home = "nav_home";
+
+    }
+}

@@ -1,0 +1,882 @@
+namespace ValleMex.Utils
+{
+	using System;
+	using System.Collections.Generic;
+	using System.IO;
+	using System.Runtime.InteropServices;
+	using System.Text.RegularExpressions;
+	using System.Runtime.InteropServices.ComTypes;
+	using DriversScanner;
+	
+	public class FileUtils
+	{
+		/// <summary>
+		/// Built lazily by InvalidPathChars: the platform's invalid path characters plus a comma,
+		/// so text after a comma (such as an icon index) is cut off as well.
+		/// </summary>
+		static List<char> invalidPathChars;
+		
+		[DllImport("Shlwapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+		static extern int PathParseIconLocation([In, Out] ref string path);
+		
+		/// <summary>
+		/// Once Stop() sets this, the checks below short-circuit: the exists-checks report true and
+		/// the path helpers return null or empty, so a cancelled scan flags nothing as missing.
+		/// </summary>
+		public static bool CancelRequested { get; private set; }
+		
+		static List<char> InvalidPathChars {
+			get {
+				if (invalidPathChars != null)
+					return invalidPathChars;
+				
+				// If building the list throws, an empty list is returned and the field may hold a
+				// partial list that later calls reuse.
+				try {
+					invalidPathChars = new List<char>();
+					invalidPathChars.AddRange(System.IO.Path.GetInvalidPathChars());
+					invalidPathChars.Add(',');
+					return invalidPathChars;
+				} catch {
+					return new List<char>();
+				}
+			}
+		}
+
+		#region Public Methods		
+		
+		/// <summary>
+		/// Expands environment variables, strips quotes and trailing arguments, and returns null
+		/// for empty input, cancellation or illegal characters.
+		/// </summary>
+		public static string GetCorrectPath(string fPath)
+		{
+			if (CancelRequested)
+				return null;
+			
+			if (string.IsNullOrEmpty(fPath))
+				return null;
+			
+			string strUsableData;
+				
+			string resPath = ExpandEnvironmentVariables(fPath);
+			if (string.IsNullOrEmpty(resPath))
+				return null;
+			
+			ExtractFileNameWithoutArguments(resPath, out strUsableData);
+			if (strUsableData == null || strUsableData.Length < 1)
+				return null;
+			
+			// A value starting with '{' is treated as a class identifier and returned before the
+			// illegal-character check, which would reject its braces.
+			if (strUsableData[0] == '{')
+				return strUsableData;
+			
+			if (HasAnyIllegalCharacters(strUsableData))
+				return null;
+			
+			return strUsableData;
+		}
+		
+		static List<string> GetCorrectPaths(string fPath)
+		{
+			List<string> files = new List<string>();
+			
+			if (CancelRequested)
+				return files;
+			
+			if (string.IsNullOrEmpty(fPath))
+				return files;
+			
+			string[] paths = ExtractPaths(fPath);
+			if (paths == null || paths.Length < 1)
+				return files;
+			
+			for(int i=0; i<paths.Length; i++)
+			{
+				if (CancelRequested)
+					break;
+				
+				string corrPath = GetCorrectPath(paths[i]);
+				if (!string.IsNullOrEmpty(corrPath)) {
+					files.Add(corrPath);
+				}
+			}
+			
+			return files;
+		}
+		
+		/// <summary>
+		/// With quotes present, each quoted span is returned with its quotes kept, and unquoted
+		/// text between them is dropped. Without quotes, the whole string becomes one path. Null
+		/// input gives null, and an exception gives the paths found so far.
+		/// </summary>
+		public static string[] ExtractPaths(string complexPath)
+		{
+			if (string.IsNullOrEmpty(complexPath))
+				return null;
+			
+			List<string> strList = new List<string>();
+			try {
+				if (complexPath.Contains("\"")) {
+					Regex reg = new Regex("\".*?\"");
+					var matches = reg.Matches(complexPath);
+					foreach(Match mNxt in matches) {
+						strList.Add(mNxt.Value.Trim());
+					}
+				} else
+					strList.Add(ExtractPath(complexPath));
+			} catch (Exception ex) {
+				Notifier.DebugError(ex);
+			}
+			return strList.ToArray();
+		}
+		
+		public static string ExtractPath(string complexPath)
+		{
+			string res;
+			ExtractFileNameWithoutArguments(ExpandEnvironmentVariables(complexPath), out res);
+			return res;
+		}
+		
+		public static bool DirectoryExists(string complexPath)
+		{
+			// Cancellation and empty input count as existing, so nothing is reported missing.
+			if (CancelRequested)
+				return true;
+			
+			if (string.IsNullOrEmpty(complexPath))
+				return true;
+			
+			try {
+				// Uri turns file: URIs into local paths. Text that is not a valid absolute URI
+				// throws, is logged, and the method returns false.
+				Uri uri = new Uri(complexPath);
+				string strData = uri.LocalPath;
+				string pathTmp = Path.GetFullPath(Environment.ExpandEnvironmentVariables(strData.Replace("\"", "").Trim()));
+				
+				if (HasAnyIllegalCharacters(pathTmp))
+					return false;
+				
+				DriveUtils.ValidDriveType drType = DriveUtils.GetValidDriveType(pathTmp);
+				if (drType == DriveUtils.ValidDriveType.Invalid)
+					return false;
+				if (drType == DriveUtils.ValidDriveType.Skip)
+					return true;
+				
+				if (System.IO.Directory.Exists(pathTmp)) {
+					return true;
+				}
+				
+				// A missing folder still counts as present when it is on the exclusion list.
+				if (Exclusions.IsExclusion_Folder(pathTmp))
+					return true;
+				
+			} catch (System.NotSupportedException ex) {
+				Logger.Report_Error(ex, "FileUtils\nDirectoryExists", complexPath);
+			} catch (Exception ex) {
+				Logger.Report_Error(ex, "FileUtils\nDirectoryExists", complexPath);
+			}
+			
+			return false;
+		}
+		
+		public static bool IconExists(string complexPath)
+		{
+			if (string.IsNullOrEmpty(complexPath))
+				return true;
+			
+			try {
+				string tempData = complexPath.Replace("\"", "").Trim();
+				if (tempData.StartsWith("@"))
+					tempData = tempData.Substring(1);
+				
+				if (tempData == "%1")
+					return true;
+				
+				int indx = tempData.IndexOf(',');
+				if (indx >= 0) {
+					string fldrPath = tempData.Substring(0, indx).Trim();
+					if (string.IsNullOrEmpty(fldrPath))
+						return true;
+					return FileExists(fldrPath);
+				} else {
+					// The Shell call strips a trailing ",index" from the string in place. A
+					// negative result falls through to false.
+					if (PathParseIconLocation(ref tempData) >= 0) {
+						if (!string.IsNullOrEmpty(tempData)) {
+							return FileExists(tempData);
+						}
+					}
+				}
+			} catch (Exception ex) {
+				Logger.Report_Error(ex, "FileUtils\nIconExists");
+			}
+			return false;
+		}
+		
+		/// <summary>
+		/// Tries a direct File.Exists first, then system exclusions, then each path extracted from
+		/// the command line. The first extracted path decides the result.
+		/// </summary>
+		public static bool FileExists(string complexPath)
+		{
+			if (CancelRequested)
+				return true;
+			
+			if (string.IsNullOrEmpty(complexPath))
+				return false;
+			
+			if (System.IO.File.Exists(complexPath))
+				return true;
+			
+			foreach(string excludedItem in Exclusions.SystemExcludedItems) {
+				if (complexPath.ToLower().Contains(excludedItem.ToLower()))
+					return true;
+			}
+			
+			try{
+				foreach(string cPath in GetCorrectPaths(complexPath)) {
+					if (CancelRequested)
+						return true;
+					if (!string.IsNullOrEmpty(cPath)) {
+						try {
+							string pathData = cPath.Trim();
+							bool bIsAbsolutePath = IsAbsolutePath(pathData);
+							
+							if (!bIsAbsolutePath) {
+								// A braced class identifier is not a file, so it counts as found.
+								if (pathData[0] == '{' &&
+								    pathData[pathData.Length - 1] == '}') {
+									return true;
+								}
+								
+								// A relative name is resolved through the search path instead of
+								// the drive checks.
+								string foundSearchFullPath = FileSearcher.SearchPath(pathData, true);
+								return !string.IsNullOrEmpty(foundSearchFullPath);
+							}
+							
+							DriveUtils.ValidDriveType drType = DriveUtils.GetValidDriveType(pathData);
+							if (drType == DriveUtils.ValidDriveType.Invalid)
+								return false;
+							if (drType == DriveUtils.ValidDriveType.Skip)
+								return true;
+							
+							return isFileExists(ref pathData);
+						} catch (Exception ex) {
+							Logger.Report_Error(ex, "FileUtils\nFileExists");
+						}
+					}
+				}
+			} catch (Exception ex) {
+				Logger.Report_Error(ex, "FileUtils\nFileExistsOut");
+			}
+			
+			return false;
+		}
+		
+		/// <summary>
+		/// May rewrite path to the location actually found, such as the full path or the name with
+		/// ".exe" appended.
+		/// </summary>
+		static bool isFileExists(ref string path)
+		{
+			if (CancelRequested)
+				return true;
+			if (string.IsNullOrEmpty(path))
+				return true;
+			
+			if (path.Trim() == "%1")
+				return true;
+			
+			if (System.IO.File.Exists(path))
+				return true;
+			
+			bool bIsAbsolutePath = IsAbsolutePath(path);
+			if (!bIsAbsolutePath) {
+				path = FileSearcher.SearchPath(path, true);
+				return System.IO.File.Exists(path);
+			}
+			
+			string tmpPathData = "";
+			
+			try {
+				tmpPathData = Path.GetFullPath(path);
+				if (System.IO.File.Exists(tmpPathData))
+				{
+					path = tmpPathData;
+					return true;
+				}
+			} catch {}
+			
+			// This matches ".exe" anywhere in the path, not only at the end. Such paths are not
+			// retried with an extension.
+			bool endsWithExe = path.ToLower().Contains(".exe");
+			if (endsWithExe)
+				return false;
+			
+			tmpPathData = path + ".exe";
+			if (System.IO.File.Exists(tmpPathData))
+			{
+				path = tmpPathData;
+				return true;
+			}
+
+			try {
+				tmpPathData = Path.GetFullPath(path + ".exe");
+				if (System.IO.File.Exists(tmpPathData))
+				{
+					path = tmpPathData;
+					return true;
+				}
+			} catch {}
+			
+			try{
+				// A 32-bit process on a 64-bit OS is redirected away from the real System32 and
+				// Program Files. Sysnative and the native Program Files folder are checked
+				// instead, and path is not updated here.
+				if (path.ToLower().Contains("system32") && Reg64Utils.Is64BitOS) {
+					tmpPathData = path.ToLower().Replace("system32", "sysnative");
+					if (System.IO.File.Exists(tmpPathData)) {
+						return true;
+					}
+				} else if (path.ToLower().Contains("\\program files (x86)\\") && Reg64Utils.Is64BitOS) {
+					tmpPathData = path.ToLower().Replace("\\program files (x86)\\", "\\program files\\");
+					if (System.IO.File.Exists(tmpPathData)) {
+						return true;
+					}
+				}
+			} catch {
+			}
+			
+			return false;
+		}		
+		
+		/// <summary>
+		/// If path2 already appears inside the cleaned path1, case-insensitively, path1 is returned
+		/// unchanged to avoid a doubled segment. Example: "C:\\App\\bin" with "bin" gives
+		/// "C:\\App\\bin".
+		/// </summary>
+		public static string PathCombine(string path1, string path2)
+		{
+			if (string.IsNullOrEmpty(path1))
+				return null;
+
+			try {
+				string resPath = RemoveInvalidCharacters2(path1);
+				
+				if (!string.IsNullOrEmpty(path2)) {
+					if (resPath.ToLower().Contains(path2.ToLower())) {
+						return resPath;
+					} else {
+						resPath = Path.Combine(resPath, RemoveInvalidCharacters2(path2));
+					}
+				}
+				
+				return resPath;
+				
+			} catch (Exception ex) {
+				Logger.Report_Error(ex, "FileUtils\nPathCombine", String.Format("p1 = {0} ; p2 = {1}", path1, (string.IsNullOrEmpty(path2) ? "" : path2)));
+			}
+		
+			return null;
+		}
+		
+		static string RemoveInvalidCharacters2(string path)
+		{
+			if (CancelRequested)
+				return null;
+			
+			if (string.IsNullOrEmpty(path))
+				return path;
+			
+			string result = RemoveInvalidCharacters(path);
+			if (string.IsNullOrEmpty(result))
+				return result;
+			
+			return result.Replace("\"", "");
+		}
+		
+		/// <summary>
+		/// Cuts the path at the first invalid character, checked in list order, so everything after
+		/// it is lost. A path that starts with such a character becomes an empty string. Example:
+		/// "a.dll,3" becomes "a.dll".
+		/// </summary>
+		static string RemoveInvalidCharacters(string path)
+		{
+			if (CancelRequested)
+				return null;
+			
+			if (string.IsNullOrEmpty(path))
+				return path;
+			
+			int indx;
+			
+			foreach(char ch in InvalidPathChars) {
+				if (string.IsNullOrEmpty(path))
+					return path;
+				
+				if (path.IndexOf(ch) != -1) {
+					indx = path.IndexOf(ch);
+					if (indx > 0) {
+						path = path.Substring(0, indx);
+					} else {
+						return "";
+					}
+				}
+			}
+			
+			return path;
+		}
+		
+		#endregion Public Methods
+		
+		#region Static Methods
+		
+		/// <summary>
+		/// Drops space-separated arguments after the last folder separator. It steps back whenever
+		/// a separator is preceded by a space, because that marks the start of an argument. Returns
+		/// true when it stops with a usable path.
+		/// </summary>
+		public static bool _extractFileNameWithoutExtension(string srcpath, out string path)
+		{
+			path = null;
+			if (string.IsNullOrEmpty(srcpath))
+				return false;
+			
+			if (CancelRequested)
+				return true;
+
+			path = srcpath.Trim();
+			
+			try {
+				while (true) {
+					if (string.IsNullOrEmpty(path))
+						return false;
+					
+					int indxspace = path.LastIndexOf(' ');
+					if (indxspace < 1) {
+						return true;
+					}
+					
+					string tmpData = path.Substring(0, indxspace);
+					int indxslash = tmpData.LastIndexOfAny(new char[] { '\\', '/' });
+					string t = tmpData;
+					path = t;
+					if (indxslash >= 0) {
+						if (indxslash <= 1)
+						{
+							path = t.Substring(1);
+							int sp3 = path.IndexOf(' ', path.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
+							if (sp3 > 0) {
+								path = path.Substring(0, sp3);
+							}
+							return true;
+						}
+						if (t[indxslash - 1] == ' ') {
+							path = t.Substring(0, indxslash - 1);
+							continue;
+						}
+						int sp2 = path.IndexOf(' ', indxslash + 1);
+						if (sp2 > 0) {
+							path = path.Substring(0, sp2);
+						}
+					}
+					break;
+				}
+				
+			} catch {
+				return false;
+			}
+			
+			return true;
+		}
+		
+		/// <summary>
+		/// Searches backwards for the last '.' whose extension has no separator, then trims the
+		/// extension at its first space. Example: "C:\\a b\\x.exe /s" gives "C:\\a b\\x.exe".
+		/// Returns false when no such dot exists before index 1.
+		/// </summary>
+		static bool _extractFileNameWithExtension(string srcpath, out string path)
+		{
+			path = srcpath;
+			if (CancelRequested)
+				return true;
+			
+			string endData;
+			string z;
+			
+			while (true) {
+				if (string.IsNullOrEmpty(path))
+					return false;
+				
+				int indxdot = path.LastIndexOf('.');
+				if (indxdot < 1) {
+					return false;
+				}
+				string strData = path.Substring(0, indxdot);
+				endData = path.Substring(indxdot + 1);
+				
+				z = strData;
+				path = z;
+				
+				int indxslash = strData.LastIndexOfAny(new char[] { '\\', '/' });
+				if (indxslash > 0) {
+					strData = strData.Substring(indxslash + 1);
+					if (indxslash > 1) {
+						if (z[indxslash - 1] == ' ') {
+							path = z.Substring(0, indxslash - 1);
+							continue;
+						}
+					}
+				}
+				
+				int firstdot = strData.IndexOf('.');
+				if (firstdot >= 0) {
+					int spaceAfterFirstDot = strData.IndexOf(' ', firstdot + 1);
+					if (spaceAfterFirstDot >= 0)
+						continue;	
+				}
+				
+				int indxend = endData.IndexOf(' ');
+				if (indxend > 0) {
+					endData = endData.Substring(0, indxend);
+				}
+				
+				if (endData.IndexOfAny(new char[] { '\\', '/' }) < 0) {					
+					break;
+				}
+			}
+			
+			path = z + '.' + endData;
+			
+			return true;
+		}
+		
+		/// <summary>
+		/// A space before the first ':' ends the path there, as in "run.exe C:\\x". If a second ':'
+		/// exists, the path is cut before the word that holds it, which removes a trailing argument
+		/// that contains a drive.
+		/// </summary>
+		public static string RemoveFilePathArguments(string path)
+		{
+			if (CancelRequested)
+				return null;
+			
+			if (string.IsNullOrEmpty(path))
+				return null;
+			
+			string result = path.Trim();
+			
+			try {
+				int indxDotsFirst = result.IndexOf(':');
+				
+				if (indxDotsFirst >= 0) {
+					int spaceAfterFirstDots = result.IndexOf(' ');
+					if (spaceAfterFirstDots >= 0 && spaceAfterFirstDots < indxDotsFirst) {
+						result = result.Substring(0, spaceAfterFirstDots);
+						return result;
+					}
+				
+					int indxDotsSecond = result.IndexOf(':', indxDotsFirst + 1);
+					if (indxDotsSecond >= 0) {
+						int countSpaces = 0;
+						for(int i = indxDotsSecond; i > 0; i--) {
+							if (result[i] == ' ')
+								break;
+							countSpaces++;
+						}
+						result = result.Substring(0, indxDotsSecond - countSpaces);
+					}
+				}
+				
+			} catch (Exception ex) {
+				Logger.Report_Error(ex, "FileUtils\nRemoveFilePathArguments");
+			}
+			
+			return result;
+		}
+		
+		public static void ExtractFileNameAndArguments(string srcpath, out string path, out string args)
+		{
+			path = null;
+			args = "";
+			
+			try {
+				ExtractFileNameWithoutArguments(srcpath, out path);
+			} catch {
+				
+			} finally {
+				try {
+					// Arguments are whatever remains after every occurrence of the path is
+					// removed. A null path throws here and leaves args empty.
+					args = srcpath.Replace(path, "").Replace("\"", "").Trim();
+				} catch {
+				}
+			}
+		}
+		
+		/// <summary>
+		/// Only a quoted span that contains ':' counts as a quoted file path, so quoted arguments
+		/// without a drive are ignored.
+		/// </summary>
+		static bool IsFilePathInQuotes (string srcpath, ref string path)
+		{
+			int id1 = srcpath.IndexOf("\"");
+			bool found = false;
+			
+			if (id1 >= 0) {
+				string str1 = srcpath.Substring(id1 + 1);
+				int id_1 = str1.IndexOf(":");
+				int id2 = srcpath.Substring(id1 + 1).IndexOf("\"");
+				if (id2 >= 0 && id_1 >= 0 && id_1 < id2) {
+					path = srcpath.Substring(id1 + 1, id2);
+					found = true;
+				}
+			}
+			
+			return found;
+		}
+		
+		/// <summary>
+		/// The order matters: quote handling, an early exit if the file exists, invalid-character
+		/// cutting, argument removal, then the extension-based split with the space-based split as
+		/// fallback. Any exception leaves path null.
+		/// </summary>
+		static void ExtractFileNameWithoutArguments(string srcpath, out string path)
+		{
+			path = null;
+			
+			if (CancelRequested)
+				return;
+			
+			if (string.IsNullOrEmpty(srcpath))
+				return;
+			
+			try {
+				
+				if (!IsFilePathInQuotes(srcpath, ref path)) {
+					path = srcpath.Replace("\"", "").Trim();
+				}
+				
+				if (System.IO.File.Exists(path)) {
+					return;
+				}
+				
+				path = RemoveInvalidCharacters(path);
+				if (string.IsNullOrEmpty(path))
+					return;
+				
+				path = RemoveFilePathArguments(path);
+
+				bool bIsAbsolutePath = IsAbsolutePath(path);
+				
+				// For a relative path, the last separator segment is dropped. A result with no
+				// space needs no further splitting.
+				if (!bIsAbsolutePath) {
+					int indxslash = path.LastIndexOfAny(new char[] { '\\', '/' });
+					if (indxslash >= 0) {
+						path = path.Substring(0, indxslash).Trim();
+					}
+					
+					if (path.IndexOf(' ') < 0) {
+						return;
+					}
+				} else {
+					if (System.IO.File.Exists(path)) {
+						return;
+					}
+				}
+				
+				string res = path;
+				if (_extractFileNameWithExtension(res, out path)) {
+					return;
+				}
+				
+				if (_extractFileNameWithoutExtension(res, out path)) {
+					return;
+				}
+				
+			} catch {
+				path = null;
+			}
+		}
+		
+		/// <summary>
+		/// Only the drive-letter form counts as absolute, for example "C:\\" or "C:/". UNC paths
+		/// return false.
+		/// </summary>
+		public static bool IsAbsolutePath(string path)
+		{
+			if (string.IsNullOrEmpty(path))
+				return false;
+
+			string strUsablePath = path.Replace("\"", "").Trim();
+			if (strUsablePath.Length < 3)
+				return false;
+			
+			if(Char.IsLetter(strUsablePath[0]) && strUsablePath[1] == ':'){
+				if(strUsablePath[2] == '\\' || strUsablePath[2] == '/') {
+					return true;
+				}
+			}
+			return false;
+		}
+		
+		public static void Stop()
+		{
+			CancelRequested = true;
+		}
+		
+		public static void Reset()
+		{
+			CancelRequested = false;
+		}
+		
+		/// <summary>
+		/// Opening the file for read/write tests whether it is locked. Any failure, including a
+		/// missing file or denied access, counts as locked.
+		/// </summary>
+		public static bool IsFileLocked(string filePath)
+		{
+			if (string.IsNullOrEmpty(filePath))
+				return true;
+			
+			try {
+				System.IO.File.Open(filePath, FileMode.Open).Close();
+			} catch (IOException) {
+				return true;
+			} catch (Exception ex) {
+				Logger.Report_Error(ex, "FileUtils\nIsFileLocked");
+				return true;
+			}
+			
+			return false;
+		}
+		
+		/// <summary>
+		/// Checks the folder part against invalid path characters and the name after the last
+		/// separator against invalid file name characters.
+		/// </summary>
+		static bool HasAnyIllegalCharacters(string path)
+		{
+			if (string.IsNullOrEmpty(path))
+				return false;
+			
+			string directoryName = path;
+			string fileName = "";
+
+			int slashIndex = 0;
+			
+			{
+				int i = path.LastIndexOfAny(new char[] { '\\', '/' });
+				slashIndex = i;
+				
+				if (i >= 0) {
+					directoryName = path.Substring(0, slashIndex);
+					if (slashIndex >= 0 && slashIndex + 1 < path.Length)
+						fileName = path.Substring(slashIndex + 1);
+				}
+			}
+
+			if ((directoryName.Length > 0) && (directoryName.IndexOfAny(Path.GetInvalidPathChars()) != -1))
+				return true;
+
+			if (!string.IsNullOrEmpty(fileName) && fileName.IndexOfAny(Path.GetInvalidFileNameChars()) != -1)
+				return true;
+
+			return false;
+		}
+		
+		public static string ParseFileNameExclude(string containsFileName)
+		{
+			if (CancelRequested)
+				return null;
+
+			if (string.IsNullOrEmpty(containsFileName))
+				return null;
+
+			try {
+				string fileName = GetCorrectPath(containsFileName);
+				if (string.IsNullOrEmpty(fileName))
+					return null;
+				
+				bool bIsAbsolutePath = IsAbsolutePath(fileName);
+				
+				if (!bIsAbsolutePath) {
+					
+					foreach(string excludedItem in Exclusions.SystemExcludedItems) {
+						if (fileName.ToLower().Contains(excludedItem.ToLower()))
+							return null;
+					}
+
+					fileName = FileSearcher.SearchPath(fileName, true);
+				}
+				
+				return fileName;
+			} catch (Exception ex) {
+				Logger.Report_Error(ex, "FileUtils\nParseFileName");
+			}
+			return null;
+		}
+		
+		#endregion Static Methods
+		
+		#region Private Methods
+		
+		static string ExpandEnvironmentVariables(string path)
+		{
+			if (CancelRequested)
+				return null;
+
+			if (string.IsNullOrEmpty(path))
+				return null;
+			
+			string resPath = Environment.ExpandEnvironmentVariables(path);
+			if (string.IsNullOrEmpty(resPath))
+				return null;
+			
+			// %VsInstallDir% is not a real environment variable, so it is mapped from the
+			// VS100COMNTOOLS or VsInstallDir variable, with "Tools" replaced by "IDE". The replace
+			// is case-sensitive, so other spellings stay as they are.
+			if (resPath.ToLower().Contains("%VsInstallDir%".ToLower())) {
+				
+				string VS_INSTALL_DIR = Environment.GetEnvironmentVariable("VS100COMNTOOLS");
+				if (string.IsNullOrEmpty(VS_INSTALL_DIR)) {
+					VS_INSTALL_DIR = Environment.GetEnvironmentVariable("VsInstallDir");
+				}
+				
+				if (string.IsNullOrEmpty(VS_INSTALL_DIR)) {
+					return resPath;
+				}
+				
+				if (VS_INSTALL_DIR[VS_INSTALL_DIR.Length - 1] == '\\' ||
+				    VS_INSTALL_DIR[VS_INSTALL_DIR.Length - 1] == '/') {
+					VS_INSTALL_DIR = VS_INSTALL_DIR.Remove(VS_INSTALL_DIR.Length - 1);
+				}
+				resPath = resPath.Replace("%VsInstallDir%",
+				                                         VS_INSTALL_DIR.Replace("Tools", "IDE"));
+			}
+			
+			return resPath;
+		}
+		
+		public static DateTime FileTime2DateTime(System.Runtime.InteropServices.ComTypes.FILETIME fileTime)
+		{
+			DateTime dt = DateTime.MinValue;
+
+			try {
+				// FILETIME splits a 64-bit tick count into high and low 32-bit halves. A value
+				// outside the DateTime range returns MinValue.
+				long lDateTime = ((long)fileTime.dwHighDateTime << 32) + fileTime.dwLowDateTime;
+				dt = DateTime.FromFileTimeUtc(lDateTime);
+			} catch {
+			}
+			
+			return dt;
+		}
+		
+		#endregion Private Methods
+	}
+}
