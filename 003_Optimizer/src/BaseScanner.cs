@@ -64,9 +64,9 @@ namespace Optimizer
             cancelRequested = false;
             TotalProblemCount = 0;
             TotalScannedItemsCount = 0;
-            // A new statistics object each scan; LastBrokenObject writes into it, so Reset must
-            // run before any problem is stored.
-            statistics = new ScanStatistics(ScanSections.None);
+            // A new statistics object each scan, with an entry for every section; LastBrokenObject
+            // writes into it, so Reset must run before any problem is stored.
+            statistics = new ScanStatistics(~ScanSections.None);
             FileUtils.Reset();
             FileSearcher.Reset();
             FixerShortcut.Reset();

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using Optimizer.ActiveXCOM;
-using Optimizer.Data;
 using Optimizer.Localization;
 using Optimizer.Utils;
 using Microsoft.Win32;
@@ -66,7 +65,7 @@ namespace Optimizer
 
         private void ScanBrowserHelperObjects()
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return;
 
             scanBrowserHelperObjects(Registry.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\explorer\\Browser Helper Objects");
@@ -84,7 +83,7 @@ namespace Optimizer
         /// </summary>
         private void scanBrowserHelperObjects(RegistryKey baseKey, string subKey)
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return;
 
             if (baseKey == null)
@@ -104,7 +103,7 @@ namespace Optimizer
 
                 foreach (string clsid in regKey.GetSubKeyNames())
                 {
-                    if (base.CancelScanRequested || ScanDurationExceeded)
+                    if (CancelScanRequested || ScanDurationExceeded)
                         break;
 
                     try
@@ -138,7 +137,7 @@ namespace Optimizer
 
         private void ScanIEToolbars()
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return;
 
             scanIEToolbars(Registry.LocalMachine, "SOFTWARE\\Microsoft\\Internet Explorer\\Toolbar");
@@ -156,7 +155,7 @@ namespace Optimizer
         /// </summary>
         private void scanIEToolbars(RegistryKey baseKey, string subKey)
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return;
 
             if (baseKey == null)
@@ -174,7 +173,7 @@ namespace Optimizer
 
                 foreach (string guid in regKey.GetValueNames())
                 {
-                    if (base.CancelScanRequested || ScanDurationExceeded)
+                    if (CancelScanRequested || ScanDurationExceeded)
                         break;
 
                     // The value name and key name are joined because the value name alone does not
@@ -195,7 +194,7 @@ namespace Optimizer
 
         private void ScanIEExtensions()
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return;
 
             scanIEExtensions(Registry.LocalMachine, "SOFTWARE\\Microsoft\\Internet Explorer\\Extensions");
@@ -213,7 +212,7 @@ namespace Optimizer
         /// </summary>
         private void scanIEExtensions(RegistryKey baseKey, string subKey)
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return;
 
             if (baseKey == null)
@@ -233,7 +232,7 @@ namespace Optimizer
 
                 foreach (string name in regKey.GetSubKeyNames())
                 {
-                    if (base.CancelScanRequested || ScanDurationExceeded)
+                    if (CancelScanRequested || ScanDurationExceeded)
                         break;
 
                     try
@@ -265,7 +264,7 @@ namespace Optimizer
 
         private void ScanExplorerFileExt()
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return;
 
             scanExplorerFileExt(Registry.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\FileExts");
@@ -282,7 +281,7 @@ namespace Optimizer
         /// </summary>
         private void scanExplorerFileExt(RegistryKey baseKey, string subKey)
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return;
 
             if (baseKey == null)
@@ -302,7 +301,7 @@ namespace Optimizer
 
                 foreach (string ext in regKey.GetSubKeyNames())
                 {
-                    if (base.CancelScanRequested || ScanDurationExceeded)
+                    if (CancelScanRequested || ScanDurationExceeded)
                         break;
 
                     try
@@ -343,7 +342,7 @@ namespace Optimizer
         /// </summary>
         private void ValidateExplorerExt(RegistryKeyEx regKey)
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return;
 
             if (regKey == null)
@@ -378,7 +377,7 @@ namespace Optimizer
         /// </summary>
         private void ScanX(RegistryKeyEx regKey, string valueName, OType type)
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return;
 
             if (regKey == null)
@@ -424,7 +423,7 @@ namespace Optimizer
         /// </summary>
         private void ValidateFileExt(RegistryKeyEx regKey)
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return;
 
             try
@@ -456,7 +455,7 @@ namespace Optimizer
         /// </summary>
         private bool IEProgIDExists(RegistryKeyEx regKey)
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return true;
 
             try
@@ -469,7 +468,7 @@ namespace Optimizer
                 // Only the value names are ProgIDs; the value data is ignored.
                 foreach (string progID in regSubKey.GetValueNames())
                 {
-                    if (base.CancelScanRequested || ScanDurationExceeded)
+                    if (CancelScanRequested || ScanDurationExceeded)
                         return true;
 
                     try
@@ -499,7 +498,7 @@ namespace Optimizer
         /// </summary>
         private bool IEAppExists(RegistryKeyEx regKey)
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return true;
 
             try
@@ -511,7 +510,7 @@ namespace Optimizer
 
                 foreach (string valueName in regSubKey.GetValueNames())
                 {
-                    if (base.CancelScanRequested || ScanDurationExceeded)
+                    if (CancelScanRequested || ScanDurationExceeded)
                         break;
 
                     // MRUList holds ordering letters, not an application, so it is never checked.
@@ -543,7 +542,7 @@ namespace Optimizer
         /// </summary>
         private bool IEToolbarIsValid(string guid)
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return true;
 
             if (string.IsNullOrEmpty(guid))

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using Optimizer.ActiveXCOM;
-using Optimizer.Data;
 using Optimizer.Localization;
 using Optimizer.Utils;
 using Microsoft.Win32;
@@ -81,7 +80,7 @@ namespace Optimizer
         /// </summary>
         private void ScanShellOpenCommandForDefaultExt()
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return;
 
             bool ifNoneExistsCreate = false;
@@ -93,7 +92,7 @@ namespace Optimizer
 
                 foreach (string ext in Exclusions.DefaultExe_Shell_Open_Command)
                 {
-                    if (base.CancelScanRequested || ScanDurationExceeded)
+                    if (CancelScanRequested || ScanDurationExceeded)
                         break;
 
                     try
@@ -166,7 +165,7 @@ namespace Optimizer
 
         private void ScanClassesInRegistry(RegistryKey baseKey, string subKey)
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return;
 
             if (baseKey == null)
@@ -184,7 +183,7 @@ namespace Optimizer
 
                 foreach (string singleSubKey in regKey.GetSubKeyNames())
                 {
-                    if (base.CancelScanRequested || ScanDurationExceeded)
+                    if (CancelScanRequested || ScanDurationExceeded)
                         break;
 
                     // The * class applies to all files and is not scanned as a class.
@@ -219,7 +218,7 @@ namespace Optimizer
         /// </summary>
         private void ScanFileExt(RegistryKeyEx baseKey, string subKey)
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return;
 
             try
@@ -247,7 +246,7 @@ namespace Optimizer
 
         private void ScanDefaultIcon(RegistryKeyEx regKey, string subKey)
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return;
 
             try
@@ -275,7 +274,7 @@ namespace Optimizer
 
         private void ScanShellOpenCommand(RegistryKeyEx regKey, string subKey)
         {
-            if (base.CancelScanRequested || ScanDurationExceeded)
+            if (CancelScanRequested || ScanDurationExceeded)
                 return;
 
             try
