@@ -36,7 +36,7 @@ namespace ValleMex
                     return;
                 }
 
-                var commandLineArgs = CmdLineParser.Parse(args);
+                var commandLineArgs = ProcessCommandLineArgs(args);
                 ExitIfDuplicateOrUninstalling(commandLineArgs);
 
                 Logger.Report("Main", "Application Launched", true);
@@ -161,7 +161,7 @@ namespace ValleMex
         private static bool IsWinXPOrHigher()
         {
             var osVersion = Environment.OSVersion;
-            return (osVersion.Platform == PlatformID.Win32NT) &&
+            return Type.GetType("Mono.Runtime") != null || (osVersion.Platform == PlatformID.Win32NT) &&
        ((osVersion.Version.Major > 5) || ((osVersion.Version.Major == 5) && (osVersion.Version.Minor >= 1)));
 
         }

@@ -2,14 +2,14 @@ using System;
 using ValleMex.Licensing;
 using ValleMex.Scanner;
 using ValleMex.UI.Pages;
-using ValleMex.UI.Pages.AboutPage;
-using ValleMex.UI.Pages.Home;
-using ValleMex.UI.Pages.Main;
-using ValleMex.UI.Pages.Overview;
-using ValleMex.UI.Pages.SystemScan;
-using ValleMex.UI.Pages.Update;
-using ValleMex.UI.Popups.RegisterFlow;
-using ValleMex.UI.Popups.UpdateDrivers;
+using static ValleMex.UI.Pages.AboutPage;
+using static ValleMex.UI.Pages.Home;
+using static ValleMex.UI.Pages.Main;
+using static ValleMex.UI.Pages.Overview;
+using static ValleMex.UI.Pages.SystemScan;
+using static ValleMex.UI.Pages.Update;
+using ValleMex.UI.Popups;
+using static ValleMex.UI.Popups.UpdateDrivers;
 
 namespace ValleMex.MVP
 {

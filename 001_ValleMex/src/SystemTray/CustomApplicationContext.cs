@@ -28,6 +28,7 @@ namespace ValleMex.SystemTray
         {
             InitializeContext();
             mainForm = new WebForm();
+            mainForm.Closed += mainForm_Closed;
             if (silent)
                 mainForm.Presenter.DisableScanOnLaunch();
             else

@@ -1,7 +1,6 @@
 #region Import
 
 using System;
-using ValleMex.Identification;
 using ValleMex.Scanner;
 using ValleMex.Trackers;
 using ValleMex.Utils;
@@ -38,7 +37,7 @@ namespace ValleMex.Toasters
         /// manager can replace any toaster already visible.
         /// </summary>
         public InstallAvailable([NotNull] Driver driver, Action<BaseToaster> onShow, Action onHide)
-            : base(Trackers.Toasters.InstallAvailable, 300,250)
+            : base(ValleMex.Toasters.Toasters.InstallAvailable, 300,250)
         {
             JsonDate = JsonConvert.SerializeObject(driver);
             ObjectName = "InstallAvailableModel";

@@ -42,7 +42,7 @@ namespace ValleMex.Toasters
         }
 
         public UpdatesAvailable([NotNull] List<Driver> drivers, Action<BaseToaster> onShow, Action onHide)
-            :base(Trackers.Toasters.UpdatesAvailable,528,385)
+            :base(ValleMex.Toasters.Toasters.UpdatesAvailable,528,385)
         {
             // The page gets the full list in order; button data refers to drivers by their index
             // in this list.

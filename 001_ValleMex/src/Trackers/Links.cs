@@ -10,7 +10,12 @@ namespace ValleMex.Trackers
     {
         public const string AffiliateId = "YOUR_AFFILIATE_ID";
         public const string JenkinsBuildNumber = "16";
-        public const string BaseLogUrl = "https://track.example";
+        /// <summary>
+        /// Base address of every URL below: the setting Trackers/BaseLogUrl in settings.xml, read
+        /// once when Links is first used; empty or missing means the maker's server.
+        /// </summary>
+        private static readonly string BaseLogUrlSetting = new Settings.PersistentValue("BaseLogUrl", "Trackers", "https://track.example").Value;
+        public static readonly string BaseLogUrl = string.IsNullOrEmpty(BaseLogUrlSetting) ? "https://track.example" : BaseLogUrlSetting.TrimEnd('/');
         /// <summary>
         /// Read once at type initialization from the executing assembly's version, e.g. 1.0.0.0.
         /// </summary>
@@ -21,47 +26,47 @@ namespace ValleMex.Trackers
         /// Every base URL already carries a query string, so whatever is appended extends it. The
         /// affiliate code is fixed at compile time.
         /// </summary>
-        private const string Register = "https://track.example/leads/tracker-action.jsp?leadTrackerId=8393&affCode=YOUR_AFFILIATE_ID"; // Track Register Click
-        private const string Download = "https://track.example/leads/tracker-action.jsp?leadTrackerId=8903&affCode=YOUR_AFFILIATE_ID"; // Track Download Click
+        private static readonly string Register = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=8393&affCode=YOUR_AFFILIATE_ID"; // Track Register Click
+        private static readonly string Download = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=8903&affCode=YOUR_AFFILIATE_ID"; // Track Download Click
 
-        private const string ProductPage = "https://track.example/leads/tracker-action.jsp?leadTrackerId=9249&affCode=YOUR_AFFILIATE_ID"; // Track Product Page Click
-        private const string SupportPage = "https://track.example/leads/tracker-action.jsp?leadTrackerId=8893&affCode=YOUR_AFFILIATE_ID"; // Track Support Page Click
+        private static readonly string ProductPage = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=9249&affCode=YOUR_AFFILIATE_ID"; // Track Product Page Click
+        private static readonly string SupportPage = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=8893&affCode=YOUR_AFFILIATE_ID"; // Track Support Page Click
 
         /// <summary>
         /// From here on, most trackers carry unique=true in the query, unlike Register, Download
         /// and the page trackers.
         /// </summary>
-        private const string LogUrl = "https://track.example/leads/tracker-action.jsp?leadTrackerId=8913&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track H357 Log
-        private const string ReportUrl = "https://track.example/leads/driversproduct/system_install.jsp?leadDefinitionId=1723&leadTrackerId=8883&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track H357 Report
+        private static readonly string LogUrl = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=8913&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track H357 Log
+        private static readonly string ReportUrl = BaseLogUrl + "/leads/driversproduct/system_install.jsp?leadDefinitionId=1723&leadTrackerId=8883&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track H357 Report
 
-        private const string ScanStart = "https://track.example/leads/tracker-action.jsp?leadTrackerId=8843&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Scan Start Click
-        private const string ScanCompleted = "https://track.example/leads/tracker-action.jsp?leadTrackerId=8853&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Scan Completed 
-        private const string Repair = "https://track.example/leads/tracker-action.jsp?leadTrackerId=9039&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Repair Button Click
-        private const string Quit = "https://track.example/leads/tracker-action.jsp?leadTrackerId=9049&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Quit Button Click
-        private const string IncompleteScan = "https://track.example/leads/tracker-action.jsp?leadTrackerId=9059&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Incomplete Scan
-        private const string Details = "https://track.example/leads/tracker-action.jsp?leadTrackerId=9069&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Details Page Clcik
+        private static readonly string ScanStart = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=8843&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Scan Start Click
+        private static readonly string ScanCompleted = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=8853&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Scan Completed 
+        private static readonly string Repair = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=9039&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Repair Button Click
+        private static readonly string Quit = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=9049&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Quit Button Click
+        private static readonly string IncompleteScan = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=9059&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Incomplete Scan
+        private static readonly string Details = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=9069&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Details Page Clcik
 
-        private const string FirstScanLaunch = "https://track.example/leads/tracker-action.jsp?leadTrackerId=9079&unique=true&affCode=YOUR_AFFILIATE_ID"; // Teack First SCan Launch 
+        private static readonly string FirstScanLaunch = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=9079&unique=true&affCode=YOUR_AFFILIATE_ID"; // Teack First SCan Launch 
 
         /// <summary>
         /// Uses tracker-hit.jsp with trackerId and no affCode, unlike the other trackers.
         /// </summary>
-        private const string RegComplete = "https://track.example/leads/tracker-hit.jsp?trackerId=8433"; // Track reg completed
+        private static readonly string RegComplete = BaseLogUrl + "/leads/tracker-hit.jsp?trackerId=8433"; // Track reg completed
 
-        private const string MicrosoftUrl = "https://track.example/leads/tracker-action.jsp?leadTrackerId=9369&affCode=YOUR_AFFILIATE_ID"; // Track Microsoft in checkbox
-        private const string EulaUrl = "https://track.example/leads/tracker-action.jsp?leadTrackerId=9083&affCode=YOUR_AFFILIATE_ID"; // Track EULA Clicked
-        private const string PrivacyUrl = "https://track.example/leads/tracker-action.jsp?leadTrackerId=9089&affCode=YOUR_AFFILIATE_ID"; // Track privacy policy clicked
-        private const string UninstallUrl = "https://track.example/leads/tracker-action.jsp?leadTrackerId=9263&affCode=YOUR_AFFILIATE_ID"; // Track unsinstall clicked
+        private static readonly string MicrosoftUrl = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=9369&affCode=YOUR_AFFILIATE_ID"; // Track Microsoft in checkbox
+        private static readonly string EulaUrl = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=9083&affCode=YOUR_AFFILIATE_ID"; // Track EULA Clicked
+        private static readonly string PrivacyUrl = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=9089&affCode=YOUR_AFFILIATE_ID"; // Track privacy policy clicked
+        private static readonly string UninstallUrl = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=9263&affCode=YOUR_AFFILIATE_ID"; // Track unsinstall clicked
 
-        private const string BugReport = "https://track.example/leads/tracker-action.jsp?leadTrackerId=9099&affCode=YOUR_AFFILIATE_ID"; // TRack Bug Report Clicked
+        private static readonly string BugReport = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=9099&affCode=YOUR_AFFILIATE_ID"; // TRack Bug Report Clicked
 
-        private const string ToasterDisplay = "https://track.example/leads/tracker-action.jsp?leadTrackerId=9609&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Update Toasters Displayed
-        private const string ToasterClick =   "https://track.example/leads/tracker-action.jsp?leadTrackerId=9619&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track update Toasters clicked
-        private const string ToasterDismiss = "https://track.example/leads/tracker-action.jsp?leadTrackerId=9629&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Update toasters dismissed
+        private static readonly string ToasterDisplay = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=9609&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Update Toasters Displayed
+        private static readonly string ToasterClick =   BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=9619&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track update Toasters clicked
+        private static readonly string ToasterDismiss = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=9629&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Update toasters dismissed
 
         // Optimizer Update Delete button click and SpeedUp button Click
-        private const string OptimizerDeleteBtnClick = "https://track.example/leads/tracker-action.jsp?leadTrackerId=10413&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Optimizer Update Delete button click 
-        private const string OptimizerOneClickSpeedUpBtnClick = "https://track.example/leads/tracker-action.jsp?leadTrackerId=10423&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Optimizer One click speed up button click
+        private static readonly string OptimizerDeleteBtnClick = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=10413&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Optimizer Update Delete button click 
+        private static readonly string OptimizerOneClickSpeedUpBtnClick = BaseLogUrl + "/leads/tracker-action.jsp?leadTrackerId=10423&unique=true&affCode=YOUR_AFFILIATE_ID"; // Track Optimizer One click speed up button click
 
 
 

@@ -4,7 +4,7 @@ namespace ValleMex.Updates {
     /// <summary>
     /// Numbering starts at 1, so a default zero value matches no member, not even None.
     /// </summary>
-    public enum UpdateTerminationStatus { Completed = 1, Canceled = 2, Failed = 3, None = 4 }
+    public enum UpdateTerminationStatus { Completed = 1, Canceled = 2, Failed = 3, None = 4, ChecksumError = 5 }
     public delegate bool DownloadProgressCallback( int progress );
 
     /// <summary>

@@ -6,7 +6,6 @@ namespace ValleMex.Utils
 	using System.Runtime.InteropServices;
 	using System.Text.RegularExpressions;
 	using System.Runtime.InteropServices.ComTypes;
-	using DriversScanner;
 	
 	public class FileUtils
 	{

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Management;
 using System.Text;
 using Microsoft.Win32;
-using ValleMex.UI.Pages.SystemScan;
+using static ValleMex.UI.Pages.SystemScan;
 
 namespace ValleMex.Utils
 {

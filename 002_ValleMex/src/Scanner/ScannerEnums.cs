@@ -11,7 +11,14 @@ namespace ValleMex.Scanner
         OutOfDate,
         UpToDate,
         Scanning,
-        ScanningPaused
+        ScanningPaused,
+        // Names the program's pages use. NotSet, Paused and DriverFound read the states above;
+        // Waiting and Fixing are the placeholders a category shows while a fix runs.
+        NotSet = Unknown,
+        Paused = ScanningPaused,
+        DriverFound = UpToDate,
+        Waiting = ScanningPaused + 1,
+        Fixing
     }
 
     public enum DriverFixState
@@ -22,7 +29,11 @@ namespace ValleMex.Scanner
         Downloaded_Installing,
         Updated,            
         FailedUpdate,       //Update Failed
-        NoMatchFound        //API couldn't find a match
+        NoMatchFound,       //API couldn't find a match
+        // Names the program's pages use for the states above
+        Downloading = NeedsUpdate_Downloading,
+        ReadyToInstall = Downloaded_Installing,
+        FixCompletedSuccessfully = Updated
     }
 
     /// <summary>
@@ -63,7 +74,44 @@ namespace ValleMex.Scanner
         MN_Monitor,
         CP_CPU,
         PR_Printer,
-        Unknown
+        Unknown,
+        // Names the program's pages use (Home and SystemScan differ in a few). PrintQueues and
+        // SerialBusControllers share the last slot both pages list, which has no code above.
+        PrintQueues,
+        SerialBusControllers = PrintQueues,
+        BiometricDevices = BC_Biometric,
+        BluetoothDevices = BL_Bluetooth,
+        DvdCdDrive = CD_CDDVD,
+        DvdOrCdRomDrives = CD_CDDVD,
+        DisplayAdapters = DA_Display,
+        DiskDrives = DD_DiskDrive,
+        FloppyDrive = FD_FloppyDisk,
+        FirewireDevices = FW_Firewire,
+        HardDiskControllers = HD_HardDiskControllers,
+        HumanInterfaceDevices = HI_HID,
+        ImagingDevices = IM_Imaging,
+        InfraredDevices = IR_Infrared,
+        Keyboards = KB_Keyboard,
+        Modems = MD_Modem,
+        MultifunctionPcmcia = MF_MultifunctionPCMCIA,
+        MiceAndOtherPointingDevices = MS_Mice,
+        MemoryTechnologyDrivers = MT_MemoryTechnologyDriver,
+        NetworkAdapters = NT_Network,
+        PcmciaDevices = PC_Pcmcia,
+        PortsComLpt = PT_Ports,
+        PortsComAndLpt = PT_Ports,
+        Printers = PR_Printer,
+        SdHostAdapters = SH_Sdhost,
+        SoundVideoAndGameControllers = SO_SoundVideoGameControllers,
+        SmartCardReaders = SR_SmartCardReaders,
+        SystemDevices = SY_System,
+        TapeDrives = TD_TapeDrive,
+        UsbDevices = US_USB,
+        WindowsCeUsbDevices = WC_WindowsCEUSBDevices,
+        WindowsPortableDevices = WP_WindowsPortableDevice,
+        Monitors = MN_Monitor,
+        Processors = CP_CPU,
+        UnknownDevices = Unknown
     }
 
     public enum DriverFeedbackType
@@ -97,6 +145,26 @@ namespace ValleMex.Scanner
         ScanningCompleted,
         Fixing,
         FixingStopped,
-        FixingCompleted 
+        FixingCompleted,
+        FixingCompletedWithErrors,
+        // Names the program's pages use (Home, SystemScan, RegisterFlow, UpdateDrivers), each an
+        // alias of the state above that it means, so every page reads the scanner alike.
+        NotScanned = Nothing,
+        NotStarted = Nothing,
+        Waiting = Nothing,
+        Running = Scannning,
+        RunningScan = Scannning,
+        Scanning = Scannning,
+        RunningSingleDeviceScan = Scannning,
+        Paused = ScanningPaused,
+        PausedScan = ScanningPaused,
+        PausedSingleDeviceScan = ScanningPaused,
+        ScanAborted = ScanningStopped,
+        ScanCompleted = ScanningCompleted,
+        Completed = ScanningCompleted,
+        Updating = Fixing,
+        UpdatingDrivers = Fixing,
+        DownloadingCanceled = FixingStopped,
+        FixingCompletedSuccessfully = FixingCompleted
     }
 }

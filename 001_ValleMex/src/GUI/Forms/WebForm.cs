@@ -5,22 +5,15 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
-using ValleMex.GUI.Forms.Language;
-using ValleMex.GUI.SettingsTable.Classes;
 using ValleMex.Language;
 using ValleMex.MVP;
-using ValleMex.Packager.SysPacks;
-using ValleMex.Packager.SysPacks.Classes;
-using ValleMex.Props;
 using ValleMex.Scanner;
-using ValleMex.Scanner.ScanningLevels;
 using ValleMex.Updates;
 using ValleMex.UserSettings;
 using ValleMex.Utils;
 using ValleMex.Utils.Helpers;
 using ValleMex.GUI.Forms;
 using ValleMex.Properties;
-using ValleMex.Optimizer.Cleaners;
 using ValleMex.AppMutex;
 using Pages = ValleMex.UI.Pages;
 using Popups = ValleMex.UI.Popups;
@@ -984,7 +977,7 @@ namespace ValleMex.GUI.Forms {
     /// </summary>
     private void InvokeScriptMethod(String name, object[] args) {
       EmptyDelegate del = () => {
-        webBrowser1.Document.InvokeScript(name, args);
+        webBrowser1.Document.InvokeScript(name, args ?? new object[0]);
       };
       try {
         if(InvokeRequired) {
@@ -1174,10 +1167,10 @@ namespace ValleMex.GUI.Forms {
     #endregion
 
     /// <summary>
-    /// True only for LicenseStatusType.Valid; every other status counts as unlicensed.
+    /// True only for LicenseStatus.Valid; every other status counts as unlicensed.
     /// </summary>
     public bool islicenceStatusValid() {
-      if(_presenter.getLicense().Status != LicenseStatusType.Valid) {
+      if(_presenter.getLicense().Status != Licensing.LicenseStatus.Valid) {
         return false;
       }
       else {

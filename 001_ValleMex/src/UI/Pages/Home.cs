@@ -1,11 +1,9 @@
 using ValleMex.MVP;
 using ValleMex.Scanner;
-using ValleMex.UI.ContentInfo;
 using ValleMex.Licensing;
 using System;
 using System.Collections.Generic;
 using System.Management;
-using ValleMex.UI.Ads;
 using ValleMex.UI.Popups;
 using ValleMex.Utils;
 using System.Windows.Forms;

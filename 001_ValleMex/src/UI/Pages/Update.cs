@@ -184,7 +184,7 @@ namespace ValleMex.UI.Pages
 
                 if (!string.IsNullOrEmpty(licenseKey))
                 {
-                    License.GetInstance().Validate(licenseKey, isActiveDriver: true);
+                    License.GetInstance().Validate(licenseKey, true);
                 }
 
                 File.Delete(updXmlPath);

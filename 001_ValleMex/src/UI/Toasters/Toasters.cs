@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using ValleMex.Scanner;
 using ValleMex.Utils;
-using Toast.WinFormsToasts.ToastWindows;
 
 namespace ValleMex.UI.Toasters
 {
