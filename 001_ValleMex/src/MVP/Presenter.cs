@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading;
 using System.Windows.Forms;
 using ValleMex.Licensing;
 using ValleMex.Scanner;
@@ -76,7 +77,11 @@ namespace ValleMex.MVP
         {
             try
             {
-                Process.Start(url);
+                // Under Mono (the stand-in for Windows here) the shell's URL handler is xdg-open.
+                if (Type.GetType("Mono.Runtime") != null)
+                    Process.Start("xdg-open", url);
+                else
+                    Process.Start(url);
             }
             catch (Exception e)
             {
@@ -91,7 +96,10 @@ namespace ValleMex.MVP
 
         public void ShowPopupSubmitKey(bool show, bool isUpgradeToAV)
         {
-            RegisterNow.Load(RegisterNow.State.AskForRegistration, show);
+            if (show)
+                RegisterNow.Load(RegisterNow.State.AskForRegistration, true);
+            else
+                _view.ShowPopupSubmitKey(false);
         }
         #endregion
 
@@ -135,6 +143,8 @@ namespace ValleMex.MVP
             if (!IsLaunchedOnBoot || !GeneralSettings.GetInstance().MinimizeToTrayOnStartup.Value)
                 _view.ShowWindowInFront(false);
             _view.NavigateToTab(Tabs.Home);
+            if (GeneralSettings.GetInstance().ShowActivateLightbox.Value && _license.Status != LicenseStatus.Valid)
+                ShowPopupSubmitKey(true, false);
             if (_scanOnLaunch)
             {
                 _scanOnLaunch = false;
@@ -311,9 +321,25 @@ namespace ValleMex.MVP
             return _license;
         }
 
+        /// <summary>
+        /// The server checks the key on a worker thread while the popup shows its wait cursor; the
+        /// answer is shown on the thread that clicked (the UI thread).
+        /// </summary>
         public void SubmitActivationKeyClicked(string key)
         {
-            _license.Validate(key);
+            var clickThread = SynchronizationContext.Current ?? new SynchronizationContext();
+            RegisterNow.ShowWaitCursor(true);
+            _license.Validate(key, true, isValid => clickThread.Post(state => ShowActivationResult(isValid), null));
+        }
+
+        private void ShowActivationResult(bool isValid)
+        {
+            RegisterNow.ShowWaitCursor(false);
+            UpdateUIafterRegistration();
+            if (isValid)
+                RegisterNow.Load(_license.Type == LicenseType.FreeTrial ? RegisterNow.State.TrialRegistrationSuccesfull : RegisterNow.State.RegistrationSuccesfull, true);
+            else
+                ShowMessageBox(Language.translate.getLangString("The license key is not valid.", getValueFromXML), Application.ProductName);
         }
 
         public void GetActivationKeyClicked()
@@ -326,8 +352,13 @@ namespace ValleMex.MVP
             RegisterNowButtonClicked(ImageTypeOnCart.SystemImage);
         }
 
+        /// <summary>
+        /// The navigation and the scanner follow the licence's current status.
+        /// </summary>
         public void UpdateUIafterRegistration()
         {
+            _view.ShowRegisterNowNavigation = _license.Status != LicenseStatus.Valid;
+            SettingsPage.UpdateLicenceKeyInScanner();
         }
 
         public void RegisterNowButtonClicked(ImageTypeOnCart imageTypeOnCart)
@@ -340,8 +371,14 @@ namespace ValleMex.MVP
             OpenUrlInBrowser(Links.RegisterTracker + aditionalParams);
         }
 
+        /// <summary>
+        /// Opens the key popup; the lightbox asked for at install (-showActvLighbox=1), shown when
+        /// the main page loads, is not shown again once the user has taken it up.
+        /// </summary>
         public void ActivationLightboxClicked()
         {
+            GeneralSettings.GetInstance().ShowActivateLightbox.Value = false;
+            ShowPopupSubmitKey(true, false);
         }
         #endregion
 
