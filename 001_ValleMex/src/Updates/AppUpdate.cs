@@ -187,7 +187,7 @@ namespace ValleMex.Updates
 										
 					webCheckResult.SizeInBytes = fileSizeInBytes;
 					
-					Result.ExitStatus = IsDownloadValid() ?
+					Result.ExitStatus = _cancelRequest ? UpdateTerminationStatus.Canceled : IsDownloadValid() ?
                             UpdateTerminationStatus.Completed : UpdateTerminationStatus.ChecksumError;
                 }
                 catch (System.Exception ex)
@@ -298,6 +298,7 @@ namespace ValleMex.Updates
 						
 							if (_cancelRequest){
 								Result.ExitStatus = UpdateTerminationStatus.Canceled;
+								try { strLocal.Close(); File.Delete(localPath); } catch {}
 								return;
 							}
 							
@@ -409,6 +410,7 @@ namespace ValleMex.Updates
 			Console.WriteLine("First Scan Launch: "  + Links.FirstScanLaunchTracker + "\n");
 			Console.WriteLine("\nScanner Trackers :\n\n");
 			
+			DriversScanner.ServerAddress = Links.BaseLogUrl;
 			var trackers = DriversScanner.DumpTrackers();
 			foreach(var tracker in trackers)
 				 Console.WriteLine(tracker + "\n");

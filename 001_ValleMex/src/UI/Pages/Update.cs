@@ -106,7 +106,13 @@ namespace ValleMex.UI.Pages
             _updater.DownloadEnded += result =>
             {
                 // A failed download falls back to IsAvailable, so the Download button can be used
-                // again.
+                // again. A canceled one closes the popup, which a progress push that raced the
+                // Cancel click may have opened again.
+                if (_updater.Result.ExitStatus == UpdateTerminationStatus.Canceled)
+                {
+                    _view.HideAllPopups();
+                    return;
+                }
                 State = result ? States.ReadyToInstall : States.IsAvailable;
                 if (IsAutoUpdate)
                 {
