@@ -62,10 +62,24 @@ namespace ValleMex.MVP
             _view.CheckForUpdatesClick += OnCheckForUpdatesClick;
             _view.UpdatePageClick += () => UpdatePageClicked(Update.Buttons.Cancel);
             _view.PopupRegisterPasteLicense += RegisterNow.PasteFromClipboard;
+            _view.OnSettingsClick += OnSettingsClick;
 
             // The stored key is checked again on every start.
             if (!string.IsNullOrEmpty(_license.Value))
                 _license.Validate(_license.Value);
+        }
+
+        /// <summary>
+        /// A settings_General_&lt;name&gt; checkbox was clicked: the general setting of that name
+        /// flips and the box shows the stored value.
+        /// </summary>
+        private void OnSettingsClick(string name)
+        {
+            var setting = typeof(GeneralSettings).GetField(name)?.GetValue(GeneralSettings.GetInstance()) as Settings.PersistentBool;
+            if (setting == null)
+                return;
+            setting.Value = !setting.Value;
+            _view.SetSettingsCheckBox(name, setting.Value);
         }
 
         #region Statics used by the pages
