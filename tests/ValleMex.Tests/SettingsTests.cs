@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using ValleMex.GUI.Forms;
+using ValleMex.Scheduling;
 using ValleMex.UI.Pages;
 using ValleMex.UserSettings;
 using ValleMex.Utils.TaskScheduler;
@@ -121,6 +122,164 @@ namespace ValleMex.Tests
                 Assert.Equal("en|True|False", Stored("GeneralSettings", "Language") + "|" + Stored("GeneralSettings", "RunApplicationAtStartupAndStartScan") + "|" + Stored("GeneralSettings", "MinimizeToTrayOnClose"));
                 Assert.Equal(new[] { "NorleZoDriverWhiz_AutorunOnStartup|Logon|0001-01-01T00:00:00||" + Application.ExecutablePath + "|-boot" }, Child.TaskList());
             });
+        }
+
+        [Fact]
+        public void SavedTasksSurviveARestart()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "vm-tasks-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("VM_TEST_TASKS", folder);
+            try
+            {
+                InChild.Run(typeof(SettingsTests), nameof(FirstRunInChild));
+                InChild.Run(typeof(SettingsTests), nameof(SecondRunInChild));
+                InChild.Run(typeof(SettingsTests), nameof(ThirdRunInChild));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("VM_TEST_TASKS", null);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        public static void FirstRunInChild()
+        {
+            Child.Run(() =>
+            {
+                SetSchedule("option3", "Monday,Friday", "01/02/2030", "09:30 PM");
+                ScanScheduler.GetInstance().DailyTask(DateAndTime.GetInstance(), true);
+                ScanScheduler.GetInstance().OnStartup(true);
+                File.WriteAllLines(Path.Combine(Child.Folder, "first.txt"), Child.TaskList());
+                Assert.Equal(3, Child.TaskList().Length);
+            });
+        }
+
+        /// <summary>
+        /// After a restart the first use of the scheduler (here saving the general settings with
+        /// run at startup on) leaves the tasks as they were; then every task is turned off.
+        /// </summary>
+        public static void SecondRunInChild()
+        {
+            Child.Run(() =>
+            {
+                ScanScheduler.GetInstance().OnStartup(true);
+                Assert.Equal(File.ReadAllLines(Path.Combine(Child.Folder, "first.txt")), Child.TaskList());
+                SetSchedule("option4", "", "01/02/2030", "09:30 PM");
+                ScanScheduler.GetInstance().OnStartup(false);
+                Assert.Empty(Child.TaskList());
+            });
+        }
+
+        /// <summary>
+        /// Removed tasks stay removed after the next restart.
+        /// </summary>
+        public static void ThirdRunInChild()
+        {
+            Child.Run(() =>
+            {
+                ScanScheduler.GetInstance().DailyTask(DateAndTime.GetInstance(), false);
+                Assert.Empty(Child.TaskList());
+            });
+        }
+
+        [Fact]
+        public void DatesDaysAndOptionsGiveTheirTasks()
+        {
+            InChild.Run(typeof(SettingsTests), nameof(DatesDaysAndOptionsInChild));
+        }
+
+        public static void DatesDaysAndOptionsInChild()
+        {
+            Child.Run(() =>
+            {
+                string exe = "|" + Application.ExecutablePath + "|-scheduled";
+                // Day and month get their leading zero; a date that does not exist, a 24-hour time
+                // or another date order is refused with a message and leaves no scheduled scan.
+                SetSchedule("option2", "", "1/2/2030", "09:30 PM");
+                Assert.Equal(new[] { Scheduled + "Daily|2030-02-01T21:30:00|" + exe }, Child.TaskList());
+                Assert.Equal("01/02/2030", Stored("DateAndTime", "Date"));
+                foreach (var bad in new[] { new[] { "29/02/2030", "09:30 PM" }, new[] { "01/02/2030", "21:30" }, new[] { "2030/02/01", "09:30 PM" } })
+                {
+                    Child.Messages.Clear();
+                    SetSchedule("option2", "", "1/2/2030", "09:30 PM");
+                    SetSchedule("option2", "", bad[0], bad[1]);
+                    Assert.StartsWith("Bad Date - Time values where entered!", Child.Messages.Single());
+                    Assert.Empty(Child.TaskList());
+                }
+
+                // Sunday is the scheduler's first day.
+                SetSchedule("option3", "Sunday,Monday,Saturday", "01/02/2030", "09:30 PM");
+                Assert.Equal(new[] { Scheduled + "Weekly|2030-02-01T21:30:00|Sunday, Monday, Saturday" + exe }, Child.TaskList());
+
+                // Off removes the scheduled and the hidden daily scan, not the start with Windows.
+                ScanScheduler.GetInstance().DailyTask(DateAndTime.GetInstance(), true);
+                ScanScheduler.GetInstance().OnStartup(true);
+                Assert.Equal(3, Child.TaskList().Length);
+                SetSchedule("option4", "", "01/02/2030", "09:30 PM");
+                Assert.Equal(new[] { "NorleZoDriverWhiz_AutorunOnStartup" }, Child.TaskList().Select(t => t.Split('|')[0]));
+            });
+        }
+
+        [Fact]
+        public void UninstallRemovesTheTasksAndEndsRunningCopies()
+        {
+            InChild.Run(typeof(SettingsTests), nameof(UninstallInChild));
+        }
+
+        public static void UninstallInChild()
+        {
+            Child.Run(() =>
+            {
+                SetSchedule("option2", "", "01/02/2030", "09:30 PM");
+                ScanScheduler.GetInstance().DailyTask(DateAndTime.GetInstance(), true);
+                ScanScheduler.GetInstance().OnStartup(true);
+                Assert.Equal(3, Child.TaskList().Length);
+
+                // A running copy (waiting out -delay) and this test process, which has ValleMex.exe
+                // loaded too: -uninstall ends only the copy.
+                string exe = Path.Combine(Application.StartupPath, "ValleMex.exe");
+                using (var copy = Start(exe, "-delay=60", Application.StartupPath))
+                {
+                    try
+                    {
+                        System.Threading.Thread.Sleep(1500);
+                        using (var uninstall = Start(exe, "-uninstall", Child.Folder))
+                        {
+                            Assert.True(uninstall.WaitForExit(60000));
+                            Assert.Equal(0, uninstall.ExitCode);
+                        }
+                        Assert.True(copy.WaitForExit(10000));
+                        Assert.Empty(Child.TaskList());
+                    }
+                    finally
+                    {
+                        if (!copy.HasExited)
+                            copy.Kill();
+                    }
+                }
+            });
+        }
+
+        private static System.Diagnostics.Process Start(string exe, string args, string folder)
+        {
+            return System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\" " + args)
+            {
+                UseShellExecute = false,
+                WorkingDirectory = folder
+            });
+        }
+
+        /// <summary>
+        /// The scheduler tab's save without the page: type, days, date and time, then Apply.
+        /// </summary>
+        private static void SetSchedule(string type, string days, string date, string time)
+        {
+            ScheduleType.GetInstance().Id.Value = type;
+            foreach (string day in Days)
+                DaysOfTheWeek.GetInstance().Set(day, ("," + days + ",").Contains("," + day + ","));
+            DateAndTime.GetInstance().Date.Value = date;
+            DateAndTime.GetInstance().Time.Value = time;
+            ScanScheduler.GetInstance().Apply(ScheduleType.GetInstance(), DateAndTime.GetInstance(), DaysOfTheWeek.GetInstance());
         }
 
         private static readonly string[] Days = { "Monday", "Tuesday", "Wednesday", "Thursday", "Friday", "Saturday", "Sunday" };

@@ -52,8 +52,9 @@ namespace ValleMex.Utils.TaskScheduler
 
         #region Constructor
         /// <summary>
-        /// Re-registers every saved task at startup without saving again (addToTasks false). This
-        /// assumes Tasks.Load returns a non-null collection.
+        /// Re-registers at startup, without saving again (addToTasks false), every saved task the
+        /// scheduler no longer has (a re-registered task gets a new trigger without its start time).
+        /// This assumes Tasks.Load returns a non-null collection.
         /// </summary>
         static Scheduler()
         {
@@ -62,7 +63,8 @@ namespace ValleMex.Utils.TaskScheduler
 
             foreach (TaskInfo task in tasks)
             {
-                CreateTask(task, false);
+                if (taskService == null || taskService.FindTask(task.Name, false) == null)
+                    CreateTask(task, false);
             }
         }
         #endregion

@@ -321,13 +321,13 @@ namespace ValleMex.Utils.TaskScheduler
             Save(DefaultFileName);
         }
         /// <summary>
-        /// A null or empty list is not written, so the previous file stays as it was.
+        /// A null list is not written, so the previous file stays as it was.
         /// </summary>
         public static void Save(string fileName, Tasks tasks)
         {
             if (string.IsNullOrEmpty(fileName))
                 return;
-            if (tasks == null || tasks.Count < 1)
+            if (tasks == null)
                 return;
             try
             {
