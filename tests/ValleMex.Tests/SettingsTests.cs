@@ -33,7 +33,7 @@ namespace ValleMex.Tests
 
         public static void SchedulerTabInChild()
         {
-            Child.Run(() =>
+            SettingsChild.Run(() =>
             {
                 ScheduleType.GetInstance().Id.Value = "option2";
                 foreach (string day in Days)
@@ -54,21 +54,21 @@ namespace ValleMex.Tests
 
                 string exe = "|" + Application.ExecutablePath + "|-scheduled";
                 SaveSchedule(browser, "option3", "Monday,Friday", "1/2/2030", "09:30 PM");
-                Assert.Equal(new[] { Scheduled + "Weekly|2030-02-01T21:30:00|Monday, Friday" + exe }, Child.TaskList());
+                Assert.Equal(new[] { Scheduled + "Weekly|2030-02-01T21:30:00|Monday, Friday" + exe }, SettingsChild.TaskList());
                 SaveSchedule(browser, "option2", "", "01/02/2030", "09:30 PM");
-                Assert.Equal(new[] { Scheduled + "Daily|2030-02-01T21:30:00|" + exe }, Child.TaskList());
+                Assert.Equal(new[] { Scheduled + "Daily|2030-02-01T21:30:00|" + exe }, SettingsChild.TaskList());
                 SaveSchedule(browser, "option1", "", "15/03/2030", "08:00 AM");
-                Assert.Equal(new[] { Scheduled + "Time|2030-03-15T08:00:00|" + exe }, Child.TaskList());
+                Assert.Equal(new[] { Scheduled + "Time|2030-03-15T08:00:00|" + exe }, SettingsChild.TaskList());
                 SaveSchedule(browser, "option4", "", "15/03/2030", "08:00 AM");
-                Assert.Empty(Child.TaskList());
-                Assert.Equal(4, Child.Messages.Count(m => m == "Scheduler settings have been saved."));
+                Assert.Empty(SettingsChild.TaskList());
+                Assert.Equal(4, SettingsChild.Messages.Count(m => m == "Scheduler settings have been saved."));
 
                 // A date that does not exist is refused with a message; the old task is gone.
                 SaveSchedule(browser, "option2", "", "01/02/2030", "09:30 PM");
-                Child.Messages.Clear();
+                SettingsChild.Messages.Clear();
                 SaveSchedule(browser, "option2", "", "31/02/2030", "09:30 PM");
-                Assert.StartsWith("Bad Date - Time values where entered!", Child.Messages[0]);
-                Assert.Empty(Child.TaskList());
+                Assert.StartsWith("Bad Date - Time values where entered!", SettingsChild.Messages[0]);
+                Assert.Empty(SettingsChild.TaskList());
 
                 // The choice is kept for the next start.
                 Assert.Equal("option2|31/02/2030|09:30 PM|False", ScheduleType.GetInstance().Id.Value + "|" + Stored("DateAndTime", "Date") + "|" + Stored("DateAndTime", "Time") + "|" + Stored("DaysOfTheWeek", "Monday"));
@@ -83,12 +83,12 @@ namespace ValleMex.Tests
 
         public static void ScanAreasAndGeneralInChild()
         {
-            Child.Run(() =>
+            SettingsChild.Run(() =>
             {
                 ScanAreas.GetInstance().IncludeUnplugged.Value = false;
                 ScanAreas.GetInstance().IncludeSystemDevices.Value = true;
                 ScanAreas.GetInstance().IncludeBrandedDriversOnly.Value = false;
-                ScanAreas.GetInstance().DownloadFolder.Value = Child.Folder;
+                ScanAreas.GetInstance().DownloadFolder.Value = SettingsChild.Folder;
                 GeneralSettings.GetInstance().RunApplicationAtStartupAndStartScan.Value = false;
                 GeneralSettings.GetInstance().MinimizeToTrayOnClose.Value = true;
                 WebBrowser browser = OpenMainWindow();
@@ -99,13 +99,13 @@ namespace ValleMex.Tests
                     Home.PageClicked(Home.Buttons.CustomizeNow);
                     return () => Page(browser, "d.getElementById('scanAreasSave') ? 'y' : ''") == "y";
                 });
-                Assert.Equal("|false|true|false|" + Child.Folder, Page(browser,
+                Assert.Equal("|false|true|false|" + SettingsChild.Folder, Page(browser,
                     "d.getElementById('dataTab1').className + '|' + d.getElementById('IncludeUnplugged').checked + '|' + d.getElementById('IncludeSystemDevices').checked + '|' + d.getElementById('IncludeBrandedDriversOnly').checked + '|' + d.getElementById('DownloadFolder').value"));
 
-                string downloads = Path.Combine(Child.Folder, "downloads");
+                string downloads = Path.Combine(SettingsChild.Folder, "downloads");
                 Directory.CreateDirectory(downloads);
                 Page(browser, "d.getElementById('IncludeUnplugged').checked = true; d.getElementById('IncludeSystemDevices').checked = false; d.getElementById('IncludeBrandedDriversOnly').checked = true; d.getElementById('DownloadFolder').value = '" + downloads + "'; d.getElementById('scanAreasSave').click()");
-                Assert.Equal("Scan Areas settings have been saved.", Child.Messages.Single());
+                Assert.Equal("Scan Areas settings have been saved.", SettingsChild.Messages.Single());
                 var scanner = (Scanner.DriversScanner)typeof(SettingsPage).GetField("_scanner", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
                 Assert.Equal("True|False|True|" + downloads, scanner.IncludeUnplugged + "|" + scanner.IncludeSystemDevices + "|" + scanner.IncludeBrandedDrivers + "|" + scanner.DownloadsFolder);
                 Assert.Equal("True|False|True|" + downloads, Stored("ScanAreas", "IncludeUnplugged") + "|" + Stored("ScanAreas", "IncludeSystemDevices") + "|" + Stored("ScanAreas", "IncludeBrandedDriversOnly") + "|" + Stored("ScanAreas", "DownloadFolder"));
@@ -118,9 +118,9 @@ namespace ValleMex.Tests
                 Assert.True(GeneralSettings.GetInstance().RunApplicationAtStartupAndStartScan.Value);
                 Assert.Equal("true", Page(browser, "'' + d.getElementById('settings_General_RunApplicationAtStartupAndStartScan').checked"));
                 Page(browser, "d.getElementById('MinimizeToTrayOnClose').value = 'Exit Driver Whiz'; d.getElementById('generalSave').click()");
-                Assert.Equal("General settings have been saved.", Child.Messages.Last());
+                Assert.Equal("General settings have been saved.", SettingsChild.Messages.Last());
                 Assert.Equal("en|True|False", Stored("GeneralSettings", "Language") + "|" + Stored("GeneralSettings", "RunApplicationAtStartupAndStartScan") + "|" + Stored("GeneralSettings", "MinimizeToTrayOnClose"));
-                Assert.Equal(new[] { "NorleZoDriverWhiz_AutorunOnStartup|Logon|0001-01-01T00:00:00||" + Application.ExecutablePath + "|-boot" }, Child.TaskList());
+                Assert.Equal(new[] { "NorleZoDriverWhiz_AutorunOnStartup|Logon|0001-01-01T00:00:00||" + Application.ExecutablePath + "|-boot" }, SettingsChild.TaskList());
             });
         }
 
@@ -144,13 +144,13 @@ namespace ValleMex.Tests
 
         public static void FirstRunInChild()
         {
-            Child.Run(() =>
+            SettingsChild.Run(() =>
             {
                 SetSchedule("option3", "Monday,Friday", "01/02/2030", "09:30 PM");
                 ScanScheduler.GetInstance().DailyTask(DateAndTime.GetInstance(), true);
                 ScanScheduler.GetInstance().OnStartup(true);
-                File.WriteAllLines(Path.Combine(Child.Folder, "first.txt"), Child.TaskList());
-                Assert.Equal(3, Child.TaskList().Length);
+                File.WriteAllLines(Path.Combine(SettingsChild.Folder, "first.txt"), SettingsChild.TaskList());
+                Assert.Equal(3, SettingsChild.TaskList().Length);
             });
         }
 
@@ -160,13 +160,13 @@ namespace ValleMex.Tests
         /// </summary>
         public static void SecondRunInChild()
         {
-            Child.Run(() =>
+            SettingsChild.Run(() =>
             {
                 ScanScheduler.GetInstance().OnStartup(true);
-                Assert.Equal(File.ReadAllLines(Path.Combine(Child.Folder, "first.txt")), Child.TaskList());
+                Assert.Equal(File.ReadAllLines(Path.Combine(SettingsChild.Folder, "first.txt")), SettingsChild.TaskList());
                 SetSchedule("option4", "", "01/02/2030", "09:30 PM");
                 ScanScheduler.GetInstance().OnStartup(false);
-                Assert.Empty(Child.TaskList());
+                Assert.Empty(SettingsChild.TaskList());
             });
         }
 
@@ -175,10 +175,10 @@ namespace ValleMex.Tests
         /// </summary>
         public static void ThirdRunInChild()
         {
-            Child.Run(() =>
+            SettingsChild.Run(() =>
             {
                 ScanScheduler.GetInstance().DailyTask(DateAndTime.GetInstance(), false);
-                Assert.Empty(Child.TaskList());
+                Assert.Empty(SettingsChild.TaskList());
             });
         }
 
@@ -190,33 +190,33 @@ namespace ValleMex.Tests
 
         public static void DatesDaysAndOptionsInChild()
         {
-            Child.Run(() =>
+            SettingsChild.Run(() =>
             {
                 string exe = "|" + Application.ExecutablePath + "|-scheduled";
                 // Day and month get their leading zero; a date that does not exist, a 24-hour time
                 // or another date order is refused with a message and leaves no scheduled scan.
                 SetSchedule("option2", "", "1/2/2030", "09:30 PM");
-                Assert.Equal(new[] { Scheduled + "Daily|2030-02-01T21:30:00|" + exe }, Child.TaskList());
+                Assert.Equal(new[] { Scheduled + "Daily|2030-02-01T21:30:00|" + exe }, SettingsChild.TaskList());
                 Assert.Equal("01/02/2030", Stored("DateAndTime", "Date"));
                 foreach (var bad in new[] { new[] { "29/02/2030", "09:30 PM" }, new[] { "01/02/2030", "21:30" }, new[] { "2030/02/01", "09:30 PM" } })
                 {
-                    Child.Messages.Clear();
+                    SettingsChild.Messages.Clear();
                     SetSchedule("option2", "", "1/2/2030", "09:30 PM");
                     SetSchedule("option2", "", bad[0], bad[1]);
-                    Assert.StartsWith("Bad Date - Time values where entered!", Child.Messages.Single());
-                    Assert.Empty(Child.TaskList());
+                    Assert.StartsWith("Bad Date - Time values where entered!", SettingsChild.Messages.Single());
+                    Assert.Empty(SettingsChild.TaskList());
                 }
 
                 // Sunday is the scheduler's first day.
                 SetSchedule("option3", "Sunday,Monday,Saturday", "01/02/2030", "09:30 PM");
-                Assert.Equal(new[] { Scheduled + "Weekly|2030-02-01T21:30:00|Sunday, Monday, Saturday" + exe }, Child.TaskList());
+                Assert.Equal(new[] { Scheduled + "Weekly|2030-02-01T21:30:00|Sunday, Monday, Saturday" + exe }, SettingsChild.TaskList());
 
                 // Off removes the scheduled and the hidden daily scan, not the start with Windows.
                 ScanScheduler.GetInstance().DailyTask(DateAndTime.GetInstance(), true);
                 ScanScheduler.GetInstance().OnStartup(true);
-                Assert.Equal(3, Child.TaskList().Length);
+                Assert.Equal(3, SettingsChild.TaskList().Length);
                 SetSchedule("option4", "", "01/02/2030", "09:30 PM");
-                Assert.Equal(new[] { "NorleZoDriverWhiz_AutorunOnStartup" }, Child.TaskList().Select(t => t.Split('|')[0]));
+                Assert.Equal(new[] { "NorleZoDriverWhiz_AutorunOnStartup" }, SettingsChild.TaskList().Select(t => t.Split('|')[0]));
             });
         }
 
@@ -228,12 +228,12 @@ namespace ValleMex.Tests
 
         public static void UninstallInChild()
         {
-            Child.Run(() =>
+            SettingsChild.Run(() =>
             {
                 SetSchedule("option2", "", "01/02/2030", "09:30 PM");
                 ScanScheduler.GetInstance().DailyTask(DateAndTime.GetInstance(), true);
                 ScanScheduler.GetInstance().OnStartup(true);
-                Assert.Equal(3, Child.TaskList().Length);
+                Assert.Equal(3, SettingsChild.TaskList().Length);
 
                 // A running copy (waiting out -delay) and this test process, which has ValleMex.exe
                 // loaded too: -uninstall ends only the copy.
@@ -243,13 +243,13 @@ namespace ValleMex.Tests
                     try
                     {
                         System.Threading.Thread.Sleep(1500);
-                        using (var uninstall = Start(exe, "-uninstall", Child.Folder))
+                        using (var uninstall = Start(exe, "-uninstall", SettingsChild.Folder))
                         {
                             Assert.True(uninstall.WaitForExit(60000));
                             Assert.Equal(0, uninstall.ExitCode);
                         }
                         Assert.True(copy.WaitForExit(10000));
-                        Assert.Empty(Child.TaskList());
+                        Assert.Empty(SettingsChild.TaskList());
                     }
                     finally
                     {
@@ -336,7 +336,7 @@ namespace ValleMex.Tests
     /// What each child needs: the network, its own task file and schtasks.bin, message boxes
     /// answered (their texts kept), and settings.xml restored afterwards.
     /// </summary>
-    internal static class Child
+    internal static class SettingsChild
     {
         /// <summary>
         /// The registered tasks as "name|trigger|start|days|path|arguments".
