@@ -38,8 +38,9 @@ namespace UacHelper
                     args = File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0');
                     maps = File.ReadAllText("/proc/" + process.Id + "/maps");
                 }
-                catch (IOException)
+                catch (System.SystemException)
                 {
+                    // Gone meanwhile, or another user's process.
                     continue;
                 }
                 string program = args.Skip(1).FirstOrDefault(a => !a.StartsWith("-"));
