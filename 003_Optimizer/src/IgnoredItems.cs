@@ -100,8 +100,8 @@ namespace Optimizer
                             }
                             break;
                         case BrokenItemType.RegistryValue:
-                            // Registry values match on Root alone.
-                            if (ignored.Root == item.Root)
+                            // Registry values match on Root and ValueName.
+                            if (ignored.Root == item.Root && ignored.ValueName == item.ValueName)
                             {
                                 itemExist = true;
                             }

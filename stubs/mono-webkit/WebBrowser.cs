@@ -141,7 +141,10 @@ namespace Mono.WebKit {
     public bool Back() => false;
     public bool Forward() => false;
     public void Home() { }
-    public void Reload() { if(document != null) Go(document.Url); }
+    // Mono's Control.OnEnabledChanged calls WebBrowser.Refresh (drop the document, reload), so every
+    // modal dialog (MessageBox) would reload the page; on Windows that only repaints, and the program
+    // never reloads a page: the page stays.
+    public void Reload() { typeof(WebBrowserBase).GetField("documentReady", BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(Owner, document != null); }
     public void Reload(ReloadOption option) => Reload();
     public void Stop() { }
     public void Go(int index) { }
@@ -213,6 +216,7 @@ namespace Mono.WebKit {
     var c = n.getAttribute && n.getAttribute(name);
     if (c) try { if (new Function('event', c).call(self, e) === false) e.preventDefault(); } catch (x) { k.Error(d.URL + ': ' + x); }
   }
+  /* AngleSharp's click() checks no box */ d.addEventListener('click', function (e) { var t = e.target; if (t.tagName == 'INPUT' && (t.type == 'checkbox' || t.type == 'radio')) t.checked = t.type == 'radio' || !t.checked; }, true);
   ['click', 'dblclick', 'change', 'input', 'submit', 'focus', 'blur', 'keydown', 'keyup', 'keypress',
    'mousedown', 'mouseup', 'mousemove', 'mouseover', 'mouseout'].forEach(function (t) {
     d.addEventListener(t, function (e) { for (var n = e.target; n && n !== d; n = n.parentNode) inline(n, 'on' + t, n, e); }, true);

@@ -62,6 +62,7 @@ namespace ValleMex.MVP
             _view.CheckForUpdatesClick += OnCheckForUpdatesClick;
             _view.UpdatePageClick += () => UpdatePageClicked(Update.Buttons.Cancel);
             _view.PopupRegisterPasteLicense += RegisterNow.PasteFromClipboard;
+            _optimizerScanner.ScanCompleted += OptimizerScanCompleted;
 
             // The stored key is checked again on every start.
             if (!string.IsNullOrEmpty(_license.Value))
@@ -397,28 +398,105 @@ namespace ValleMex.MVP
         #endregion
 
         #region Optimizer
+        /// <summary>
+        /// Delete on the optimizer page: the checked (FixEnabled) entries are fixed, the rest stay.
+        /// </summary>
         public void FixButtonClicked()
         {
+            var problems = _optimizerScanner.Problems;
+            if (problems != null)
+                _optimizerScanner.Fix(problems);
+            UpdateOptimizerUI();
         }
 
         public void SelectionCheckBoxChanged(int isChecked)
         {
+            var problems = _optimizerScanner.Problems;
+            if (problems != null)
+                foreach (var item in problems)
+                    item.FixEnabled = isChecked == 1;
+            UpdateOptimizerUI();
         }
 
         public void OptimizerReScan()
         {
+            _optimizerScanner.StartScan(OptimizerAreas.GetInstance().GetSections());
         }
 
+        /// <summary>
+        /// A new scan's entries all come checked.
+        /// </summary>
+        private void OptimizerScanCompleted(object sender, EventArgs e)
+        {
+            var problems = _optimizerScanner.Problems;
+            if (problems != null)
+                foreach (var item in problems)
+                    item.FixEnabled = true;
+            UpdateOptimizerUI();
+        }
+
+        /// <summary>
+        /// Cleans all the unsafe entries, checked or not; entries marked safe stay.
+        /// </summary>
         public void OneClickSpeedUp()
         {
+            var problems = _optimizerScanner.Problems;
+            if (problems != null)
+                foreach (var item in problems)
+                    item.FixEnabled = !item.IsSafe;
+            FixButtonClicked();
         }
 
+        /// <summary>
+        /// Shows the last scan's entries that are not fixed yet, one row each with its check box
+        /// errorCheckBox&lt;index in the scan's list&gt;. Before any scan (the page's first load) it
+        /// starts one; the scan's end shows its result.
+        /// </summary>
         public void UpdateOptimizerUI()
         {
+            var problems = _optimizerScanner.Problems;
+            if (problems == null)
+            {
+                OptimizerReScan();
+                return;
+            }
+            var rows = new System.Text.StringBuilder();
+            int total = 0, selected = 0;
+            for (int i = 0; i < problems.Count; i++)
+            {
+                if (problems[i].IsFixed)
+                    continue;
+                total++;
+                if (problems[i].FixEnabled)
+                    selected++;
+                rows.Append("<p><label><input type='checkbox' id='errorCheckBox" + i + "'" + (problems[i].FixEnabled ? " checked" : "") + "> <b>" +
+                            System.Net.WebUtility.HtmlEncode(problems[i].ValueName) + "</b> " +
+                            System.Net.WebUtility.HtmlEncode(problems[i].Description) + "</label></p>");
+            }
+            _view.UpdateIssueListOnOptimizerUI(rows.ToString());
+            _view.UpdateTotalIssues(total.ToString(), selected + " items selected");
+            // ShowPopup shows the window's shadow for a shown div and hides it for a hidden one:
+            // the hidden one goes last.
+            if (total > 0)
+            {
+                _view.ShowOptimizerErrorDiv = true;
+                _view.ShowOptimizerZeroErrorDiv = false;
+            }
+            else
+            {
+                _view.ShowOptimizerZeroErrorDiv = true;
+                _view.ShowOptimizerErrorDiv = false;
+            }
+            _view.Update_Optimizer_Notification_div(total, selected);
         }
 
         public void ErrorDetailsCheckBoxClicked(string id)
         {
+            var problems = _optimizerScanner.Problems;
+            int index;
+            if (problems != null && int.TryParse(id, out index) && index < problems.Count)
+                problems[index].FixEnabled = !problems[index].FixEnabled;
+            UpdateOptimizerUI();
         }
         #endregion
 
