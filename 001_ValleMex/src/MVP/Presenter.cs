@@ -36,12 +36,17 @@ namespace ValleMex.MVP
 
         private bool _isMainPageLoaded;
         private bool _scanOnLaunch;
+        // The content page shown in main.html's iframe: driver clicks go to its controller.
+        private bool _isHomePageShown = true;
 
         public bool IsLaunchedOnBoot { get; set; }
 
         public Presenter(IMainView view)
         {
             _view = view;
+            // The scanner's server and language come from the program's settings.
+            DriversScanner.ServerAddress = Links.BaseLogUrl;
+            DriversScanner.Selected_language = getValueFromXML;
             _scanner = new DriversScanner();
             _optimizerScanner = new ValleMex.Optimizer.OptimizerScanner();
             _appUpdate = new AppUpdate();
@@ -58,6 +63,13 @@ namespace ValleMex.MVP
             Feedback.InitPage(view, _scanner, this, _license);
             UpdateDrivers.InitPage(view, _scanner);
             ToastersManager.GetInstance().Init(_scanner, view);
+            // Home follows the scan by itself; the System Scan page is told here.
+            _scanner.ScanStarted += (sender, e) => SystemScan.ChangeState(e);
+            _scanner.ScanAborted += (sender, e) => SystemScan.ChangeState(e);
+            _scanner.ScanCompleted += (sender, e) => SystemScan.ChangeState(e);
+            _scanner.ScanProgressCallback += (sender, e) => SystemScan.SetScanProgress(e);
+            _scanner.ScanStarted += (sender, e) => Logger.ScanStart();
+            _scanner.ScanCompleted += (sender, e) => Logger.ScanEnd();
 
             _view.CheckForUpdatesClick += OnCheckForUpdatesClick;
             _view.UpdatePageClick += () => UpdatePageClicked(Update.Buttons.Cancel);
@@ -110,9 +122,11 @@ namespace ValleMex.MVP
                     MainPageLoaded();
                     break;
                 case "home.html":
+                    _isHomePageShown = true;
                     Home.Load();
                     break;
                 case "system_scan.html":
+                    _isHomePageShown = false;
                     SystemScan.Load();
                     break;
                 case "about.html":
@@ -134,7 +148,7 @@ namespace ValleMex.MVP
             _view.ShowRegisterNowNavigation = _license.Status != LicenseStatus.Valid;
             if (!IsLaunchedOnBoot || !GeneralSettings.GetInstance().MinimizeToTrayOnStartup.Value)
                 _view.ShowWindowInFront(false);
-            _view.NavigateToTab(Tabs.Home);
+            // The iframe starts on home.html, which has loaded by now: no second load.
             if (_scanOnLaunch)
             {
                 _scanOnLaunch = false;
@@ -156,9 +170,13 @@ namespace ValleMex.MVP
             _scanOnLaunch = false;
         }
 
+        /// <summary>
+        /// False while a driver scan or fix runs (or is paused): the pages stay where they are.
+        /// </summary>
         public bool IsAllowedNavigationToPage()
         {
-            return true;
+            ScannerStatus status = _scanner.ScannerStatus;
+            return status != ScannerStatus.Scanning && status != ScannerStatus.Paused && status != ScannerStatus.Fixing;
         }
 
         public void MainPageNavigateRequest(Main.Pages page)
@@ -262,12 +280,18 @@ namespace ValleMex.MVP
 
         public void DriverSelectedClicked(string deviceName, string category)
         {
-            SystemScan.DriverSelectedClicked(deviceName, category);
+            if (_isHomePageShown)
+                Home.DriverSelectedClicked(deviceName, category);
+            else
+                SystemScan.DriverSelectedClicked(deviceName, category);
         }
 
         public void UpdateDriverClicked(string name, string category)
         {
-            SystemScan.UpdateDriverClicked(name, category);
+            if (_isHomePageShown)
+                Home.UpdateDriverClicked(name, category);
+            else
+                SystemScan.UpdateDriverClicked(name, category);
         }
 
         public void UpdateDriverClicked(UpdateDrivers.Buttons button)
@@ -277,7 +301,10 @@ namespace ValleMex.MVP
 
         public void IgnoreDriverClicked(string name, string category)
         {
-            SystemScan.IgnoreDriverClicked(name, category);
+            if (_isHomePageShown)
+                Home.IgnoreDriverClicked(name, category);
+            else
+                SystemScan.IgnoreDriverClicked(name, category);
         }
 
         public void DriverFeedback(string name, string category, DriverFeedbackType feedbakType, string comment)
@@ -290,7 +317,13 @@ namespace ValleMex.MVP
         /// </summary>
         public bool EventContainsException(EventArgs e, bool notifyUser)
         {
-            return false;
+            var completed = e as System.ComponentModel.AsyncCompletedEventArgs;
+            if (completed == null || completed.Error == null)
+                return false;
+            // Reporting the error also tells the user when the connection is down (Notifier).
+            if (notifyUser)
+                Logger.Report_Error(completed.Error, "Presenter.EventContainsException");
+            return true;
         }
 
         public void ExitScanner()
@@ -352,11 +385,14 @@ namespace ValleMex.MVP
         }
 
         /// <summary>
-        /// The window's close: to the tray when the setting asks for it, else the application quits.
+        /// The window's close: an unregistered user gets the quit lightbox (complete the scan,
+        /// cancel or quit); else to the tray when the setting asks for it, else the application quits.
         /// </summary>
         public void CloseApplicationClicked()
         {
-            if (GeneralSettings.GetInstance().MinimizeToTrayOnClose.Value)
+            if (_license.Status != LicenseStatus.Valid)
+                RegisterFlow.Load(RegisterFlow.LoadOn.ApplicationQuit, "");
+            else if (GeneralSettings.GetInstance().MinimizeToTrayOnClose.Value)
                 MinimizeApplicationClicked();
             else
                 QuitAppClicked();
