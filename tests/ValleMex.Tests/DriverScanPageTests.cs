@@ -238,6 +238,8 @@ namespace ValleMex.Tests
                             step++;
                         return step == steps.Length;
                     }, 60000);
+                    // The page as it ends, for the record (shown when the child is run by hand).
+                    Console.WriteLine(SafePageText());
                 }
                 catch (Exception e)
                 {

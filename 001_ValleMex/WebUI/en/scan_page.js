@@ -93,7 +93,10 @@ function createScanPage(pageClicked) {
                 rows = [];
                 for (var i = 0; i < d.DriverCategories.length; i++) {
                     var c = d.DriverCategories[i];
-                    list.appendChild(element('h4', 'category', c.Name + ' (' + (DriverScanStates[c.State] || c.State) + ')'));
+                    // Category names come as HTML (e.g. "Ports (COM &amp; LPT)").
+                    var heading = element('h4', 'category', '');
+                    heading.innerHTML = c.Name + ' (' + (DriverScanStates[c.State] || c.State) + ')';
+                    list.appendChild(heading);
                     for (var j = 0; j < c.Drivers.length; j++) {
                         addDriver(list, c.Drivers[j], c.Category);
                     }
