@@ -1,18 +1,22 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
-using System.Threading;
+using System.Windows.Forms;
 
 namespace ValleMex.AppMutex
 {
     /// <summary>
-    /// Keeps one running copy per user session. A second copy posts one of the registered window
-    /// messages below to every top-level window; the first copy's WebForm.WndProc answers it.
+    /// Keeps one running copy per installation: the first copy holds a lock on a file in the
+    /// program's folder (a byte-range lock, which the system drops when the process ends, and which
+    /// unlike a named Mutex holds across processes under Mono too). A second copy posts one of the
+    /// registered window messages below to every top-level window; the first copy's
+    /// WebForm.WndProc answers it.
     /// </summary>
     public static class SingleInstance
     {
         private const string AppId = "ValleMex-{6C1A2E55-3B7D-4F0E-9A61-2D8C5E4B7F10}";
         private static readonly IntPtr HWND_BROADCAST = (IntPtr)0xffff;
-        private static Mutex _mutex;
+        private static FileStream _lockFile;
 
         public static readonly int WM_SHOWFIRSTINSTANCE = RegisterWindowMessage("WM_SHOWFIRSTINSTANCE|" + AppId);
         public static readonly int WM_SCHEDULEDSCAN = RegisterWindowMessage("WM_SCHEDULEDSCAN|" + AppId);
@@ -25,29 +29,31 @@ namespace ValleMex.AppMutex
         private static extern bool PostMessage(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam);
 
         /// <summary>
-        /// False when another copy already holds the mutex.
+        /// False when another copy already holds the lock.
         /// </summary>
         public static bool Start()
         {
-            bool createdNew;
-            _mutex = new Mutex(true, "Local\\" + AppId, out createdNew);
-            return createdNew;
+            try
+            {
+                _lockFile = new FileStream(Path.Combine(Application.StartupPath, AppId + ".lock"),
+                    FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                _lockFile.Lock(0, 1);
+                return true;
+            }
+            catch (IOException)
+            {
+                Stop();
+                return false;
+            }
         }
 
         public static void Stop()
         {
-            if (_mutex == null)
+            if (_lockFile == null)
                 return;
-            try
-            {
-                _mutex.ReleaseMutex();
-            }
-            catch (ApplicationException)
-            {
-                // Not owned: this copy never got the mutex.
-            }
-            _mutex.Close();
-            _mutex = null;
+            // Closing the file releases the lock.
+            _lockFile.Close();
+            _lockFile = null;
         }
 
         /// <summary>

@@ -62,10 +62,27 @@ namespace ValleMex.MVP
             _view.CheckForUpdatesClick += OnCheckForUpdatesClick;
             _view.UpdatePageClick += () => UpdatePageClicked(Update.Buttons.Cancel);
             _view.PopupRegisterPasteLicense += RegisterNow.PasteFromClipboard;
+            _view.OnCompleteScanClicked += () => RegisterFlowPopupClicked(RegisterFlow.Buttons.CompleteScan);
+            _view.DeviceDetectedEvent += OnDeviceDetected;
 
             // The stored key is checked again on every start.
             if (!string.IsNullOrEmpty(_license.Value))
                 _license.Validate(_license.Value);
+        }
+
+        /// <summary>
+        /// A USB device arrived (WebForm.WndProc, WM_DEVICECHANGE): the tray balloon says a driver
+        /// is being looked for and a single-device scan runs, after which ToastersManager offers
+        /// the device's driver. Nothing starts while a scan or a fix runs.
+        /// </summary>
+        private void OnDeviceDetected(string deviceUniqueId)
+        {
+            if (_scanner.ScannerStatus == ScannerStatus.Scanning || _scanner.ScannerStatus == ScannerStatus.Paused
+                || _scanner.ScannerStatus == ScannerStatus.Updating)
+                return;
+            ToastersManager.GetInstance().ShowBalloon(deviceUniqueId);
+            _scanner.IsSingleDeviceScan = true;
+            _scanner.StartScan();
         }
 
         #region Statics used by the pages
@@ -121,18 +138,22 @@ namespace ValleMex.MVP
                 case "optimizer.html":
                     UpdateOptimizerUI();
                     break;
+                case "overview.html":
+                    Overview.Load();
+                    break;
             }
         }
 
         /// <summary>
-        /// The window comes up unless it was started on boot to sit in the tray; the launch scan,
-        /// asked for before any page existed, starts now.
+        /// The window comes up unless it was started on boot to sit in the tray, or for the daily
+        /// hidden scan; the launch scan, asked for before any page existed, starts now.
         /// </summary>
         private void MainPageLoaded()
         {
             _isMainPageLoaded = true;
             _view.ShowRegisterNowNavigation = _license.Status != LicenseStatus.Valid;
-            if (!IsLaunchedOnBoot || !GeneralSettings.GetInstance().MinimizeToTrayOnStartup.Value)
+            if ((!IsLaunchedOnBoot || !GeneralSettings.GetInstance().MinimizeToTrayOnStartup.Value)
+                && !(_scanOnLaunch && ToastersManager.GetInstance().IsDailySecretScan))
                 _view.ShowWindowInFront(false);
             _view.NavigateToTab(Tabs.Home);
             if (_scanOnLaunch)
@@ -220,6 +241,12 @@ namespace ValleMex.MVP
 
         public void OverviewPageClicked(Overview.Buttons button)
         {
+            switch (button)
+            {
+                case Overview.Buttons.ScanNow:
+                    StartScanFromTaskBar();
+                    break;
+            }
         }
 
         public void RegisterFlowPopupClicked(RegisterFlow.Buttons button)
@@ -236,6 +263,7 @@ namespace ValleMex.MVP
         #region Drivers
         public void StartButtonClicked()
         {
+            _scanner.IsSingleDeviceScan = false;
             _scanner.StartScan();
         }
 
@@ -378,12 +406,18 @@ namespace ValleMex.MVP
             MessageBox.Show(message, title);
         }
 
+        /// <summary>
+        /// The tray's Help: the help file WebUI\<lang>\support.chm, handed to the system like an
+        /// address, so its viewer opens it.
+        /// </summary>
         public void OpenSupportFile()
         {
+            OpenUrlInBrowser(new Uri(UIPages.SupportFile).LocalPath);
         }
 
         public void OpenBugReportFile()
         {
+            OpenUrlInBrowser(Links.BugReportPageTracker);
         }
 
         public void OnCheckForUpdatesClick()
@@ -391,8 +425,30 @@ namespace ValleMex.MVP
             Update.GetInstance().Load();
         }
 
+        /// <summary>
+        /// The maker's server address for the question form.
+        /// </summary>
+        private static string QuestionFormUrl
+        {
+            get { return Links.BaseLogUrl + "/support/question.jsp"; }
+        }
+
+        /// <summary>
+        /// Posts the question (form-encoded, with the user's id) to the maker's server on a pool
+        /// thread; a question about one driver carries its name.
+        /// </summary>
         public void SendQuestionForm(string userName, string userEmail, string messageText, string driverName, bool isSpecificMessage)
         {
+            string postData = "name=" + Uri.EscapeDataString(userName ?? "") + "&email=" + Uri.EscapeDataString(userEmail ?? "")
+                + "&message=" + Uri.EscapeDataString(messageText ?? "")
+                + "&driver=" + Uri.EscapeDataString(isSpecificMessage ? driverName ?? "" : "")
+                + "&uuid=" + Uri.EscapeDataString(Logger.UUID ?? "") + "&lang=" + Uri.EscapeDataString(getValueFromXML);
+            System.Threading.ThreadPool.QueueUserWorkItem(state =>
+            {
+                var client = new RestClient(QuestionFormUrl, HttpVerb.POST, postData) { ContentType = "application/x-www-form-urlencoded" };
+                if (client.MakeRequest() == null)
+                    Logger.Report("Presenter.SendQuestionForm", "Question not sent", false);
+            });
         }
         #endregion
 

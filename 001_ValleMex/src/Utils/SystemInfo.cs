@@ -685,11 +685,11 @@ namespace ValleMex.Utils
                 if (processor == "" && osName == "")
                 {
                     RegistryKey hklm = Registry.LocalMachine;
-                    // OpenSubKey returns null when the key is missing. The call below then throws,
-                    // and the catch leaves _systemInfo unset.
+                    // OpenSubKey returns null when the key is missing: the processor name then
+                    // stays empty and the rest is still filled.
                     hklm = hklm.OpenSubKey("HARDWARE\\DESCRIPTION\\System\\CentralProcessor\\0");
-                    object obj = hklm.GetValue("ProcessorNameString");
-                    processor = obj.ToString();
+                    object obj = hklm == null ? null : hklm.GetValue("ProcessorNameString");
+                    processor = Convert.ToString(obj);
 
                     ram = Convert.ToString(OSVersionInfo.TotalRAM / (ulong)Math.Pow(1024, 2)) + " MB RAM";
 

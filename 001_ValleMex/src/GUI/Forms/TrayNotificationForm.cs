@@ -219,6 +219,14 @@ namespace ValleMex.GUI.Forms
 
                         // display form WITHOUT putting the focus on it!
                         ShowWindow(Handle, SW_SHOWNOACTIVATE);
+                        // Where ShowWindow could not show it (Mono keeps its own visibility of
+                        // its windows), the form is shown the Windows Forms way, at once at its
+                        // full height (the next tick finds it grown) instead of sliding up.
+                        if (!Visible)
+                        {
+                            Visible = true;
+                            SetBounds(WorkAreaRectangle.Right - webBrowser1.Width - 17, WorkAreaRectangle.Bottom - webBrowser1.Height - 1, webBrowser1.Width, webBrowser1.Height);
+                        }
                         break;
                     }
                 case TaskbarStates.appearing:

@@ -977,7 +977,7 @@ namespace ValleMex.GUI.Forms {
     /// </summary>
     private void InvokeScriptMethod(String name, object[] args) {
       EmptyDelegate del = () => {
-        webBrowser1.Document.InvokeScript(name, args ?? new object[0]);
+        webBrowser1.Document.InvokeScript(name, args == null ? new object[0] : Array.ConvertAll(args, arg => arg ?? ""));
       };
       try {
         if(InvokeRequired) {

@@ -3,6 +3,7 @@ using ValleMex.Scanner;
 using ValleMex.Licensing;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Management;
 using ValleMex.UI.Popups;
 using ValleMex.Utils;
@@ -583,8 +584,9 @@ namespace ValleMex.UI.Pages
                     break;
             }
 
-            // One entry per DriverCategory value, in enum order, each with an empty driver list.
-            foreach (Enum driverCategory in Enum.GetValues(typeof(DriverCategory)))
+            // One entry per DriverCategory value, in enum order, each with an empty driver list;
+            // aliases share a value, so each value is taken once.
+            foreach (Enum driverCategory in Enum.GetValues(typeof(DriverCategory)).Cast<Enum>().Distinct())
             {
                 DriverData data = new DriverData()
                 {

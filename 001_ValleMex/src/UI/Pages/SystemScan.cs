@@ -2,6 +2,7 @@ namespace ValleMex.UI.Pages
 {
     using System;
     using System.Collections.Generic;
+    using System.Linq;
     using System.ComponentModel;
     using System.Windows.Forms;
     using Licensing;
@@ -503,7 +504,8 @@ namespace ValleMex.UI.Pages
                     defaultScanState = DriverScanState.Unknown;
                     break;
             }
-            Array driverCategories = Enum.GetValues(typeof(DriverCategory));
+            // Aliases share a value, so each value is taken once.
+            IEnumerable<DriverCategory> driverCategories = Enum.GetValues(typeof(DriverCategory)).Cast<DriverCategory>().Distinct();
             foreach (DriverCategory category in driverCategories)
             {
                 DriverData driver = new DriverData

@@ -89,6 +89,14 @@ namespace ValleMex.UI.Toasters
                 {
                     return;
                 }
+                // The scanner raises this on its worker thread: the toaster forms are made on the
+                // window's thread, whose message loop runs them.
+                var window = _view as Control;
+                if (window != null && window.InvokeRequired)
+                {
+                    window.BeginInvoke((Action)(() => OnScanCompleteEventHandler(sender, e)));
+                    return;
+                }
 
                 var almostDetectedDrivers = new List<Driver>();
                 foreach (var driverList in _scanner.DetectedDrivers.Values)
