@@ -122,6 +122,35 @@ namespace ValleMex.Tests
         }
 
         [Fact]
+        public void UpdateFromWebWindowNamesTheDeviceAndCloses()
+        {
+            InChild.Run(typeof(OverviewToastersTests), nameof(UpdateFromWebInChild));
+        }
+
+        public static void UpdateFromWebInChild()
+        {
+            TestNetwork.EnsureStarted();
+            UpdateDriverFromWeb window = null;
+            WebBrowser page = null;
+            bool closing = false;
+            InChild.RunInMessageLoop(() =>
+            {
+                // What UpdateDrivers does after opening the vendor's page (UpdateNowWeb)
+                window = new UpdateDriverFromWeb(OutOfDateName);
+                page = (WebBrowser)window.Controls[0];
+                return () =>
+                {
+                    if (!closing && window.Visible && Eval(page, "document.getElementById(/deviceName/.source).textContent") == OutOfDateName)
+                    {
+                        page.Document.GetElementById("close").InvokeMember("click");
+                        closing = true;
+                    }
+                    return closing && window.IsDisposed;
+                };
+            });
+        }
+
+        [Fact]
         public void OverviewShowsTheLastScansSummary()
         {
             InChild.Run(typeof(OverviewToastersTests), nameof(OverviewInChild));
