@@ -15,9 +15,9 @@ namespace ValleMex.Tests
 {
     /// <summary>
     /// The last jobs of the program, each in a child process (InChild) with the real WebForm and
-    /// its Presenter: the daily hidden scan and its updates-available toaster, the Overview tab, the
-    /// single-instance lock and the messages a second launch sends, the stored launch ids and the
-    /// question form. Scans run on a device tree the test makes (DWC_SYSFS_ROOT) against the
+    /// its Presenter: the daily hidden scan and its updates-available toaster, a USB arrival and its
+    /// install-available toaster, the update-from-web window, the Overview tab, the single-instance
+    /// lock and the messages a second launch sends, the stored launch ids and the question form. Scans run on a device tree the test makes (DWC_SYSFS_ROOT) against the
     /// program's drivers.db in the output folder.
     /// </summary>
     [Collection("WebForm")]
@@ -115,6 +115,65 @@ namespace ValleMex.Tests
             }
             finally
             {
+                GeneralSettings.GetInstance().DismissedDrivers.Value = "";
+                File.Delete(Path.Combine(Application.StartupPath, "ignored_drivers.xml"));
+                Directory.Delete(sys, true);
+            }
+        }
+
+        [Fact]
+        public void UsbArrivalScansTheDeviceAndOffersItsDriver()
+        {
+            InChild.Run(typeof(OverviewToastersTests), nameof(UsbArrivalInChild));
+        }
+
+        public static void UsbArrivalInChild()
+        {
+            TestNetwork.EnsureStarted();
+            string sys = FakeDevices();
+            // A USB receiver whose driver is older than drivers.db's
+            Write(sys, "bus/usb/devices/1-1/uevent", "DRIVER=usb\nPRODUCT=46d/c52b/1201\nTYPE=0/0/0\n");
+            Write(sys, "bus/usb/devices/1-1/1-1:1.0/uevent", "DRIVER=usbhid\nINTERFACE=3/1/2\n");
+            Write(sys, "module/usbhid/version", "1.0\n");
+            IntPtr arrival = IntPtr.Zero;
+            try
+            {
+                WebForm form = null;
+                WebBrowser page = null;
+                TrayNotificationForm toaster = null;
+                bool dismissed = false;
+                InChild.RunInMessageLoop(() =>
+                {
+                    form = new WebForm();
+                    // CustomApplicationContext hands the manager its tray icon.
+                    object manager = typeof(WebForm).Assembly.GetType("ValleMex.UI.Toasters.ToastersManager").GetMethod("GetInstance").Invoke(null, null);
+                    manager.GetType().GetMethod("SetNotifyIcon").Invoke(manager, new object[] { new NotifyIcon() });
+                    // What Windows sends the window when a USB device arrives (WM_DEVICECHANGE)
+                    var device = new WebForm.DEV_BROADCAST_DEVICEINTERFACE { DeviceType = 5, Name = @"\\?\USB#VID_046D&PID_C52B#1" };
+                    device.Size = System.Runtime.InteropServices.Marshal.SizeOf(device);
+                    arrival = System.Runtime.InteropServices.Marshal.AllocHGlobal(device.Size);
+                    System.Runtime.InteropServices.Marshal.StructureToPtr(device, arrival, false);
+                    typeof(WebForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(form, new object[] { Message.Create(form.Handle, WebForm.WmDeviceChange, (IntPtr)WebForm.DbtDeviceArrival, arrival) });
+                    return () =>
+                    {
+                        if (!dismissed && (toaster = Application.OpenForms.OfType<TrayNotificationForm>().FirstOrDefault(f => f.Visible)) != null
+                            && (page = (WebBrowser)toaster.Controls[0]).Document != null
+                            && Eval(page, "document.getElementById(/deviceName/.source).textContent") == "Logitech Unifying Receiver")
+                        {
+                            page.Document.GetElementById("dismiss").InvokeMember("click");
+                            dismissed = true;
+                        }
+                        return dismissed && toaster.TaskbarState != TrayNotificationForm.TaskbarStates.visible;
+                    };
+                }, 60000);
+                // Only the arrived USB device is offered, and Dismiss keeps it from coming back.
+                Assert.Contains("Logitech Unifying Receiver", GeneralSettings.GetInstance().DismissedDrivers.Value);
+                Assert.DoesNotContain(MissingName, GeneralSettings.GetInstance().DismissedDrivers.Value);
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(arrival);
                 GeneralSettings.GetInstance().DismissedDrivers.Value = "";
                 File.Delete(Path.Combine(Application.StartupPath, "ignored_drivers.xml"));
                 Directory.Delete(sys, true);
