@@ -267,7 +267,7 @@ namespace ValleMex.Tests
 
             public string Eval(string script)
             {
-                return Convert.ToString(_browser.Document.InvokeScript("eval", new object[] { script }));
+                return MainWindow.Eval(_browser, script);
             }
 
             public bool Do(string script)

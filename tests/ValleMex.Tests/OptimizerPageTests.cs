@@ -132,7 +132,7 @@ namespace ValleMex.Tests
                     {
                         // No section scanner marks an entry safe: the scanned item is swapped for
                         // its safe twin in the presenter's scanner.
-                        var presenter = (Presenter)typeof(WebForm).GetField("_presenter", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_form);
+                        var presenter = (Presenter)typeof(WebForm).GetField("_presenter", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(MainWindow.Form);
                         var scanner = (ValleMex.Optimizer.OptimizerScanner)typeof(Presenter).GetField("_optimizerScanner", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(presenter);
                         int i = scanner.problems.FindIndex(p => p.ValueName == safe);
                         BrokenItem item = scanner.problems[i];
@@ -161,8 +161,6 @@ namespace ValleMex.Tests
             }
         }
 
-        private static WebForm _form;
-        private static WebBrowser _browser;
         private static readonly Queue<DialogResult> Answers = new Queue<DialogResult>();
         private static readonly List<string> Boxes = new List<string>();
 
@@ -172,11 +170,9 @@ namespace ValleMex.Tests
         /// </summary>
         private static void RunOnOptimizerTab(string firstEntry, Func<bool>[] steps)
         {
-            TestNetwork.EnsureStarted();
             var all = new List<Func<bool>>
             {
-                () => _form.Visible,
-                () => { _browser.Document.GetElementById("nav_optimizer").InvokeMember("click"); return true; },
+                () => MainWindow.Click("nav_optimizer"),
                 () => (Page("getElementById('optimized-pc-items').innerHTML") ?? "").Contains(firstEntry)
             };
             all.AddRange(steps);
@@ -191,29 +187,7 @@ namespace ValleMex.Tests
                 }
             };
             answerer.Start();
-            InChild.RunInMessageLoop(() =>
-            {
-                _form = new WebForm();
-                _browser = (WebBrowser)_form.Controls[0];
-                int step = 0;
-                bool busy = false;
-                return () =>
-                {
-                    if (busy)
-                        return false;
-                    busy = true;
-                    try
-                    {
-                        while (step < all.Count && all[step]())
-                            step++;
-                    }
-                    finally
-                    {
-                        busy = false;
-                    }
-                    return step == all.Count;
-                };
-            }, 60000);
+            MainWindow.Run(all.ToArray());
             answerer.Stop();
         }
 
@@ -231,7 +205,7 @@ namespace ValleMex.Tests
         /// </summary>
         private static string Page(string expr)
         {
-            return Convert.ToString(_browser.Document.InvokeScript("eval", new object[] { "frameWindow().document." + expr }));
+            return MainWindow.Eval("frameWindow().document." + expr);
         }
 
         private static bool Hidden(string id)
@@ -249,9 +223,8 @@ namespace ValleMex.Tests
         /// </summary>
         private static string BoxOf(string valueName)
         {
-            return Convert.ToString(_browser.Document.InvokeScript("eval", new object[] {
-                    "(function () { var l = frameWindow().document.getElementById('optimized-pc-items').getElementsByTagName('label');" +
-                    " for (var i = 0; i < l.length; i++) if (l[i].textContent.indexOf('" + valueName + "') >= 0) return l[i].getElementsByTagName('input')[0].id; })()" }));
+            return MainWindow.Eval("(function () { var l = frameWindow().document.getElementById('optimized-pc-items').getElementsByTagName('label');" +
+                " for (var i = 0; i < l.length; i++) if (l[i].textContent.indexOf('" + valueName + "') >= 0) return l[i].getElementsByTagName('input')[0].id; })()");
         }
 
         private static string NewTag()

@@ -52,16 +52,6 @@ namespace ValleMex.Tests
             return File.Exists(TestNetwork.LogPath) ? File.ReadAllText(TestNetwork.LogPath) : "";
         }
 
-        /// <summary>
-        /// Runs page script and returns its value as text. Mono passes the script inside quotes
-        /// without escaping, so it holds none (a regex's source stands for a string).
-        /// </summary>
-        private static string Eval(WebBrowser browser, string script)
-        {
-            object value = browser.Document.InvokeScript("eval", new object[] { script });
-            return value == null ? "" : value.ToString();
-        }
-
         [Fact]
         public void DailyScanShowsTheToasterWhoseButtonsAct()
         {
@@ -79,7 +69,7 @@ namespace ValleMex.Tests
                 WebBrowser page = null;
                 string rows = null, first = null;
                 int step = 0;
-                Func<string> buttons = () => Eval(page, "document.getElementsByTagName(/button/.source).length");
+                Func<string> buttons = () => MainWindow.Eval(page, "document.getElementsByTagName(/button/.source).length");
                 InChild.RunInMessageLoop(() =>
                 {
                     form = new WebForm();
@@ -97,7 +87,7 @@ namespace ValleMex.Tests
                             Assert.Contains(OutOfDateName, rows);
                             first = rows.IndexOf(MissingName) < rows.IndexOf(OutOfDateName) ? MissingName : OutOfDateName;
                             // Buttons: per row Update, Dismiss; then Not now. Dismiss the first driver.
-                            Eval(page, "document.getElementsByTagName(/button/.source)[1].click()");
+                            MainWindow.Eval(page, "document.getElementsByTagName(/button/.source)[1].click()");
                             step = 1;
                         }
                         else if (step == 1 && buttons() == "3" && Hits().Contains("leadTrackerId=9629"))
@@ -105,7 +95,7 @@ namespace ValleMex.Tests
                             Assert.Contains(first, GeneralSettings.GetInstance().DismissedDrivers.Value);
                             Assert.DoesNotContain(first, page.Document.GetElementById("driverRows").InnerText);
                             // Update on the remaining driver goes to the update flow; Not now slides the toaster away.
-                            Eval(page, "document.getElementsByTagName(/button/.source)[0].click()");
+                            MainWindow.Eval(page, "document.getElementsByTagName(/button/.source)[0].click()");
                             page.Document.GetElementById("notNow").InvokeMember("click");
                             step = 2;
                         }
@@ -159,7 +149,7 @@ namespace ValleMex.Tests
                     {
                         if (!dismissed && (toaster = Application.OpenForms.OfType<TrayNotificationForm>().FirstOrDefault(f => f.Visible)) != null
                             && (page = (WebBrowser)toaster.Controls[0]).Document != null
-                            && Eval(page, "document.getElementById(/deviceName/.source).textContent") == "Logitech Unifying Receiver")
+                            && MainWindow.Eval(page, "document.getElementById(/deviceName/.source).textContent") == "Logitech Unifying Receiver")
                         {
                             page.Document.GetElementById("dismiss").InvokeMember("click");
                             dismissed = true;
@@ -199,7 +189,7 @@ namespace ValleMex.Tests
                 page = (WebBrowser)window.Controls[0];
                 return () =>
                 {
-                    if (!closing && window.Visible && Eval(page, "document.getElementById(/deviceName/.source).textContent") == OutOfDateName)
+                    if (!closing && window.Visible && MainWindow.Eval(page, "document.getElementById(/deviceName/.source).textContent") == OutOfDateName)
                     {
                         page.Document.GetElementById("close").InvokeMember("click");
                         closing = true;
@@ -225,7 +215,7 @@ namespace ValleMex.Tests
                 WebBrowser browser = null;
                 string text = null;
                 int step = 0;
-                Func<string> frameText = () => text = Eval(browser, "window.frames[0].document.body.textContent");
+                Func<string> frameText = () => text = MainWindow.Eval(browser, "window.frames[0].document.body.textContent");
                 InChild.RunInMessageLoop(() =>
                 {
                     form = new WebForm();

@@ -8,6 +8,7 @@ using ValleMex.Licensing;
 using ValleMex.Trackers;
 using ValleMex.UserSettings;
 using Xunit;
+using static ValleMex.Tests.MainWindow;
 
 namespace ValleMex.Tests
 {
@@ -78,7 +79,7 @@ namespace ValleMex.Tests
                     Assert.Contains("key=" + key, File.ReadAllText(TestNetwork.LogPath));
                     Assert.Equal(LicenseStatus.Invalid, license.Status);
                     Assert.Equal(stored, license.Value);
-                    Assert.False(_form.islicenceStatusValid());
+                    Assert.False(MainWindow.Form.islicenceStatusValid());
                     Assert.True(Shown("register_now_nav"));
 
                     // An empty key is refused by License without asking the server.
@@ -149,7 +150,7 @@ namespace ValleMex.Tests
                     Assert.False(heard);
                     Assert.Contains("key=STORED-KEY-51B0", File.ReadAllText(TestNetwork.LogPath));
                     Assert.Equal(LicenseStatus.Invalid, license.Status);
-                    Assert.False(_form.islicenceStatusValid());
+                    Assert.False(MainWindow.Form.islicenceStatusValid());
                     Assert.True(Shown("register_now_nav"));
                     // The lightbox asked for at install comes up with the main page while unregistered.
                     Assert.True(Shown("popupRegister"));
@@ -198,60 +199,23 @@ namespace ValleMex.Tests
                 .Invoke(null, new object[] { new[] { arg } });
         }
 
-        private static WebForm _form;
-        private static WebBrowser _browser;
-
         /// <summary>
-        /// One message loop (ending it closes the window): before runs before the main window is made,
-        /// the steps once main.html has loaded, each polled until it returns true.
+        /// Before runs before the main window is made, the steps once main.html has loaded (MainWindow.Run).
         /// </summary>
         private static void WithMainWindow(Func<bool> before, params Func<bool>[] steps)
         {
-            string saved = File.ReadAllText(SettingsPath);
-            try
+            WithSettingsRestored(() =>
             {
                 TestNetwork.EnsureStarted();
-                int step = 0;
-                InChild.RunInMessageLoop(() =>
-                {
-                    if (before != null)
-                        before();
-                    _form = new WebForm();
-                    _browser = (WebBrowser)_form.Controls[0];
-                    return () =>
-                    {
-                        if (step == 0 && _form.Visible)
-                            step++;
-                        while (step > 0 && step <= steps.Length && (steps[step - 1] == null || steps[step - 1]()))
-                            step++;
-                        return step > steps.Length;
-                    };
-                }, 60000);
-            }
-            finally
-            {
-                File.WriteAllText(SettingsPath, saved);
-            }
-        }
-
-        private static string Eval(string script)
-        {
-            return _browser.Document.InvokeScript("eval", new object[] { script }) as string;
-        }
-
-        private static void Click(string id)
-        {
-            _browser.Document.GetElementById(id).InvokeMember("click");
-        }
-
-        private static bool Shown(string id)
-        {
-            return Eval("(findElement('" + id + "').getAttribute('style') || '').replace(/ /g, '').indexOf('display:none') < 0 ? 'y' : 'n'") == "y";
+                if (before != null)
+                    before();
+                MainWindow.Run(steps);
+            });
         }
 
         private static string FrameText(string id)
         {
-            return Eval("(function (w) { var e = w && w.document.getElementById('" + id + "'); return e ? e.textContent : ''; })(frameWindow())") ?? "";
+            return Eval("(function (w) { var e = w && w.document.getElementById('" + id + "'); return e ? e.textContent : ''; })(frameWindow())");
         }
 
         private static int CountValidations()

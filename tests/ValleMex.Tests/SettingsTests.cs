@@ -40,7 +40,8 @@ namespace ValleMex.Tests
                     DaysOfTheWeek.GetInstance().Set(day, day == "Monday");
                 DateAndTime.GetInstance().Date.Value = "05/06/2031";
                 DateAndTime.GetInstance().Time.Value = "07:15 AM";
-                WebBrowser browser = OpenMainWindow();
+                MainWindow.Run(30000);
+                WebBrowser browser = MainWindow.Browser;
 
                 // Home's Configure Now opens the scheduler tab, which shows the stored choice.
                 InChild.RunInMessageLoop(() =>
@@ -48,7 +49,7 @@ namespace ValleMex.Tests
                     Home.PageClicked(Home.Buttons.ConfigureNow);
                     return () => Page(browser, "d.getElementById('schedulerSave') ? 'y' : ''") == "y";
                 });
-                Assert.EndsWith("settings.html?param1=dataTab2", Eval(browser, "frameWindow().location.href"));
+                Assert.EndsWith("settings.html?param1=dataTab2", MainWindow.Eval(browser, "frameWindow().location.href"));
                 Assert.Equal("hidden||true|true|false|05/06/2031|07:15 AM", Page(browser,
                     "d.getElementById('dataTab1').className + '|' + d.getElementById('dataTab2').className + '|' + d.getElementById('option2').checked + '|' + d.getElementById('Monday').checked + '|' + d.getElementById('Tuesday').checked + '|' + d.getElementById('Date').value + '|' + d.getElementById('Time').value"));
 
@@ -91,7 +92,8 @@ namespace ValleMex.Tests
                 ScanAreas.GetInstance().DownloadFolder.Value = SettingsChild.Folder;
                 GeneralSettings.GetInstance().RunApplicationAtStartupAndStartScan.Value = false;
                 GeneralSettings.GetInstance().MinimizeToTrayOnClose.Value = true;
-                WebBrowser browser = OpenMainWindow();
+                MainWindow.Run(30000);
+                WebBrowser browser = MainWindow.Browser;
 
                 // Home's Customize Now opens the settings on the scan areas tab.
                 InChild.RunInMessageLoop(() =>
@@ -284,19 +286,6 @@ namespace ValleMex.Tests
 
         private static readonly string[] Days = { "Monday", "Tuesday", "Wednesday", "Thursday", "Friday", "Saturday", "Sunday" };
 
-        private static WebBrowser OpenMainWindow()
-        {
-            WebForm form = null;
-            WebBrowser browser = null;
-            InChild.RunInMessageLoop(() =>
-            {
-                form = new WebForm();
-                browser = (WebBrowser)form.Controls[0];
-                return () => form.Visible;
-            });
-            return browser;
-        }
-
         /// <summary>
         /// What a user does on the scheduler tab: pick the type, the days, date and time; Save.
         /// </summary>
@@ -319,16 +308,7 @@ namespace ValleMex.Tests
         /// </summary>
         private static string Page(WebBrowser browser, string script)
         {
-            return Eval(browser, "(function (d) { return " + (script.Contains(";") || script.Contains("click()") ? "(function () { " + script + "; return ''; })()" : script) + "; })(frameWindow().document)");
-        }
-
-        /// <summary>
-        /// Script run in main.html's global scope (the renderer stand-in calls eval as a global
-        /// function); its value as text.
-        /// </summary>
-        private static string Eval(WebBrowser browser, string script)
-        {
-            return Convert.ToString(browser.Document.InvokeScript("eval", new object[] { script }));
+            return MainWindow.Eval(browser, "(function (d) { return " + (script.Contains(";") || script.Contains("click()") ? "(function () { " + script + "; return ''; })()" : script) + "; })(frameWindow().document)");
         }
     }
 

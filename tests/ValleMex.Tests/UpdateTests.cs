@@ -13,6 +13,7 @@ using ValleMex.GUI.Forms;
 using ValleMex.Settings;
 using ValleMex.Updates;
 using Xunit;
+using static ValleMex.Tests.MainWindow;
 
 namespace ValleMex.Tests
 {
@@ -38,34 +39,34 @@ namespace ValleMex.Tests
             string download = Path.Combine(Path.GetTempPath(), "ValleMex_9.1.0.0.exe");
             try
             {
-                InMainWindow(
+                MainWindow.Run(
                     // Nothing offered: checking, then up to date
-                    page => Click(page, "nav_update") && ShownState(page) == 0,
-                    page => ShownState(page) == 2,
-                    page => Click(page, "updApp_continue") && !Shown(page, "popupUpdate"),
-                    page =>
+                    () => Click("nav_update") && ShownState() == 0,
+                    () => ShownState() == 2,
+                    () => Click("updApp_continue") && !Shown("popupUpdate"),
+                    () =>
                     {
                         WriteInstaller(offered, record);
-                        return Click(page, "nav_update");
+                        return Click("nav_update");
                     },
-                    page => ShownState(page) == 1,
-                    page => Click(page, "updApp_download"),
-                    page => ShownState(page) == 4,
+                    () => ShownState() == 1,
+                    () => Click("updApp_download"),
+                    () => ShownState() == 4,
                     // The helper stand-in runs the downloaded installer with the switches AppUpdate gives
-                    page =>
+                    () =>
                     {
                         Assert.Equal(File.ReadAllBytes(offered), File.ReadAllBytes(download));
-                        return Click(page, "updApp_install") && ShownState(page) == 5;
+                        return Click("updApp_install") && ShownState() == 5;
                     },
-                    page => File.Exists(record) && File.ReadAllText(record) != "",
+                    () => File.Exists(record) && File.ReadAllText(record) != "",
                     // Server stopped: nothing is read, which the check reports as up to date
-                    page =>
+                    () =>
                     {
                         Assert.Equal("/S /runprogram /D=" + Application.StartupPath, File.ReadAllText(record));
                         TestNetwork.Stop();
-                        return Click(page, "nav_update");
+                        return Click("nav_update");
                     },
-                    page => ShownState(page) == 2);
+                    () => ShownState() == 2);
             }
             finally
             {
@@ -89,27 +90,27 @@ namespace ValleMex.Tests
             DateTime settled = DateTime.MaxValue;
             try
             {
-                InMainWindow(
-                    page => Click(page, "nav_update"),
-                    page => ShownState(page) == 1,
-                    page => Click(page, "updApp_download"),
-                    page => ShownState(page) == 3 && int.TryParse(page.GetElementById("updApp_progress").InnerText, out progress) && progress > 0,
-                    page =>
+                MainWindow.Run(
+                    () => Click("nav_update"),
+                    () => ShownState() == 1,
+                    () => Click("updApp_download"),
+                    () => ShownState() == 3 && int.TryParse(Browser.Document.GetElementById("updApp_progress").InnerText, out progress) && progress > 0,
+                    () =>
                     {
                         Assert.InRange(progress, 1, 99);
                         Assert.True(File.Exists(download));
-                        return Click(page, "cancelUpdate");
+                        return Click("cancelUpdate");
                     },
-                    page => !File.Exists(download),
+                    () => !File.Exists(download),
                     // The download has ended: the popup Cancel closed stays closed
-                    page =>
+                    () =>
                     {
                         settled = DateTime.Now.AddSeconds(1);
                         return true;
                     },
-                    page =>
+                    () =>
                     {
-                        Assert.False(Shown(page, "popupUpdate"));
+                        Assert.False(Shown("popupUpdate"));
                         return DateTime.Now > settled;
                     });
             }
@@ -203,43 +204,12 @@ namespace ValleMex.Tests
         }
 
         /// <summary>
-        /// Opens the real WebForm and, once main.html has loaded, polls each step in its message loop
-        /// until the step returns true.
-        /// </summary>
-        private static void InMainWindow(params Func<HtmlDocument, bool>[] steps)
-        {
-            WebForm form = null;
-            int step = 0;
-            InChild.RunInMessageLoop(() =>
-            {
-                form = new WebForm();
-                return () =>
-                {
-                    while (form.Visible && step < steps.Length && steps[step](((WebBrowser)form.Controls[0]).Document))
-                        step++;
-                    return step == steps.Length;
-                };
-            }, 60000);
-        }
-
-        private static bool Click(HtmlDocument page, string id)
-        {
-            page.GetElementById(id).InvokeMember("click");
-            return true;
-        }
-
-        private static bool Shown(HtmlDocument page, string id)
-        {
-            return !(page.GetElementById(id).GetAttribute("style") ?? "").Replace(" ", "").Contains("display:none");
-        }
-
-        /// <summary>
         /// The state of Update.UpdateModel the popup shows, -1 while it is closed.
         /// </summary>
-        private static int ShownState(HtmlDocument page)
+        private static int ShownState()
         {
             for (int i = 0; i < 6; i++)
-                if (Shown(page, "popupUpdate") && Shown(page, "updApp_state" + i))
+                if (Shown("popupUpdate") && Shown("updApp_state" + i))
                     return i;
             return -1;
         }
