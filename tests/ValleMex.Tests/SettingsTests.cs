@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Xml.Linq;
-using ValleMex.GUI.Forms;
 using ValleMex.Scheduling;
 using ValleMex.UI.Pages;
 using ValleMex.UserSettings;

@@ -9,7 +9,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
-using ValleMex.GUI.Forms;
 using ValleMex.Settings;
 using ValleMex.Updates;
 using Xunit;
