@@ -125,6 +125,10 @@ namespace ValleMex.Tests
                     // Register Now in the navigation opens the registration address.
                     Click("register_now_naw");
                     Assert.Equal(Links.RegisterTracker, NextOpened(opened, ids.Length + 1));
+
+                    // The tray's Help opens the help file beside the pages.
+                    MainWindow.Form.Presenter.OpenSupportFile();
+                    Assert.Equal(Path.Combine(Application.StartupPath, "WebUI", "en", "support.chm"), NextOpened(opened, ids.Length + 2));
                     return true;
                 });
         }
