@@ -185,14 +185,8 @@ namespace ValleMex.Tests
             {
                 TestNetwork.EnsureStarted();
                 Directory.SetCurrentDirectory(Application.StartupPath);
-                string sys = Path.Combine(_dir, "sys");
-                Write(sys, "bus/pci/devices/0000:00:01.0/uevent", "PCI_CLASS=20000\nPCI_ID=8086:1234\n");
-                Write(sys, "bus/pci/devices/0000:00:02.0/uevent", "DRIVER=test-vga\nPCI_CLASS=30000\nPCI_ID=10DE:5678\n");
-                Write(sys, "module/test_vga/version", "1.0\n");
-                Write(sys, "bus/usb/devices/1-1/uevent", "DRIVER=usb\nPRODUCT=46d/c52b/1201\nTYPE=0/0/0\n");
-                Write(sys, "bus/usb/devices/1-1/1-1:1.0/uevent", "DRIVER=usbhid\nINTERFACE=3/1/2\n");
-                Write(sys, "module/usbhid/version", "3.0\n");
-                Write(_dir, "drivers.db", "PCI\\VEN_8086&DEV_1234|" + Network + "|5.0|2023-05-05|/drivers/net-5.0.zip|zip|0|0|1|11|\n" +
+                string sys = DriversScannerTests.WriteDeviceTree(_dir);
+                DriversScannerTests.WriteFile(_dir, "drivers.db", "PCI\\VEN_8086&DEV_1234|" + Network + "|5.0|2023-05-05|/drivers/net-5.0.zip|zip|0|0|1|11|\n" +
                                           "PCI\\VEN_10DE&DEV_5678|" + Display + "|2.0|2024-01-01|/drivers/vga-2.0.zip|zip|0|0|1|22|\n" +
                                           "USB\\VID_046D&PID_C52B|" + Mouse + "|3.0|2022-02-02|/drivers/mouse-3.0.zip|zip|0|0|1|31|\n");
                 Environment.SetEnvironmentVariable("DWC_SYSFS_ROOT", sys);
@@ -214,13 +208,6 @@ namespace ValleMex.Tests
                     Presenter.StartScanOnLaunch(false);
                 else
                     Presenter.DisableScanOnLaunch();
-            }
-
-            private static void Write(string root, string path, string text)
-            {
-                string file = Path.Combine(root, path);
-                Directory.CreateDirectory(Path.GetDirectoryName(file));
-                File.WriteAllText(file, text);
             }
 
             /// <summary>

@@ -29,16 +29,7 @@ namespace ValleMex.Tests
         {
             // The scanner reads WebUI\<lang> from the current directory: the program runs from its folder
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
-            // A network card without a driver, a display adapter with driver 1.0, a USB mouse with 3.0
-            string sys = Path.Combine(_dir, "sys");
-            WriteFile(sys, "bus/pci/devices/0000:00:01.0/uevent", "PCI_CLASS=20000\nPCI_ID=8086:1234\n");
-            WriteFile(sys, "bus/pci/devices/0000:00:02.0/uevent", "DRIVER=test-vga\nPCI_CLASS=30000\nPCI_ID=10DE:5678\n");
-            WriteFile(sys, "module/test_vga/version", "1.0\n");
-            WriteFile(sys, "bus/usb/devices/1-1/uevent", "DRIVER=usb\nPRODUCT=46d/c52b/1201\nTYPE=0/0/0\n");
-            WriteFile(sys, "bus/usb/devices/1-1/1-1:1.0/uevent", "DRIVER=usbhid\nINTERFACE=3/1/2\n");
-            WriteFile(sys, "bus/usb/devices/1-1/product", "Test Mouse\n");
-            WriteFile(sys, "module/usbhid/version", "3.0\n");
-            Environment.SetEnvironmentVariable("DWC_SYSFS_ROOT", sys);
+            Environment.SetEnvironmentVariable("DWC_SYSFS_ROOT", WriteDeviceTree(_dir));
 
             _database = Path.Combine(_dir, "drivers.db");
             WriteDatabase("2024-01-01");
@@ -50,7 +41,24 @@ namespace ValleMex.Tests
             Directory.Delete(_dir, true);
         }
 
-        private static void WriteFile(string root, string path, string text)
+        /// <summary>
+        /// The device tree the scan tests use, under dir/sys (returned): a network card without a
+        /// driver, a display adapter with driver 1.0, a USB mouse with 3.0.
+        /// </summary>
+        internal static string WriteDeviceTree(string dir)
+        {
+            string sys = Path.Combine(dir, "sys");
+            WriteFile(sys, "bus/pci/devices/0000:00:01.0/uevent", "PCI_CLASS=20000\nPCI_ID=8086:1234\n");
+            WriteFile(sys, "bus/pci/devices/0000:00:02.0/uevent", "DRIVER=test-vga\nPCI_CLASS=30000\nPCI_ID=10DE:5678\n");
+            WriteFile(sys, "module/test_vga/version", "1.0\n");
+            WriteFile(sys, "bus/usb/devices/1-1/uevent", "DRIVER=usb\nPRODUCT=46d/c52b/1201\nTYPE=0/0/0\n");
+            WriteFile(sys, "bus/usb/devices/1-1/1-1:1.0/uevent", "DRIVER=usbhid\nINTERFACE=3/1/2\n");
+            WriteFile(sys, "bus/usb/devices/1-1/product", "Test Mouse\n");
+            WriteFile(sys, "module/usbhid/version", "3.0\n");
+            return sys;
+        }
+
+        internal static void WriteFile(string root, string path, string text)
         {
             string file = Path.Combine(root, path);
             Directory.CreateDirectory(Path.GetDirectoryName(file));

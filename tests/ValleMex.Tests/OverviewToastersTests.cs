@@ -32,19 +32,12 @@ namespace ValleMex.Tests
         private static string FakeDevices()
         {
             string sys = Path.Combine(Path.GetTempPath(), "vm-devices-" + Guid.NewGuid().ToString("N"));
-            Write(sys, "bus/pci/devices/0000:00:03.0/uevent", "PCI_CLASS=20000\nPCI_ID=8086:100E\n");
-            Write(sys, "bus/pci/devices/0000:00:04.0/uevent", "DRIVER=r8169\nPCI_CLASS=20000\nPCI_ID=10EC:8168\n");
-            Write(sys, "module/r8169/version", "1.0\n");
+            DriversScannerTests.WriteFile(sys, "bus/pci/devices/0000:00:03.0/uevent", "PCI_CLASS=20000\nPCI_ID=8086:100E\n");
+            DriversScannerTests.WriteFile(sys, "bus/pci/devices/0000:00:04.0/uevent", "DRIVER=r8169\nPCI_CLASS=20000\nPCI_ID=10EC:8168\n");
+            DriversScannerTests.WriteFile(sys, "module/r8169/version", "1.0\n");
             Environment.SetEnvironmentVariable("DWC_SYSFS_ROOT", sys);
             Directory.SetCurrentDirectory(Application.StartupPath);
             return sys;
-        }
-
-        private static void Write(string root, string path, string text)
-        {
-            string file = Path.Combine(root, path);
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, text);
         }
 
         private static string Hits()
@@ -122,9 +115,9 @@ namespace ValleMex.Tests
             TestNetwork.EnsureStarted();
             string sys = FakeDevices();
             // A USB receiver whose driver is older than drivers.db's
-            Write(sys, "bus/usb/devices/1-1/uevent", "DRIVER=usb\nPRODUCT=46d/c52b/1201\nTYPE=0/0/0\n");
-            Write(sys, "bus/usb/devices/1-1/1-1:1.0/uevent", "DRIVER=usbhid\nINTERFACE=3/1/2\n");
-            Write(sys, "module/usbhid/version", "1.0\n");
+            DriversScannerTests.WriteFile(sys, "bus/usb/devices/1-1/uevent", "DRIVER=usb\nPRODUCT=46d/c52b/1201\nTYPE=0/0/0\n");
+            DriversScannerTests.WriteFile(sys, "bus/usb/devices/1-1/1-1:1.0/uevent", "DRIVER=usbhid\nINTERFACE=3/1/2\n");
+            DriversScannerTests.WriteFile(sys, "module/usbhid/version", "1.0\n");
             IntPtr arrival = IntPtr.Zero;
             try
             {
