@@ -30,6 +30,8 @@ namespace ValleMex.Tests
         private const string Network = "Test Network Card";
         private const string Display = "Test Display Adapter";
         private const string Mouse = "Test Mouse";
+        private const string WebDriver = "Realtek PCIe GbE Family Controller";
+        private const string FolderDriver = "Intel Wireless Bluetooth";
 
         [Fact]
         public void LaunchScanOnHomeShowsProgressResultsAndTheirButtons()
@@ -132,6 +134,73 @@ namespace ValleMex.Tests
                 () => t.Frame() == "home.html");
         }
 
+        [Fact]
+        public void WebDriversUpdateNowOpensItsMakersPageAndTheUpdateFromWebWindow()
+        {
+            InChild.Run(typeof(DriverScanPageTests), nameof(UpdateFromWebInChild));
+        }
+
+        [Fact]
+        public void DesktopFolderDriversInstallOpensTheDesktopAndTheUpdateFromFolderToaster()
+        {
+            InChild.Run(typeof(DriverScanPageTests), nameof(UpdateFromFolderInChild));
+        }
+
+        public static void UpdateFromWebInChild()
+        {
+            string opened = RegistrationTests.FakeXdgOpen();
+            Child t = ScannedWithVendorDrivers();
+            UpdateDriverFromWeb window = null;
+            string category = ((int)DriverCategory.NetworkAdapters).ToString();
+            t.Steps(t.ScanOnSystemScanTab(
+                () => { UpdateDrivers.GetInstance().StartDriverUpdate(WebDriver, category); return true; },
+                // Update Now: the maker's page goes to the opener and the update-from-web window names the device.
+                () => t.Shown("popupUpdateDriver") && t.Shown("updDrv_state3") && t.Do("byId('updDrv_state3').getElementsByTagName('button')[0].click()"),
+                () => (window = Application.OpenForms.OfType<UpdateDriverFromWeb>().FirstOrDefault(f => f.Visible)) != null
+                      && MainWindow.Eval((WebBrowser)window.Controls[0], "document.getElementById(/deviceName/.source).textContent") == WebDriver,
+                () => RegistrationTests.NextOpened(opened, 1) == "http://vendor.invalid/realtek-8168.html",
+                () => { ((WebBrowser)window.Controls[0]).Document.GetElementById("close").InvokeMember("click"); return true; },
+                () => window.IsDisposed));
+        }
+
+        public static void UpdateFromFolderInChild()
+        {
+            string opened = RegistrationTests.FakeXdgOpen();
+            Child t = ScannedWithVendorDrivers();
+            string content = Path.Combine(t.ServerFolder, "content");
+            Directory.CreateDirectory(content);
+            File.WriteAllText(Path.Combine(content, "bt.inf"), "[Version]\n");
+            Directory.CreateDirectory(Path.Combine(t.ServerFolder, "drivers"));
+            ZipFile.CreateFromDirectory(content, Path.Combine(t.ServerFolder, "drivers", "intel-bt.zip"));
+            TrayNotificationForm toaster = null;
+            string category = ((int)DriverCategory.BluetoothDevices).ToString();
+            t.Steps(t.ScanOnSystemScanTab(
+                () => { UpdateDrivers.GetInstance().StartDriverUpdate(FolderDriver, category); return true; },
+                // Install now: the desktop folder goes to the opener and the update-from-folder toaster names the device.
+                () => t.Shown("popupUpdateDriver") && t.Shown("updDrv_state2") && t.Do("byId('updDrv_state2').getElementsByTagName('button')[0].click()"),
+                () => (toaster = Application.OpenForms.OfType<TrayNotificationForm>().FirstOrDefault(f => f.Visible)) != null
+                      && MainWindow.Eval((WebBrowser)toaster.Controls[0], "document.getElementById(/deviceName/.source).textContent") == FolderDriver,
+                () => RegistrationTests.NextOpened(opened, 1) == Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
+                // Its button closes it.
+                () => { ((WebBrowser)toaster.Controls[0]).Document.GetElementById("ok").InvokeMember("click"); return true; },
+                () => toaster.TaskbarState != TrayNotificationForm.TaskbarStates.visible));
+        }
+
+        /// <summary>
+        /// A network card whose newer driver is on its maker's web page, and a Bluetooth adapter
+        /// without a driver whose package is installed through a desktop folder.
+        /// </summary>
+        private static Child ScannedWithVendorDrivers()
+        {
+            var t = new Child();
+            t.Start(false, "PCI\\VEN_10EC&DEV_8168|" + WebDriver + "|10.68.815.2023|2023-08-15|http://vendor.invalid/realtek-8168.html|web|0|0|1|2004|\n" +
+                           "USB\\VID_8087&PID_0026|" + FolderDriver + "|22.200.0|2023-01-10|/drivers/intel-bt.zip|zip|0|0|1|2005|1,DesktopShortcut,Intel Bluetooth\n");
+            DriversScannerTests.WriteFile(t.Devices, "bus/pci/devices/0000:00:04.0/uevent", "DRIVER=r8169\nPCI_CLASS=20000\nPCI_ID=10EC:8168\n");
+            DriversScannerTests.WriteFile(t.Devices, "module/r8169/version", "1.0.0\n");
+            DriversScannerTests.WriteFile(t.Devices, "bus/usb/devices/1-2/uevent", "PRODUCT=8087/26/1\nTYPE=224/1/1\n");
+            return t;
+        }
+
         public static void QuitLightboxInChild()
         {
             var t = new Child();
@@ -181,14 +250,19 @@ namespace ValleMex.Tests
                 get { return Path.GetDirectoryName(TestNetwork.LogPath); }
             }
 
-            public void Start(bool launchScan)
+            public string Devices
+            {
+                get { return Path.Combine(_dir, "sys"); }
+            }
+
+            public void Start(bool launchScan, string moreDrivers = "")
             {
                 TestNetwork.EnsureStarted();
                 Directory.SetCurrentDirectory(Application.StartupPath);
                 string sys = DriversScannerTests.WriteDeviceTree(_dir);
                 DriversScannerTests.WriteFile(_dir, "drivers.db", "PCI\\VEN_8086&DEV_1234|" + Network + "|5.0|2023-05-05|/drivers/net-5.0.zip|zip|0|0|1|11|\n" +
                                           "PCI\\VEN_10DE&DEV_5678|" + Display + "|2.0|2024-01-01|/drivers/vga-2.0.zip|zip|0|0|1|22|\n" +
-                                          "USB\\VID_046D&PID_C52B|" + Mouse + "|3.0|2022-02-02|/drivers/mouse-3.0.zip|zip|0|0|1|31|\n");
+                                          "USB\\VID_046D&PID_C52B|" + Mouse + "|3.0|2022-02-02|/drivers/mouse-3.0.zip|zip|0|0|1|31|\n" + moreDrivers);
                 Environment.SetEnvironmentVariable("DWC_SYSFS_ROOT", sys);
 
                 Form = new WebForm();
@@ -208,6 +282,19 @@ namespace ValleMex.Tests
                     Presenter.StartScanOnLaunch(false);
                 else
                     Presenter.DisableScanOnLaunch();
+            }
+
+            /// <summary>
+            /// The System Scan tab's scan run to its end, its lightbox closed, then the steps.
+            /// </summary>
+            public Func<bool>[] ScanOnSystemScanTab(params Func<bool>[] steps)
+            {
+                return new Func<bool>[]
+                {
+                    () => Frame() == "home.html" && Do("tabClicked('nav_sys_scan')"),
+                    () => Frame() == "system_scan.html" && Click("btnScan") && Release(),
+                    () => Text("scannerState") == "Scan completed" && Shown("regflw_container") && Do("regflwClicked(5)"),
+                }.Concat(steps).ToArray();
             }
 
             /// <summary>

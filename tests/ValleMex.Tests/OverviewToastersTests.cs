@@ -16,7 +16,7 @@ namespace ValleMex.Tests
     /// <summary>
     /// The last jobs of the program, each in a child process (InChild) with the real WebForm and
     /// its Presenter: the daily hidden scan and its updates-available toaster, a USB arrival and its
-    /// install-available toaster, the update-from-web window, the Overview tab, the single-instance
+    /// install-available toaster, the Overview tab, the single-instance
     /// lock and the messages a second launch sends, the stored launch ids and the question form. Scans run on a device tree the test makes (DWC_SYSFS_ROOT) against the
     /// program's drivers.db in the output folder.
     /// </summary>
@@ -161,35 +161,6 @@ namespace ValleMex.Tests
                 File.Delete(Path.Combine(Application.StartupPath, "ignored_drivers.xml"));
                 Directory.Delete(sys, true);
             }
-        }
-
-        [Fact]
-        public void UpdateFromWebWindowNamesTheDeviceAndCloses()
-        {
-            InChild.Run(typeof(OverviewToastersTests), nameof(UpdateFromWebInChild));
-        }
-
-        public static void UpdateFromWebInChild()
-        {
-            TestNetwork.EnsureStarted();
-            UpdateDriverFromWeb window = null;
-            WebBrowser page = null;
-            bool closing = false;
-            InChild.RunInMessageLoop(() =>
-            {
-                // What UpdateDrivers does after opening the vendor's page (UpdateNowWeb)
-                window = new UpdateDriverFromWeb(OutOfDateName);
-                page = (WebBrowser)window.Controls[0];
-                return () =>
-                {
-                    if (!closing && window.Visible && MainWindow.Eval(page, "document.getElementById(/deviceName/.source).textContent") == OutOfDateName)
-                    {
-                        page.Document.GetElementById("close").InvokeMember("click");
-                        closing = true;
-                    }
-                    return closing && window.IsDisposed;
-                };
-            });
         }
 
         [Fact]

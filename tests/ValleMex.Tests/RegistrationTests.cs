@@ -246,7 +246,7 @@ namespace ValleMex.Tests
         /// Puts a fake xdg-open first on this process's PATH; it appends each address it gets to the
         /// returned file.
         /// </summary>
-        private static string FakeXdgOpen()
+        internal static string FakeXdgOpen()
         {
             string dir = Path.Combine(Path.GetTempPath(), "vm-xdg-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -262,7 +262,7 @@ namespace ValleMex.Tests
         /// <summary>
         /// The count-th address the fake xdg-open got (it runs on its own, so this waits for it).
         /// </summary>
-        private static string NextOpened(string opened, int count)
+        internal static string NextOpened(string opened, int count)
         {
             for (int i = 0; i < 100; i++)
             {

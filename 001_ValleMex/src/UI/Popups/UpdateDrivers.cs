@@ -179,7 +179,7 @@ namespace ValleMex.UI.Popups
     {
         if (!DriverUnderUpdate.UseNewDriverWebsiteUrl) 
             return;
-        System.Diagnostics.Process.Start(DriverUnderUpdate.NewDriverWebsiteUrl);
+        Presenter.OpenUrlInBrowser(DriverUnderUpdate.NewDriverWebsiteUrl);
         new UpdateDriverFromWeb(DriverUnderUpdate.Name);
     }
 
@@ -254,7 +254,7 @@ namespace ValleMex.UI.Popups
         };
         new UpdateDriverFromFolder(data);
         var windowsPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-        System.Diagnostics.Process.Start(windowsPath);
+        Presenter.OpenUrlInBrowser(windowsPath);
     }
 
     public void IsDownloading(Driver driver, int percentage)
