@@ -34,13 +34,13 @@ namespace DriverAgent
 
         /// <summary>
         /// The StringBuilder's capacity must be at least bufferSize, because the library writes
-        /// into it. The same applies to dwcGetScanID and dwcGetComputername.
+        /// into it. The same applies to dwcGetScanXML_zipped, dwcGetScanID and dwcGetComputername.
         /// </summary>
         [DllImport("dwc.dll", EntryPoint = "dwcGetScanXML")]
         public static extern int dwcGetScanXML(StringBuilder buffer, int bufferSize);
 
         [DllImport("dwc.dll", EntryPoint = "dwcGetScanXML_zipped")]
-        public static extern int dwcGetScanXML_zipped(string buffer, int bufferSize);
+        public static extern int dwcGetScanXML_zipped(StringBuilder buffer, int bufferSize);
 
 
         [DllImport("dwc.dll", EntryPoint = "dwcGetScanID")]
