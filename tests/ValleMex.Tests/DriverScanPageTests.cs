@@ -112,6 +112,8 @@ namespace ValleMex.Tests
             t.Steps(
                 () => t.Frame() == "home.html" && t.Do("tabClicked('nav_sys_scan')"),
                 () => t.Frame() == "system_scan.html" && t.Text("scannerState") == "Not scanned",
+                // Before a scan every category is listed, each under its own name.
+                () => t.Eval("frameWindow().document.getElementById('drivers').textContent").Contains("Serial Bus Controllers"),
                 () => t.Click("btnScan") && t.Release(),
                 () => t.Text("scannerState") == "Scan completed" && t.Text("missing") == "1" && t.RowState(Network) == "Missing",
                 () => t.Shown("regflw_container") && t.Do("regflwClicked(5)"),

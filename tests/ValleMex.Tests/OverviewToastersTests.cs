@@ -92,7 +92,9 @@ namespace ValleMex.Tests
                             page.Document.GetElementById("notNow").InvokeMember("click");
                             step = 2;
                         }
-                        return step == 2 && Hits().Contains("leadTrackerId=9619") && toaster.TaskbarState != TrayNotificationForm.TaskbarStates.visible;
+                        // The toaster's report arrives whole, past the "#" of its app_version.
+                        return step == 2 && Hits().Contains("leadTrackerId=9619") && toaster.TaskbarState != TrayNotificationForm.TaskbarStates.visible
+                            && Hits().Contains("system_info");
                     };
                 }, 60000);
             }
@@ -100,6 +102,36 @@ namespace ValleMex.Tests
             {
                 GeneralSettings.GetInstance().DismissedDrivers.Value = "";
                 File.Delete(Path.Combine(Application.StartupPath, "ignored_drivers.xml"));
+                Directory.Delete(sys, true);
+            }
+        }
+
+        [Fact]
+        public void DailyScanWithNothingToOfferEndsTheDailyScan()
+        {
+            InChild.Run(typeof(OverviewToastersTests), nameof(DailyScanNothingToOfferInChild));
+        }
+
+        public static void DailyScanNothingToOfferInChild()
+        {
+            TestNetwork.EnsureStarted();
+            // Only the Realtek card, with drivers.db's version of its driver
+            string sys = FakeDevices();
+            Directory.Delete(Path.Combine(sys, "bus/pci/devices/0000:00:03.0"), true);
+            DriversScannerTests.WriteFile(sys, "module/r8169/version", "10.68.815.2023\n");
+            try
+            {
+                object manager = typeof(WebForm).Assembly.GetType("ValleMex.UI.Toasters.ToastersManager").GetMethod("GetInstance").Invoke(null, null);
+                InChild.RunInMessageLoop(() =>
+                {
+                    new WebForm().Presenter.StartScanOnLaunch(true);
+                    // The scan's end clears the daily flag, so a later ordinary scan shows no toaster.
+                    return () => !(bool)manager.GetType().GetProperty("IsDailySecretScan").GetValue(manager);
+                }, 60000);
+                Assert.DoesNotContain(Application.OpenForms.OfType<TrayNotificationForm>(), f => f.Visible);
+            }
+            finally
+            {
                 Directory.Delete(sys, true);
             }
         }
@@ -136,8 +168,16 @@ namespace ValleMex.Tests
                     device.Size = System.Runtime.InteropServices.Marshal.SizeOf(device);
                     arrival = System.Runtime.InteropServices.Marshal.AllocHGlobal(device.Size);
                     System.Runtime.InteropServices.Marshal.StructureToPtr(device, arrival, false);
-                    typeof(WebForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)
+                    string detected = null;
+                    form.DeviceDetectedEvent += id => detected = id;
+                    Action send = () => typeof(WebForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)
                         .Invoke(form, new object[] { Message.Create(form.Handle, WebForm.WmDeviceChange, (IntPtr)WebForm.DbtDeviceArrival, arrival) });
+                    // A volume's arrival (device type 2) names no device interface: nothing is detected.
+                    System.Runtime.InteropServices.Marshal.WriteInt32(arrival, 4, 2);
+                    send();
+                    Assert.Null(detected);
+                    System.Runtime.InteropServices.Marshal.WriteInt32(arrival, 4, 5);
+                    send();
                     return () =>
                     {
                         if (!dismissed && (toaster = Application.OpenForms.OfType<TrayNotificationForm>().FirstOrDefault(f => f.Visible)) != null

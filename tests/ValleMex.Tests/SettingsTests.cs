@@ -133,6 +133,8 @@ namespace ValleMex.Tests
             try
             {
                 InChild.Run(typeof(SettingsTests), nameof(FirstRunInChild));
+                // The Task Scheduler lost the tasks: the restart registers them again, with their times.
+                File.Delete(Path.Combine(folder, "tasks.xml"));
                 InChild.Run(typeof(SettingsTests), nameof(SecondRunInChild));
                 InChild.Run(typeof(SettingsTests), nameof(ThirdRunInChild));
             }
@@ -180,6 +182,26 @@ namespace ValleMex.Tests
             {
                 ScanScheduler.GetInstance().DailyTask(DateAndTime.GetInstance(), false);
                 Assert.Empty(SettingsChild.TaskList());
+            });
+        }
+
+        [Fact]
+        public void ARemovedTaskNoLongerRuns()
+        {
+            InChild.Run(typeof(SettingsTests), nameof(RemovedTaskInChild));
+        }
+
+        public static void RemovedTaskInChild()
+        {
+            SettingsChild.Run(() =>
+            {
+                int runs = 0;
+                TaskInfo.Activated += (s, e) => runs++;
+                var trigger = new Microsoft.Win32.TaskScheduler.DailyTrigger(1) { StartBoundary = DateTime.Now.AddSeconds(2) };
+                Scheduler.CreateTask("VMTest_Removed", Application.ExecutablePath, "-scheduled", "", trigger, TaskType.Internal);
+                Scheduler.RemoveTask("VMTest_Removed");
+                System.Threading.Thread.Sleep(3500);
+                Assert.Equal(0, runs);
             });
         }
 

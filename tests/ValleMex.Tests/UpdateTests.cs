@@ -58,10 +58,21 @@ namespace ValleMex.Tests
                         return Click("updApp_install") && ShownState() == 5;
                     },
                     () => File.Exists(record) && File.ReadAllText(record) != "",
-                    // Server stopped: nothing is read, which the check reports as up to date
+                    // Install right after a check downloads the update first
                     () =>
                     {
                         Assert.Equal("/S /runprogram /D=" + Application.StartupPath, File.ReadAllText(record));
+                        File.Delete(record);
+                        File.Delete(download);
+                        var updater = new AppUpdate();
+                        updater.Check(false);
+                        updater.Install(false);
+                        return true;
+                    },
+                    () => File.Exists(record) && File.ReadAllText(record) != "" && File.Exists(download),
+                    // Server stopped: nothing is read, which the check reports as up to date
+                    () =>
+                    {
                         TestNetwork.Stop();
                         return Click("nav_update");
                     },

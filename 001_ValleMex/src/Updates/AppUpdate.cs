@@ -214,7 +214,7 @@ namespace ValleMex.Updates
                 {
 					if (_cancelRequest)
 						Result.ExitStatus = UpdateTerminationStatus.Canceled;
-					if (webCheckResult == null){
+					if (webCheckResult == null || !IsDownloadValid()){
 						webCheckResult = GetLatestVersion();
 						StartDownloading();							
 					}

@@ -27,9 +27,9 @@ namespace ValleMex.UserSettings
 
         public PersistentValue Date = new PersistentValue("Date", "DateAndTime", DateTime.Now.ToString("MM/dd/yyyy"));
         /// <summary>
-        /// "hh" is the 12-hour clock with no AM/PM marker, so 14:30 is stored as "02:30".
+        /// "hh" is the 12-hour clock and "tt" its AM/PM marker, so 14:30 is stored as "02:30 PM".
         /// </summary>
-        public PersistentValue Time = new PersistentValue("Time", "DateAndTime", DateTime.Now.ToString("hh:mm"));
+        public PersistentValue Time = new PersistentValue("Time", "DateAndTime", DateTime.Now.ToString("hh:mm tt"));
 
         /// <summary>
         /// Both "Date" and "Time" keys are required; a missing key throws on ToString.

@@ -85,12 +85,12 @@ namespace ValleMex.Utils
                                         {
                                             if (drive != null)
                                             {
-                                                // Comparison is case-insensitive; a null DeviceID,
-                                                // MediaType or InterfaceType throws, is swallowed
-                                                // below and yields false.
+                                                // Comparison is case-insensitive; a null DeviceID
+                                                // throws, is swallowed below and yields false; a
+                                                // null MediaType or InterfaceType reads as empty.
                                                 if (driveLetter.ToLower().Equals(drive["DeviceID"].ToString().ToLower()))
                                                 {
-                                                    if (physicalDevice["MediaType"].ToString().ToLower().Contains("external") || physicalDevice["InterfaceType"].ToString().ToLower().Contains("usb"))
+                                                    if (Convert.ToString(physicalDevice["MediaType"]).ToLower().Contains("external") || Convert.ToString(physicalDevice["InterfaceType"]).ToLower().Contains("usb"))
                                                     {
                                                         return true;
                                                     }

@@ -209,10 +209,9 @@ namespace ValleMex.Utils
             }
             finally
             {
-                // Decrement before the check so the last finishing thread sees zero and publishes
-                // even an empty result.
-                Interlocked.Decrement(ref threadBarrierCount);
-                if (find || Interlocked.Read(ref threadBarrierCount) <= 0)
+                // Only a worker without a match counts down, so the last finishing thread sees zero
+                // and publishes an empty result only when no worker found anything.
+                if (find || Interlocked.Decrement(ref threadBarrierCount) <= 0)
                 {
                     // Added back so a later finisher can only publish if it too found something.
                     Interlocked.Increment(ref threadBarrierCount);
@@ -271,6 +270,8 @@ namespace ValleMex.Utils
             // Blocks until every worker signals; Reset must follow, since the winning worker left
             // CancelRequested set.
             WaitHandle.WaitAll(WaitHandles);
+            foreach (ManualResetEvent handle in WaitHandles)
+                handle.Close();
             Reset();
             if (FF == null || FF.Count < 1)
             {

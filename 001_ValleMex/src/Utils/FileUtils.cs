@@ -16,7 +16,7 @@ namespace ValleMex.Utils
 		static List<char> invalidPathChars;
 		
 		[DllImport("Shlwapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-		static extern int PathParseIconLocation([In, Out] ref string path);
+		static extern int PathParseIconLocation([In, Out] System.Text.StringBuilder path);
 		
 		/// <summary>
 		/// Once Stop() sets this, the checks below short-circuit: the exists-checks report true and
@@ -148,9 +148,9 @@ namespace ValleMex.Utils
 				return true;
 			
 			try {
-				// Uri turns file: URIs into local paths. Text that is not a valid absolute URI
-				// throws, is logged, and the method returns false.
-				Uri uri = new Uri(complexPath);
+				// Uri turns file: URIs into local paths, once environment variables are expanded.
+				// Text that is not a valid absolute URI throws, is logged, and the method returns false.
+				Uri uri = new Uri(Environment.ExpandEnvironmentVariables(complexPath));
 				string strData = uri.LocalPath;
 				string pathTmp = Path.GetFullPath(Environment.ExpandEnvironmentVariables(strData.Replace("\"", "").Trim()));
 				
@@ -202,7 +202,9 @@ namespace ValleMex.Utils
 				} else {
 					// The Shell call strips a trailing ",index" from the string in place. A
 					// negative result falls through to false.
-					if (PathParseIconLocation(ref tempData) >= 0) {
+					var iconLocation = new System.Text.StringBuilder(tempData);
+					if (PathParseIconLocation(iconLocation) >= 0) {
+						tempData = iconLocation.ToString();
 						if (!string.IsNullOrEmpty(tempData)) {
 							return FileExists(tempData);
 						}
@@ -353,8 +355,8 @@ namespace ValleMex.Utils
 		}		
 		
 		/// <summary>
-		/// If path2 already appears inside the cleaned path1, case-insensitively, path1 is returned
-		/// unchanged to avoid a doubled segment. Example: "C:\\App\\bin" with "bin" gives
+		/// If the cleaned path1 already ends with path2 as its last segment, case-insensitively, it
+		/// is returned unchanged to avoid a doubled segment. Example: "C:\\App\\bin" with "bin" gives
 		/// "C:\\App\\bin".
 		/// </summary>
 		public static string PathCombine(string path1, string path2)
@@ -366,7 +368,7 @@ namespace ValleMex.Utils
 				string resPath = RemoveInvalidCharacters2(path1);
 				
 				if (!string.IsNullOrEmpty(path2)) {
-					if (resPath.ToLower().Contains(path2.ToLower())) {
+					if (resPath.ToLower().EndsWith("\\" + path2.ToLower())) {
 						return resPath;
 					} else {
 						resPath = Path.Combine(resPath, RemoveInvalidCharacters2(path2));
@@ -868,7 +870,7 @@ namespace ValleMex.Utils
 			try {
 				// FILETIME splits a 64-bit tick count into high and low 32-bit halves. A value
 				// outside the DateTime range returns MinValue.
-				long lDateTime = ((long)fileTime.dwHighDateTime << 32) + fileTime.dwLowDateTime;
+				long lDateTime = ((long)fileTime.dwHighDateTime << 32) + (uint)fileTime.dwLowDateTime;
 				dt = DateTime.FromFileTimeUtc(lDateTime);
 			} catch {
 			}

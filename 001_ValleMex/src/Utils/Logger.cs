@@ -105,7 +105,7 @@ namespace ValleMex.Utils
 
                 // Sent as a GET with the JSON in the query string. Report uses a POST body
                 // instead.
-                string log_url = string.Format("{0}&log={1}", Trackers.Links.LogUrlTracker, json.ToString());
+                string log_url = string.Format("{0}&log={1}", Trackers.Links.LogUrlTracker, Uri.EscapeDataString(json.ToString()));
 
                 // The send runs on its own thread, and the notifications below do not wait for it.
                 AsyncReport(log_url);
@@ -179,7 +179,7 @@ namespace ValleMex.Utils
 
                 // The pair carries the URL as Key and the form body as Value. _asyncReportPost
                 // unpacks it in that order.
-                KeyValuePair<string, string> data = new KeyValuePair<string, string>(Trackers.Links.LogUrlTracker, "log=" + json.ToString());
+                KeyValuePair<string, string> data = new KeyValuePair<string, string>(Trackers.Links.LogUrlTracker, "log=" + Uri.EscapeDataString(json.ToString()));
 
                 AsyncReportPost(data);
             }
@@ -202,7 +202,7 @@ namespace ValleMex.Utils
                 // so SystemInfo.ChosenInfo must already render as a JSON value. log_type is
                 // inserted without any escaping.
                 string json = "{" + string.Format("\"log_type\" : \"{0}\", \"app_version\" : \"{1}\", \"time_stamp\" : \"{2}\", \"system_info\" : {3} ", log_type, RemoveInvalidCharactersFromJSON(ApplicationVersion), RemoveInvalidCharactersFromJSON(DateTime.Now.ToString().Replace(":", ".")), RemoveInvalidCharactersFromJSON2(SystemInfo.ChosenInfo)) + "}";
-                // Here the whole JSON is URL-escaped. Report_Custom appends it unescaped.
+                // Here the whole JSON is URL-escaped, as in Report_Custom.
                 string report = string.Format("{0}&report={1}", Trackers.Links.ReportUrlTracker, Uri.EscapeDataString(json));
 
                 AsyncReport(report);
@@ -240,7 +240,7 @@ namespace ValleMex.Utils
         {
             try {
                 string json = "{" + string.Format("\"log_type\" : \"{0}\", \"app_version\" : \"{1}\", \"time_stamp\" : \"{2}\", \"system_info\" : {3} ", log_type, RemoveInvalidCharactersFromJSON(ApplicationVersion), RemoveInvalidCharactersFromJSON(DateTime.Now.ToString().Replace(":", ".")), RemoveInvalidCharactersFromJSON2(SystemInfo.ChosenInfo)) + "}";
-                string report = string.Format("{0}&report={1}", trackerUrl, json);
+                string report = string.Format("{0}&report={1}", trackerUrl, Uri.EscapeDataString(json));
 
                 AsyncReport(report);
             }

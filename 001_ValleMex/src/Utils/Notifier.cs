@@ -110,8 +110,7 @@ namespace ValleMex.Utils
         {
             lock (ShowMutex)
             {
-                // Every box uses the error icon, whatever icon is passed in.
-                MessageBox.Show(message, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(message, Application.ProductName, MessageBoxButtons.OK, icon);
 
                 // Ends the process with exit code 1 after the box is closed. Warn, Error(string)
                 // and DebugError(string) all reach here.

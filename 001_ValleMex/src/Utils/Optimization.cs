@@ -30,8 +30,8 @@ namespace ValleMex.Utils
             {
                 //Force IE8 11001 IE11 Mode .NET 4+ else NET 4- 11000
                 featureControlKey.SetValue("ValleMex.exe", "8000", RegistryValueKind.DWord);
-                featureControlKey.Close();
             }
+            featureControlKey.Close();
         }
 
         /// <summary>

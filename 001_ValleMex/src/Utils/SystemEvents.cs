@@ -38,7 +38,7 @@ namespace ValleMex.Utils
         private static extern bool GetLastInputInfo(ref LASTINPUTINFO plii);
         
         [DllImport("kernel32.dll")]
-        private static extern int GetTickCount();
+        private static extern uint GetTickCount();
         
         public event SystemIdleEventHandler Idle;
         public event SystemPoweModeEventHandler PowerMode;
@@ -222,7 +222,8 @@ namespace ValleMex.Utils
                         {
                             if (!idleEventPrev)
                             {
-                                this.Idle(new SystemIdleEventArg(SystemIdleMode.Start));
+                                if (this.Idle != null)
+                                    this.Idle(new SystemIdleEventArg(SystemIdleMode.Start));
                                 idleEventPrev = true;
                             }
                         }
@@ -230,7 +231,8 @@ namespace ValleMex.Utils
                         {
                             if (idleEventPrev)
                             {
-                                this.Idle(new SystemIdleEventArg(SystemIdleMode.End));
+                                if (this.Idle != null)
+                                    this.Idle(new SystemIdleEventArg(SystemIdleMode.End));
                                 idleEventPrev = false;
                             }
                         }
@@ -285,7 +287,8 @@ namespace ValleMex.Utils
                 lock (_lockMutex)
                 {
 					_isLocked = true;
-                    this.LockState(new SystemLockEventArg(SystemLockState.Locked));
+                    if (this.LockState != null)
+                        this.LockState(new SystemLockEventArg(SystemLockState.Locked));
                 }
             }
 			else if (e.Reason == SessionSwitchReason.SessionUnlock)
@@ -293,7 +296,8 @@ namespace ValleMex.Utils
                 lock (_lockMutex)
                 {
 					_isLocked = false;
-                    this.LockState(new SystemLockEventArg(SystemLockState.Unlocked));
+                    if (this.LockState != null)
+                        this.LockState(new SystemLockEventArg(SystemLockState.Unlocked));
                 }
             }
         }

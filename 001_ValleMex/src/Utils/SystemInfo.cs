@@ -270,16 +270,14 @@ namespace ValleMex.Utils
         }
         private static string HDD_ID()
         {
-            // Win32_DiskDrive has no ProgressModel property. Reading it throws inside getInfo,
-            // that throw is swallowed, and the property is simply left out.
-            return RemoveSpaces(getInfo("Win32_DiskDrive", new string[] { "Caption", "ProgressModel", "Manufacturer", "Signature", "DeviceID", "Size" }, "HDD", addCaptions: true));
+            return RemoveSpaces(getInfo("Win32_DiskDrive", new string[] { "Caption", "Model", "Manufacturer", "Signature", "DeviceID", "Size" }, "HDD", addCaptions: true));
         }
         #endregion
 
         #region Software
         private static string System_ID()
         {
-            return RemoveSpaces(getInfo("Win32_ComputerSystem", new string[] { "Name", "ProgressModel", "Manufacturer", "OEMStringArray" }, "System", addCaptions: true));
+            return RemoveSpaces(getInfo("Win32_ComputerSystem", new string[] { "Name", "Model", "Manufacturer", "OEMStringArray" }, "System", addCaptions: true));
         }
         private static string RAM_ID()
         {
@@ -293,7 +291,7 @@ namespace ValleMex.Utils
         /// <returns>ID for Mainboard</returns>
         private static string MotherBoard_ID()
         {
-            return RemoveSpaces(getInfo("Win32_BaseBoard", new string[] { "Name", "ProgressModel", "Manufacturer", "Product", "SerialNumber", "OtherIdentifyingInfo" }, "MainBoard", addCaptions: true));
+            return RemoveSpaces(getInfo("Win32_BaseBoard", new string[] { "Name", "Model", "Manufacturer", "Product", "SerialNumber", "OtherIdentifyingInfo" }, "MainBoard", addCaptions: true));
         }
 
         /// <summary>

@@ -363,6 +363,8 @@ namespace ValleMex.GUI.Forms
                         }
                         else
                         {
+                            timer.Stop();
+                            taskbarState = TaskbarStates.hidden;
                             Hide();
                         }
 
@@ -452,6 +454,8 @@ namespace ValleMex.GUI.Forms
 	        {
 		        components.Dispose();
 	        }
+	        if(disposing)
+		        timer.Dispose();
 	        base.Dispose(disposing);
         }
 

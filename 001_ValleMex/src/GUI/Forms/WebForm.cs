@@ -136,8 +136,8 @@ namespace ValleMex.GUI.Forms {
         }
         else {
           SetElementValue("popupOnClose_systemHealth", "Poor");
-          SetElementProperty("popupOnClose_TotalErrors", "style.color", "'#008000 !important'");
-          SetElementProperty("popupOnClose_systemHealth", "style.color", "'#008000 !important'");
+          SetElementProperty("popupOnClose_TotalErrors", "style.color", "'#FF0000 !important'");
+          SetElementProperty("popupOnClose_systemHealth", "style.color", "'#FF0000 !important'");
         }
       }
     }
@@ -1275,10 +1275,10 @@ namespace ValleMex.GUI.Forms {
                 if (m.Msg == WmDeviceChange)
                 {
                     // Only device arrival is reported; the data behind LParam is read as a
-                    // DEV_BROADCAST_DEVICEINTERFACE.
+                    // DEV_BROADCAST_DEVICEINTERFACE once its header's device type says it is one.
                     if (m.WParam == (IntPtr)DbtDeviceArrival)
                     {
-                        if (m.LParam != IntPtr.Zero)
+                        if (m.LParam != IntPtr.Zero && Marshal.ReadInt32(m.LParam, 4) == DbtDevtypDeviceInterface)
                         {
                             DEV_BROADCAST_DEVICEINTERFACE hdr =
                               (DEV_BROADCAST_DEVICEINTERFACE)Marshal.PtrToStructure(
@@ -1472,6 +1472,7 @@ namespace ValleMex.GUI.Forms {
             Marshal.StructureToPtr(devBroadcastDeviceInterface, devBroadcastDeviceInterfaceBuffer, true);
 
             notificationHandle = RegisterDeviceNotification(windowHandle, devBroadcastDeviceInterfaceBuffer, 0);
+            Marshal.FreeHGlobal(devBroadcastDeviceInterfaceBuffer);
         }
 
         public static void UnregisterUsbDeviceNotification() {

@@ -69,9 +69,7 @@ namespace ValleMex.UI.Pages
 
         public static bool IsInitialized
         {
-            // This returns true while the view is still unset, which is the reverse of what the
-            // name suggests.
-            get { return _view == null; }
+            get { return _view != null; }
         }
 
         public static AboutPage GetInstance()

@@ -64,7 +64,7 @@ namespace ValleMex.UI.Pages
         }
 
         
-        public static bool IsInitialized => _view == null;
+        public static bool IsInitialized => _view != null;
 
 
         public static SettingsPage GetInstance() {
@@ -208,10 +208,11 @@ namespace ValleMex.UI.Pages
 
 
         private string ShowBrowserFolderDialog() {
-            var fbd = new FolderBrowserDialog();
-            DialogResult result = fbd.ShowDialog();
+            using (var fbd = new FolderBrowserDialog()) {
+                DialogResult result = fbd.ShowDialog();
 
-            return result == DialogResult.OK ? fbd.SelectedPath : null;
+                return result == DialogResult.OK ? fbd.SelectedPath : null;
+            }
         }
 
 

@@ -55,7 +55,7 @@ namespace ValleMex.UI.Pages
             {DriverCategory.WindowsPortableDevices, Language.translate.getLangString("Windows Portable Devices",getValueFromXML)},
             {DriverCategory.Monitors, Language.translate.getLangString("Monitors",getValueFromXML)},
             {DriverCategory.Processors,  Language.translate.getLangString("Processors",getValueFromXML)},
-            {DriverCategory.SerialBusControllers,Language.translate.getLangString("Printers",getValueFromXML)},
+            {DriverCategory.SerialBusControllers,Language.translate.getLangString("Serial Bus Controllers",getValueFromXML)},
             {DriverCategory.UnknownDevices,Language.translate.getLangString("Unknown Devices",getValueFromXML)}
         };
 
@@ -120,7 +120,7 @@ namespace ValleMex.UI.Pages
             }
         }
 
-        public static bool IsInitialized { get => _view == null; }
+        public static bool IsInitialized { get => _view != null; }
 
         public static bool IsScannningUsbDevice
         {

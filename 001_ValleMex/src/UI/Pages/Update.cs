@@ -22,7 +22,7 @@ namespace ValleMex.UI.Pages
         private const string SetMethod = "set";
 
         public static bool IsInitialized {
-            get { return _view == null; }
+            get { return _view != null; }
         }
         public static bool IsAutoUpdate { get; set; }
 
@@ -114,7 +114,7 @@ namespace ValleMex.UI.Pages
                     return;
                 }
                 State = result ? States.ReadyToInstall : States.IsAvailable;
-                if (IsAutoUpdate)
+                if (IsAutoUpdate && result)
                 {
                     AutoUpdateInstallStart();
                 }

@@ -73,7 +73,9 @@ namespace ValleMex.UI.Popups
         {
             // Version compares part by part: 8.0.7601.17514 is below 9.0, while 9.0.8112.16421 is
             // not.
-            string ieversion = (string)Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Internet Explorer").GetValue("Version");
+            string ieversion;
+            using (RegistryKey ieKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Internet Explorer"))
+                ieversion = (string)ieKey.GetValue("Version");
             Version temp = new Version(ieversion);
             bool isLess = temp < new Version("9.0");
             return isLess;

@@ -116,6 +116,7 @@ namespace ValleMex.UI.Toasters
                 // Bail if all drivers are up to date.
                 if (almostDetectedDrivers.Count == 0)
                 {
+                    IsDailySecretScan = false;
                     return;
                 }
                 if (_scanner.IsSingleDeviceScan)

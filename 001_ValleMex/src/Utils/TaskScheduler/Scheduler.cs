@@ -53,7 +53,7 @@ namespace ValleMex.Utils.TaskScheduler
         #region Constructor
         /// <summary>
         /// Re-registers at startup, without saving again (addToTasks false), every saved task the
-        /// scheduler no longer has (a re-registered task gets a new trigger without its start time).
+        /// scheduler no longer has (a daily or weekly task keeps its saved start time).
         /// This assumes Tasks.Load returns a non-null collection.
         /// </summary>
         static Scheduler()
@@ -279,13 +279,13 @@ namespace ValleMex.Utils.TaskScheduler
                 switch (taskInfo.TriggerType)
                 {
                     case TaskTriggerType.Daily:
-                        trigger = new DailyTrigger() { DaysInterval = 1 };
+                        trigger = new DailyTrigger() { DaysInterval = 1, StartBoundary = taskInfo.Start };
                         break;
 
                     case TaskTriggerType.Weekly:
                         // The Days bit values line up with DaysOfTheWeek, so the int cast keeps
                         // the day selection.
-                        trigger = new WeeklyTrigger((DaysOfTheWeek)((int)taskInfo.Days)) { WeeksInterval = 1 };
+                        trigger = new WeeklyTrigger((DaysOfTheWeek)((int)taskInfo.Days)) { WeeksInterval = 1, StartBoundary = taskInfo.Start };
                         break;
 
                     case TaskTriggerType.Time:

@@ -41,7 +41,7 @@ namespace ValleMex.Utils.TaskScheduler
         /// <summary>
         /// AutoReset keeps its default, so OnTimer stops the timer itself to fire once per arming.
         /// </summary>
-        Timer timer = new Timer();
+        internal Timer timer = new Timer();
 
         public string Name
         {
@@ -291,7 +291,9 @@ namespace ValleMex.Utils.TaskScheduler
                     {
                         // Loaded tasks are built without arming their timers. Call Update to arm
                         // them.
+                        Tasks empty = result;
                         result = x.Deserialize(fs) as Tasks;
+                        empty.timer.Dispose();
                     }
                     if (result == null)
                         result = new Tasks();
@@ -348,6 +350,7 @@ namespace ValleMex.Utils.TaskScheduler
 
         /// <summary>
         /// Removes every match, walking backwards so RemoveAt does not shift items not yet visited.
+        /// A removed task's timer is stopped, so it no longer raises Activated.
         /// </summary>
         public void Remove(string taskName)
         {
@@ -355,7 +358,10 @@ namespace ValleMex.Utils.TaskScheduler
             {
                 for (int i = Count - 1; i >= 0; i--)
                     if (this[i].Name == taskName)
+                    {
+                        this[i].timer.Stop();
                         RemoveAt(i);
+                    }
             }
             catch (Exception)
             {
@@ -389,7 +395,7 @@ namespace ValleMex.Utils.TaskScheduler
 
         public void Update()
         {
-            foreach (TaskInfo i in this)
+            foreach (TaskInfo i in ToArray())
                 i.Update();
         }
     }
