@@ -92,16 +92,15 @@ namespace Optimizer
                             }
                             break;
                         case BrokenItemType.RegistryKey:
-                            // Registry keys match on Root and ValueName, so SubKey is not
-                            // compared.
-                            if (ignored.Root == item.Root && ignored.ValueName == item.ValueName)
+                            // Registry keys match on Root, SubKey and ValueName.
+                            if (ignored.Root == item.Root && ignored.SubKey == item.SubKey && ignored.ValueName == item.ValueName)
                             {
                                 itemExist = true;
                             }
                             break;
                         case BrokenItemType.RegistryValue:
-                            // Registry values match on Root and ValueName.
-                            if (ignored.Root == item.Root && ignored.ValueName == item.ValueName)
+                            // Registry values match on Root, SubKey and ValueName.
+                            if (ignored.Root == item.Root && ignored.SubKey == item.SubKey && ignored.ValueName == item.ValueName)
                             {
                                 itemExist = true;
                             }

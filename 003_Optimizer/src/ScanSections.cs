@@ -62,6 +62,6 @@ namespace Optimizer
 		TemporaryFiles = 16384,
 
 		[Description("Task Scheduler")]
-		TaskScheduler = 16640
+		TaskScheduler = 32768
 	}
 }

@@ -1,7 +1,9 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Optimizer;
 using Optimizer.Utils;
@@ -53,13 +55,13 @@ namespace ValleMex.Tests
                 return run == null ? null : run.GetValue(name);
         }
 
-        private static BrokenItems Scan(OptimizerScanner scanner)
+        private static BrokenItems Scan(OptimizerScanner scanner, ScanSections sections = ScanSections.StartUpItems)
         {
             using (var done = new ManualResetEventSlim(false))
             {
                 EventHandler<EventArgs> onDone = (s, e) => done.Set();
                 scanner.ScanCompleted += onDone;
-                scanner.StartScan(ScanSections.StartUpItems);
+                scanner.StartScan(sections);
                 Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "scan did not complete");
                 scanner.ScanCompleted -= onDone;
             }
@@ -113,6 +115,68 @@ namespace ValleMex.Tests
 
             Assert.DoesNotContain(Scan(scanner), p => p.ValueName == broken);
             Assert.NotNull(RunValue(broken));
+        }
+
+        [Fact]
+        public void ScanOfChosenSectionFindsEmptyKeys_IgnoringOneKeyKeepsItsSiblings()
+        {
+            string a = (_tag + "_a").ToLowerInvariant(), b = (_tag + "_b").ToLowerInvariant();
+            Registry.CurrentUser.CreateSubKey(@"Software\" + a).Close();
+            Registry.CurrentUser.CreateSubKey(@"Software\" + b).Close();
+            try
+            {
+                var scanner = new OptimizerScanner();
+                IgnoredItems.GetInstance().Add(Scan(scanner, ScanSections.ApplicationSettings).Single(p => p.SubKey.ToLowerInvariant() == a));
+
+                BrokenItems again = Scan(scanner, ScanSections.ApplicationSettings);
+                Assert.DoesNotContain(again, p => p.SubKey.ToLowerInvariant() == a);
+                Assert.Contains(again, p => p.SubKey.ToLowerInvariant() == b);
+                // A value under another sub key of the same root, with the same name, is not ignored either.
+                RegistryKeyEx hkcu = Reg64Utils.OpenRegKey(RegistryHive.CurrentUser, "");
+                IgnoredItems.GetInstance().Add(new BrokenItem(ScanSections.StartUpItems, BrokenItemType.RegistryValue, "", hkcu, a, "v"));
+                Assert.False(IgnoredItems.GetInstance().Contains(new BrokenItem(ScanSections.StartUpItems, BrokenItemType.RegistryValue, "", hkcu, b, "v")));
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKey(@"Software\" + a, false);
+                Registry.CurrentUser.DeleteSubKey(@"Software\" + b, false);
+            }
+        }
+
+        [Fact]
+        public void TaskSchedulerSectionSelectsNoOtherSection()
+        {
+            string old = Path.Combine(Path.GetTempPath(), _tag + ".tmp");
+            File.WriteAllText(old, "");
+            File.SetLastWriteTime(old, DateTime.Now.AddDays(-2));
+            try
+            {
+                Assert.DoesNotContain(Scan(new OptimizerScanner(), ScanSections.TaskScheduler), p => p.ValueName == _tag + ".tmp");
+            }
+            finally
+            {
+                File.Delete(old);
+            }
+        }
+
+        [Fact]
+        public void TimingIsReadableWhileScanning_FixBeforeAnyScanEndsCleanly()
+        {
+            var scanner = new OptimizerScanner();
+            bool read = false;
+            scanner.ScanStarted += (s, e) => read = Task.Run(() => scanner.ScanStartedAt).Wait(5000);
+            Scan(scanner);
+            Assert.True(read, "ScanStartedAt blocked during the scan");
+
+            Exception error = new Exception("FixCompleted not raised");
+            using (var done = new ManualResetEventSlim(false))
+            {
+                var fresh = new OptimizerScanner();
+                fresh.FixCompleted += (s, e) => { error = ((RunWorkerCompletedEventArgs)e).Error; done.Set(); };
+                fresh.StartFix();
+                Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+            }
+            Assert.Null(error);
         }
 
         [Fact]

@@ -51,6 +51,7 @@ namespace ValleMex.Optimizer
 
         public string scanStatus = string.Empty;
         private object _methodMutex = new object();
+        private object _workMutex = new object();
         string Section = "";
         private string _logFile;
         public ScannerMain sc = new ScannerMain();
@@ -167,8 +168,8 @@ namespace ValleMex.Optimizer
         }
 
         /// <summary>
-        /// Each timing getter takes _methodMutex. The scan worker holds that lock for the whole
-        /// scan, so these getters block until the scan finishes.
+        /// Each timing getter takes _methodMutex. The scan and fix workers hold _workMutex instead,
+        /// so these getters can be read while a scan runs.
         /// </summary>
         public DateTime ScanStartedAt
         {
@@ -405,14 +406,14 @@ namespace ValleMex.Optimizer
         public BrokenItems problems;
 
         /// <summary>
-        /// Runs on the worker thread while holding _methodMutex. The Count check needs problems to
-        /// have been assigned by a previous scan.
+        /// Runs on the worker thread while holding _workMutex. Before any scan has assigned
+        /// problems there is nothing to fix.
         /// </summary>
         private void _startfix(object sender, DoWorkEventArgs e)
         {
-            lock (_methodMutex)
+            lock (_workMutex)
             {
-                if (problems.Count > 0)
+                if (problems != null && problems.Count > 0)
                 {
                     sc.FixError(problems);
                 }
@@ -420,12 +421,12 @@ namespace ValleMex.Optimizer
         }
 
         /// <summary>
-        /// The whole scan runs under _methodMutex. Any exception is written to the log, so the
+        /// The whole scan runs under _workMutex. Any exception is written to the log, so the
         /// worker always reports a normal completion.
         /// </summary>
         private void _startScan(object sender, DoWorkEventArgs e)
         {
-            lock (_methodMutex)
+            lock (_workMutex)
             {
                 try
                 {
@@ -499,7 +500,7 @@ namespace ValleMex.Optimizer
         {
             if (!_worker.IsBusy)
             {
-                this.sections = ScanSections.StartUpItems;
+                this.sections = sections;
                 _initScanWorker();
                 _worker.RunWorkerAsync();
             }
