@@ -30,8 +30,7 @@ namespace Optimizer
 
                 ScanShellOpenCommandForDefaultExt();
 
-                // HKCR is scanned here and again in the 64-bit block below, so on a 64-bit OS its
-                // problems may be stored twice.
+                // HKCR is scanned here and its 32-bit view in the 64-bit block below.
                 ScanClassesInRegistry(Registry.ClassesRoot, "");
 
                 ScanClassesInRegistry(Registry.LocalMachine, "Software\\Classes");
@@ -44,7 +43,7 @@ namespace Optimizer
 
                 if (Reg64Utils.Is64BitOS)
                 {
-                    ScanClassesInRegistry(Registry.ClassesRoot, "");
+                    ScanClassesInRegistry(Registry.ClassesRoot, "Wow6432Node");
 
                     ScanClassesInRegistry(Registry.LocalMachine, "Software\\Wow6432Node\\Classes");
 
@@ -142,9 +141,16 @@ namespace Optimizer
                             }
                             else
                             {
-                                // regKey was closed above, so this write goes through a closed
-                                // key.
+                                // regKey was opened read-only and closed above, so the key is
+                                // opened again for writing.
+                                regKey = Reg64Utils.OpenRegKey(RegistryHive.ClassesRoot, string.Format("{0}\\shell\\open\\command", ext), true);
+
+                                if (regKey == null)
+                                    continue;
+
                                 regKey.SetValue("", "\"%1\" %*");
+
+                                regKey.Close();
                             }
                         }
                     }
@@ -152,9 +158,6 @@ namespace Optimizer
                     {
                         Logger.Report_Error(ex, ToString() + "\nScanDefaultShellCommands");
                     }
-                    // This return sits inside the loop body, so only the first listed extension is
-                    // ever handled.
-                    return;
                 }
             }
             catch (Exception ex)

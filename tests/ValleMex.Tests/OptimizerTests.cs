@@ -13,8 +13,8 @@ using Xunit;
 namespace ValleMex.Tests
 {
     /// <summary>
-    /// Drives 003's OptimizerScanner the way the program's optimizer page does, against start-up
-    /// entries made in Mono's HKCU Run key (file-backed under ~/.mono/registry).
+    /// Drives 003's OptimizerScanner the way the program's optimizer page does, against entries
+    /// made in Mono's registry (HKCU, file-backed under ~/.mono/registry, and HKCR).
     /// Scanner state (BaseScanner, IgnoredItems) is static: other tests that scan join this collection.
     /// </summary>
     [Collection("OptimizerScanner")]
@@ -144,6 +144,32 @@ namespace ValleMex.Tests
         }
 
         [Fact]
+        public void ClassLookupsGoPastAnEarlierRootWithAnEmptyKey()
+        {
+            // Empty AppID and Applications keys in HKCR come before the user's Classes root.
+            Registry.ClassesRoot.CreateSubKey("AppID").Close();
+            Registry.ClassesRoot.CreateSubKey("Applications").Close();
+            string appId = "{" + Guid.NewGuid() + "}", clsid = "{" + Guid.NewGuid() + "}", app = _tag + ".exe";
+            string classes = @"Software\Classes\", ext = @"Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts\." + _tag;
+            Registry.CurrentUser.CreateSubKey(classes + @"AppID\" + appId).Close();
+            Registry.CurrentUser.CreateSubKey(classes + @"Applications\" + app).Close();
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(classes + @"CLSID\" + clsid))
+                k.SetValue("AppID", appId);
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(ext + @"\OpenWithList"))
+                k.SetValue("a", app);
+            try
+            {
+                BrokenItems problems = Scan(new OptimizerScanner(), ScanSections.ActiveXComObjects | ScanSections.Explorer);
+                Assert.DoesNotContain(problems, p => p.Root.ToLowerInvariant().Contains(clsid) || p.Root.ToLowerInvariant().Contains(_tag.ToLowerInvariant()));
+            }
+            finally
+            {
+                foreach (string key in new[] { classes + @"AppID\" + appId, classes + @"Applications\" + app, classes + @"CLSID\" + clsid, ext })
+                    Registry.CurrentUser.DeleteSubKeyTree(key, false);
+            }
+        }
+
+        [Fact]
         public void TaskSchedulerSectionSelectsNoOtherSection()
         {
             string old = Path.Combine(Path.GetTempPath(), _tag + ".tmp");
@@ -157,6 +183,18 @@ namespace ValleMex.Tests
             {
                 File.Delete(old);
             }
+        }
+
+        [Fact]
+        public void DefaultOpenCommandIsSetForEveryListedExtension()
+        {
+            foreach (string ext in new[] { "exefile", "comfile" })
+                using (RegistryKey k = Registry.ClassesRoot.CreateSubKey(ext + @"\shell\open\command"))
+                    k.SetValue("", "other");
+            Scan(new OptimizerScanner(), ScanSections.FilePathReference);
+            foreach (string ext in new[] { "exefile", "comfile" })
+                using (RegistryKey k = Registry.ClassesRoot.OpenSubKey(ext + @"\shell\open\command"))
+                    Assert.Equal("\"%1\" %*", k.GetValue(""));
         }
 
         [Fact]
@@ -177,6 +215,19 @@ namespace ValleMex.Tests
                 Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
             }
             Assert.Null(error);
+        }
+
+        [Fact]
+        public void FileUtilsReadsProgramsAndFoldersOfRegistryValues()
+        {
+            string exe = Path.Combine(_dir, "present.exe");
+            File.WriteAllText(exe, "");
+            // An unquoted program before a quoted argument is the path judged.
+            Assert.Equal(exe, FileUtils.ExtractPaths(exe + " \"" + Path.Combine(_dir, "doc.txt") + "\"")[0]);
+            // A relative value keeps its file name for the folder search.
+            Assert.Equal("app.exe", FileUtils.ExtractPath(@"sub\app.exe"));
+            Environment.SetEnvironmentVariable(_tag, _dir);
+            Assert.True(FileUtils.DirectoryExists("%" + _tag + "%"));
         }
 
         [Fact]

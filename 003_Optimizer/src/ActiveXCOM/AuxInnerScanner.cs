@@ -85,10 +85,9 @@ namespace Optimizer.ActiveXCOM
                         continue;
                     try
                     {
-                        // A root with no subkeys ends the whole search as false without checking
-                        // the remaining roots.
+                        // A root with no subkeys cannot hold the AppID; the next root is checked.
                         if (clsids.SubKeyCount < 1)
-                            return false;
+                            continue;
                         // The opened key is not closed; only its existence matters.
                         RegistryKeyEx appKey = clsids.OpenSubKey(appID, false);
                         if (appKey != null)
@@ -179,7 +178,7 @@ namespace Optimizer.ActiveXCOM
                     try
                     {
                         if (applications.SubKeyCount < 1)
-                            return false;
+                            continue;
                         RegistryKeyEx appKey = applications.OpenSubKey(applicationName, false);
                         if (appKey != null)
                             return true;

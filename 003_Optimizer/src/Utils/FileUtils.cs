@@ -74,8 +74,8 @@ namespace Optimizer.Utils
             }
 
             if (string.IsNullOrEmpty(fPath)) return result;
-            // Quoted input gives one entry per quoted segment; unquoted input gives a single
-            // extracted path.
+            // Quoted input gives the unquoted program before the first quote, if any, and one entry
+            // per quoted segment; unquoted input gives a single extracted path.
             string[] paths = ExtractPaths(fPath);
             if (paths == null || paths.Length < 1) return result;
             
@@ -105,6 +105,10 @@ namespace Optimizer.Utils
             {
                 if (complexPath.Contains("\""))
                 {
+                    // An unquoted program before the first quote comes first, so it is the path
+                    // judged; for "C:\\a.exe \"x\"" that is C:\\a.exe.
+                    string head = complexPath.Substring(0, complexPath.IndexOf('"')).Trim();
+                    if (head.Length > 0) paths.Add(ExtractPath(head));
                     // The lazy match pairs each opening quote with the next one. For "\"C:\\a
                     // b.exe\" \"x\"" it yields two entries, both with their quotes still on.
                     MatchCollection matches = new Regex("\".*?\"").Matches(complexPath);
@@ -143,9 +147,9 @@ namespace Optimizer.Utils
             if (string.IsNullOrEmpty(complexPath)) return true;
             try
             {
-                // Uri requires an absolute form; relative input throws and ends in false after
-                // logging.
-                Uri uri = new Uri(complexPath);
+                // Uri requires an absolute form, so environment variables are expanded first;
+                // relative input throws and ends in false after logging.
+                Uri uri = new Uri(System.Environment.ExpandEnvironmentVariables(complexPath));
                 string check = uri.LocalPath;
                 string directory = Path.GetFullPath(System.Environment.ExpandEnvironmentVariables(check.Replace("\"", "").Trim()));
                 if (HasAnyIllegalCharacters(directory))
@@ -673,14 +677,15 @@ namespace Optimizer.Utils
                 path = RemoveFilePathArguments(path);
 
                 int lidx;
-                // For a relative value with a separator, only the folder part before the last
-                // separator is kept. If that has no spaces, it is returned as the result.
+                // For a relative value with a separator, only the file part after the last
+                // separator is kept for the folder search. If that has no spaces, it is returned
+                // as the result.
                 if (!IsAbsolutePath(path))
                 {
                     lidx = path.LastIndexOfAny(new char[] { '\\', '/' });
                     if (lidx >= 0)
                     {
-                        path = path.Substring(0, lidx).Trim();
+                        path = path.Substring(lidx + 1).Trim();
                     }
                     if (path.IndexOf(' ') < 0) return;
                 }
