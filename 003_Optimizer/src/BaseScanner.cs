@@ -279,8 +279,10 @@ namespace Optimizer
                     case BrokenItemType.RegistryValue:
                         // Re-opens the key with write access; a key that cannot be opened that way
                         // is not stored.
-                        if (Reg64Utils.OpenRegKey(root.Name, subKey, true) == null)
+                        RegistryKeyEx writableKey = Reg64Utils.OpenRegKey(root.Name, subKey, true);
+                        if (writableKey == null)
                             return;
+                        writableKey.Close();
                         Problems.Add(new BrokenItem(section, type, description, root, subKey, value, false, false));
                         break;
                     case BrokenItemType.File:
@@ -358,7 +360,8 @@ namespace Optimizer
         public void InitializeProblemObj()
         {
             Problems = new BrokenItems();
-            ProblemCount = 0;
+            // The field is cleared directly, since the property setter adds to TotalProblemCount.
+            problemCount = 0;
         }
 
         public static void CancelAllScannersOperations()

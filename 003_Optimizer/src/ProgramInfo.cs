@@ -168,10 +168,12 @@ namespace Optimizer
         private void GetARPCache() // Get data from the shell's Add/Remove Programs Cache
         {
             var failed = true;
+            RegistryKeyEx rkey = null;
+            var h = new GCHandle();
             try
             {
                 // Get program cache data. Key path: HKCU\Software\Microsoft\Windows\CurrentVersion\App Management\ARPCache
-                var rkey = Reg64Utils.OpenRegKey(Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\App Management\ARPCache\" + Key, false);
+                rkey = Reg64Utils.OpenRegKey(Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\App Management\ARPCache\" + Key, false);
                 if (rkey == null) rkey = Reg64Utils.OpenRegKey(Registry.LocalMachine, @"Software\Microsoft\Windows\CurrentVersion\App Management\ARPCache\" + Key, false);
 
                 if (Reg64Utils.Is64BitOS)
@@ -188,7 +190,7 @@ namespace Optimizer
 
                 // The array is pinned so the GC cannot move it while PtrToStructure copies from
                 // its address.
-                var h = GCHandle.Alloc(regVal, GCHandleType.Pinned);
+                h = GCHandle.Alloc(regVal, GCHandleType.Pinned);
                 var p = h.AddrOfPinnedObject();
                 var cache = (SlowInfoCache)Marshal.PtrToStructure(p, typeof(SlowInfoCache));
 
@@ -210,6 +212,9 @@ namespace Optimizer
             catch (Exception ex) { Logger.Report_Error(ex, ToString() + "\nGetARPCache"); }
             finally
             {
+                // A copy that threw still has its handle pinned and its key open.
+                if (h.IsAllocated) h.Free();
+                if (rkey != null) rkey.Close();
                 // failed stays true on an exception or a missing key. It is cleared only after
                 // every cache field was copied.
                 if (failed)

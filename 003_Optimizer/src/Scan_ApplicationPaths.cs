@@ -73,6 +73,7 @@ namespace Optimizer
                     }
                     catch (Exception E) { Logger.Report_Error(E, "Scan_ApplicationPaths\nscanInstallFolders"); }
                 }
+                mainKey.Close();
             }
             catch (Exception E) { Logger.Report_Error(E, "Scan_ApplicationPaths\nscanInstallFoldersOut"); }
         }
@@ -108,17 +109,17 @@ namespace Optimizer
                         LastScannedObject = rKey.Name;
 
                         // Pass App Paths entries that are set to install only for the current user, we are not interested in them.
-                        if (Convert.ToInt32(rKey.GetValue("BlockOnTSNonInstallMode")) == 1) continue;
+                        if (Convert.ToInt32(rKey.GetValue("BlockOnTSNonInstallMode")) == 1) { rKey.Close(); continue; }
 
                         // The default value holds the full file path. If that file exists, the
                         // entry is valid.
                         var value1 = rKey.GetValue("") as String;
-                        if (!String.IsNullOrEmpty(value1) && FileUtils.FileExists(value1)) continue;
+                        if (!String.IsNullOrEmpty(value1) && FileUtils.FileExists(value1)) { rKey.Close(); continue; }
 
                         // Fallback: the key name is used as the file name inside the folder given
                         // by Path.
                         var value2 = rKey.GetValue("Path") as String;
-                        if (!String.IsNullOrEmpty(value2) && FileUtils.FileExists(FileUtils.PathCombine(value2, keyString))) continue;
+                        if (!String.IsNullOrEmpty(value2) && FileUtils.FileExists(FileUtils.PathCombine(value2, keyString))) { rKey.Close(); continue; }
 
                         // Reached only when neither check found a file. Missing or empty values
                         // count as not found.

@@ -69,8 +69,10 @@ namespace Optimizer
 
                         // Only direct children of the scanned key are tested. Deeper empty keys
                         // are not reached.
-                        if (Reg64Utils.IsEmptyRegistryKey(regKey.OpenSubKey(keyString, false)))
+                        var subKeyEx = regKey.OpenSubKey(keyString, false);
+                        if (Reg64Utils.IsEmptyRegistryKey(subKeyEx))
                             StoreInvalidKey(Section, SStrings.strNoRegKey, regKey, keyString);
+                        if (subKeyEx != null) subKeyEx.Close();
                     }
                     catch (Exception E)
                     {

@@ -428,9 +428,12 @@ namespace Optimizer
 
             try
             {
-                // The subkey opened here is never closed.
-                if (regKey.OpenSubKey("UserChoice") != null) //Case-insensitive
+                RegistryKeyEx userChoice = regKey.OpenSubKey("UserChoice");
+                if (userChoice != null) //Case-insensitive
+                {
+                    userChoice.Close();
                     return;
+                }
 
                 bool badParent1 = IEProgIDExists(regKey);
                 
@@ -469,12 +472,18 @@ namespace Optimizer
                 foreach (string progID in regSubKey.GetValueNames())
                 {
                     if (CancelScanRequested || ScanDurationExceeded)
+                    {
+                        regSubKey.Close();
                         return true;
+                    }
 
                     try
                     {
                         if (AuxInnerScanner.ProgIDExists(progID))
+                        {
+                            regSubKey.Close();
                             return true;
+                        }
 
                         this.StoreInvalidValue(Section, SStrings.strMissing_ProgID, regSubKey, progID, false);
                     }
@@ -483,6 +492,8 @@ namespace Optimizer
                         Logger.Report_Error(ex, "Scan_Explorer\nIEProgIDExists");
                     }
                 }
+
+                regSubKey.Close();
             }
             catch (Exception ex)
             {
@@ -523,10 +534,15 @@ namespace Optimizer
                         continue;
 
                     if (AuxInnerScanner.ApplicationExists(valueAppFile))
+                    {
+                        regSubKey.Close();
                         return true;
+                    }
 
                     this.StoreInvalidValue(Section, SStrings.strMissing_App, regSubKey, valueName, false);
                 }
+
+                regSubKey.Close();
             }
             catch (Exception ex)
             {

@@ -192,6 +192,8 @@ namespace Optimizer.Fixer
                                }
                                catch (Exception e1) {
                                    Utils.Logger.Report_Error(e1, this.ToString() + "\nFixFiles", problems[j]);
+                                   // The file is still there, so it is not counted as fixed.
+                                   break;
                                }
 
                                LastFixedObject = problems[j].ValueName;
@@ -218,12 +220,8 @@ namespace Optimizer.Fixer
                                     Ignored.Add(problems[j]);
                             }
                             catch (Exception e1) {
+                                // The entry is still there, so it is not counted as fixed.
                                 Utils.Logger.Report_Error(e1, ToString() + "\nFixRegEntries", problems[j]);
-                                this.LastFixedObject=problems[j].ToString();
-                                problems[j].IsFixed=true;
-                                if (Ignored != null)
-                                    Ignored.Add(problems[j]);
-                           
                             }
                             break;
                         case BrokenItemType.TaskScheduler:
@@ -234,12 +232,8 @@ namespace Optimizer.Fixer
                                 problems[j].IsFixed = true;
                             }
                             catch (Exception e1) {
+                                // The task entry is still there, so it is not counted as fixed.
                                 Utils.Logger.Report_Error(e1, ToString() + "\nFixRegEntries", problems[j]);
-                                this.LastFixedObject=problems[j].ToString();
-                                problems[j].IsFixed=true;
-                                if (Ignored != null)
-                                    Ignored.Add(problems[j]);
-                           
                             }
                         }
                         break;

@@ -92,11 +92,11 @@ namespace Optimizer.Utils
                             {
                                 if (location == null)
                                     continue;
-                                // A null MediaType or InterfaceType causes an exception, which is
-                                // swallowed, and false is returned.
+                                // A null MediaType or InterfaceType reads as empty, so the other one
+                                // still decides.
                                 if (driveLetter.ToLower().Equals(location["DeviceID"].ToString().ToLower())
-                                    && (drive["MediaType"].ToString().ToLower().Contains("external")
-                                        || drive["InterfaceType"].ToString().ToLower().Contains("usb")))
+                                    && (Convert.ToString(drive["MediaType"]).ToLower().Contains("external")
+                                        || Convert.ToString(drive["InterfaceType"]).ToLower().Contains("usb")))
                                 {
                                     return true;
                                 }

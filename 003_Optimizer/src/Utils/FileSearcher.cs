@@ -204,9 +204,10 @@ namespace Optimizer.Utils
                     // Setting the cancel flag makes the other workers' recursive SearchFiles calls
                     // return null quickly.
                     Stop();
-                    // Only the thread that took this branch writes FF. A worker that returns with
-                    // nothing may still have to overwrite it if it is last.
-                    FF = result;
+                    // A match always writes FF. A last worker with nothing writes it only while no
+                    // match has been written, so it cannot overwrite a found file.
+                    if (good) FF = result;
+                    else Interlocked.CompareExchange(ref FF, result, null);
                 }
                 WaitHandles[index].Set();
             }
@@ -249,6 +250,7 @@ namespace Optimizer.Utils
             // block.
             threadBarrierCount = defaultDirs.Length;
             current_handle_index = -1;
+            FF = null;
             // Sets the shared deadline used by all workers' SearchFiles calls.
             start = DateTime.Now;
             for (int i = 0; i < defaultDirs.Length; i++)
@@ -261,6 +263,7 @@ namespace Optimizer.Utils
             // Blocks until every worker has signalled. With five default folders this stays well
             // under the 64-handle limit of WaitAll.
             WaitHandle.WaitAll(WaitHandles);
+            foreach (ManualResetEvent handle in WaitHandles) handle.Close();
             // Clears the cancel flag the winning worker set, so the next lookup is not cancelled
             // at its start.
             Reset();
