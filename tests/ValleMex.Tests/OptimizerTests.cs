@@ -1,7 +1,9 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Optimizer;
 using Optimizer.Utils;
@@ -11,8 +13,8 @@ using Xunit;
 namespace ValleMex.Tests
 {
     /// <summary>
-    /// Drives 003's OptimizerScanner the way the program's optimizer page does, against start-up
-    /// entries made in Mono's HKCU Run key (file-backed under ~/.mono/registry).
+    /// Drives 003's OptimizerScanner the way the program's optimizer page does, against entries
+    /// made in Mono's registry (HKCU, file-backed under ~/.mono/registry, and HKCR).
     /// Scanner state (BaseScanner, IgnoredItems) is static: other tests that scan join this collection.
     /// </summary>
     [Collection("OptimizerScanner")]
@@ -53,13 +55,13 @@ namespace ValleMex.Tests
                 return run == null ? null : run.GetValue(name);
         }
 
-        private static BrokenItems Scan(OptimizerScanner scanner)
+        private static BrokenItems Scan(OptimizerScanner scanner, ScanSections sections = ScanSections.StartUpItems)
         {
             using (var done = new ManualResetEventSlim(false))
             {
                 EventHandler<EventArgs> onDone = (s, e) => done.Set();
                 scanner.ScanCompleted += onDone;
-                scanner.StartScan(ScanSections.StartUpItems);
+                scanner.StartScan(sections);
                 Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "scan did not complete");
                 scanner.ScanCompleted -= onDone;
             }
@@ -113,6 +115,119 @@ namespace ValleMex.Tests
 
             Assert.DoesNotContain(Scan(scanner), p => p.ValueName == broken);
             Assert.NotNull(RunValue(broken));
+        }
+
+        [Fact]
+        public void ScanOfChosenSectionFindsEmptyKeys_IgnoringOneKeyKeepsItsSiblings()
+        {
+            string a = (_tag + "_a").ToLowerInvariant(), b = (_tag + "_b").ToLowerInvariant();
+            Registry.CurrentUser.CreateSubKey(@"Software\" + a).Close();
+            Registry.CurrentUser.CreateSubKey(@"Software\" + b).Close();
+            try
+            {
+                var scanner = new OptimizerScanner();
+                IgnoredItems.GetInstance().Add(Scan(scanner, ScanSections.ApplicationSettings).Single(p => p.SubKey.ToLowerInvariant() == a));
+
+                BrokenItems again = Scan(scanner, ScanSections.ApplicationSettings);
+                Assert.DoesNotContain(again, p => p.SubKey.ToLowerInvariant() == a);
+                Assert.Contains(again, p => p.SubKey.ToLowerInvariant() == b);
+                // A value under another sub key of the same root, with the same name, is not ignored either.
+                RegistryKeyEx hkcu = Reg64Utils.OpenRegKey(RegistryHive.CurrentUser, "");
+                IgnoredItems.GetInstance().Add(new BrokenItem(ScanSections.StartUpItems, BrokenItemType.RegistryValue, "", hkcu, a, "v"));
+                Assert.False(IgnoredItems.GetInstance().Contains(new BrokenItem(ScanSections.StartUpItems, BrokenItemType.RegistryValue, "", hkcu, b, "v")));
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKey(@"Software\" + a, false);
+                Registry.CurrentUser.DeleteSubKey(@"Software\" + b, false);
+            }
+        }
+
+        [Fact]
+        public void ClassLookupsGoPastAnEarlierRootWithAnEmptyKey()
+        {
+            // Empty AppID and Applications keys in HKCR come before the user's Classes root.
+            Registry.ClassesRoot.CreateSubKey("AppID").Close();
+            Registry.ClassesRoot.CreateSubKey("Applications").Close();
+            string appId = "{" + Guid.NewGuid() + "}", clsid = "{" + Guid.NewGuid() + "}", app = _tag + ".exe";
+            string classes = @"Software\Classes\", ext = @"Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts\." + _tag;
+            Registry.CurrentUser.CreateSubKey(classes + @"AppID\" + appId).Close();
+            Registry.CurrentUser.CreateSubKey(classes + @"Applications\" + app).Close();
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(classes + @"CLSID\" + clsid))
+                k.SetValue("AppID", appId);
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(ext + @"\OpenWithList"))
+                k.SetValue("a", app);
+            try
+            {
+                BrokenItems problems = Scan(new OptimizerScanner(), ScanSections.ActiveXComObjects | ScanSections.Explorer);
+                Assert.DoesNotContain(problems, p => p.Root.ToLowerInvariant().Contains(clsid) || p.Root.ToLowerInvariant().Contains(_tag.ToLowerInvariant()));
+            }
+            finally
+            {
+                foreach (string key in new[] { classes + @"AppID\" + appId, classes + @"Applications\" + app, classes + @"CLSID\" + clsid, ext })
+                    Registry.CurrentUser.DeleteSubKeyTree(key, false);
+            }
+        }
+
+        [Fact]
+        public void TaskSchedulerSectionSelectsNoOtherSection()
+        {
+            string old = Path.Combine(Path.GetTempPath(), _tag + ".tmp");
+            File.WriteAllText(old, "");
+            File.SetLastWriteTime(old, DateTime.Now.AddDays(-2));
+            try
+            {
+                Assert.DoesNotContain(Scan(new OptimizerScanner(), ScanSections.TaskScheduler), p => p.ValueName == _tag + ".tmp");
+            }
+            finally
+            {
+                File.Delete(old);
+            }
+        }
+
+        [Fact]
+        public void DefaultOpenCommandIsSetForEveryListedExtension()
+        {
+            foreach (string ext in new[] { "exefile", "comfile" })
+                using (RegistryKey k = Registry.ClassesRoot.CreateSubKey(ext + @"\shell\open\command"))
+                    k.SetValue("", "other");
+            Scan(new OptimizerScanner(), ScanSections.FilePathReference);
+            foreach (string ext in new[] { "exefile", "comfile" })
+                using (RegistryKey k = Registry.ClassesRoot.OpenSubKey(ext + @"\shell\open\command"))
+                    Assert.Equal("\"%1\" %*", k.GetValue(""));
+        }
+
+        [Fact]
+        public void TimingIsReadableWhileScanning_FixBeforeAnyScanEndsCleanly()
+        {
+            var scanner = new OptimizerScanner();
+            bool read = false;
+            scanner.ScanStarted += (s, e) => read = Task.Run(() => scanner.ScanStartedAt).Wait(5000);
+            Scan(scanner);
+            Assert.True(read, "ScanStartedAt blocked during the scan");
+
+            Exception error = new Exception("FixCompleted not raised");
+            using (var done = new ManualResetEventSlim(false))
+            {
+                var fresh = new OptimizerScanner();
+                fresh.FixCompleted += (s, e) => { error = ((RunWorkerCompletedEventArgs)e).Error; done.Set(); };
+                fresh.StartFix();
+                Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+            }
+            Assert.Null(error);
+        }
+
+        [Fact]
+        public void FileUtilsReadsProgramsAndFoldersOfRegistryValues()
+        {
+            string exe = Path.Combine(_dir, "present.exe");
+            File.WriteAllText(exe, "");
+            // An unquoted program before a quoted argument is the path judged.
+            Assert.Equal(exe, FileUtils.ExtractPaths(exe + " \"" + Path.Combine(_dir, "doc.txt") + "\"")[0]);
+            // A relative value keeps its file name for the folder search.
+            Assert.Equal("app.exe", FileUtils.ExtractPath(@"sub\app.exe"));
+            Environment.SetEnvironmentVariable(_tag, _dir);
+            Assert.True(FileUtils.DirectoryExists("%" + _tag + "%"));
         }
 
         [Fact]
