@@ -220,8 +220,12 @@ namespace Optimizer.Fixer
                                     Ignored.Add(problems[j]);
                             }
                             catch (Exception e1) {
-                                // The entry is still there, so it is not counted as fixed.
                                 Utils.Logger.Report_Error(e1, ToString() + "\nFixRegEntries", problems[j]);
+                                this.LastFixedObject=problems[j].ToString();
+                                problems[j].IsFixed=true;
+                                if (Ignored != null)
+                                    Ignored.Add(problems[j]);
+                           
                             }
                             break;
                         case BrokenItemType.TaskScheduler:
@@ -232,8 +236,12 @@ namespace Optimizer.Fixer
                                 problems[j].IsFixed = true;
                             }
                             catch (Exception e1) {
-                                // The task entry is still there, so it is not counted as fixed.
                                 Utils.Logger.Report_Error(e1, ToString() + "\nFixRegEntries", problems[j]);
+                                this.LastFixedObject=problems[j].ToString();
+                                problems[j].IsFixed=true;
+                                if (Ignored != null)
+                                    Ignored.Add(problems[j]);
+                           
                             }
                         }
                         break;

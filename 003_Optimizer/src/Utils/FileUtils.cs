@@ -19,7 +19,7 @@ namespace Optimizer.Utils
         public static bool CancelRequested { get; private set; }
 
         [DllImport("Shlwapi.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern int PathParseIconLocation([In, Out] ref string path);
+        private static extern int PathParseIconLocation([In, Out] System.Text.StringBuilder path);
 
         private static List<char> invalidPathChars = null;
         private static List<char> InvalidPathChars
@@ -191,9 +191,11 @@ namespace Optimizer.Utils
                 }
                 else
                 {
-                    int result = PathParseIconLocation(ref check);
+                    var iconLocation = new System.Text.StringBuilder(check);
+                    int result = PathParseIconLocation(iconLocation);
                     if (result >= 0)
                     {
+                        check = iconLocation.ToString();
                         if (!string.IsNullOrEmpty(check))
                         {
                             if (FileUtils.FileExists(check))
@@ -363,9 +365,9 @@ namespace Optimizer.Utils
                 string p1 = RemoveInvalidCharacters2(path1);
                 if (!string.IsNullOrEmpty(path2))
                 {
-                    // If path2 already appears inside path1, path1 is returned unchanged rather
-                    // than appended twice.
-                    if (p1.ToLower().Contains(path2.ToLower())) return p1;
+                    // If path1 already ends with path2 as its last segment, path1 is returned
+                    // unchanged rather than appended twice.
+                    if (p1.ToLower().EndsWith("\\" + path2.ToLower())) return p1;
                     p1 = Path.Combine(p1, RemoveInvalidCharacters2(path2));
                 }
                 return p1;
