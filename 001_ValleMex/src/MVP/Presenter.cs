@@ -24,7 +24,7 @@ namespace ValleMex.MVP
         /// <summary>
         /// The language code of the pages (GeneralSettings.Language), e.g. "en".
         /// </summary>
-        public static string getValueFromXML
+        public static string LanguageCode
         {
             get { return GeneralSettings.GetInstance().Language.Value; }
         }
@@ -47,7 +47,7 @@ namespace ValleMex.MVP
             _view = view;
             // The scanner's server and language come from the program's settings.
             DriversScanner.ServerAddress = Links.BaseLogUrl;
-            DriversScanner.Selected_language = getValueFromXML;
+            DriversScanner.Selected_language = LanguageCode;
             _scanner = new DriversScanner();
             _optimizerScanner = new ValleMex.Optimizer.OptimizerScanner();
             _appUpdate = new AppUpdate();
@@ -415,7 +415,7 @@ namespace ValleMex.MVP
             if (isValid)
                 RegisterNow.Load(_license.Type == LicenseType.FreeTrial ? RegisterNow.State.TrialRegistrationSuccesfull : RegisterNow.State.RegistrationSuccesfull, true);
             else
-                ShowMessageBox(Language.translate.getLangString("The license key is not valid.", getValueFromXML), Application.ProductName);
+                ShowMessageBox(Language.translate.getLangString("The license key is not valid.", LanguageCode), Application.ProductName);
         }
 
         public void GetActivationKeyClicked()
@@ -530,7 +530,7 @@ namespace ValleMex.MVP
             string postData = "name=" + Uri.EscapeDataString(userName ?? "") + "&email=" + Uri.EscapeDataString(userEmail ?? "")
                 + "&message=" + Uri.EscapeDataString(messageText ?? "")
                 + "&driver=" + Uri.EscapeDataString(isSpecificMessage ? driverName ?? "" : "")
-                + "&uuid=" + Uri.EscapeDataString(Logger.UUID ?? "") + "&lang=" + Uri.EscapeDataString(getValueFromXML);
+                + "&uuid=" + Uri.EscapeDataString(Logger.UUID ?? "") + "&lang=" + Uri.EscapeDataString(LanguageCode);
             System.Threading.ThreadPool.QueueUserWorkItem(state =>
             {
                 var client = new RestClient(QuestionFormUrl, HttpVerb.POST, postData) { ContentType = "application/x-www-form-urlencoded" };

@@ -15,7 +15,7 @@ namespace ValleMex.MVP
             // All page paths are built once, in this static constructor, from the language value
             // read here, so a language change made later in the session is not reflected in these
             // fields.
-            string v = Presenter.getValueFromXML;
+            string v = Presenter.LanguageCode;
             // Each page lives under StartupPath\WebUI\<language>\, for example
             // ...\WebUI\<v>\settings.html, so every language folder must ship the same set of file
             // names.

@@ -32,7 +32,7 @@ namespace ValleMex.Scheduling
         /// Read once when the class is first used, so a language change afterwards does not affect
         /// the text of messages or task descriptions.
         /// </summary>
-        public static string getValueFromXML = GeneralSettings.GetInstance().Language.Value.ToString();
+        public static string LanguageCode = GeneralSettings.GetInstance().Language.Value.ToString();
         private ScanScheduler()
         {
         }
@@ -75,8 +75,8 @@ namespace ValleMex.Scheduling
                                                   DateTimeStyles.None, out date);
             if (!success)
             {
-                MessageBox.Show(ValleMex.Language.translate.getLangString("Bad Date - Time values where entered!",getValueFromXML) + Environment.NewLine 
-                            + ValleMex.Language.translate.getLangString("Please make sure they follow this format: ",getValueFromXML) + Format, 
+                MessageBox.Show(ValleMex.Language.translate.getLangString("Bad Date - Time values where entered!",LanguageCode) + Environment.NewLine 
+                            + ValleMex.Language.translate.getLangString("Please make sure they follow this format: ",LanguageCode) + Format, 
                                 "Driver Whiz");
                 return;
             }
@@ -95,7 +95,7 @@ namespace ValleMex.Scheduling
                         ScanScheduler.TaskSettings,
                         Application.ExecutablePath,
                         "-scheduled",
-                         ValleMex.Language.translate.getLangString("Driver Whiz scheduled scan", getValueFromXML),
+                         ValleMex.Language.translate.getLangString("Driver Whiz scheduled scan", LanguageCode),
                         trigger, TaskType.Both, true);
 
                     break;
@@ -108,7 +108,7 @@ namespace ValleMex.Scheduling
                         ScanScheduler.TaskSettings,
                         Application.ExecutablePath,
                         "-scheduled",
-                         ValleMex.Language.translate.getLangString("Driver Whiz scheduled daily scan", getValueFromXML), 
+                         ValleMex.Language.translate.getLangString("Driver Whiz scheduled daily scan", LanguageCode), 
                         trigger, TaskType.Both, true);
 
                     break;
@@ -123,7 +123,7 @@ namespace ValleMex.Scheduling
                         ScanScheduler.TaskSettings,
                         Application.ExecutablePath,
                         "-scheduled",
-                         ValleMex.Language.translate.getLangString("Driver Whiz scheduled weekly scan", getValueFromXML), 
+                         ValleMex.Language.translate.getLangString("Driver Whiz scheduled weekly scan", LanguageCode), 
                         trigger, TaskType.Both, true);
 
                     break;
@@ -162,8 +162,8 @@ namespace ValleMex.Scheduling
                                                   DateTimeStyles.None, out date);
             if (!success)
             {
-                MessageBox.Show(ValleMex.Language.translate.getLangString("Bad Date - Time values where entered!", getValueFromXML) + Environment.NewLine
-                            + ValleMex.Language.translate.getLangString("Please make sure they follow this format: ", getValueFromXML) + Format, 
+                MessageBox.Show(ValleMex.Language.translate.getLangString("Bad Date - Time values where entered!", LanguageCode) + Environment.NewLine
+                            + ValleMex.Language.translate.getLangString("Please make sure they follow this format: ", LanguageCode) + Format, 
                             "Driver Whiz");
                 return;
             }
@@ -173,7 +173,7 @@ namespace ValleMex.Scheduling
                 ScanScheduler.DailyHiddenScan,
                 Application.ExecutablePath,
                 "-dailyScan",
-                ValleMex.Language.translate.getLangString("Driver Whiz scheduled daily scan", getValueFromXML), 
+                ValleMex.Language.translate.getLangString("Driver Whiz scheduled daily scan", LanguageCode), 
                 trigger, TaskType.Both, true);
         }
 
@@ -190,7 +190,7 @@ namespace ValleMex.Scheduling
                     ScanScheduler.TaskAutorun,
                     Application.ExecutablePath,
                     "-boot",
-                     ValleMex.Language.translate.getLangString("Launches Driver Whiz after Windows Boot", getValueFromXML),
+                     ValleMex.Language.translate.getLangString("Launches Driver Whiz after Windows Boot", LanguageCode),
                     trigger, TaskType.External, true);
             }
             else

@@ -19,7 +19,7 @@ namespace ValleMex.SystemTray
         private WebForm mainForm;
         private System.ComponentModel.IContainer components;
         private NotifyIcon notifyIcon;
-        public static string getValueFromXML = GeneralSettings.GetInstance().Language.Value.ToString();
+        public static string LanguageCode = GeneralSettings.GetInstance().Language.Value.ToString();
         /// <summary>
         /// The menu and tray icon are built before the form is created, because the toaster manager
         /// needs the icon created here.
@@ -129,11 +129,11 @@ namespace ValleMex.SystemTray
             notifyIcon.DoubleClick += new EventHandler(notifyIcon_DoubleClick);
             notifyIcon.MouseUp += new MouseEventHandler(notifyIcon_MouseUp);
 
-            System.Windows.Forms.ToolStripMenuItem runScanToolStrip = new System.Windows.Forms.ToolStripMenuItem(ValleMex.Language.translate.getLangString("Open Driver Whiz",getValueFromXML));
-            System.Windows.Forms.ToolStripMenuItem scanToolStrip = new System.Windows.Forms.ToolStripMenuItem(ValleMex.Language.translate.getLangString("Scan For Driver Updates", getValueFromXML));
-            System.Windows.Forms.ToolStripMenuItem updateToolStrip = new System.Windows.Forms.ToolStripMenuItem(ValleMex.Language.translate.getLangString("Update Now",getValueFromXML));
-            System.Windows.Forms.ToolStripMenuItem helpToolStrip = new System.Windows.Forms.ToolStripMenuItem(ValleMex.Language.translate.getLangString("Help",getValueFromXML));
-            System.Windows.Forms.ToolStripMenuItem exitToolStrip = new System.Windows.Forms.ToolStripMenuItem(ValleMex.Language.translate.getLangString("Exit",getValueFromXML));
+            System.Windows.Forms.ToolStripMenuItem runScanToolStrip = new System.Windows.Forms.ToolStripMenuItem(ValleMex.Language.translate.getLangString("Open Driver Whiz",LanguageCode));
+            System.Windows.Forms.ToolStripMenuItem scanToolStrip = new System.Windows.Forms.ToolStripMenuItem(ValleMex.Language.translate.getLangString("Scan For Driver Updates", LanguageCode));
+            System.Windows.Forms.ToolStripMenuItem updateToolStrip = new System.Windows.Forms.ToolStripMenuItem(ValleMex.Language.translate.getLangString("Update Now",LanguageCode));
+            System.Windows.Forms.ToolStripMenuItem helpToolStrip = new System.Windows.Forms.ToolStripMenuItem(ValleMex.Language.translate.getLangString("Help",LanguageCode));
+            System.Windows.Forms.ToolStripMenuItem exitToolStrip = new System.Windows.Forms.ToolStripMenuItem(ValleMex.Language.translate.getLangString("Exit",LanguageCode));
 
             runScanToolStrip.Click += new System.EventHandler(this.runScanToolStrip_Click);
             scanToolStrip.Click += new System.EventHandler(this.scanStartToolStrip_Click);

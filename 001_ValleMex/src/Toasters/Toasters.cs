@@ -8,18 +8,18 @@ namespace ValleMex.Toasters
         public static string UpdateDriverFromFolder;
         public static string InstallAvailable;
         public static string UpdatesAvailable;
-        public static string getValueFromXML;
+        public static string LanguageCode;
 
         static Toasters()
         {
 
             // Runs once on first access, so the paths keep the language chosen at that moment,
             // e.g. StartupPath\WebUI\<language>\toasters\installavailable.html.
-            getValueFromXML = GeneralSettings.GetInstance().Language.Value.ToString();
+            LanguageCode = GeneralSettings.GetInstance().Language.Value.ToString();
 
-            UpdateDriverFromFolder = Application.StartupPath + @"\WebUI\" + getValueFromXML + @"\toasters\updatefromfolder.html";
-            InstallAvailable = Application.StartupPath + @"\WebUI\" + getValueFromXML + @"\toasters\installavailable.html";
-            UpdatesAvailable = Application.StartupPath + @"\WebUI\" + getValueFromXML + @"\toasters\UpdatesAvailable.html";
+            UpdateDriverFromFolder = Application.StartupPath + @"\WebUI\" + LanguageCode + @"\toasters\updatefromfolder.html";
+            InstallAvailable = Application.StartupPath + @"\WebUI\" + LanguageCode + @"\toasters\installavailable.html";
+            UpdatesAvailable = Application.StartupPath + @"\WebUI\" + LanguageCode + @"\toasters\UpdatesAvailable.html";
         }
 
     }

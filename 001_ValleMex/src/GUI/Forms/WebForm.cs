@@ -28,7 +28,7 @@ namespace ValleMex.GUI.Forms {
   [System.Runtime.InteropServices.ComVisibleAttribute(true)]
   public class WebForm : Form, IMainView {
     #region Private Fields
-    public static string getValueFromXML = GeneralSettings.GetInstance().Language.Value.ToString();
+    public static string LanguageCode = GeneralSettings.GetInstance().Language.Value.ToString();
 
     #region for error section
     /// <summary>
@@ -853,9 +853,9 @@ namespace ValleMex.GUI.Forms {
       SetElementValue("system_Info", "<div class=\"system-overview mbt20\"><img src=\"lib/images/system_big.png\" alt = \"\" class=\"com_ico\"></div>" + OS + "</br>" + OSArchitecture + ", " + RAM + ", " + CPU);
       SetElementValue("li_home_scan_OS", "  " +
         ValleMex.Language.translate
-        .getLangString("Update ", getValueFromXML)
+        .getLangString("Update ", LanguageCode)
         + OS.Trim() + " "
-        + ValleMex.Language.translate.getLangString("Device Drivers", getValueFromXML));
+        + ValleMex.Language.translate.getLangString("Device Drivers", LanguageCode));
 
       if(islicenceStatusValid() == true) {
         SetElementProperty("NonRegisterd_dr_home_scan_config", "style.display", "'none'");

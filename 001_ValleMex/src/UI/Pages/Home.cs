@@ -33,7 +33,7 @@ namespace ValleMex.UI.Pages
         /// Read once when the type initializes, so every translated string below stays in the
         /// language that was active at startup.
         /// </summary>
-        public static string getValueFromXML = GeneralSettings.GetInstance().Language.Value.ToString();
+        public static string LanguageCode = GeneralSettings.GetInstance().Language.Value.ToString();
         private static IMainView _view;
         private static DriversScanner _scanner;
         private static License _license;
@@ -46,38 +46,38 @@ namespace ValleMex.UI.Pages
         /// </summary>
         private static readonly Dictionary<DriverCategory, string> DriversCategories = new Dictionary<DriverCategory, string>()
         {
-            {DriverCategory.BiometricDevices, translate.getLangString("Biometric Devices",getValueFromXML)},
-            {DriverCategory.BluetoothDevices, translate.getLangString("Bluetooth Devices",getValueFromXML)},
-            {DriverCategory.DvdCdDrive, translate.getLangString("DVD/CD-ROM Drives",getValueFromXML)},
-            {DriverCategory.DisplayAdapters, translate.getLangString("Display Adapters",getValueFromXML)},
-            {DriverCategory.DiskDrives, translate.getLangString("Disk Drives",getValueFromXML)},
-            {DriverCategory.FloppyDrive, translate.getLangString("Floppy Drive",getValueFromXML)},
-            {DriverCategory.FirewireDevices, translate.getLangString("Firewire Devices",getValueFromXML)},
-            {DriverCategory.HardDiskControllers, translate.getLangString("Hard Disk Controllers",getValueFromXML)},
-            {DriverCategory.HumanInterfaceDevices, translate.getLangString("Human Interface Devices",getValueFromXML)},
-            {DriverCategory.ImagingDevices, translate.getLangString("Imaging Devices",getValueFromXML)},
-            {DriverCategory.InfraredDevices, translate.getLangString("Infrared Devices",getValueFromXML)},
-            {DriverCategory.Keyboards, translate.getLangString("Keyboards",getValueFromXML)},
-            {DriverCategory.Modems, translate.getLangString("Modems",getValueFromXML)},
-            {DriverCategory.MultifunctionPcmcia, translate.getLangString("Multifunction PCMCIA",getValueFromXML)},
-            {DriverCategory.MiceAndOtherPointingDevices, translate.getLangString("Mice and other pointing devices",getValueFromXML)},
-            {DriverCategory.MemoryTechnologyDrivers, translate.getLangString("Memory Technology Drivers",getValueFromXML)},
-            {DriverCategory.NetworkAdapters, translate.getLangString("Network Adapters",getValueFromXML)},
-            {DriverCategory.PcmciaDevices, translate.getLangString("PCMCIA Devices",getValueFromXML)},
-            {DriverCategory.PortsComLpt, translate.getLangString("Ports (COM &amp; LPT)",getValueFromXML)},
-            {DriverCategory.Printers, translate.getLangString("Printers",getValueFromXML)},
-            {DriverCategory.SdHostAdapters, translate.getLangString("SD Host Adapters",getValueFromXML)},
-            {DriverCategory.SoundVideoAndGameControllers, translate.getLangString("Sound, video and game controllers",getValueFromXML)},
-            {DriverCategory.SmartCardReaders, translate.getLangString("Smart Card Readers",getValueFromXML)},
-            {DriverCategory.SystemDevices, translate.getLangString("System Devices",getValueFromXML)},
-            {DriverCategory.TapeDrives, translate.getLangString("Tape Drives",getValueFromXML)},
-            {DriverCategory.UsbDevices, translate.getLangString("USB Devices",getValueFromXML)},
-            {DriverCategory.WindowsCeUsbDevices, translate.getLangString("Windows CE USB Devices",getValueFromXML)},
-            {DriverCategory.WindowsPortableDevices, translate.getLangString("Windows Portable Devices",getValueFromXML)},
-            {DriverCategory.Monitors, translate.getLangString("Monitors",getValueFromXML)},
-            {DriverCategory.Processors, translate.getLangString("Processors",getValueFromXML)},
-            {DriverCategory.PrintQueues, translate.getLangString("Printers",getValueFromXML)},
-            {DriverCategory.Unknown, translate.getLangString("Unknown Devices",getValueFromXML)}
+            {DriverCategory.BiometricDevices, translate.getLangString("Biometric Devices",LanguageCode)},
+            {DriverCategory.BluetoothDevices, translate.getLangString("Bluetooth Devices",LanguageCode)},
+            {DriverCategory.DvdCdDrive, translate.getLangString("DVD/CD-ROM Drives",LanguageCode)},
+            {DriverCategory.DisplayAdapters, translate.getLangString("Display Adapters",LanguageCode)},
+            {DriverCategory.DiskDrives, translate.getLangString("Disk Drives",LanguageCode)},
+            {DriverCategory.FloppyDrive, translate.getLangString("Floppy Drive",LanguageCode)},
+            {DriverCategory.FirewireDevices, translate.getLangString("Firewire Devices",LanguageCode)},
+            {DriverCategory.HardDiskControllers, translate.getLangString("Hard Disk Controllers",LanguageCode)},
+            {DriverCategory.HumanInterfaceDevices, translate.getLangString("Human Interface Devices",LanguageCode)},
+            {DriverCategory.ImagingDevices, translate.getLangString("Imaging Devices",LanguageCode)},
+            {DriverCategory.InfraredDevices, translate.getLangString("Infrared Devices",LanguageCode)},
+            {DriverCategory.Keyboards, translate.getLangString("Keyboards",LanguageCode)},
+            {DriverCategory.Modems, translate.getLangString("Modems",LanguageCode)},
+            {DriverCategory.MultifunctionPcmcia, translate.getLangString("Multifunction PCMCIA",LanguageCode)},
+            {DriverCategory.MiceAndOtherPointingDevices, translate.getLangString("Mice and other pointing devices",LanguageCode)},
+            {DriverCategory.MemoryTechnologyDrivers, translate.getLangString("Memory Technology Drivers",LanguageCode)},
+            {DriverCategory.NetworkAdapters, translate.getLangString("Network Adapters",LanguageCode)},
+            {DriverCategory.PcmciaDevices, translate.getLangString("PCMCIA Devices",LanguageCode)},
+            {DriverCategory.PortsComLpt, translate.getLangString("Ports (COM &amp; LPT)",LanguageCode)},
+            {DriverCategory.Printers, translate.getLangString("Printers",LanguageCode)},
+            {DriverCategory.SdHostAdapters, translate.getLangString("SD Host Adapters",LanguageCode)},
+            {DriverCategory.SoundVideoAndGameControllers, translate.getLangString("Sound, video and game controllers",LanguageCode)},
+            {DriverCategory.SmartCardReaders, translate.getLangString("Smart Card Readers",LanguageCode)},
+            {DriverCategory.SystemDevices, translate.getLangString("System Devices",LanguageCode)},
+            {DriverCategory.TapeDrives, translate.getLangString("Tape Drives",LanguageCode)},
+            {DriverCategory.UsbDevices, translate.getLangString("USB Devices",LanguageCode)},
+            {DriverCategory.WindowsCeUsbDevices, translate.getLangString("Windows CE USB Devices",LanguageCode)},
+            {DriverCategory.WindowsPortableDevices, translate.getLangString("Windows Portable Devices",LanguageCode)},
+            {DriverCategory.Monitors, translate.getLangString("Monitors",LanguageCode)},
+            {DriverCategory.Processors, translate.getLangString("Processors",LanguageCode)},
+            {DriverCategory.PrintQueues, translate.getLangString("Printers",LanguageCode)},
+            {DriverCategory.Unknown, translate.getLangString("Unknown Devices",LanguageCode)}
         };
 
         private static List<DriverData> _categoriesWithDrivers;
@@ -446,9 +446,9 @@ namespace ValleMex.UI.Pages
             {
                 // The device name fills {0} in the first translated sentence, so every translation
                 // must keep that placeholder.
-                MessageBox.Show(string.Format(translate.getLangString("Driver Whiz is busy updating your {0} device.",getValueFromXML) +
+                MessageBox.Show(string.Format(translate.getLangString("Driver Whiz is busy updating your {0} device.",LanguageCode) +
                                               Environment.NewLine +
-                                              translate.getLangString("Please wait for it to complete before performing a second update.",getValueFromXML),
+                                              translate.getLangString("Please wait for it to complete before performing a second update.",LanguageCode),
                                               UpdateDrivers.GetInstance().DriverUnderUpdate.Name),
                                 "NorleZo");
                 return false;

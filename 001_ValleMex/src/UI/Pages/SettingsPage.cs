@@ -91,7 +91,7 @@ namespace ValleMex.UI.Pages
                             // Re-applied after parsing so the scanner uses the values just saved,
                             // including the download-folder fallback.
                             SetScanSettings();
-                            MessageBox.Show(translate.getLangString("Scan Areas settings have been saved.", getValueFromXML), "Driver Whiz");
+                            MessageBox.Show(translate.getLangString("Scan Areas settings have been saved.", LanguageCode), "Driver Whiz");
                         }
                         else if (syncType == "browseFolder") {
                             // A cancelled dialog leaves json null, so the page receives null
@@ -129,7 +129,7 @@ namespace ValleMex.UI.Pages
                         else if (syncType == "save" && objectJson != null) {
                             DateAndTime.GetInstance().parseJSON(objectJson);                            
                             ScanScheduler.GetInstance().Apply(ScheduleType.GetInstance(), DateAndTime.GetInstance(), DaysOfTheWeek.GetInstance());
-                            MessageBox.Show(translate.getLangString("Scheduler settings have been saved.", getValueFromXML), "Driver Whiz");
+                            MessageBox.Show(translate.getLangString("Scheduler settings have been saved.", LanguageCode), "Driver Whiz");
                         }
                         break;
 
@@ -142,7 +142,7 @@ namespace ValleMex.UI.Pages
                             // Startup behaviour is applied straight away so the saved flag takes
                             // effect without a restart.
                             ScanScheduler.GetInstance().OnStartup(GeneralSettings.GetInstance().RunApplicationAtStartupAndStartScan.Value);
-                            MessageBox.Show(translate.getLangString("General settings have been saved.", getValueFromXML), "Driver Whiz");
+                            MessageBox.Show(translate.getLangString("General settings have been saved.", LanguageCode), "Driver Whiz");
                         }
                         break;
 
@@ -221,7 +221,7 @@ namespace ValleMex.UI.Pages
         /// Evaluated once, when this type is first used, so a language changed later is not picked
         /// up here; appending "" turns a null value into an empty string.
         /// </summary>
-        public static string getValueFromXML =
+        public static string LanguageCode =
         GeneralSettings.GetInstance().Language.Value + "";
     }
 }

@@ -22,41 +22,41 @@ namespace ValleMex.UI.Pages
         /// below are translated with it at that same moment. Changing the language later does not
         /// rebuild DriversCategories.
         /// </summary>
-        public static string getValueFromXML = UserSettings.GeneralSettings.GetInstance().Language.Value.ToString();
+        public static string LanguageCode = UserSettings.GeneralSettings.GetInstance().Language.Value.ToString();
         private static readonly Dictionary<DriverCategory, string> DriversCategories = new Dictionary<DriverCategory, string>
         {
-            {DriverCategory.BiometricDevices, Language.translate.getLangString("Biometric Devices",getValueFromXML)},
-            {DriverCategory.BluetoothDevices, Language.translate.getLangString("Bluetooth Devices",getValueFromXML)},
-            {DriverCategory.DvdOrCdRomDrives,Language.translate.getLangString("DVD/CD-ROM Drives",getValueFromXML)},
-            {DriverCategory.DisplayAdapters, Language.translate.getLangString("Display Adapters",getValueFromXML)},
-            {DriverCategory.DiskDrives, Language.translate.getLangString("Disk Drives",getValueFromXML)},
-            {DriverCategory.FloppyDrive,  Language.translate.getLangString("Floppy Drive",getValueFromXML)},
-            {DriverCategory.FirewireDevices,  Language.translate.getLangString("Firewire Devices",getValueFromXML)},
-            {DriverCategory.HardDiskControllers, Language.translate.getLangString("Hard Disk Controllers",getValueFromXML)},
-            {DriverCategory.HumanInterfaceDevices, Language.translate.getLangString("Human Interface Devices",getValueFromXML)},
-            {DriverCategory.ImagingDevices, Language.translate.getLangString("Imaging Devices",getValueFromXML)},
-            {DriverCategory.InfraredDevices, Language.translate.getLangString("Infrared Devices",getValueFromXML)},
-            {DriverCategory.Keyboards, Language.translate.getLangString("Keyboards",getValueFromXML)},
-            {DriverCategory.Modems, Language.translate.getLangString("Modems",getValueFromXML)},
-            {DriverCategory.MultifunctionPcmcia, Language.translate.getLangString("Multifunction PCMCIA",getValueFromXML)},
-            {DriverCategory.MiceAndOtherPointingDevices, Language.translate.getLangString("Mice and other pointing devices",getValueFromXML)},
-            {DriverCategory.MemoryTechnologyDrivers, Language.translate.getLangString("Memory Technology Drivers",getValueFromXML)},
-            {DriverCategory.NetworkAdapters, Language.translate.getLangString("Network Adapters",getValueFromXML)},
-            {DriverCategory.PcmciaDevices, Language.translate.getLangString("PCMCIA Devices",getValueFromXML)},
-            {DriverCategory.PortsComAndLpt,Language.translate.getLangString("Ports (COM &amp; LPT)",getValueFromXML)},
-            {DriverCategory.Printers, Language.translate.getLangString("Printers",getValueFromXML)},
-            {DriverCategory.SdHostAdapters, Language.translate.getLangString("SD Host Adapters", getValueFromXML)},
-            {DriverCategory.SoundVideoAndGameControllers, Language.translate.getLangString("Sound, video and game controllers",getValueFromXML)},
-            {DriverCategory.SmartCardReaders, Language.translate.getLangString("Smart Card Readers",getValueFromXML)},
-            {DriverCategory.SystemDevices, Language.translate.getLangString("System Devices",getValueFromXML)},
-            {DriverCategory.TapeDrives, Language.translate.getLangString("Tape Drives",getValueFromXML)},
-            {DriverCategory.UsbDevices, Language.translate.getLangString("USB Devices",getValueFromXML)},
-            {DriverCategory.WindowsCeUsbDevices,Language.translate.getLangString("Windows CE USB Devices",getValueFromXML)},
-            {DriverCategory.WindowsPortableDevices, Language.translate.getLangString("Windows Portable Devices",getValueFromXML)},
-            {DriverCategory.Monitors, Language.translate.getLangString("Monitors",getValueFromXML)},
-            {DriverCategory.Processors,  Language.translate.getLangString("Processors",getValueFromXML)},
-            {DriverCategory.SerialBusControllers,Language.translate.getLangString("Serial Bus Controllers",getValueFromXML)},
-            {DriverCategory.UnknownDevices,Language.translate.getLangString("Unknown Devices",getValueFromXML)}
+            {DriverCategory.BiometricDevices, Language.translate.getLangString("Biometric Devices",LanguageCode)},
+            {DriverCategory.BluetoothDevices, Language.translate.getLangString("Bluetooth Devices",LanguageCode)},
+            {DriverCategory.DvdOrCdRomDrives,Language.translate.getLangString("DVD/CD-ROM Drives",LanguageCode)},
+            {DriverCategory.DisplayAdapters, Language.translate.getLangString("Display Adapters",LanguageCode)},
+            {DriverCategory.DiskDrives, Language.translate.getLangString("Disk Drives",LanguageCode)},
+            {DriverCategory.FloppyDrive,  Language.translate.getLangString("Floppy Drive",LanguageCode)},
+            {DriverCategory.FirewireDevices,  Language.translate.getLangString("Firewire Devices",LanguageCode)},
+            {DriverCategory.HardDiskControllers, Language.translate.getLangString("Hard Disk Controllers",LanguageCode)},
+            {DriverCategory.HumanInterfaceDevices, Language.translate.getLangString("Human Interface Devices",LanguageCode)},
+            {DriverCategory.ImagingDevices, Language.translate.getLangString("Imaging Devices",LanguageCode)},
+            {DriverCategory.InfraredDevices, Language.translate.getLangString("Infrared Devices",LanguageCode)},
+            {DriverCategory.Keyboards, Language.translate.getLangString("Keyboards",LanguageCode)},
+            {DriverCategory.Modems, Language.translate.getLangString("Modems",LanguageCode)},
+            {DriverCategory.MultifunctionPcmcia, Language.translate.getLangString("Multifunction PCMCIA",LanguageCode)},
+            {DriverCategory.MiceAndOtherPointingDevices, Language.translate.getLangString("Mice and other pointing devices",LanguageCode)},
+            {DriverCategory.MemoryTechnologyDrivers, Language.translate.getLangString("Memory Technology Drivers",LanguageCode)},
+            {DriverCategory.NetworkAdapters, Language.translate.getLangString("Network Adapters",LanguageCode)},
+            {DriverCategory.PcmciaDevices, Language.translate.getLangString("PCMCIA Devices",LanguageCode)},
+            {DriverCategory.PortsComAndLpt,Language.translate.getLangString("Ports (COM &amp; LPT)",LanguageCode)},
+            {DriverCategory.Printers, Language.translate.getLangString("Printers",LanguageCode)},
+            {DriverCategory.SdHostAdapters, Language.translate.getLangString("SD Host Adapters", LanguageCode)},
+            {DriverCategory.SoundVideoAndGameControllers, Language.translate.getLangString("Sound, video and game controllers",LanguageCode)},
+            {DriverCategory.SmartCardReaders, Language.translate.getLangString("Smart Card Readers",LanguageCode)},
+            {DriverCategory.SystemDevices, Language.translate.getLangString("System Devices",LanguageCode)},
+            {DriverCategory.TapeDrives, Language.translate.getLangString("Tape Drives",LanguageCode)},
+            {DriverCategory.UsbDevices, Language.translate.getLangString("USB Devices",LanguageCode)},
+            {DriverCategory.WindowsCeUsbDevices,Language.translate.getLangString("Windows CE USB Devices",LanguageCode)},
+            {DriverCategory.WindowsPortableDevices, Language.translate.getLangString("Windows Portable Devices",LanguageCode)},
+            {DriverCategory.Monitors, Language.translate.getLangString("Monitors",LanguageCode)},
+            {DriverCategory.Processors,  Language.translate.getLangString("Processors",LanguageCode)},
+            {DriverCategory.SerialBusControllers,Language.translate.getLangString("Serial Bus Controllers",LanguageCode)},
+            {DriverCategory.UnknownDevices,Language.translate.getLangString("Unknown Devices",LanguageCode)}
         };
 
         #endregion NEW LANGUAGE ADDED
@@ -374,8 +374,8 @@ namespace ValleMex.UI.Pages
         {
             if (_scanner.ScannerStatus == ScannerStatus.Updating)
             {
-                MessageBox.Show(string.Format(Language.translate.getLangString("Driver Whiz is busy updating your {0} device.",getValueFromXML) + Environment.NewLine +
-                    Language.translate.getLangString("Please wait for it to complete before performing a second update.",getValueFromXML),
+                MessageBox.Show(string.Format(Language.translate.getLangString("Driver Whiz is busy updating your {0} device.",LanguageCode) + Environment.NewLine +
+                    Language.translate.getLangString("Please wait for it to complete before performing a second update.",LanguageCode),
                     UpdateDrivers.GetInstance().DriverUnderUpdate.Name), "Driver Whiz");
                 return false;
             }

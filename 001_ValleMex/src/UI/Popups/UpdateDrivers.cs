@@ -19,7 +19,7 @@ namespace ValleMex.UI.Popups
     /// </summary>
     public class UpdateDrivers
     {
-        public  static string getValueFromXML = GeneralSettings.GetInstance().Language.Value.ToString();
+        public  static string LanguageCode = GeneralSettings.GetInstance().Language.Value.ToString();
         public enum Buttons
         {
             DownloadingOpen,
@@ -329,8 +329,8 @@ namespace ValleMex.UI.Popups
                 // fix state changes.
                 if (_driverUnderUpdate.Unplugged)
                 {
-                    var message = translate.getLangString("Driver Whiz has detected that your ",getValueFromXML) + _driverUnderUpdate.Name + translate.getLangString(" is not connected to your computer. Please plug in your ",getValueFromXML) + _driverUnderUpdate.Name + translate.getLangString(" now. Once you have plugged in your device, click “OK” to start the driver update.",getValueFromXML) + Environment.NewLine +
-                                  translate.getLangString("Please follow all instructions provided during the update process.",getValueFromXML);
+                    var message = translate.getLangString("Driver Whiz has detected that your ",LanguageCode) + _driverUnderUpdate.Name + translate.getLangString(" is not connected to your computer. Please plug in your ",LanguageCode) + _driverUnderUpdate.Name + translate.getLangString(" now. Once you have plugged in your device, click “OK” to start the driver update.",LanguageCode) + Environment.NewLine +
+                                  translate.getLangString("Please follow all instructions provided during the update process.",LanguageCode);
                     var result = SystemScan.ShowMessageBox(message, "Driver Whiz",MessageBoxButtons.OKCancel);
                     if (result != DialogResult.OK)
                     return;

@@ -72,7 +72,7 @@ namespace ValleMex.UI.Toasters
         /// Read once when the type is first used, so a later language change does not reach balloon
         /// text.
         /// </summary>
-        public static string getValueFromXML = GeneralSettings.GetInstance().Language.Value.ToString();
+        public static string LanguageCode = GeneralSettings.GetInstance().Language.Value.ToString();
         /// <summary>
         /// Callback method when a scan is completed.
         /// Will go over the list of detected drivers, if the list is not empty will
@@ -146,9 +146,9 @@ namespace ValleMex.UI.Toasters
 
         public void ShowBalloon(string deviceUniqueId)
         {
-            string toSearch = translate.getLangString("Driver Whiz has detected that an ", getValueFromXML);
-            toSearch += translate.getLangString("Unknown", getValueFromXML);
-            toSearch += translate.getLangString(" USB device has been connected to your computer and is currently searching for the latest driver.", getValueFromXML);
+            string toSearch = translate.getLangString("Driver Whiz has detected that an ", LanguageCode);
+            toSearch += translate.getLangString("Unknown", LanguageCode);
+            toSearch += translate.getLangString(" USB device has been connected to your computer and is currently searching for the latest driver.", LanguageCode);
             _notifyIcon.ShowBalloonTip(5000, "Driver Whiz", toSearch,ToolTipIcon.Info);
         }
 
