@@ -226,10 +226,10 @@ namespace ValleMex.MVP
         void UpdateLicenseKeyInAbout( string key );
 
         /// <summary>
-        /// Adds the disableclass totable.
+        /// Adds the disable class to the table.
         /// </summary>
         /// <param name="value1">Value1.</param>
-        void AddDisableclassTotable( bool[] value1 );
+        void AddDisableClassToTable( bool[] value1 );
 
         /// <summary>
         /// Shows the popup wait.
@@ -256,11 +256,11 @@ namespace ValleMex.MVP
         void ShowPopupContinueRegistration( bool show );
 
         /// <summary>
-        /// Updates the total erros on register now.
+        /// Updates the total errors on register now.
         /// </summary>
-        /// <returns>The total erros on register now.</returns>
+        /// <returns>The total errors on register now.</returns>
         /// <param name="total">Total.</param>
-        void UpdateTotalErrosOnRegisterNow( int total );
+        void UpdateTotalErrorsOnRegisterNow( int total );
 
         /// <summary>
         /// Pastes the license key from clipboard.
@@ -410,7 +410,7 @@ namespace ValleMex.MVP
         string SetPopupRegisterUpgradeToAVLicense { set; }
         event Action PopupRegisterUpgradeToAVPasteLicense;
 
-        bool HilightRegisterAntivirusErrorGroup { set; }
+        bool HighlightRegisterAntivirusErrorGroup { set; }
 
         /// <summary>
         /// HideAllPopups closes every popup in one call. Exit and Minimize act on the window

@@ -77,13 +77,13 @@ namespace ValleMex.MVP
         /// </summary>
         bool EventContainsException(EventArgs e, bool notifyUser);
         /// <summary>
-        /// aditionalParams defaults to empty, so callers with no extra parameters can leave it out.
+        /// additionalParams defaults to empty, so callers with no extra parameters can leave it out.
         /// </summary>
-        void OpenRegistrationPage(ImageTypeOnCart imageTypeOnCart, string aditionalParams = "");
+        void OpenRegistrationPage(ImageTypeOnCart imageTypeOnCart, string additionalParams = "");
 
         void IgnoreDriverClicked(string name, string category);
 
-        void DriverFeedback(string name, string category, DriverFeedbackType feedbakType, string comment);
+        void DriverFeedback(string name, string category, DriverFeedbackType feedbackType, string comment);
 
         void ShowMessageBox(string message, string title);
 

@@ -360,9 +360,9 @@ namespace ValleMex.MVP
                 SystemScan.IgnoreDriverClicked(name, category);
         }
 
-        public void DriverFeedback(string name, string category, DriverFeedbackType feedbakType, string comment)
+        public void DriverFeedback(string name, string category, DriverFeedbackType feedbackType, string comment)
         {
-            Feedback.DriverFeedback(name, category, feedbakType, comment);
+            Feedback.DriverFeedback(name, category, feedbackType, comment);
         }
 
         /// <summary>
@@ -442,9 +442,9 @@ namespace ValleMex.MVP
             OpenRegistrationPage(imageTypeOnCart);
         }
 
-        public void OpenRegistrationPage(ImageTypeOnCart imageTypeOnCart, string aditionalParams = "")
+        public void OpenRegistrationPage(ImageTypeOnCart imageTypeOnCart, string additionalParams = "")
         {
-            OpenUrlInBrowser(Links.RegisterTracker + aditionalParams);
+            OpenUrlInBrowser(Links.RegisterTracker + additionalParams);
         }
 
         /// <summary>

@@ -10,7 +10,7 @@ namespace ValleMex.Toasters
     #region BaseToaster
 
     /// <summary>
-    /// Hosts one tray form per toaster; subclasses must set ObjectName and JsonDate before the page
+    /// Hosts one tray form per toaster; subclasses must set ObjectName and JsonData before the page
     /// finishes loading, because that handler sends them.
     /// </summary>
     public abstract class BaseToaster
@@ -23,13 +23,13 @@ namespace ValleMex.Toasters
         protected readonly string MethodName = "set";
 
         protected string ObjectName;
-        protected string JsonDate = "";
+        protected string JsonData = "";
 
         protected BaseToaster(string pageToLoad, int width = 0, int height = 0)
         {
             _toasterForm = new TrayNotificationForm(pageToLoad, width, height);
             _toasterForm.OnPageLoad += () => {
-                                           _toasterForm.InvokeObjectMethodOnDomain(Domain, ObjectName, MethodName, JsonDate);
+                                           _toasterForm.InvokeObjectMethodOnDomain(Domain, ObjectName, MethodName, JsonData);
                                            // The toaster appears only after its page has loaded
                                            // and received data; int.MaxValue keeps it up until
                                            // something hides it.

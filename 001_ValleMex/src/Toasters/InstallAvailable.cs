@@ -39,7 +39,7 @@ namespace ValleMex.Toasters
         public InstallAvailable([NotNull] Driver driver, Action<BaseToaster> onShow, Action onHide)
             : base(ValleMex.Toasters.Toasters.InstallAvailable, 300,250)
         {
-            JsonDate = JsonConvert.SerializeObject(driver);
+            JsonData = JsonConvert.SerializeObject(driver);
             ObjectName = "InstallAvailableModel";
             _currDriver = driver;
             _onShow = onShow;

@@ -16,7 +16,7 @@ namespace ValleMex.Toasters
         public UpdateDriverFromFolder(ModelData data)
             : base(Toasters.UpdateDriverFromFolder, 300, 250)
         {
-            JsonDate = JsonConvert.SerializeObject(data);
+            JsonData = JsonConvert.SerializeObject(data);
             ObjectName = "UpdateFromFolderModel";
         }
 

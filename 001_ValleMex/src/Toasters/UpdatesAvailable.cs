@@ -46,7 +46,7 @@ namespace ValleMex.Toasters
         {
             // The page gets the full list in order; button data refers to drivers by their index
             // in this list.
-            JsonDate = JsonConvert.SerializeObject(drivers);
+            JsonData = JsonConvert.SerializeObject(drivers);
             ObjectName = "UpdatesAvailableModel";
             _currList = drivers;
             _onShow = onShow;

@@ -85,16 +85,16 @@ namespace ValleMex.Trackers
         }
         public static string ProductPageTracker
         {
-            get { return ProductPage + Utils.Logger.UUIDAndClickIdWithParamNameForSupportandProduct + "&buildVersion=" + BuildVersion; }
+            get { return ProductPage + Utils.Logger.UUIDAndClickIdWithParamNameForSupportAndProduct + "&buildVersion=" + BuildVersion; }
         }
         public static string SupportPageTracker
         {
-            get { return SupportPage + Utils.Logger.UUIDAndClickIdWithParamNameForSupportandProduct + "&buildVersion=" + BuildVersion; }
+            get { return SupportPage + Utils.Logger.UUIDAndClickIdWithParamNameForSupportAndProduct + "&buildVersion=" + BuildVersion; }
         }
 
         public static string BugReportPageTracker
         {
-            get { return BugReport + Utils.Logger.UUIDAndClickIdWithParamNameForSupportandProduct + "&buildVersion=" + BuildVersion; }
+            get { return BugReport + Utils.Logger.UUIDAndClickIdWithParamNameForSupportAndProduct + "&buildVersion=" + BuildVersion; }
         }
 
 

@@ -39,7 +39,7 @@ namespace ValleMex.Utils
         /// <summary>
         /// Same suffix as above, but the language parameter is named "lang".
         /// </summary>
-        public static string UUIDAndClickIdWithParamNameForSupportandProduct => $"&uuid={UUID.Replace("{", "").Replace("}", "")}&clkid={ClickID}&lang={(GeneralSettings.GetInstance().Language.Value == "bp" ? "pt" : GeneralSettings.GetInstance().Language.Value)}{(SubSource.Length > 0 ? $"&subSource={SubSource}" : "")}";
+        public static string UUIDAndClickIdWithParamNameForSupportAndProduct => $"&uuid={UUID.Replace("{", "").Replace("}", "")}&clkid={ClickID}&lang={(GeneralSettings.GetInstance().Language.Value == "bp" ? "pt" : GeneralSettings.GetInstance().Language.Value)}{(SubSource.Length > 0 ? $"&subSource={SubSource}" : "")}";
         /// <summary>
         /// Same suffix, but the UUID is sent as "actdesc" instead of "uuid".
         /// </summary>

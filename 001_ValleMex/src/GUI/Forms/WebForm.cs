@@ -56,7 +56,7 @@ namespace ValleMex.GUI.Forms {
     private int _mouseX;
     private int _mouseY;
     private IPresenter _presenter;
-    private Action ScheduledSCanEvent;
+    private Action ScheduledScanEvent;
 
     private System.ComponentModel.IContainer components = null;
     private System.Windows.Forms.WebBrowser webBrowser1;
@@ -221,7 +221,7 @@ namespace ValleMex.GUI.Forms {
     public event Action PopupRegisterUpgradeToAVPasteLicense;
     #endregion
 
-    public bool HilightRegisterAntivirusErrorGroup { set { InvokeScriptMethod("HilightRegisterAntivirusErrorGroup", new object[] { value }); } }
+    public bool HighlightRegisterAntivirusErrorGroup { set { InvokeScriptMethod("HilightRegisterAntivirusErrorGroup", new object[] { value }); } }
 
     public void ClearFixDetailsTable() {
       InvokeScriptMethod("clearFixDetailsTable", null);
@@ -237,7 +237,7 @@ namespace ValleMex.GUI.Forms {
     #endregion
 
     #region FIX ERRORS COMPLETE 
-    public bool ShowPopupFixDetailes { set { ShowPopup("popupFixDetails", value); } }
+    public bool ShowPopupFixDetails { set { ShowPopup("popupFixDetails", value); } }
     public bool ShowFixDiv { set { ShowPopup("div_after_fix", value); } }
     public void ShowDamageLevel(int section, bool show) {
       SetElementProperty("resultsSprite" + section, "style.display", show ? "''" : "'none'");
@@ -495,8 +495,8 @@ namespace ValleMex.GUI.Forms {
     public void IgnoreDriverClicked(string name, string category) {
       _presenter.IgnoreDriverClicked(name, category);
     }
-    public void DriverFeedback(string name, string category, DriverFeedbackType feedbakType, string comment) {
-      _presenter.DriverFeedback(name, category, feedbakType, comment);
+    public void DriverFeedback(string name, string category, DriverFeedbackType feedbackType, string comment) {
+      _presenter.DriverFeedback(name, category, feedbackType, comment);
     }
     public void UpdateDriverPopupClicked(Popups.UpdateDrivers.Buttons button) {
       _presenter.UpdateDriverClicked(button);
@@ -744,14 +744,14 @@ namespace ValleMex.GUI.Forms {
     }
 
     public void StartStopFixProgressBar(Int32 state , Int32 pLength) {
-      StartStopProgressBarReparing("progressBar3", state , pLength);
+      StartStopProgressBarRepairing("progressBar3", state , pLength);
     }
 
     private void StartStopProgressBar(String id, Int32 state) {
       InvokeScriptMethod("StartStopProgressBar", new object[] { id, state });
     }
 
-    private void StartStopProgressBarReparing(String id, Int32 state , Int32 pLength) {
+    private void StartStopProgressBarRepairing(String id, Int32 state , Int32 pLength) {
       InvokeScriptMethod("StartStopProgressBarReparing", new object[] { id, state, pLength });
     }
 
@@ -778,7 +778,7 @@ namespace ValleMex.GUI.Forms {
     }
 
 
-    private void ShowRegisterdShadow(Boolean show) {
+    private void ShowRegisterShadow(Boolean show) {
       SetElementProperty("popupRegisterShadow", "style.display", show ? "''" : "'none'");
     }
 
@@ -867,7 +867,7 @@ namespace ValleMex.GUI.Forms {
       }
     }
 
-    public void UpdateTotalErrosOnRegisterNow(int total) {
+    public void UpdateTotalErrorsOnRegisterNow(int total) {
       SetElementValue("registerNowTotalErrors1", "&nbsp;" + total.ToString() + "&nbsp;");
       SetElementValue("registerNowTotalErrors2", "&nbsp;" + total.ToString() + "&nbsp;");
       SetElementValue("registerNowTotalErrors3", "&nbsp;" + total.ToString() + "&nbsp;");
@@ -1056,7 +1056,7 @@ namespace ValleMex.GUI.Forms {
     /// <summary>
     /// Needs at least four entries; a shorter array throws here, outside the logging try block.
     /// </summary>
-    public void AddDisableclassTotable(bool[] value1) {
+    public void AddDisableClassToTable(bool[] value1) {
       InvokeScriptMethod("addDisableclassToDisableArea", new object[] {
         value1[0], value1[1], value1[2], value1[3]
       });
@@ -1090,7 +1090,7 @@ namespace ValleMex.GUI.Forms {
         ShowRegPopupShadow(visible);
       }
       else if(id == "popupRegister") {
-        ShowRegisterdShadow(visible);
+        ShowRegisterShadow(visible);
       }
       SetElementProperty(id, "style.display", visible ? "''" : "'none'");
     }
@@ -1121,7 +1121,7 @@ namespace ValleMex.GUI.Forms {
       DoubleBuffered = true;
       this.Icon = Resources.Icon;
 
-      // Browser shortcuts are off, so copy, paste and select-all are redone in CkeckShortcutKey.
+      // Browser shortcuts are off, so copy, paste and select-all are redone in CheckShortcutKey.
       webBrowser1.WebBrowserShortcutsEnabled  = false;
       webBrowser1.IsWebBrowserContextMenuEnabled = false;
       webBrowser1.ScriptErrorsSuppressed      = true;
@@ -1135,7 +1135,7 @@ namespace ValleMex.GUI.Forms {
       // returns, so _presenter is set before any of them use it.
       _presenter = new Presenter(this);
 
-      this.webBrowser1.PreviewKeyDown += new PreviewKeyDownEventHandler(CkeckShortcutKey);
+      this.webBrowser1.PreviewKeyDown += new PreviewKeyDownEventHandler(CheckShortcutKey);
 
       #region for splash sceen
 
@@ -1297,7 +1297,7 @@ namespace ValleMex.GUI.Forms {
       base.WndProc(ref m);
     }
 
-    private void CkeckShortcutKey(object sender, PreviewKeyDownEventArgs e) {
+    private void CheckShortcutKey(object sender, PreviewKeyDownEventArgs e) {
       
 
       // Only plain Ctrl is matched; Ctrl+Shift+C and similar combinations do nothing here.

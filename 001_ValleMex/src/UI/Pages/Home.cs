@@ -137,7 +137,7 @@ namespace ValleMex.UI.Pages
         /// True only while a single-device scan is running or paused; other pages use this to keep
         /// scan-wide visuals frozen.
         /// </summary>
-        public static bool IsScannningUsbDevice => _scanner.IsSingleDeviceScan && (_scanner.ScannerStatus == ScannerStatus.PausedSingleDeviceScan || _scanner.ScannerStatus == ScannerStatus.RunningSingleDeviceScan);
+        public static bool IsScanningUsbDevice => _scanner.IsSingleDeviceScan && (_scanner.ScannerStatus == ScannerStatus.PausedSingleDeviceScan || _scanner.ScannerStatus == ScannerStatus.RunningSingleDeviceScan);
 
         public static List<DriverData> CategoriesWithDrivers
         {
@@ -145,7 +145,7 @@ namespace ValleMex.UI.Pages
             {
                 // During a single-device scan the cached list is returned unchanged, so the
                 // category view keeps what it showed before.
-                if(IsScannningUsbDevice)
+                if(IsScanningUsbDevice)
                    return _categoriesWithDrivers;
 
                 // Completed, aborted and paused scans rebuild the list from detected drivers on
@@ -217,7 +217,7 @@ namespace ValleMex.UI.Pages
            {
                // Progress from a single-device scan never reaches the page's progress bar or the
                // stored value.
-               if (IsScannningUsbDevice)
+               if (IsScanningUsbDevice)
                {
                    return;
                }
@@ -546,7 +546,7 @@ namespace ValleMex.UI.Pages
                         {
                             Name = DriversCategories.ContainsKey(driverCategory.Key) ? DriversCategories[driverCategory.Key] : driverCategory.Key.ToString(),
                             Category = driverCategory.Key,
-                            State = GetLowsestStateFromList(driverCategory.Value),
+                            State = GetLowestStateFromList(driverCategory.Value),
                             // This filter is introduced to make sure ignored drivers are not shown on UI, but still keep them in the list so they can be added back
                             Drivers = driverCategory.Value.FindAll(driver => driver.Ignore == false)
                         };
@@ -605,7 +605,7 @@ namespace ValleMex.UI.Pages
         {
             // During a single-device scan the last displayed status is kept so the progress
             // section does not change.
-            if (IsScannningUsbDevice)
+            if (IsScanningUsbDevice)
             {
                 return _previousScannerStatus;
             }
@@ -618,7 +618,7 @@ namespace ValleMex.UI.Pages
             return _scanner.ScannerStatus;
         }
 
-        private static DriverScanState GetLowsestStateFromList(List<Driver> category)
+        private static DriverScanState GetLowestStateFromList(List<Driver> category)
         {
             if (_scanner.ScannerStatus == ScannerStatus.RunningSingleDeviceScan)
             {

@@ -122,7 +122,7 @@ namespace ValleMex.UI.Pages
 
         public static bool IsInitialized { get => _view != null; }
 
-        public static bool IsScannningUsbDevice
+        public static bool IsScanningUsbDevice
         {
             get => _scanner.IsSingleDeviceScan &&
             (_scanner.ScannerStatus == ScannerStatus.Fixing || _scanner.ScannerStatus == ScannerStatus.Paused);
@@ -135,7 +135,7 @@ namespace ValleMex.UI.Pages
             {
                 // During a single-device scan the cached list is returned as is, so the category
                 // view is not rebuilt from the partial results.
-                if (IsScannningUsbDevice)
+                if (IsScanningUsbDevice)
                 {
                     return _categoriesWithDrivers;
                 }
@@ -194,7 +194,7 @@ namespace ValleMex.UI.Pages
         {
             try
             {
-                if (IsScannningUsbDevice)
+                if (IsScanningUsbDevice)
                 {
                     return;
                 }
@@ -471,7 +471,7 @@ namespace ValleMex.UI.Pages
                         {
                             Name = DriversCategories.ContainsKey(keyValue.Key) ? DriversCategories[keyValue.Key] :  keyValue.Key.ToString(),
                             Category = keyValue.Key,
-                            State = GetLowsestStateFromList(keyValue.Value),   //sets category state based on the states in its driver list
+                            State = GetLowestStateFromList(keyValue.Value),   //sets category state based on the states in its driver list
                             Drivers = keyValue.Value.FindAll(driver => driver.Ignore == false)
                         };
                         driversCategories.Add(driverData);
@@ -524,7 +524,7 @@ namespace ValleMex.UI.Pages
         {
             // During a single-device fix or pause, the page keeps showing the status it showed
             // last, so a full-scan view does not switch over.
-            if (IsScannningUsbDevice)
+            if (IsScanningUsbDevice)
             {
                 return _previousScannerStatus;
             }
@@ -535,7 +535,7 @@ namespace ValleMex.UI.Pages
             return _scanner.ScannerStatus;
         }
 
-        private static DriverScanState GetLowsestStateFromList(List<Driver> category)
+        private static DriverScanState GetLowestStateFromList(List<Driver> category)
         {
             //This is a temporary fix as the Scanner instantaneously turns into Fixing state. 
             if (_scanner.ScannerStatus == ScannerStatus.Fixing)

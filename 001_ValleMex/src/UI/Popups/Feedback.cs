@@ -79,14 +79,14 @@ namespace ValleMex.UI.Popups
             _view.InvokeObjectMethodOnDomain(Domain, RegisterNowModel, SetMethod, jsonString);
         }
 
-        public static void DriverFeedback(string name, string category, DriverFeedbackType feedbakType, string comment)
+        public static void DriverFeedback(string name, string category, DriverFeedbackType feedbackType, string comment)
         {
             // The category arrives as the numeric enum value in text, so "3" maps to
             // DriverCategory 3; a non-numeric string throws and an unknown category throws on
             // lookup. Find yields null when no name matches, and that null is passed on.
             Driver foundDriver = _scanner.DetectedDrivers[(DriverCategory) Convert.ToInt16(category)].Find(
                 driver => driver.Name == name);
-            _scanner.DriverFeedback(foundDriver, feedbakType, comment);
+            _scanner.DriverFeedback(foundDriver, feedbackType, comment);
         }
     }
 }
