@@ -61,7 +61,7 @@ namespace ValleMex.Tests
                 () => t.Text("missing") == "...",
                 // Navigation is refused while the scan runs: the tab stays on home.
                 () => t.Do("tabClicked('nav_sys_scan')"),
-                () => !t.Presenter.IsMainPageNavigateTrue(Main.Pages.Scanner),
+                () => !t.Presenter.TryNavigateMainPage(Main.Pages.Scanner),
                 () => t.Click("btnPause"),
                 () => t.Text("scannerState") == "Paused" && t.Visible("btnResume") && !t.Visible("btnPause"),
                 () => t.Click("btnResume"),

@@ -371,7 +371,7 @@ namespace ValleMex.MVP
         /// <summary>
         /// Each flag controls its own button independently of the other two.
         /// </summary>
-        void HideHomeRegisterNowButton(bool RegisterButton, bool RescanButton, bool UpgradeButton);
+        void ShowHomeButtons(bool RegisterButton, bool RescanButton, bool UpgradeButton);
         void HideFreeTrialLabels();
 
      

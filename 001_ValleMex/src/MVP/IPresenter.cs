@@ -70,7 +70,7 @@ namespace ValleMex.MVP
         void MainPageClicked(Main.Buttons button);
         void QuitAppClicked();
         void MainPageNavigateRequest(Main.Pages page);
-        bool IsMainPageNavigateTrue(Main.Pages page);
+        bool TryNavigateMainPage(Main.Pages page);
         /// <summary>
         /// Returns whether the event args carry an exception. notifyUser asks that the user also be
         /// told.

@@ -227,13 +227,13 @@ namespace ValleMex.MVP
 
         public void MainPageNavigateRequest(Main.Pages page)
         {
-            IsMainPageNavigateTrue(page);
+            TryNavigateMainPage(page);
         }
 
         /// <summary>
         /// Shows the page's tab; false when navigation is not allowed now.
         /// </summary>
-        public bool IsMainPageNavigateTrue(Main.Pages page)
+        public bool TryNavigateMainPage(Main.Pages page)
         {
             if (!IsAllowedNavigationToPage())
                 return false;

@@ -146,7 +146,7 @@ namespace ValleMex.GUI.Forms
             webBrowser1.ObjectForScripting = this;
 
             webBrowser1.Navigate(new Uri(pageToLoad));
-            webBrowser1.DocumentCompleted += webKitBrowser1_DocumentCompleted;
+            webBrowser1.DocumentCompleted += WebBrowser_DocumentCompleted;
 
             // Zero or negative sizes keep the designer size of 294 x 415.
             if (width > 0) webBrowser1.Width = width;
@@ -283,7 +283,7 @@ namespace ValleMex.GUI.Forms
         }
         #endregion
 
-        public void webKitBrowser1_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
+        public void WebBrowser_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
         {
             var webBrowser = (WebBrowser)sender;
 

@@ -47,7 +47,7 @@ namespace ValleMex.GUI.Forms
             webBrowser1.ObjectForScripting = this;
 
             webBrowser1.Navigate(new Uri(UIPages.UpdateFromWeb));
-            webBrowser1.DocumentCompleted += webKitBrowser1_DocumentCompleted;
+            webBrowser1.DocumentCompleted += WebBrowser_DocumentCompleted;
 
             // Showing and hiding once creates the window handle without leaving the form on
             // screen, so IsHandleCreated holds and ShowWindowInFront can BeginInvoke.
@@ -75,7 +75,7 @@ namespace ValleMex.GUI.Forms
 
 
 
-        public void webKitBrowser1_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
+        public void WebBrowser_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
         {
             var webBrowser = (WebBrowser)sender;
 

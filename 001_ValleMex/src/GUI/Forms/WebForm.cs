@@ -170,9 +170,9 @@ namespace ValleMex.GUI.Forms {
 
     #region HOME Page
     /// <summary>
-    /// Despite the name, a true argument shows the button and false hides it.
+    /// A true argument shows the button and false hides it.
     /// </summary>
-    public void HideHomeRegisterNowButton(bool RegisterButton, bool RescanButton, bool UpgradeButton) {
+    public void ShowHomeButtons(bool RegisterButton, bool RescanButton, bool UpgradeButton) {
       SetElementProperty("register_now_btnHome", "style.display", RegisterButton ? "''" : "'none'");
       SetElementProperty("rescan_btnHome", "style.display", RescanButton ? "''" : "'none'");
       SetElementProperty("upgradeButtonHome", "style.display", UpgradeButton ? "''" : "'none'");
@@ -1129,7 +1129,7 @@ namespace ValleMex.GUI.Forms {
       // COM-visible.
       webBrowser1.ObjectForScripting          = this;
       webBrowser1.Navigate(new Uri(UIPages.MainContainer));
-      webBrowser1.DocumentCompleted += webKitBrowser1_DocumentCompleted;
+      webBrowser1.DocumentCompleted += WebBrowser_DocumentCompleted;
 
       // Page callbacks arrive through the message loop, which cannot run before the constructor
       // returns, so _presenter is set before any of them use it.
@@ -1154,7 +1154,7 @@ namespace ValleMex.GUI.Forms {
     /// DocumentCompleted also fires for frames. The ReadyState and URL checks let only the
     /// top-level page's completion reach the presenter.
     /// </summary>
-    public void webKitBrowser1_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e) {
+    public void WebBrowser_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e) {
       WebBrowser webKit = (WebBrowser) sender;
       if(webKit.ReadyState != WebBrowserReadyState.Complete) {
         return;

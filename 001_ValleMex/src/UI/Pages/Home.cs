@@ -284,7 +284,7 @@ namespace ValleMex.UI.Pages
                     case Buttons.ConfigureNow:
                         // The settings page is shown first; the scheduler tab is selected only
                         // when that navigation is allowed.
-                        if (_presenter.IsMainPageNavigateTrue(Main.Pages.Settings))
+                        if (_presenter.TryNavigateMainPage(Main.Pages.Settings))
                         {
                             _view.NavigateToTab(Tabs.Settings, UIPages.SettingsTabs.Scheduler);
                         }                        
