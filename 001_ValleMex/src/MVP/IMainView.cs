@@ -228,8 +228,8 @@ namespace ValleMex.MVP
         /// <summary>
         /// Adds the disable class to the table.
         /// </summary>
-        /// <param name="value1">Value1.</param>
-        void AddDisableClassToTable( bool[] value1 );
+        /// <param name="disabledAreas">Disabled areas.</param>
+        void AddDisableClassToTable( bool[] disabledAreas );
 
         /// <summary>
         /// Shows the popup wait.
@@ -470,12 +470,12 @@ namespace ValleMex.MVP
         event Action<string> DeviceDetectedEvent;
 
 
-        void ShowRegPopup(bool v);
+        void ShowRegPopup(bool show);
 
-        void UpdateResultSprite(int v);
+        void UpdateResultSprite(int groupId);
 
         bool ShowFixDiv { set; }
-        void ShowRescanButton(bool v);
+        void ShowRescanButton(bool show);
         bool ShowOptimizerWindow { set; }
         /// <summary>
         /// Same parameter list as UpdateSystemInfo, so both can be fed from one set of system

@@ -1056,9 +1056,9 @@ namespace ValleMex.GUI.Forms {
     /// <summary>
     /// Needs at least four entries; a shorter array throws here, outside the logging try block.
     /// </summary>
-    public void AddDisableClassToTable(bool[] value1) {
+    public void AddDisableClassToTable(bool[] disabledAreas) {
       InvokeScriptMethod("addDisableclassToDisableArea", new object[] {
-        value1[0], value1[1], value1[2], value1[3]
+        disabledAreas[0], disabledAreas[1], disabledAreas[2], disabledAreas[3]
       });
     }
     #region show popup methods
