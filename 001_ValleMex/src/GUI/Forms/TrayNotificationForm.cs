@@ -174,14 +174,14 @@ namespace ValleMex.GUI.Forms
 
             nVisibleEvents = nTimeToStay;
 
-            int nHeight;
+            int nSteps;
             if (nTimeToShow > 10)
             {
                 // Splits the slide into about nTimeToShow/10 steps, capped at the page height: 500
                 // ms over a 415 px page gives 50 steps, a 10 ms interval and 8 px per step.
-                nHeight = Math.Min(nTimeToShow / 10, webBrowser1.Height);
-                nShowEvents = nTimeToShow / nHeight;
-                nIncrementShow = webBrowser1.Height / nHeight;
+                nSteps = Math.Min(nTimeToShow / 10, webBrowser1.Height);
+                nShowEvents = nTimeToShow / nSteps;
+                nIncrementShow = webBrowser1.Height / nSteps;
             }
             else
             {
@@ -192,9 +192,9 @@ namespace ValleMex.GUI.Forms
 
             if (nTimeToHide > 10)
             {
-                nHeight = Math.Min(nTimeToHide / 10, webBrowser1.Height);
-                nHideEvents = nTimeToHide / nHeight;
-                nIncrementHide = webBrowser1.Height / nHeight;
+                nSteps = Math.Min(nTimeToHide / 10, webBrowser1.Height);
+                nHideEvents = nTimeToHide / nSteps;
+                nIncrementHide = webBrowser1.Height / nSteps;
             }
             else
             {
@@ -307,9 +307,9 @@ namespace ValleMex.GUI.Forms
         /// This function handles the timer event.
         /// It controls the animation of the popup window.
         /// </summary>
-        /// <param name="obj"></param>
-        /// <param name="ea"></param>
-        protected void OnTimer(object obj, EventArgs ea)
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        protected void OnTimer(object sender, EventArgs e)
         {
             switch (taskbarState)
             {

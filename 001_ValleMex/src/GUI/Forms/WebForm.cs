@@ -1155,8 +1155,8 @@ namespace ValleMex.GUI.Forms {
     /// top-level page's completion reach the presenter.
     /// </summary>
     public void WebBrowser_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e) {
-      WebBrowser webKit = (WebBrowser) sender;
-      if(webKit.ReadyState != WebBrowserReadyState.Complete) {
+      WebBrowser webBrowser = (WebBrowser) sender;
+      if(webBrowser.ReadyState != WebBrowserReadyState.Complete) {
         return;
       }
       if(e.Url.AbsolutePath != (sender as WebBrowser).Url.AbsolutePath) {
