@@ -996,8 +996,7 @@ namespace ValleMex.GUI.Forms {
     /// </summary>
     private String InvokeScriptMethodWithReturnValue(String name, object[] args) {
       try {
-        String rtnValue = webBrowser1.Document.InvokeScript(name, args).ToString();
-        return rtnValue;
+        return webBrowser1.Document.InvokeScript(name, args).ToString();
       }
       catch(Exception ex) { Logger.Report_Error(ex, "WebForm \nInvokeScriptMethod"); }
       return null;
@@ -1314,7 +1313,7 @@ namespace ValleMex.GUI.Forms {
       }
 
       // Runs whatever the modifier keys are.
-      if(e.KeyValue == 46) {       
+      if(e.KeyValue == (int) Keys.Delete) {       
         InvokeScriptMethod("emptySelectedTextArea",null);
       }
     }
