@@ -62,8 +62,7 @@ namespace ValleMex
             else if (commandLineArgs.IsUninstall)
             {
                 //Remove the scheduled scan tasks
-                var scanner = Scheduling.ScanScheduler.GetInstance();
-                scanner.RemoveAll();
+                Scheduling.ScanScheduler.GetInstance().RemoveAll();
                 //close the application before it is uninstalled.
                 UacHelper.UAC.KillProcess("ValleMex", true);
                 Environment.Exit(0);
@@ -100,8 +99,7 @@ namespace ValleMex
                     }
                     else if (str == "/DumpConstants")
                     {
-                        var update = new AppUpdate();
-                        update.DumpConstants();
+                        new AppUpdate().DumpConstants();
                         Environment.Exit(0);
                     }
                     else if (str.Contains("-UID="))
