@@ -15,20 +15,20 @@ namespace ValleMex.MVP
             // All page paths are built once, in this static constructor, from the language value
             // read here, so a language change made later in the session is not reflected in these
             // fields.
-            string v = Presenter.LanguageCode;
+            string language = Presenter.LanguageCode;
             // Each page lives under StartupPath\WebUI\<language>\, for example
-            // ...\WebUI\<v>\settings.html, so every language folder must ship the same set of file
+            // ...\WebUI\<language>\settings.html, so every language folder must ship the same set of file
             // names.
-            Settings = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\settings.html";
-            About = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\about.html";
-            SupportFile = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\support.chm";
-            TrayNotification = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\notification1.html";
-            Overview = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\overview.html";
-            SystemScan = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\system_scan.html";
-            MainContainer = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\main.html";
-            Home = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\home.html";
-            UpdateFromWeb = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\toasters\\updatefromweb.html";
-            Optimize = AppFolderPath + "\\" + GuiFolderName + "\\" + v + "\\optimizer.html";
+            Settings = AppFolderPath + "\\" + GuiFolderName + "\\" + language + "\\settings.html";
+            About = AppFolderPath + "\\" + GuiFolderName + "\\" + language + "\\about.html";
+            SupportFile = AppFolderPath + "\\" + GuiFolderName + "\\" + language + "\\support.chm";
+            TrayNotification = AppFolderPath + "\\" + GuiFolderName + "\\" + language + "\\notification1.html";
+            Overview = AppFolderPath + "\\" + GuiFolderName + "\\" + language + "\\overview.html";
+            SystemScan = AppFolderPath + "\\" + GuiFolderName + "\\" + language + "\\system_scan.html";
+            MainContainer = AppFolderPath + "\\" + GuiFolderName + "\\" + language + "\\main.html";
+            Home = AppFolderPath + "\\" + GuiFolderName + "\\" + language + "\\home.html";
+            UpdateFromWeb = AppFolderPath + "\\" + GuiFolderName + "\\" + language + "\\toasters\\updatefromweb.html";
+            Optimize = AppFolderPath + "\\" + GuiFolderName + "\\" + language + "\\optimizer.html";
         }
         /// <summary>
         /// Query strings meant to be appended to the Settings page path to open a given tab.

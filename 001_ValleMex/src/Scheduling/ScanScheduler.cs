@@ -20,7 +20,7 @@ namespace ValleMex.Scheduling
         private static ScanScheduler _this = null;
 
 
-        private const string TaskSettings    = "NorleZoDriverWhiz_ScheduledScan";
+        private const string TaskScheduledScan = "NorleZoDriverWhiz_ScheduledScan";
         private const string TaskAutorun     = "NorleZoDriverWhiz_AutorunOnStartup";
         private const string DailyHiddenScan = "NorleZoDriverWhiz_DailyScan";
         /// <summary>
@@ -54,7 +54,7 @@ namespace ValleMex.Scheduling
         public void Apply(ScheduleType type, DateAndTime datetime, UserSettings.DaysOfTheWeek days)
         {
             const string dateTimeFormat = "dd/MM/yyyy hh:mm tt";
-            Scheduler.RemoveTask(TaskSettings);
+            Scheduler.RemoveTask(TaskScheduledScan);
             DateTime date = DateTime.Now;
             // Pads the day and month to two digits so the exact parse accepts them, for example
             // "3/7/2024" becomes "03/07/2024". Any other shape is passed through unchanged and
@@ -92,7 +92,7 @@ namespace ValleMex.Scheduling
                     trigger.StartBoundary = date;
                     trigger.Enabled = true;
                     Utils.TaskScheduler.Scheduler.CreateTask(
-                        ScanScheduler.TaskSettings,
+                        ScanScheduler.TaskScheduledScan,
                         Application.ExecutablePath,
                         "-scheduled",
                          ValleMex.Language.translate.getLangString("Driver Whiz scheduled scan", LanguageCode),
@@ -105,7 +105,7 @@ namespace ValleMex.Scheduling
                     trigger = new DailyTrigger(1);
                     trigger.StartBoundary = date;
                     Utils.TaskScheduler.Scheduler.CreateTask(
-                        ScanScheduler.TaskSettings,
+                        ScanScheduler.TaskScheduledScan,
                         Application.ExecutablePath,
                         "-scheduled",
                          ValleMex.Language.translate.getLangString("Driver Whiz scheduled daily scan", LanguageCode), 
@@ -120,7 +120,7 @@ namespace ValleMex.Scheduling
                     trigger = new WeeklyTrigger((Microsoft.Win32.TaskScheduler.DaysOfTheWeek)days.GetFlags(), 1);
                     trigger.StartBoundary = date;
                     Utils.TaskScheduler.Scheduler.CreateTask(
-                        ScanScheduler.TaskSettings,
+                        ScanScheduler.TaskScheduledScan,
                         Application.ExecutablePath,
                         "-scheduled",
                          ValleMex.Language.translate.getLangString("Driver Whiz scheduled weekly scan", LanguageCode), 
@@ -202,13 +202,13 @@ namespace ValleMex.Scheduling
         public void RemoveAll()
         {
             Utils.TaskScheduler.Scheduler.RemoveTask(ScanScheduler.TaskAutorun);
-            Utils.TaskScheduler.Scheduler.RemoveTask(ScanScheduler.TaskSettings);
+            Utils.TaskScheduler.Scheduler.RemoveTask(ScanScheduler.TaskScheduledScan);
             Utils.TaskScheduler.Scheduler.RemoveTask(ScanScheduler.DailyHiddenScan);
         }
 
         public void RemoveAllExceptStartUpLaunch()
         {
-            Utils.TaskScheduler.Scheduler.RemoveTask(ScanScheduler.TaskSettings);
+            Utils.TaskScheduler.Scheduler.RemoveTask(ScanScheduler.TaskScheduledScan);
             Utils.TaskScheduler.Scheduler.RemoveTask(ScanScheduler.DailyHiddenScan);
         }
 

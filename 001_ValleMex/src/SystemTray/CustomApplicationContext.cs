@@ -59,20 +59,20 @@ namespace ValleMex.SystemTray
 
         /// <summary>
         /// Opens the context menu through NotifyIcon's private ShowContextMenu method, which
-        /// depends on the internal member name of the framework. If that name changes, mi is null
+        /// depends on the internal member name of the framework. If that name changes, showContextMenu is null
         /// and the Invoke call throws.
         /// </summary>
         private void notifyIcon_MouseUp(object sender, MouseEventArgs e)
         {
             if (e.Button == MouseButtons.Right)
             {
-                System.Reflection.MethodInfo mi = typeof(NotifyIcon).GetMethod("ShowContextMenu", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-                mi.Invoke(notifyIcon, null);
+                System.Reflection.MethodInfo showContextMenu = typeof(NotifyIcon).GetMethod("ShowContextMenu", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                showContextMenu.Invoke(notifyIcon, null);
             }
             else if (e.Button == MouseButtons.Left)
                 ShowMainForm();
         }
-        private void runScanToolStrip_Click(object sender, System.EventArgs e)
+        private void openToolStrip_Click(object sender, System.EventArgs e)
         {
             ShowMainForm();
         }
@@ -129,19 +129,19 @@ namespace ValleMex.SystemTray
             notifyIcon.DoubleClick += new EventHandler(notifyIcon_DoubleClick);
             notifyIcon.MouseUp += new MouseEventHandler(notifyIcon_MouseUp);
 
-            System.Windows.Forms.ToolStripMenuItem runScanToolStrip = new System.Windows.Forms.ToolStripMenuItem(ValleMex.Language.translate.getLangString("Open Driver Whiz",LanguageCode));
+            System.Windows.Forms.ToolStripMenuItem openToolStrip = new System.Windows.Forms.ToolStripMenuItem(ValleMex.Language.translate.getLangString("Open Driver Whiz",LanguageCode));
             System.Windows.Forms.ToolStripMenuItem scanToolStrip = new System.Windows.Forms.ToolStripMenuItem(ValleMex.Language.translate.getLangString("Scan For Driver Updates", LanguageCode));
             System.Windows.Forms.ToolStripMenuItem updateToolStrip = new System.Windows.Forms.ToolStripMenuItem(ValleMex.Language.translate.getLangString("Update Now",LanguageCode));
             System.Windows.Forms.ToolStripMenuItem helpToolStrip = new System.Windows.Forms.ToolStripMenuItem(ValleMex.Language.translate.getLangString("Help",LanguageCode));
             System.Windows.Forms.ToolStripMenuItem exitToolStrip = new System.Windows.Forms.ToolStripMenuItem(ValleMex.Language.translate.getLangString("Exit",LanguageCode));
 
-            runScanToolStrip.Click += new System.EventHandler(this.runScanToolStrip_Click);
+            openToolStrip.Click += new System.EventHandler(this.openToolStrip_Click);
             scanToolStrip.Click += new System.EventHandler(this.scanStartToolStrip_Click);
             updateToolStrip.Click += new System.EventHandler(this.updateToolStrip_Click);
             helpToolStrip.Click += new System.EventHandler(this.helpToolStrip_Click);
             exitToolStrip.Click += new System.EventHandler(this.exitToolStrip_Click);
   
-            notifyIcon.ContextMenuStrip.Items.Add(runScanToolStrip);
+            notifyIcon.ContextMenuStrip.Items.Add(openToolStrip);
             notifyIcon.ContextMenuStrip.Items.Add(scanToolStrip);
             notifyIcon.ContextMenuStrip.Items.Add(updateToolStrip);
             notifyIcon.ContextMenuStrip.Items.Add(helpToolStrip);
