@@ -18,7 +18,7 @@ namespace ValleMex.UI.Pages
     {
         #region Private Consts
         private const string Domain = "About";
-        private const string MainModel = "AboutModel";
+        private const string AboutModel = "AboutModel";
         private const string SetMethod = "set";
         #endregion
 
@@ -94,7 +94,7 @@ namespace ValleMex.UI.Pages
             string jsonString = JsonConvert.SerializeObject(aboutData);
             // This targets the iframe domain, unlike the popups, which call
             // InvokeObjectMethodOnDomain.
-            _view.InvokeObjectMethodOnIFrameDomain(Domain, MainModel, SetMethod, jsonString);
+            _view.InvokeObjectMethodOnIFrameDomain(Domain, AboutModel, SetMethod, jsonString);
         }
 
         public void PageClicked(Buttons Button)

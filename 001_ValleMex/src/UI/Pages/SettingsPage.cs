@@ -12,7 +12,7 @@ namespace ValleMex.UI.Pages
     public class SettingsPage {
         private SettingsPage() { }
         const string Domain = "window";
-        const string SystemInfoModel = "OverviewModel";
+        const string OverviewModel = "OverviewModel";
         const string SetMethod = "set";
         const string LicenseModel = "LicenseKey";
 

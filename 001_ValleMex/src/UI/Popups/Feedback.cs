@@ -19,7 +19,7 @@ namespace ValleMex.UI.Popups
     {
         #region Private Consts
         private const string Domain = "Popups";
-        private const string RegisterNowModel = "FeedbackModel";
+        private const string FeedbackModel = "FeedbackModel";
         private const string SetMethod = "set";
         private const string HideMethod = "hide";
         #endregion
@@ -76,7 +76,7 @@ namespace ValleMex.UI.Popups
             string jsonString = JsonConvert.SerializeObject(viewModel);
             // The JSON is passed to the "set" method of "FeedbackModel" in the "Popups" domain, so
             // field names must match what that page reads.
-            _view.InvokeObjectMethodOnDomain(Domain, RegisterNowModel, SetMethod, jsonString);
+            _view.InvokeObjectMethodOnDomain(Domain, FeedbackModel, SetMethod, jsonString);
         }
 
         public static void DriverFeedback(string name, string category, DriverFeedbackType feedbackType, string comment)

@@ -54,7 +54,7 @@ namespace ValleMex.UI.Popups
         private static IPresenter _presenter;
         private static Licensing.ILicense _license;
         private const string Domain = "Popups";
-        private const string RegisterNowModel = "RegistrationFlowModel";
+        private const string RegistrationFlowModel = "RegistrationFlowModel";
         private const string SetMethod = "set";
         private const string HideMethod = "hide";
         /// <summary>
@@ -143,12 +143,12 @@ namespace ValleMex.UI.Popups
                     : (!string.IsNullOrEmpty(driver.LandingImagePath) ? driver.LandingImagePath : driver.ImagePath)
 
             };
-            _view.InvokeObjectMethodOnDomain(Domain, RegisterNowModel, SetMethod, JsonConvert.SerializeObject(_viewDataModel));
+            _view.InvokeObjectMethodOnDomain(Domain, RegistrationFlowModel, SetMethod, JsonConvert.SerializeObject(_viewDataModel));
         }
 
         public static void Hide()
         {
-            _view.InvokeObjectMethodOnDomain(Domain, RegisterNowModel, HideMethod, null);
+            _view.InvokeObjectMethodOnDomain(Domain, RegistrationFlowModel, HideMethod, null);
         }
 
         public static void PageClicked(Buttons button)

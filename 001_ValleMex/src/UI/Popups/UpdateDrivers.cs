@@ -56,7 +56,7 @@ namespace ValleMex.UI.Popups
 
         private static IMainView _view;
         private const string Domain = "Popups";
-        private const string RegisterNowModel = "UpdateDriverModel";
+        private const string UpdateDriverModel = "UpdateDriverModel";
         private const string SetMethod = "set";
         private const string HideAllMethod = "hide";
         private static UpdateDrivers _this;
@@ -306,13 +306,13 @@ namespace ValleMex.UI.Popups
                 State = state,
                 FileType = driver.FileType
             };
-            _view.InvokeObjectMethodOnDomain(Domain, RegisterNowModel, SetMethod, JsonConvert.SerializeObject(tmp));
+            _view.InvokeObjectMethodOnDomain(Domain, UpdateDriverModel, SetMethod, JsonConvert.SerializeObject(tmp));
             
         }
 
         public void ClosePopups()
         {
-            _view.InvokeObjectMethodOnDomain(Domain, RegisterNowModel, HideAllMethod, "");
+            _view.InvokeObjectMethodOnDomain(Domain, UpdateDriverModel, HideAllMethod, "");
         }
 
         public void StartDriverUpdate(string name, string category)
