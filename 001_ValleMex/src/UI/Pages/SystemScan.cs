@@ -433,7 +433,7 @@ namespace ValleMex.UI.Pages
             // The counts arrive as decimal strings from GetDriversPerState and are added back
             // together here. For example, Missing "3" and OutOfDate "2" give Unfixed "5".
             // Convert.ToInt16 throws OverflowException above 32767.
-            int driversfound = Convert.ToInt16(scanSummaryData.Missing) + Convert.ToInt16(scanSummaryData.OutOfDate);
+            int driversFound = Convert.ToInt16(scanSummaryData.Missing) + Convert.ToInt16(scanSummaryData.OutOfDate);
 
             ScannerStatus scannerState = GetScannerState();
             string message = JsonConvert.SerializeObject(new ProgressData
@@ -443,7 +443,7 @@ namespace ValleMex.UI.Pages
                 PpiOrSemType = GetLandingPageDriver() != null ? "SEM" : "PPI",
                 Drivers = new ScannedDriversData
                 {
-                    Unfixed = driversfound.ToString(),
+                    Unfixed = driversFound.ToString(),
                     Fixed = scanSummaryData.UpToDate
                 },
                 Progress = progress,

@@ -48,7 +48,7 @@ namespace ValleMex.UI.Popups
                     switch (str)
                     {
                         case "IE.HTTP":
-                            bool isIeLessThen9 = IsIEVersionLessThen9();
+                            bool isIeLessThen9 = IsIEVersionLessThan9();
                             return isIeLessThen9 ? BrowserApplication.InternetExplorer7Or8 : BrowserApplication.InternetExplorer9Plus;
 
                         case "FirefoxURL":
@@ -69,7 +69,7 @@ namespace ValleMex.UI.Popups
             return browserapp;
         }
        
-        private static bool IsIEVersionLessThen9()
+        private static bool IsIEVersionLessThan9()
         {
             // Version compares part by part: 8.0.7601.17514 is below 9.0, while 9.0.8112.16421 is
             // not.

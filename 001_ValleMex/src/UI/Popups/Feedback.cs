@@ -34,7 +34,7 @@ namespace ValleMex.UI.Popups
         public enum States
         {
             InstallFeedback,
-            SuccesfullInstallThanks,
+            SuccessfulInstallThanks,
             FailedInstallThanks, 
             ReportProblemFeedback,
         }  

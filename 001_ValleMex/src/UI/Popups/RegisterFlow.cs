@@ -27,7 +27,7 @@ namespace ValleMex.UI.Popups
             OnQuitScanCompleteDriversFound =0,
             OnQuitScanCompleteDriversNotFound = 1,
             OnQuitScanIncomplete = 2,
-            OnScaneEndDriversFound = 3,
+            OnScanEndDriversFound = 3,
             OnScanEndDriversNotFound = 4,
         }
 
@@ -121,9 +121,9 @@ namespace ValleMex.UI.Popups
         /// On quit a running scan is paused first, so CompleteScan can resume it or Cancel can
         /// resume it, rather than restarting.
         /// </summary>
-        public static void Load(LoadOn typeOfload, string SystemScanType, Scanner.Driver driver = null)
+        public static void Load(LoadOn typeOfLoad, string SystemScanType, Scanner.Driver driver = null)
         {
-            if (typeOfload == LoadOn.ApplicationQuit)
+            if (typeOfLoad == LoadOn.ApplicationQuit)
             {
                 if (_scanner.ScannerStatus == ScannerStatus.Running)
                 {
@@ -136,8 +136,8 @@ namespace ValleMex.UI.Popups
             {
                 ScanSummary = tmp,
                 ScanType = SystemScanType,
-                IsOnQuit = typeOfload == LoadOn.ApplicationQuit,
-                State = GetCurrentState(typeOfload, tmp),
+                IsOnQuit = typeOfLoad == LoadOn.ApplicationQuit,
+                State = GetCurrentState(typeOfLoad, tmp),
                 DisplayName = driver == null ? SystemInfo.FriendlySystemInfo.SystemType : driver.Name,
                 ImagePath = driver == null ? (!string.IsNullOrEmpty(_scanner.SystemImagePath) ?  _scanner.SystemImagePath : _scanner.LandingPageImagePath) 
                     : (!string.IsNullOrEmpty(driver.LandingImagePath) ? driver.LandingImagePath : driver.ImagePath)
@@ -201,13 +201,13 @@ namespace ValleMex.UI.Popups
                         // Both flags drive which image the cart shows: landing-page system,
                         // landing-page device, plain system or plain device, in that priority.
                         var isSystemDisplayed = _viewDataModel.DisplayName == SystemInfo.FriendlySystemInfo.SystemType;
-                        var isLandingPageDeltected = SystemScan.GetLandingPageDriver() != null && SystemScan.GetLandingPageDriver().Name == _viewDataModel.DisplayName;
+                        var isLandingPageDetected = SystemScan.GetLandingPageDriver() != null && SystemScan.GetLandingPageDriver().Name == _viewDataModel.DisplayName;
 
-                        if (isLandingPageDeltected && isSystemDisplayed)
+                        if (isLandingPageDetected && isSystemDisplayed)
                         {
                             _presenter.RegisterNowButtonClicked(ImageTypeOnCart.LandingPageSystemImage);    
                         }
-                        else if (isLandingPageDeltected)
+                        else if (isLandingPageDetected)
                         {
                             _presenter.RegisterNowButtonClicked(ImageTypeOnCart.LandingPageDeviceImage);
                         }
@@ -248,10 +248,10 @@ namespace ValleMex.UI.Popups
         /// scan. Otherwise Missing plus OutOfDate decides; for example "2" and "0" give 2, so
         /// drivers were found. Convert.ToInt16 throws on non-numeric text or values above 32767.
         /// </summary>
-        private static States GetCurrentState(LoadOn typeOfload, SystemScan.ScanSummaryData scanSummary)
+        private static States GetCurrentState(LoadOn typeOfLoad, SystemScan.ScanSummaryData scanSummary)
         {
             var currentState = States.OnQuitScanIncomplete;
-            switch (typeOfload)
+            switch (typeOfLoad)
             {
                 case LoadOn.ApplicationQuit:
                     if (scanSummary.UpToDate == "")
@@ -266,7 +266,7 @@ namespace ValleMex.UI.Popups
 
                 case LoadOn.ScanCompleted:
                     var outdatedSum2 = Convert.ToInt16(scanSummary.Missing) + Convert.ToInt16(scanSummary.OutOfDate);
-                    currentState = outdatedSum2 != 0 ? States.OnScaneEndDriversFound: States.OnScanEndDriversNotFound;
+                    currentState = outdatedSum2 != 0 ? States.OnScanEndDriversFound: States.OnScanEndDriversNotFound;
         
                     break;
             }
