@@ -105,14 +105,14 @@ namespace ValleMex.UI.Popups
 
         if (_previousState == DriverFixState.Downloading && DriverUnderUpdate.FixState == DriverFixState.ReadyToInstall)
         {
-            IsReadyToInstall(DriverUnderUpdate, percentage);
+            ShowReadyToInstall(DriverUnderUpdate, percentage);
         }
         else if (DriverUnderUpdate.FixState == DriverFixState.Downloading && _scanner.ScannerStatus != ScannerStatus.DownloadingCanceled)
         {
             // Ignores equal or lower percentages so the dialog never steps backwards.
             if (percentage > _percentage)
             {
-                IsDownloading(DriverUnderUpdate, percentage);
+                ShowDownloading(DriverUnderUpdate, percentage);
             }
         }
 
@@ -212,7 +212,7 @@ namespace ValleMex.UI.Popups
         else
         {
             // Declining the cancel redraws the download dialog at the last known percentage.
-            IsDownloading(DriverUnderUpdate, _percentage);
+            ShowDownloading(DriverUnderUpdate, _percentage);
         }
         _pauseFixProgress.Set();
     }
@@ -257,7 +257,7 @@ namespace ValleMex.UI.Popups
         Presenter.OpenUrlInBrowser(windowsPath);
     }
 
-    public void IsDownloading(Driver driver, int percentage)
+    public void ShowDownloading(Driver driver, int percentage)
     {
         if (driver.FileType == DriverFileType.Web)
         {
@@ -269,7 +269,7 @@ namespace ValleMex.UI.Popups
         }
     }
 
-    public void IsReadyToInstall(Driver driver, int percentage)
+    public void ShowReadyToInstall(Driver driver, int percentage)
     {
         // Holds the fix until the user chooses Install now or goes back to the download dialog.
         _pauseFixProgress.Reset();
