@@ -24,9 +24,9 @@ namespace ValleMex.UI.Pages
 
         private static void SetScanSettings() {
             //set default downloads folder
-            string _downloadFolder = ScanAreas.GetInstance().DownloadFolder.Value;
+            string downloadFolder = ScanAreas.GetInstance().DownloadFolder.Value;
             // The fallback folder under the startup path is only assigned here, not created.
-            if (string.IsNullOrEmpty(_downloadFolder) || !Directory.Exists(_downloadFolder))
+            if (string.IsNullOrEmpty(downloadFolder) || !Directory.Exists(downloadFolder))
                 ScanAreas.GetInstance().DownloadFolder.Value = Application.StartupPath + "\\Downloads";
 
             //Set properties

@@ -141,10 +141,10 @@ namespace ValleMex.UI.Pages
                 }
                 // Real categories are built only once scan results exist. In every other status,
                 // the placeholder list with one entry per enum value is used.
-                var shouldScanResult = _scanner.ScannerStatus == ScannerStatus.ScanCompleted ||
+                var hasScanResults = _scanner.ScannerStatus == ScannerStatus.ScanCompleted ||
                     _scanner.ScannerStatus == ScannerStatus.FixingCompletedSuccessfully || _scanner.ScannerStatus == ScannerStatus.FixingCompletedWithErrors;
 
-                if (shouldScanResult)
+                if (hasScanResults)
                 {
                     _categoriesWithDrivers = CreateDriversCategoriesList();
                 }
@@ -508,14 +508,14 @@ namespace ValleMex.UI.Pages
             IEnumerable<DriverCategory> driverCategories = Enum.GetValues(typeof(DriverCategory)).Cast<DriverCategory>().Distinct();
             foreach (DriverCategory category in driverCategories)
             {
-                DriverData driver = new DriverData
+                DriverData data = new DriverData
                 {
                     Name = DriversCategories.ContainsKey(category) ? DriversCategories[category] : category.ToString(),
                     Category = category,
                     State = defaultScanState,
                     Drivers = new List<Driver>()
                 };
-                driversCategories.Add(driver);
+                driversCategories.Add(data);
             }
             return driversCategories;
         }

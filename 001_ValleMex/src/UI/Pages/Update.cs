@@ -98,9 +98,9 @@ namespace ValleMex.UI.Pages
             // has reset it to Checking.
             _updater.DownloadProgress = progress =>
             {
-                var r = State != States.Downloading;
+                var stopDownload = State != States.Downloading;
                 UpdatePageState(progress);
-                return r;
+                return stopDownload;
             };
 
             _updater.DownloadEnded += result =>

@@ -37,15 +37,15 @@ namespace ValleMex.UI.Popups
                         return BrowserApplication.Unknown;
                     }
 
-                    object getregistryvalue = key.GetValue("Progid");
+                    object progIdValue = key.GetValue("Progid");
 
-                    if (getregistryvalue == null)
+                    if (progIdValue == null)
                         return BrowserApplication.Unknown;
 
-                    string str = getregistryvalue.ToString();
+                    string progId = progIdValue.ToString();
                     // ProgIds are matched exactly and case-sensitively. Any other handler gives
                     // Unknown.
-                    switch (str)
+                    switch (progId)
                     {
                         case "IE.HTTP":
                             bool isIeLessThen9 = IsIEVersionLessThan9();
@@ -76,8 +76,8 @@ namespace ValleMex.UI.Popups
             string ieversion;
             using (RegistryKey ieKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Internet Explorer"))
                 ieversion = (string)ieKey.GetValue("Version");
-            Version temp = new Version(ieversion);
-            bool isLess = temp < new Version("9.0");
+            Version installedVersion = new Version(ieversion);
+            bool isLess = installedVersion < new Version("9.0");
             return isLess;
         }
 

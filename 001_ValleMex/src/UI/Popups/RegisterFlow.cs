@@ -121,7 +121,7 @@ namespace ValleMex.UI.Popups
         /// On quit a running scan is paused first, so CompleteScan can resume it or Cancel can
         /// resume it, rather than restarting.
         /// </summary>
-        public static void Load(LoadOn typeOfLoad, string SystemScanType, Scanner.Driver driver = null)
+        public static void Load(LoadOn typeOfLoad, string scanType, Scanner.Driver driver = null)
         {
             if (typeOfLoad == LoadOn.ApplicationQuit)
             {
@@ -131,13 +131,13 @@ namespace ValleMex.UI.Popups
                 }
             }
 
-            var tmp = Overview.GetScanSummary();
+            var scanSummary = Overview.GetScanSummary();
             _viewDataModel = new RegisterFlowViewDataModel
             {
-                ScanSummary = tmp,
-                ScanType = SystemScanType,
+                ScanSummary = scanSummary,
+                ScanType = scanType,
                 IsOnQuit = typeOfLoad == LoadOn.ApplicationQuit,
-                State = GetCurrentState(typeOfLoad, tmp),
+                State = GetCurrentState(typeOfLoad, scanSummary),
                 DisplayName = driver == null ? SystemInfo.FriendlySystemInfo.SystemType : driver.Name,
                 ImagePath = driver == null ? (!string.IsNullOrEmpty(_scanner.SystemImagePath) ?  _scanner.SystemImagePath : _scanner.LandingPageImagePath) 
                     : (!string.IsNullOrEmpty(driver.LandingImagePath) ? driver.LandingImagePath : driver.ImagePath)

@@ -293,7 +293,7 @@ namespace ValleMex.UI.Popups
         {
             // Names and paths are cut for display, for example a 45-character file name shows its
             // first 37 characters plus five dots; the full values go in separate fields.
-            var tmp = new UpdateData
+            var updateData = new UpdateData
             {
                 Percentage = progress.ToString(),
                 FileName = driver.FileName.Length > 37 ? driver.FileName.Substring(0,37) +"....." : driver.FileName,
@@ -306,7 +306,7 @@ namespace ValleMex.UI.Popups
                 State = state,
                 FileType = driver.FileType
             };
-            _view.InvokeObjectMethodOnDomain(Domain, UpdateDriverModel, SetMethod, JsonConvert.SerializeObject(tmp));
+            _view.InvokeObjectMethodOnDomain(Domain, UpdateDriverModel, SetMethod, JsonConvert.SerializeObject(updateData));
             
         }
 
@@ -323,7 +323,7 @@ namespace ValleMex.UI.Popups
                 // Category is the numeric driver category as text. Find returns null when no name
                 // matches, which throws in the next check and is only logged.
                 _driverUnderUpdate =
-                    _scanner.DetectedDrivers[(DriverCategory) Convert.ToInt16(category)].Find(_driver => _driver.Name == name);
+                    _scanner.DetectedDrivers[(DriverCategory) Convert.ToInt16(category)].Find(driver => driver.Name == name);
 
                 // Unplugged devices need the user to connect them first; Cancel aborts before any
                 // fix state changes.

@@ -98,23 +98,23 @@ namespace ValleMex.UI.Toasters
                     return;
                 }
 
-                var almostDetectedDrivers = new List<Driver>();
+                var driversToOffer = new List<Driver>();
                 foreach (var driverList in _scanner.DetectedDrivers.Values)
                 {
-                    almostDetectedDrivers.AddRange(driverList);
+                    driversToOffer.AddRange(driverList);
                 }
                 // Remove all ignored and non needed drivers
-                almostDetectedDrivers.RemoveAll(driver => driver.Ignore || driver.ScanState == DriverScanState.DriverFound);
+                driversToOffer.RemoveAll(driver => driver.Ignore || driver.ScanState == DriverScanState.DriverFound);
                 // For a single-device scan only the first remaining USB driver is shown, in the
                 // single-driver toaster.
                 if (_scanner.IsSingleDeviceScan)
                 {
                     // Remove all non USB devices, only when running single device
-                    almostDetectedDrivers.RemoveAll(driver => !driver.IsDetectedUSBDevice);
+                    driversToOffer.RemoveAll(driver => !driver.IsDetectedUSBDevice);
                 }
 
                 // Bail if all drivers are up to date.
-                if (almostDetectedDrivers.Count == 0)
+                if (driversToOffer.Count == 0)
                 {
                     IsDailySecretScan = false;
                     return;
@@ -122,12 +122,12 @@ namespace ValleMex.UI.Toasters
                 if (_scanner.IsSingleDeviceScan)
                 {
                     // Show the "Update Available" toaster
-                    ShowInstallAvailable(almostDetectedDrivers[0], drv => Pages.SystemScan.UpdateDriverClicked(drv.Name, ((short)drv.Category).ToString(), Pages.SystemScan.UpdateClickSource.Toaster2));
+                    ShowInstallAvailable(driversToOffer[0], drv => Pages.SystemScan.UpdateDriverClicked(drv.Name, ((short)drv.Category).ToString(), Pages.SystemScan.UpdateClickSource.Toaster2));
                 }
                 else
                 {
                     // Show the "Update Available" toaster
-                    ShowUpdatesAvailable(almostDetectedDrivers, drv => Pages.SystemScan.UpdateDriverClicked(drv.Name, ((short)drv.Category).ToString(), Pages.SystemScan.UpdateClickSource.Toaster3));
+                    ShowUpdatesAvailable(driversToOffer, drv => Pages.SystemScan.UpdateDriverClicked(drv.Name, ((short)drv.Category).ToString(), Pages.SystemScan.UpdateClickSource.Toaster3));
                 }
                
             }
@@ -146,10 +146,10 @@ namespace ValleMex.UI.Toasters
 
         public void ShowBalloon(string deviceUniqueId)
         {
-            string toSearch = translate.getLangString("Driver Whiz has detected that an ", LanguageCode);
-            toSearch += translate.getLangString("Unknown", LanguageCode);
-            toSearch += translate.getLangString(" USB device has been connected to your computer and is currently searching for the latest driver.", LanguageCode);
-            _notifyIcon.ShowBalloonTip(5000, "Driver Whiz", toSearch,ToolTipIcon.Info);
+            string balloonText = translate.getLangString("Driver Whiz has detected that an ", LanguageCode);
+            balloonText += translate.getLangString("Unknown", LanguageCode);
+            balloonText += translate.getLangString(" USB device has been connected to your computer and is currently searching for the latest driver.", LanguageCode);
+            _notifyIcon.ShowBalloonTip(5000, "Driver Whiz", balloonText,ToolTipIcon.Info);
         }
 
         public void ShowInstallAvailable([NotNull] Driver driver, Action<Driver> installClickedAction)
@@ -187,14 +187,14 @@ namespace ValleMex.UI.Toasters
 
             try
             {
-                // Despite the name, this holds the drivers not yet dismissed; if every one is
+                // This holds the drivers not yet dismissed; if every one is
                 // dismissed, no toaster is shown.
-                List<Driver> dismissed = drivers.FindAll(drv => !Dismissed.Instance.IsDismissed(drv));
-                if (dismissed.Count == 0)
+                List<Driver> notDismissed = drivers.FindAll(drv => !Dismissed.Instance.IsDismissed(drv));
+                if (notDismissed.Count == 0)
                 {
                     return;
                 }
-                var updatesAvailable = new UpdatesAvailable(dismissed, OnToasterShow, OnToasterHide);
+                var updatesAvailable = new UpdatesAvailable(notDismissed, OnToasterShow, OnToasterHide);
                 Utils.Logger.Report_Custom("Toaster- Show Toaster Popup",Links.ToasterDisplayTracker);
                 updatesAvailable.DismissClicked +=
                     drv =>
