@@ -131,7 +131,7 @@ namespace ValleMex.UI.Pages
             }
         }
 
-        public static bool IsInitialized => (_view != null) ? true : false;
+        public static bool IsInitialized => _view != null;
 
         /// <summary>
         /// True only while a single-device scan is running or paused; other pages use this to keep

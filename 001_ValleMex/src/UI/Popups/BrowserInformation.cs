@@ -48,8 +48,7 @@ namespace ValleMex.UI.Popups
                     switch (progId)
                     {
                         case "IE.HTTP":
-                            bool isIeLessThen9 = IsIEVersionLessThan9();
-                            return isIeLessThen9 ? BrowserApplication.InternetExplorer7Or8 : BrowserApplication.InternetExplorer9Plus;
+                            return IsIEVersionLessThan9() ? BrowserApplication.InternetExplorer7Or8 : BrowserApplication.InternetExplorer9Plus;
 
                         case "FirefoxURL":
                             browserapp = BrowserApplication.Firefox;
@@ -77,8 +76,7 @@ namespace ValleMex.UI.Popups
             using (RegistryKey ieKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Internet Explorer"))
                 ieversion = (string)ieKey.GetValue("Version");
             Version installedVersion = new Version(ieversion);
-            bool isLess = installedVersion < new Version("9.0");
-            return isLess;
+            return installedVersion < new Version("9.0");
         }
 
 

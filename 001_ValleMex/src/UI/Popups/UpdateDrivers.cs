@@ -253,8 +253,7 @@ namespace ValleMex.UI.Popups
             DeviceName = DriverUnderUpdate.Name
         };
         new UpdateDriverFromFolder(data);
-        var windowsPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-        Presenter.OpenUrlInBrowser(windowsPath);
+        Presenter.OpenUrlInBrowser(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
     }
 
     public void ShowDownloading(Driver driver, int percentage)

@@ -63,9 +63,7 @@ namespace ValleMex.UI.Toasters
         {
             // The fixed driver is taken as the one last clicked on the scan page, not from the
             // event arguments.
-            Driver driverFixed = Pages.SystemScan.LastClickedDriver;
-
-            HideDriverInToaster(driverFixed);
+            HideDriverInToaster(Pages.SystemScan.LastClickedDriver);
         }
 
         /// <summary>
