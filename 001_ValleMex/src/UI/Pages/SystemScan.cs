@@ -15,7 +15,6 @@ namespace ValleMex.UI.Pages
 
     public class SystemScan
     {
-        #region NEW LANGUAGE ADDED
 
         /// <summary>
         /// This language value is read once, when the class is first used, and the category names
@@ -59,7 +58,6 @@ namespace ValleMex.UI.Pages
             {DriverCategory.UnknownDevices,Language.translate.getLangString("Unknown Devices",LanguageCode)}
         };
 
-        #endregion NEW LANGUAGE ADDED
         private static IMainView _view;
 
         private const string Domain = "SystemScan";
