@@ -115,27 +115,27 @@ namespace ValleMex.Utils
 			if (string.IsNullOrEmpty(complexPath))
 				return null;
 			
-			List<string> strList = new List<string>();
+			List<string> paths = new List<string>();
 			try {
 				if (complexPath.Contains("\"")) {
 					Regex reg = new Regex("\".*?\"");
 					var matches = reg.Matches(complexPath);
-					foreach(Match mNxt in matches) {
-						strList.Add(mNxt.Value.Trim());
+					foreach(Match match in matches) {
+						paths.Add(match.Value.Trim());
 					}
 				} else
-					strList.Add(ExtractPath(complexPath));
+					paths.Add(ExtractPath(complexPath));
 			} catch (Exception ex) {
 				Notifier.DebugError(ex);
 			}
-			return strList.ToArray();
+			return paths.ToArray();
 		}
 		
 		public static string ExtractPath(string complexPath)
 		{
-			string res;
-			ExtractFileNameWithoutArguments(ExpandEnvironmentVariables(complexPath), out res);
-			return res;
+			string path;
+			ExtractFileNameWithoutArguments(ExpandEnvironmentVariables(complexPath), out path);
+			return path;
 		}
 		
 		public static bool DirectoryExists(string complexPath)
@@ -152,23 +152,23 @@ namespace ValleMex.Utils
 				// Text that is not a valid absolute URI throws, is logged, and the method returns false.
 				Uri uri = new Uri(Environment.ExpandEnvironmentVariables(complexPath));
 				string strData = uri.LocalPath;
-				string pathTmp = Path.GetFullPath(Environment.ExpandEnvironmentVariables(strData.Replace("\"", "").Trim()));
+				string fullPath = Path.GetFullPath(Environment.ExpandEnvironmentVariables(strData.Replace("\"", "").Trim()));
 				
-				if (HasAnyIllegalCharacters(pathTmp))
+				if (HasAnyIllegalCharacters(fullPath))
 					return false;
 				
-				DriveUtils.ValidDriveType drType = DriveUtils.GetValidDriveType(pathTmp);
+				DriveUtils.ValidDriveType drType = DriveUtils.GetValidDriveType(fullPath);
 				if (drType == DriveUtils.ValidDriveType.Invalid)
 					return false;
 				if (drType == DriveUtils.ValidDriveType.Skip)
 					return true;
 				
-				if (System.IO.Directory.Exists(pathTmp)) {
+				if (System.IO.Directory.Exists(fullPath)) {
 					return true;
 				}
 				
 				// A missing folder still counts as present when it is on the exclusion list.
-				if (Exclusions.IsExclusion_Folder(pathTmp))
+				if (Exclusions.IsExclusion_Folder(fullPath))
 					return true;
 				
 			} catch (System.NotSupportedException ex) {
@@ -186,27 +186,27 @@ namespace ValleMex.Utils
 				return true;
 			
 			try {
-				string tempData = complexPath.Replace("\"", "").Trim();
-				if (tempData.StartsWith("@"))
-					tempData = tempData.Substring(1);
+				string iconPath = complexPath.Replace("\"", "").Trim();
+				if (iconPath.StartsWith("@"))
+					iconPath = iconPath.Substring(1);
 				
-				if (tempData == "%1")
+				if (iconPath == "%1")
 					return true;
 				
-				int indx = tempData.IndexOf(',');
-				if (indx >= 0) {
-					string fldrPath = tempData.Substring(0, indx).Trim();
-					if (string.IsNullOrEmpty(fldrPath))
+				int commaIndex = iconPath.IndexOf(',');
+				if (commaIndex >= 0) {
+					string iconFilePath = iconPath.Substring(0, commaIndex).Trim();
+					if (string.IsNullOrEmpty(iconFilePath))
 						return true;
-					return FileExists(fldrPath);
+					return FileExists(iconFilePath);
 				} else {
 					// The Shell call strips a trailing ",index" from the string in place. A
 					// negative result falls through to false.
-					var iconLocation = new System.Text.StringBuilder(tempData);
+					var iconLocation = new System.Text.StringBuilder(iconPath);
 					if (PathParseIconLocation(iconLocation) >= 0) {
-						tempData = iconLocation.ToString();
-						if (!string.IsNullOrEmpty(tempData)) {
-							return FileExists(tempData);
+						iconPath = iconLocation.ToString();
+						if (!string.IsNullOrEmpty(iconPath)) {
+							return FileExists(iconPath);
 						}
 					}
 				}
@@ -300,13 +300,13 @@ namespace ValleMex.Utils
 				return System.IO.File.Exists(path);
 			}
 			
-			string tmpPathData = "";
+			string candidate = "";
 			
 			try {
-				tmpPathData = Path.GetFullPath(path);
-				if (System.IO.File.Exists(tmpPathData))
+				candidate = Path.GetFullPath(path);
+				if (System.IO.File.Exists(candidate))
 				{
-					path = tmpPathData;
+					path = candidate;
 					return true;
 				}
 			} catch {}
@@ -317,18 +317,18 @@ namespace ValleMex.Utils
 			if (endsWithExe)
 				return false;
 			
-			tmpPathData = path + ".exe";
-			if (System.IO.File.Exists(tmpPathData))
+			candidate = path + ".exe";
+			if (System.IO.File.Exists(candidate))
 			{
-				path = tmpPathData;
+				path = candidate;
 				return true;
 			}
 
 			try {
-				tmpPathData = Path.GetFullPath(path + ".exe");
-				if (System.IO.File.Exists(tmpPathData))
+				candidate = Path.GetFullPath(path + ".exe");
+				if (System.IO.File.Exists(candidate))
 				{
-					path = tmpPathData;
+					path = candidate;
 					return true;
 				}
 			} catch {}
@@ -338,13 +338,13 @@ namespace ValleMex.Utils
 				// Program Files. Sysnative and the native Program Files folder are checked
 				// instead, and path is not updated here.
 				if (path.ToLower().Contains("system32") && Reg64Utils.Is64BitOS) {
-					tmpPathData = path.ToLower().Replace("system32", "sysnative");
-					if (System.IO.File.Exists(tmpPathData)) {
+					candidate = path.ToLower().Replace("system32", "sysnative");
+					if (System.IO.File.Exists(candidate)) {
 						return true;
 					}
 				} else if (path.ToLower().Contains("\\program files (x86)\\") && Reg64Utils.Is64BitOS) {
-					tmpPathData = path.ToLower().Replace("\\program files (x86)\\", "\\program files\\");
-					if (System.IO.File.Exists(tmpPathData)) {
+					candidate = path.ToLower().Replace("\\program files (x86)\\", "\\program files\\");
+					if (System.IO.File.Exists(candidate)) {
 						return true;
 					}
 				}
@@ -365,13 +365,13 @@ namespace ValleMex.Utils
 				return null;
 
 			try {
-				string resPath = RemoveInvalidCharacters2(path1);
+				string resPath = RemoveInvalidCharactersAndQuotes(path1);
 				
 				if (!string.IsNullOrEmpty(path2)) {
 					if (resPath.ToLower().EndsWith("\\" + path2.ToLower())) {
 						return resPath;
 					} else {
-						resPath = Path.Combine(resPath, RemoveInvalidCharacters2(path2));
+						resPath = Path.Combine(resPath, RemoveInvalidCharactersAndQuotes(path2));
 					}
 				}
 				
@@ -384,7 +384,7 @@ namespace ValleMex.Utils
 			return null;
 		}
 		
-		static string RemoveInvalidCharacters2(string path)
+		static string RemoveInvalidCharactersAndQuotes(string path)
 		{
 			if (CancelRequested)
 				return null;
@@ -461,9 +461,9 @@ namespace ValleMex.Utils
 						return true;
 					}
 					
-					string tmpData = path.Substring(0, indxspace);
-					int indxslash = tmpData.LastIndexOfAny(new char[] { '\\', '/' });
-					string t = tmpData;
+					string beforeSpace = path.Substring(0, indxspace);
+					int indxslash = beforeSpace.LastIndexOfAny(new char[] { '\\', '/' });
+					string t = beforeSpace;
 					path = t;
 					if (indxslash >= 0) {
 						if (indxslash <= 1)
@@ -505,8 +505,8 @@ namespace ValleMex.Utils
 			if (CancelRequested)
 				return true;
 			
-			string endData;
-			string z;
+			string extension;
+			string beforeDot;
 			
 			while (true) {
 				if (string.IsNullOrEmpty(path))
@@ -516,41 +516,41 @@ namespace ValleMex.Utils
 				if (indxdot < 1) {
 					return false;
 				}
-				string strData = path.Substring(0, indxdot);
-				endData = path.Substring(indxdot + 1);
+				string namePart = path.Substring(0, indxdot);
+				extension = path.Substring(indxdot + 1);
 				
-				z = strData;
-				path = z;
+				beforeDot = namePart;
+				path = beforeDot;
 				
-				int indxslash = strData.LastIndexOfAny(new char[] { '\\', '/' });
+				int indxslash = namePart.LastIndexOfAny(new char[] { '\\', '/' });
 				if (indxslash > 0) {
-					strData = strData.Substring(indxslash + 1);
+					namePart = namePart.Substring(indxslash + 1);
 					if (indxslash > 1) {
-						if (z[indxslash - 1] == ' ') {
-							path = z.Substring(0, indxslash - 1);
+						if (beforeDot[indxslash - 1] == ' ') {
+							path = beforeDot.Substring(0, indxslash - 1);
 							continue;
 						}
 					}
 				}
 				
-				int firstdot = strData.IndexOf('.');
+				int firstdot = namePart.IndexOf('.');
 				if (firstdot >= 0) {
-					int spaceAfterFirstDot = strData.IndexOf(' ', firstdot + 1);
+					int spaceAfterFirstDot = namePart.IndexOf(' ', firstdot + 1);
 					if (spaceAfterFirstDot >= 0)
 						continue;	
 				}
 				
-				int indxend = endData.IndexOf(' ');
+				int indxend = extension.IndexOf(' ');
 				if (indxend > 0) {
-					endData = endData.Substring(0, indxend);
+					extension = extension.Substring(0, indxend);
 				}
 				
-				if (endData.IndexOfAny(new char[] { '\\', '/' }) < 0) {					
+				if (extension.IndexOfAny(new char[] { '\\', '/' }) < 0) {					
 					break;
 				}
 			}
 			
-			path = z + '.' + endData;
+			path = beforeDot + '.' + extension;
 			
 			return true;
 		}
@@ -571,24 +571,24 @@ namespace ValleMex.Utils
 			string result = path.Trim();
 			
 			try {
-				int indxDotsFirst = result.IndexOf(':');
+				int firstColon = result.IndexOf(':');
 				
-				if (indxDotsFirst >= 0) {
-					int spaceAfterFirstDots = result.IndexOf(' ');
-					if (spaceAfterFirstDots >= 0 && spaceAfterFirstDots < indxDotsFirst) {
-						result = result.Substring(0, spaceAfterFirstDots);
+				if (firstColon >= 0) {
+					int firstSpace = result.IndexOf(' ');
+					if (firstSpace >= 0 && firstSpace < firstColon) {
+						result = result.Substring(0, firstSpace);
 						return result;
 					}
 				
-					int indxDotsSecond = result.IndexOf(':', indxDotsFirst + 1);
-					if (indxDotsSecond >= 0) {
-						int countSpaces = 0;
-						for(int i = indxDotsSecond; i > 0; i--) {
+					int secondColon = result.IndexOf(':', firstColon + 1);
+					if (secondColon >= 0) {
+						int wordLength = 0;
+						for(int i = secondColon; i > 0; i--) {
 							if (result[i] == ' ')
 								break;
-							countSpaces++;
+							wordLength++;
 						}
-						result = result.Substring(0, indxDotsSecond - countSpaces);
+						result = result.Substring(0, secondColon - wordLength);
 					}
 				}
 				
@@ -624,15 +624,15 @@ namespace ValleMex.Utils
 		/// </summary>
 		static bool IsFilePathInQuotes (string srcpath, ref string path)
 		{
-			int id1 = srcpath.IndexOf("\"");
+			int openQuote = srcpath.IndexOf("\"");
 			bool found = false;
 			
-			if (id1 >= 0) {
-				string str1 = srcpath.Substring(id1 + 1);
-				int id_1 = str1.IndexOf(":");
-				int id2 = srcpath.Substring(id1 + 1).IndexOf("\"");
-				if (id2 >= 0 && id_1 >= 0 && id_1 < id2) {
-					path = srcpath.Substring(id1 + 1, id2);
+			if (openQuote >= 0) {
+				string str1 = srcpath.Substring(openQuote + 1);
+				int colon = str1.IndexOf(":");
+				int closeQuote = srcpath.Substring(openQuote + 1).IndexOf("\"");
+				if (closeQuote >= 0 && colon >= 0 && colon < closeQuote) {
+					path = srcpath.Substring(openQuote + 1, closeQuote);
 					found = true;
 				}
 			}
@@ -690,12 +690,12 @@ namespace ValleMex.Utils
 					}
 				}
 				
-				string res = path;
-				if (_extractFileNameWithExtension(res, out path)) {
+				string pathToSplit = path;
+				if (_extractFileNameWithExtension(pathToSplit, out path)) {
 					return;
 				}
 				
-				if (_extractFileNameWithoutExtension(res, out path)) {
+				if (_extractFileNameWithoutExtension(pathToSplit, out path)) {
 					return;
 				}
 				
