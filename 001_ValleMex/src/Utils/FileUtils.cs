@@ -151,8 +151,7 @@ namespace ValleMex.Utils
 				// Uri turns file: URIs into local paths, once environment variables are expanded.
 				// Text that is not a valid absolute URI throws, is logged, and the method returns false.
 				Uri uri = new Uri(Environment.ExpandEnvironmentVariables(complexPath));
-				string strData = uri.LocalPath;
-				string fullPath = Path.GetFullPath(Environment.ExpandEnvironmentVariables(strData.Replace("\"", "").Trim()));
+				string fullPath = Path.GetFullPath(Environment.ExpandEnvironmentVariables(uri.LocalPath.Replace("\"", "").Trim()));
 				
 				if (HasAnyIllegalCharacters(fullPath))
 					return false;
@@ -243,9 +242,7 @@ namespace ValleMex.Utils
 					if (!string.IsNullOrEmpty(cPath)) {
 						try {
 							string pathData = cPath.Trim();
-							bool bIsAbsolutePath = IsAbsolutePath(pathData);
-							
-							if (!bIsAbsolutePath) {
+							if (!IsAbsolutePath(pathData)) {
 								// A braced class identifier is not a file, so it counts as found.
 								if (pathData[0] == '{' &&
 								    pathData[pathData.Length - 1] == '}') {
@@ -254,8 +251,7 @@ namespace ValleMex.Utils
 								
 								// A relative name is resolved through the search path instead of
 								// the drive checks.
-								string foundSearchFullPath = FileSearcher.SearchPath(pathData, true);
-								return !string.IsNullOrEmpty(foundSearchFullPath);
+								return !string.IsNullOrEmpty(FileSearcher.SearchPath(pathData, true));
 							}
 							
 							DriveUtils.ValidDriveType drType = DriveUtils.GetValidDriveType(pathData);
@@ -294,8 +290,7 @@ namespace ValleMex.Utils
 			if (System.IO.File.Exists(path))
 				return true;
 			
-			bool bIsAbsolutePath = IsAbsolutePath(path);
-			if (!bIsAbsolutePath) {
+			if (!IsAbsolutePath(path)) {
 				path = FileSearcher.SearchPath(path, true);
 				return System.IO.File.Exists(path);
 			}
@@ -313,8 +308,7 @@ namespace ValleMex.Utils
 			
 			// This matches ".exe" anywhere in the path, not only at the end. Such paths are not
 			// retried with an extension.
-			bool endsWithExe = path.ToLower().Contains(".exe");
-			if (endsWithExe)
+			if (path.ToLower().Contains(".exe"))
 				return false;
 			
 			candidate = path + ".exe";
@@ -463,20 +457,19 @@ namespace ValleMex.Utils
 					
 					string beforeSpace = path.Substring(0, indxspace);
 					int indxslash = beforeSpace.LastIndexOfAny(new char[] { '\\', '/' });
-					string t = beforeSpace;
-					path = t;
+					path = beforeSpace;
 					if (indxslash >= 0) {
 						if (indxslash <= 1)
 						{
-							path = t.Substring(1);
+							path = beforeSpace.Substring(1);
 							int sp3 = path.IndexOf(' ', path.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
 							if (sp3 > 0) {
 								path = path.Substring(0, sp3);
 							}
 							return true;
 						}
-						if (t[indxslash - 1] == ' ') {
-							path = t.Substring(0, indxslash - 1);
+						if (beforeSpace[indxslash - 1] == ' ') {
+							path = beforeSpace.Substring(0, indxslash - 1);
 							continue;
 						}
 						int sp2 = path.IndexOf(' ', indxslash + 1);
@@ -535,8 +528,7 @@ namespace ValleMex.Utils
 				
 				int firstdot = namePart.IndexOf('.');
 				if (firstdot >= 0) {
-					int spaceAfterFirstDot = namePart.IndexOf(' ', firstdot + 1);
-					if (spaceAfterFirstDot >= 0)
+					if (namePart.IndexOf(' ', firstdot + 1) >= 0)
 						continue;	
 				}
 				
@@ -576,8 +568,7 @@ namespace ValleMex.Utils
 				if (firstColon >= 0) {
 					int firstSpace = result.IndexOf(' ');
 					if (firstSpace >= 0 && firstSpace < firstColon) {
-						result = result.Substring(0, firstSpace);
-						return result;
+						return result.Substring(0, firstSpace);
 					}
 				
 					int secondColon = result.IndexOf(':', firstColon + 1);
@@ -628,8 +619,7 @@ namespace ValleMex.Utils
 			bool found = false;
 			
 			if (openQuote >= 0) {
-				string str1 = srcpath.Substring(openQuote + 1);
-				int colon = str1.IndexOf(":");
+				int colon = srcpath.Substring(openQuote + 1).IndexOf(":");
 				int closeQuote = srcpath.Substring(openQuote + 1).IndexOf("\"");
 				if (closeQuote >= 0 && colon >= 0 && colon < closeQuote) {
 					path = srcpath.Substring(openQuote + 1, closeQuote);
@@ -671,11 +661,9 @@ namespace ValleMex.Utils
 				
 				path = RemoveFilePathArguments(path);
 
-				bool bIsAbsolutePath = IsAbsolutePath(path);
-				
 				// For a relative path, the last separator segment is dropped. A result with no
 				// space needs no further splitting.
-				if (!bIsAbsolutePath) {
+				if (!IsAbsolutePath(path)) {
 					int indxslash = path.LastIndexOfAny(new char[] { '\\', '/' });
 					if (indxslash >= 0) {
 						path = path.Substring(0, indxslash).Trim();
@@ -771,10 +759,9 @@ namespace ValleMex.Utils
 			int slashIndex = 0;
 			
 			{
-				int i = path.LastIndexOfAny(new char[] { '\\', '/' });
-				slashIndex = i;
+				slashIndex = path.LastIndexOfAny(new char[] { '\\', '/' });
 				
-				if (i >= 0) {
+				if (slashIndex >= 0) {
 					directoryName = path.Substring(0, slashIndex);
 					if (slashIndex >= 0 && slashIndex + 1 < path.Length)
 						fileName = path.Substring(slashIndex + 1);
@@ -803,9 +790,7 @@ namespace ValleMex.Utils
 				if (string.IsNullOrEmpty(fileName))
 					return null;
 				
-				bool bIsAbsolutePath = IsAbsolutePath(fileName);
-				
-				if (!bIsAbsolutePath) {
+				if (!IsAbsolutePath(fileName)) {
 					
 					foreach(string excludedItem in Exclusions.SystemExcludedItems) {
 						if (fileName.ToLower().Contains(excludedItem.ToLower()))
@@ -870,8 +855,7 @@ namespace ValleMex.Utils
 			try {
 				// FILETIME splits a 64-bit tick count into high and low 32-bit halves. A value
 				// outside the DateTime range returns MinValue.
-				long lDateTime = ((long)fileTime.dwHighDateTime << 32) + (uint)fileTime.dwLowDateTime;
-				dt = DateTime.FromFileTimeUtc(lDateTime);
+				dt = DateTime.FromFileTimeUtc(((long)fileTime.dwHighDateTime << 32) + (uint)fileTime.dwLowDateTime);
 			} catch {
 			}
 			
