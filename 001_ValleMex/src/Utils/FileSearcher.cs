@@ -159,48 +159,48 @@ namespace ValleMex.Utils
             }
         }
 
-        static List<string> FF;
+        static List<string> parallelResult;
         /// <summary>
         /// Worker for one default folder. The first worker that finds a match, or the last to
-        /// finish, cancels the others and publishes its result to FF.
+        /// finish, cancels the others and publishes its result to parallelResult.
         /// </summary>
         private static void search(Object data)
         {
-            bool find = false;
-            List<string> f = null;
+            bool found = false;
+            List<string> files = null;
             // Fallback slot if the argument array cannot supply a valid index.
-            int val = current_handle_index++;
+            int handleIndex = current_handle_index++;
             try
             {
                 if (data == null)
                 {
                     return;
                 }
-                Object[] O = data as Object[];
-                if (O == null || O.Length < 1)
+                Object[] args = data as Object[];
+                if (args == null || args.Length < 1)
                 {
                     return;
                 }
-                int thread_I;
-                int.TryParse(O[0].ToString(), out thread_I);
-                if (thread_I >= 0 && thread_I < WaitHandles.Length)
+                int threadIndex;
+                int.TryParse(args[0].ToString(), out threadIndex);
+                if (threadIndex >= 0 && threadIndex < WaitHandles.Length)
                 {
-                    val = thread_I;
+                    handleIndex = threadIndex;
                 }
-                string dir = O[1].ToString();
+                string dir = args[1].ToString();
                 if (string.IsNullOrEmpty(dir))
                 {
                     return;
                 }
-                string foundFileName = O[2].ToString();
+                string foundFileName = args[2].ToString();
                 if (string.IsNullOrEmpty(foundFileName))
                 {
                     return;
                 }
-                f = SearchFiles(dir, foundFileName, true);
-                if (f != null && f.Count > 0)
+                files = SearchFiles(dir, foundFileName, true);
+                if (files != null && files.Count > 0)
                 {
-                    find = true;
+                    found = true;
                 }
             }
             catch (Exception exc)
@@ -211,16 +211,16 @@ namespace ValleMex.Utils
             {
                 // Only a worker without a match counts down, so the last finishing thread sees zero
                 // and publishes an empty result only when no worker found anything.
-                if (find || Interlocked.Decrement(ref threadBarrierCount) <= 0)
+                if (found || Interlocked.Decrement(ref threadBarrierCount) <= 0)
                 {
                     // Added back so a later finisher can only publish if it too found something.
                     Interlocked.Increment(ref threadBarrierCount);
                     Stop();
-                    FF = f;
+                    parallelResult = files;
                 }
-                // Set in finally so WaitAll in SearchPathM never waits on a worker that threw or
+                // Set in finally so WaitAll in SearchPathMultithreaded never waits on a worker that threw or
                 // returned early.
-                WaitHandles[val].Set();
+                WaitHandles[handleIndex].Set();
             }
         }
 
@@ -231,7 +231,7 @@ namespace ValleMex.Utils
         /// Parallel version of SearchPath: absolute paths pass through, cached names return their
         /// cached path, otherwise one pool thread searches each default folder.
         /// </summary>
-        private static string SearchPathM(string complexFileName)
+        private static string SearchPathMultithreaded(string complexFileName)
         {
             if (CancelRequested)
             {
@@ -247,11 +247,11 @@ namespace ValleMex.Utils
                 return FileName;
             }
 
-            foreach (FileAndPath ff in FoundFiles)
+            foreach (FileAndPath cached in FoundFiles)
             {
-                if (ff.Name == FileName)
+                if (cached.Name == FileName)
                 {
-                    return ff.Path;
+                    return cached.Path;
                 }
             }
 
@@ -273,11 +273,11 @@ namespace ValleMex.Utils
             foreach (ManualResetEvent handle in WaitHandles)
                 handle.Close();
             Reset();
-            if (FF == null || FF.Count < 1)
+            if (parallelResult == null || parallelResult.Count < 1)
             {
                 return null;
             }
-            string first = FF[0];
+            string first = parallelResult[0];
             // Only the first match is kept and cached, so the next lookup of this name skips the
             // search.
             foundFiles.Add(new FileAndPath(FileName, first));
@@ -288,7 +288,7 @@ namespace ValleMex.Utils
         {
             if(useMultithreading)
             {
-                return SearchPathM(complexFileName);
+                return SearchPathMultithreaded(complexFileName);
             }
             else
             {
@@ -316,11 +316,11 @@ namespace ValleMex.Utils
                 return FileName;
             }
 
-            foreach(FileAndPath ff in FoundFiles)
+            foreach(FileAndPath cached in FoundFiles)
             {
-                if(ff.Name == FileName)
+                if(cached.Name == FileName)
                 {
-                    return ff.Path;
+                    return cached.Path;
                 }
             }
 
@@ -331,10 +331,10 @@ namespace ValleMex.Utils
                     return null;
                 }
                 start = DateTime.Now;
-                List<string> f = SearchFiles(dir, FileName, true);
-                if (f != null && f.Count >= 1)
+                List<string> files = SearchFiles(dir, FileName, true);
+                if (files != null && files.Count >= 1)
                 {
-                    string first = f[0];
+                    string first = files[0];
                     foundFiles.Add(new FileAndPath(FileName, first));
                     return first;
                 }
@@ -403,9 +403,9 @@ namespace ValleMex.Utils
                         return null;
                     }
                     bool found = false;
-                    foreach(string d in defaultDirs)
+                    foreach(string defaultDir in defaultDirs)
                     {
-                        if(d.ToLower() == dir.ToLower())
+                        if(defaultDir.ToLower() == dir.ToLower())
                         {
                             found = true;
                             break;
