@@ -75,8 +75,8 @@ namespace ValleMex.Utils
                         {
                             if (partition != null)
                             {
-                                var logicalDrivers = new ManagementObjectSearcher(string.Format("associators of {{Win32_DiskPartition.DeviceID='{0}'}} where AssocClass=Win32_LogicalDiskToPartition", partition["DeviceID"])).Get();
-                                foreach (ManagementObject logicalDrive in logicalDrivers)
+                                var logicalDrives = new ManagementObjectSearcher(string.Format("associators of {{Win32_DiskPartition.DeviceID='{0}'}} where AssocClass=Win32_LogicalDiskToPartition", partition["DeviceID"])).Get();
+                                foreach (ManagementObject logicalDrive in logicalDrives)
                                 {
                                     if (logicalDrive != null)
                                     {
@@ -116,7 +116,7 @@ namespace ValleMex.Utils
         /// </summary>
         public static List<string> GetDrivesRoots(DriveType type)
         {
-            List<string> d = new List<string>();
+            List<string> roots = new List<string>();
             try
             {
                 DriveInfo[] drives = DriveInfo.GetDrives();
@@ -124,14 +124,14 @@ namespace ValleMex.Utils
                 {
                     if (drive.DriveType == type)
                     {
-                        d.Add(drive.RootDirectory.Name);
+                        roots.Add(drive.RootDirectory.Name);
                     }
                 }
             }catch(Exception exc)
             {
                 Logger.Report_Error(exc, "DriveUtils\nGetDrivesRoots");
             }
-            return d;
+            return roots;
         }
     }
 }

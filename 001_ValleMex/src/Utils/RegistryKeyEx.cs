@@ -83,11 +83,11 @@ namespace ValleMex.Utils
                 return;
             this.key.SetValue(name, value);
         }
-        public void DeleteValue(string subKey, bool throwOnMissingValue = true)
+        public void DeleteValue(string name, bool throwOnMissingValue = true)
         {
-            if (subKey == null)
+            if (name == null)
                 return;
-            this.key.DeleteValue(subKey, throwOnMissingValue);
+            this.key.DeleteValue(name, throwOnMissingValue);
         }
         public void DeleteSubKey(string subKey)
         {
