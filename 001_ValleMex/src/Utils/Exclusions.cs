@@ -44,8 +44,7 @@ namespace ValleMex.Utils
                 if (folder_exclusions == null || folder_exclusions.Count < 1)
                 {
                     folder_exclusions = new List<string>();
-                    var sys32Folder = @"C:\Windows\system32\".ToLower();
-                    folder_exclusions.Add(sys32Folder);
+                    folder_exclusions.Add(@"C:\Windows\system32\".ToLower());
                 }
                 return folder_exclusions;
             }

@@ -29,7 +29,7 @@ namespace ValleMex.Utils
             if (featureControlKey.GetValue(appName) == null)
             {
                 //Force IE8 11001 IE11 Mode .NET 4+ else NET 4- 11000
-                featureControlKey.SetValue("ValleMex.exe", "8000", RegistryValueKind.DWord);
+                featureControlKey.SetValue(appName, "8000", RegistryValueKind.DWord);
             }
             featureControlKey.Close();
         }
