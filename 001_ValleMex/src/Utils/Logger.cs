@@ -98,7 +98,7 @@ namespace ValleMex.Utils
                         new JProperty("app_version", RemoveInvalidCharactersFromJSON(ApplicationVersion)),
 						new JProperty("session_time", RemoveInvalidCharactersFromJSON(SessionTime.ToString().Replace(":", "."))),
                         new JProperty("time_stamp", RemoveInvalidCharactersFromJSON(DateTime.Now.ToString().Replace(":", "."))),
-                        new JProperty("object_state", RemoveInvalidCharactersFromJSON3(specific)),
+                        new JProperty("object_state", RemoveLineBreaksAndQuoteJSON(specific)),
                         new JProperty("exception_data", RemoveInvalidCharactersFromJSON(exception)),
                         new JProperty("exception_message", RemoveInvalidCharactersFromJSON(Uri.EscapeDataString(exception.Message))));
 
@@ -173,9 +173,9 @@ namespace ValleMex.Utils
                         new JProperty("app_version", RemoveInvalidCharactersFromJSON(ApplicationVersion)),
 						new JProperty("session_time", RemoveInvalidCharactersFromJSON(SessionTime.ToString().Replace(":", "."))),
                         new JProperty("time_stamp", RemoveInvalidCharactersFromJSON(DateTime.Now.ToString().Replace(":", "."))),
-						new JProperty("object_state", RemoveInvalidCharactersFromJSON3(specific)),
+						new JProperty("object_state", RemoveLineBreaksAndQuoteJSON(specific)),
                         new JProperty("exception_data", ""),
-                        new JProperty("infected_files", RemoveInvalidCharactersFromJSON3(infected_files_str)));
+                        new JProperty("infected_files", RemoveLineBreaksAndQuoteJSON(infected_files_str)));
 
                 // The pair carries the URL as Key and the form body as Value. _asyncReportPost
                 // unpacks it in that order.
@@ -201,7 +201,7 @@ namespace ValleMex.Utils
                 // The JSON is built by string formatting. system_info is inserted without quotes,
                 // so SystemInfo.ChosenInfo must already render as a JSON value. log_type is
                 // inserted without any escaping.
-                string json = "{" + string.Format("\"log_type\" : \"{0}\", \"app_version\" : \"{1}\", \"time_stamp\" : \"{2}\", \"system_info\" : {3} ", log_type, RemoveInvalidCharactersFromJSON(ApplicationVersion), RemoveInvalidCharactersFromJSON(DateTime.Now.ToString().Replace(":", ".")), RemoveInvalidCharactersFromJSON2(SystemInfo.ChosenInfo)) + "}";
+                string json = "{" + string.Format("\"log_type\" : \"{0}\", \"app_version\" : \"{1}\", \"time_stamp\" : \"{2}\", \"system_info\" : {3} ", log_type, RemoveInvalidCharactersFromJSON(ApplicationVersion), RemoveInvalidCharactersFromJSON(DateTime.Now.ToString().Replace(":", ".")), RemoveLineBreaksFromJSON(SystemInfo.ChosenInfo)) + "}";
                 // Here the whole JSON is URL-escaped, as in Report_Custom.
                 string report = string.Format("{0}&report={1}", Trackers.Links.ReportUrlTracker, Uri.EscapeDataString(json));
 
@@ -239,7 +239,7 @@ namespace ValleMex.Utils
         public static void Report_Custom(string log_type, string trackerUrl)
         {
             try {
-                string json = "{" + string.Format("\"log_type\" : \"{0}\", \"app_version\" : \"{1}\", \"time_stamp\" : \"{2}\", \"system_info\" : {3} ", log_type, RemoveInvalidCharactersFromJSON(ApplicationVersion), RemoveInvalidCharactersFromJSON(DateTime.Now.ToString().Replace(":", ".")), RemoveInvalidCharactersFromJSON2(SystemInfo.ChosenInfo)) + "}";
+                string json = "{" + string.Format("\"log_type\" : \"{0}\", \"app_version\" : \"{1}\", \"time_stamp\" : \"{2}\", \"system_info\" : {3} ", log_type, RemoveInvalidCharactersFromJSON(ApplicationVersion), RemoveInvalidCharactersFromJSON(DateTime.Now.ToString().Replace(":", ".")), RemoveLineBreaksFromJSON(SystemInfo.ChosenInfo)) + "}";
                 string report = string.Format("{0}&report={1}", trackerUrl, Uri.EscapeDataString(json));
 
                 AsyncReport(report);
@@ -306,13 +306,13 @@ namespace ValleMex.Utils
         /// <summary>
         /// Asynchronous Logger Report -> see http://www.asp.net/web-api/overview/advanced/calling-a-web-api-from-a-net-client
         /// </summary>
-        /// <param name="url"></param>
-        private static void AsyncReportPost(object url)
+        /// <param name="data"></param>
+        private static void AsyncReportPost(object data)
         {
             try
             {
                 Thread request_thread = new Thread(_asyncReportPost);
-                request_thread.Start(url);
+                request_thread.Start(data);
             }
             catch (Exception e)
             {
@@ -359,14 +359,14 @@ namespace ValleMex.Utils
         /// <summary>
         /// Asynchronous Logger Request -> see http://www.asp.net/web-api/overview/advanced/calling-a-web-api-from-a-net-client
         /// </summary>
-        /// <param name="_url"></param>
-        private static void _asyncReportPost(object _url)
+        /// <param name="_data"></param>
+        private static void _asyncReportPost(object _data)
         {
             try
             {
                 // Unboxing cast. Any argument that is not a KeyValuePair<string, string> throws
                 // InvalidCastException, which is handled below.
-                KeyValuePair<string, string> kv = (KeyValuePair<string, string>)_url;
+                KeyValuePair<string, string> kv = (KeyValuePair<string, string>)_data;
 
                 string url = kv.Key;
 
@@ -419,7 +419,7 @@ namespace ValleMex.Utils
         /// E.g. x becomes "x", "x becomes "x", and {a} is unchanged. Empty or whitespace-only text
         /// gives "".
         /// </summary>
-        static string RemoveInvalidCharactersFromJSON3(object data)
+        static string RemoveLineBreaksAndQuoteJSON(object data)
         {
             if (data == null)
                 return "";
@@ -442,7 +442,7 @@ namespace ValleMex.Utils
         /// Keeps double quotes so that JSON text survives. It only removes line breaks and doubles
         /// backslashes.
         /// </summary>
-        static string RemoveInvalidCharactersFromJSON2(object data)
+        static string RemoveLineBreaksFromJSON(object data)
         {
             if (data == null)
                 return "";
