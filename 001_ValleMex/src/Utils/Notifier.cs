@@ -62,8 +62,7 @@ namespace ValleMex.Utils
             {
                 // The network check runs inside the lock, so other callers wait through up to
                 // three attempts.
-                bool internet = CheckInternetConnection();
-                if (!internet)
+                if (!CheckInternetConnection())
                 {
                     MessageBox.Show(translate.getLangString("Please make sure your internet connection is working and try scanning your computer again.", Language), ApplicationName);
                 }
@@ -73,7 +72,6 @@ namespace ValleMex.Utils
         private static bool CheckInternetConnection()
         {
             int tries = 0;
-            bool result = false;
 
             // Up to three attempts. The first successful open returns true; otherwise the result
             // is false.
@@ -98,7 +96,7 @@ namespace ValleMex.Utils
                 }
             }
 
-            return result;
+            return false;
         }
         /// <summary>
         /// Show message box on fatal unexpected exceptions.
