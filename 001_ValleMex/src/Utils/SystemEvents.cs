@@ -41,7 +41,7 @@ namespace ValleMex.Utils
         private static extern uint GetTickCount();
         
         public event SystemIdleEventHandler Idle;
-        public event SystemPoweModeEventHandler PowerMode;
+        public event SystemPowerModeEventHandler PowerMode;
         public event LockScreenEventHandler LockState;
         
         const int WM_POWERBROADCAST = 0x0218;

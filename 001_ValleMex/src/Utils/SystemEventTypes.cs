@@ -7,7 +7,7 @@ namespace ValleMex.Utils
 
     delegate void SystemIdleEventHandler(SystemIdleEventArg e);
 
-    delegate void SystemPoweModeEventHandler(SystemPowerModeEventArg e);
+    delegate void SystemPowerModeEventHandler(SystemPowerModeEventArg e);
 
     public enum SystemIdleMode
     {
