@@ -206,19 +206,19 @@ namespace ValleMex.Utils
             {
                 ThreadStart task = delegate()
                 {
-                    // Whatever the name says, this span is 60 minutes, because the constructor
+                    // This span is 60 minutes, because the constructor
                     // takes hours, minutes and seconds.
-                    TimeSpan sixtySeconds = new TimeSpan(0, 60, 0);
+                    TimeSpan sixtyMinutes = new TimeSpan(0, 60, 0);
                     // Remembers the last event raised, so Start and End fire only on transitions
                     // and never repeat while the state holds.
                     bool idleEventPrev = false;
 
                     while (true)
                     {
-                        TimeSpan ts = GetIdleTime();
+                        TimeSpan idleTime = GetIdleTime();
 
                         // Idle time exactly equal to the threshold raises neither event.
-                        if (ts > sixtySeconds)
+                        if (idleTime > sixtyMinutes)
                         {
                             if (!idleEventPrev)
                             {
@@ -227,7 +227,7 @@ namespace ValleMex.Utils
                                 idleEventPrev = true;
                             }
                         }
-                        else if (ts < sixtySeconds)
+                        else if (idleTime < sixtyMinutes)
                         {
                             if (idleEventPrev)
                             {
@@ -264,7 +264,7 @@ namespace ValleMex.Utils
 
             LASTINPUTINFO lastInputInfo = new LASTINPUTINFO();
             // cbSize must hold the struct size before the call, or GetLastInputInfo fails.
-            lastInputInfo.cbSize = (int)Marshal.SizeOf(lastInputInfo);
+            lastInputInfo.cbSize = Marshal.SizeOf(lastInputInfo);
             lastInputInfo.dwTime = 0;
 
             if (GetLastInputInfo(ref lastInputInfo))
