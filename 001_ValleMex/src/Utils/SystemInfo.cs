@@ -18,7 +18,7 @@ namespace ValleMex.Utils
         #region Private Fields
 
         // Hardware
-        private static string cpu, bios, mb, vc, hdd, mac;
+        private static string cpu, bios, motherBoard, videoCard, hdd, mac;
 
         // Software
         private static string os, ram, system;
@@ -74,22 +74,22 @@ namespace ValleMex.Utils
         {
             get
             {
-                if (string.IsNullOrEmpty(mb))
+                if (string.IsNullOrEmpty(motherBoard))
                 {
-                    mb = MotherBoard_ID();
+                    motherBoard = MotherBoard_ID();
                 }
-                return mb;
+                return motherBoard;
             }
         }
         public static string VideoCard
         {
             get
             {
-                if (string.IsNullOrEmpty(vc))
+                if (string.IsNullOrEmpty(videoCard))
                 {
-                    vc = VideoCard_ID();
+                    videoCard = VideoCard_ID();
                 }
-                return vc;
+                return videoCard;
             }
         }
         public static string HDD
@@ -254,7 +254,7 @@ namespace ValleMex.Utils
         {
             system = System_ID();
             cpu = CPU_ID();
-            mb = MotherBoard_ID();
+            motherBoard = MotherBoard_ID();
             os = OS_ID();
             ram = RAM_ID();
         }
@@ -338,19 +338,19 @@ namespace ValleMex.Utils
                         {
                             // A null property value throws here, and the inner catch then moves on
                             // to the next instance.
-                            string tmp = mo[wmiProperty].ToString();
-                            if (!string.IsNullOrEmpty(tmp))
+                            string value = mo[wmiProperty].ToString();
+                            if (!string.IsNullOrEmpty(value))
                             {
-                                result = tmp;
+                                result = value;
                                 break;
                             }
                         }
                         else if (mo[wmiMustBeTrue].ToString().ToLower() == "true")
                         {
-                            string tmp = mo[wmiProperty].ToString();
-                            if (!string.IsNullOrEmpty(tmp))
+                            string value = mo[wmiProperty].ToString();
+                            if (!string.IsNullOrEmpty(value))
                             {
-                                result = tmp;
+                                result = value;
                                 break;
                             }
                         }
@@ -423,9 +423,9 @@ namespace ValleMex.Utils
                 foreach (ManagementObject mo in mc.GetInstances())
                 {
                     // Initalize StringBuilder
-                    StringBuilder wB = new StringBuilder();
+                    StringBuilder instanceInfo = new StringBuilder();
 
-                    // Add information to wB
+                    // Add information to instanceInfo
                     for (int i = 0; i < wmiProperties.Length; i++)
                     {
                         try
@@ -453,7 +453,7 @@ namespace ValleMex.Utils
                                     // If every array element was empty, sb is empty and this
                                     // Remove throws, so the whole array property is skipped.
                                     sb.Remove(sb.Length - 2, 2);
-                                    wB.Append(
+                                    instanceInfo.Append(
                                         ((char)34).ToString() +
                                         captions[i] +
                                         ((char)34).ToString() +
@@ -465,16 +465,16 @@ namespace ValleMex.Utils
                             }
                             else
                             {
-                                string tmp = mo[wmiProperties[i]].ToString();
-                                if (!string.IsNullOrEmpty(tmp) && captions != null && !string.IsNullOrEmpty(captions[i]))
+                                string value = mo[wmiProperties[i]].ToString();
+                                if (!string.IsNullOrEmpty(value) && captions != null && !string.IsNullOrEmpty(captions[i]))
                                 {
-                                    wB.Append(
+                                    instanceInfo.Append(
                                         ((char)34).ToString() +
                                         captions[i] +
                                         ((char)34).ToString() +
                                         " : " +
                                         ((char)34).ToString() +
-                                        tmp.Trim() +
+                                        value.Trim() +
                                         ((char)34).ToString() +
                                         ", ");
                                 }
@@ -486,13 +486,13 @@ namespace ValleMex.Utils
                         }
                     }
                     // Remove remainder
-                    wB.Remove(wB.Length - 2, 2);
+                    instanceInfo.Remove(instanceInfo.Length - 2, 2);
 
                     // Increment counter
                     mobjCount++;
 
                     // Combine mulitple wmiObjects
-                    info.Append("{ " + wB.ToString() + " }, ");
+                    info.Append("{ " + instanceInfo.ToString() + " }, ");
                 }
 
                 // Remove remainder
@@ -653,8 +653,7 @@ namespace ValleMex.Utils
                         // Sums the Capacity of every memory module, in bytes, into MB. For
                         // example, two 8589934592-byte modules give 8192 + 8192 = 16384. Parsing
                         // uses the current culture.
-                        var orignal = Convert.ToDouble(ram) + Convert.ToDouble(ram_details[i].Replace("Capacity ", "")) / mbvalue;
-                        ram = orignal.ToString();
+                        ram = (Convert.ToDouble(ram) + Convert.ToDouble(ram_details[i].Replace("Capacity ", "")) / mbvalue).ToString();
                     }
                 }
 
@@ -704,7 +703,7 @@ namespace ValleMex.Utils
                 // The Vendor and Version values read from WMI may be null. The Length calls in the
                 // formatter then throw, and the catch leaves _systemInfo assigned but without
                 // SystemType.
-                _systemInfo.SystemType = GetFormatedVendorModelAndVersion(VendorName, ModelName, SystemVersion);
+                _systemInfo.SystemType = GetFormattedVendorModelAndVersion(VendorName, ModelName, SystemVersion);
             }
             catch (Exception e)
             {
@@ -728,15 +727,15 @@ namespace ValleMex.Utils
                     if (parts.Current != null)
                     {
                         var line = parts.Current.ToString();
-                        var tmp = line.Split(':');
+                        var keyAndValue = line.Split(':');
                         // Values that themselves contain ':' split into more than two parts and
                         // are skipped.
-                        if (tmp.Length == 2)
+                        if (keyAndValue.Length == 2)
                         {
                             // Add throws on a duplicate key, which happens when several boards
                             // report the same property. The catch then returns whatever was built
                             // so far, which is "".
-                            mobDic.Add(tmp[0].Trim(), tmp[1].Trim());
+                            mobDic.Add(keyAndValue[0].Trim(), keyAndValue[1].Trim());
                         }
                     }
                 }
@@ -833,7 +832,7 @@ namespace ValleMex.Utils
             }
         }
 
-        private static string GetFormatedVendorModelAndVersion(string vendor, string model, string version)
+        private static string GetFormattedVendorModelAndVersion(string vendor, string model, string version)
         {
             // Each wider form is used only when its combined name lengths stay under 33. For
             // example, lengths 10+15+10 = 35 drop the version.
