@@ -130,13 +130,13 @@ namespace ValleMex.Utils.Helpers
         private static XmlNode makeXPath(XmlDocument doc, XmlNode parent, string xpath)
         {
             // grab the next node name in the xpath; or return parent if empty
-            string xpathc = xpath.Trim(new char[] { '/' });
-            string[] partsc = xpathc.Split(new char[] { '/' });
+            string trimmedXPath = xpath.Trim(new char[] { '/' });
+            string[] parts = trimmedXPath.Split(new char[] { '/' });
             
-            if (partsc.Length == 0)
+            if (parts.Length == 0)
                 return parent;
             
-            string nextNodeInXPath = partsc[0];
+            string nextNodeInXPath = parts[0];
             if (string.IsNullOrEmpty(nextNodeInXPath))
                 return parent;
             
@@ -150,7 +150,7 @@ namespace ValleMex.Utils.Helpers
             }
             
             // rejoin the remainder of the array as an xpath expression and recurse
-            List<string> allParts = new List<string>(partsc);
+            List<string> allParts = new List<string>(parts);
             allParts.RemoveAt(0);
             string rest = string.Join("/", allParts.ToArray());
             
