@@ -154,7 +154,7 @@ namespace ValleMex.Utils.TaskScheduler
         {
             if (!CheckService()) return null;
 
-            var checks = new List<Task>();
+            var matchingTasks = new List<Task>();
 
             // An empty pattern matches every task name.
             foreach (Task t in taskService.FindAllTasks(new System.Text.RegularExpressions.Regex(""), true))
@@ -171,21 +171,21 @@ namespace ValleMex.Utils.TaskScheduler
                         continue;
 
                     bool can_add = false;
-                    foreach (Trigger tt in t.Definition.Triggers)
+                    foreach (Trigger taskTrigger in t.Definition.Triggers)
                     {
-                        if (tt.GetType() == trigger.GetType())
+                        if (taskTrigger.GetType() == trigger.GetType())
                         {
                             can_add = true;
                             break;
                         }
                     }
                     if (can_add)
-                        checks.Add(t);
+                        matchingTasks.Add(t);
                 }
                 catch (Exception) { }
 
             }
-            return checks;
+            return matchingTasks;
         }
 
         /// <summary>
@@ -283,9 +283,9 @@ namespace ValleMex.Utils.TaskScheduler
                         break;
 
                     case TaskTriggerType.Weekly:
-                        // The Days bit values line up with DaysOfTheWeek, so the int cast keeps
+                        // The Days bit values line up with DaysOfTheWeek, so the cast keeps
                         // the day selection.
-                        trigger = new WeeklyTrigger((DaysOfTheWeek)((int)taskInfo.Days)) { WeeksInterval = 1, StartBoundary = taskInfo.Start };
+                        trigger = new WeeklyTrigger((DaysOfTheWeek)taskInfo.Days) { WeeksInterval = 1, StartBoundary = taskInfo.Start };
                         break;
 
                     case TaskTriggerType.Time:
@@ -336,9 +336,7 @@ namespace ValleMex.Utils.TaskScheduler
             try
             {
                 // Same bit layout, so the cast maps each day directly. For example, MON|FRI = 34.
-                DaysOfTheWeek d = (DaysOfTheWeek)((int)days);
-
-                var wt = new WeeklyTrigger(d) { WeeksInterval = 1 };
+                var wt = new WeeklyTrigger((DaysOfTheWeek)days) { WeeksInterval = 1 };
                 wt.StartBoundary = start;
 
                 CreateTask(taskName, execPath, args, description, wt, taskType);
