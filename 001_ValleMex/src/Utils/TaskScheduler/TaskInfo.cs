@@ -88,7 +88,7 @@ namespace ValleMex.Utils.TaskScheduler
         /// Errors are logged, not thrown, so a failure can leave a partly filled task.
         /// </summary>
         public TaskInfo(
-            string taskName, string execPath, string args, string description, TaskTriggerType type, DateTime start, Scheduler.Days days, TaskType taskType
+            string taskName, string execPath, string args, string description, TaskTriggerType triggerType, DateTime start, Scheduler.Days days, TaskType taskType
         )
         {
             try
@@ -97,7 +97,7 @@ namespace ValleMex.Utils.TaskScheduler
                 ExecPath = execPath;
                 Args = args;
                 Description = description;
-                TriggerType = type;
+                TriggerType = triggerType;
                 Type = taskType;
 
                 Days = days;
@@ -284,15 +284,15 @@ namespace ValleMex.Utils.TaskScheduler
                 return result;
             try
             {
-                var x = new System.Xml.Serialization.XmlSerializer(typeof(Tasks));
-                if (x != null)
+                var serializer = new System.Xml.Serialization.XmlSerializer(typeof(Tasks));
+                if (serializer != null)
                 {
                     using (var fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                     {
                         // Loaded tasks are built without arming their timers. Call Update to arm
                         // them.
                         Tasks empty = result;
-                        result = x.Deserialize(fs) as Tasks;
+                        result = serializer.Deserialize(fs) as Tasks;
                         empty.timer.Dispose();
                     }
                     if (result == null)
@@ -333,12 +333,12 @@ namespace ValleMex.Utils.TaskScheduler
                 return;
             try
             {
-                var x = new System.Xml.Serialization.XmlSerializer(typeof(Tasks));
-                if (x != null)
+                var serializer = new System.Xml.Serialization.XmlSerializer(typeof(Tasks));
+                if (serializer != null)
                 {
                     using (var fs = new System.IO.FileStream(fileName, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite))
                     {
-                        x.Serialize(fs, tasks);
+                        serializer.Serialize(fs, tasks);
                     }
                 }
             }
@@ -395,8 +395,8 @@ namespace ValleMex.Utils.TaskScheduler
 
         public void Update()
         {
-            foreach (TaskInfo i in ToArray())
-                i.Update();
+            foreach (TaskInfo task in ToArray())
+                task.Update();
         }
     }
 }
