@@ -77,12 +77,11 @@ namespace ValleMex.Updates
             _cancelRequest = true;
         }
 		
-		public void IsUpTodate(Action<bool> callback){
+		public void IsUpdateAvailable(Action<bool> callback){
 			var thread = new Thread(
 				() => {
 					webCheckResult = GetLatestVersion();
-					var upToDate = (CurrentVersion < webCheckResult.AvailableVersion);
-					callback(upToDate);
+					callback(CurrentVersion < webCheckResult.AvailableVersion);
 				});
 			thread.Start();
 		}
@@ -133,25 +132,25 @@ namespace ValleMex.Updates
             }
             Regex chars_to_replace = new Regex(@"(\n|\r|\\|\""|""|{|})");
             result = chars_to_replace.Replace(result, "");
-            var utilds = result.Split(',');
-            for (int i = 0; i < utilds.Length; ++i)
+            var fields = result.Split(',');
+            for (int i = 0; i < fields.Length; ++i)
             {
-                var utild = utilds[i];
-                if (utild.Contains("id:"))
-                    checkResult.Id = utild.Replace("id:", "");
-                else if (utild.Contains("url:"))
-                    checkResult.Url = utild.Replace("url:", "");
-                else if (utild.Contains("tag:"))
-                    checkResult.Tag = utild.Replace("tag:", "");
-                else if (utild.Contains("version:"))
+                var field = fields[i];
+                if (field.Contains("id:"))
+                    checkResult.Id = field.Replace("id:", "");
+                else if (field.Contains("url:"))
+                    checkResult.Url = field.Replace("url:", "");
+                else if (field.Contains("tag:"))
+                    checkResult.Tag = field.Replace("tag:", "");
+                else if (field.Contains("version:"))
                 {
-                    string[] version = utild.Replace("version:", "").Split(new char[] { ' ' });
+                    string[] version = field.Replace("version:", "").Split(new char[] { ' ' });
                     checkResult.AvailableVersion = new Version(version[0]);
                 }
-                else if (utild.Contains("timestamp:"))
+                else if (field.Contains("timestamp:"))
                 {
                     DateTime timestamp;
-                    DateTime.TryParse(utild.Replace("timestamp:", ""), out timestamp);
+                    DateTime.TryParse(field.Replace("timestamp:", ""), out timestamp);
                     checkResult.Timestamp = timestamp;
                 }
             }
@@ -254,9 +253,9 @@ namespace ValleMex.Updates
                         Result.ExitStatus = UpdateTerminationStatus.Canceled;
 						
                     webCheckResult = GetLatestVersion();					
-                    var upToDate = CurrentVersion < webCheckResult.AvailableVersion;
+                    var updateAvailable = CurrentVersion < webCheckResult.AvailableVersion;
                     if (CheckEnded != null)
-                        CheckEnded(upToDate, webCheckResult.AvailableVersion);
+                        CheckEnded(updateAvailable, webCheckResult.AvailableVersion);
                     
                 }
                 catch (System.Exception ex)
@@ -288,7 +287,7 @@ namespace ValleMex.Updates
 				
 			using (var response = webRequest.GetResponse()){
 					sizeInBytes = response.ContentLength;
-					var contentByes = new byte[sizeInBytes];
+					var contentBytes = new byte[sizeInBytes];
 	                using (var strResponse = response.GetResponseStream())
 	                using (var strLocal = new FileStream(localPath, FileMode.Create, FileAccess.Write))
 	                {
@@ -302,9 +301,9 @@ namespace ValleMex.Updates
 								return;
 							}
 							
-                            count = strResponse.Read(contentByes, 0, contentByes.Length);
+                            count = strResponse.Read(contentBytes, 0, contentBytes.Length);
                             totalReadBytes += count;
-							int progress = (int)((double)totalReadBytes / (double)sizeInBytes*100.0);
+							int progress = (int)((double)totalReadBytes / sizeInBytes*100.0);
 							
 							// Cancel if requested
 							if (downloadProgress(progress)){
@@ -312,7 +311,7 @@ namespace ValleMex.Updates
 								break;
 								} 
                             if (count > 0){
-                                strLocal.Write(contentByes, 0, count);
+                                strLocal.Write(contentBytes, 0, count);
                             }
 	                    } while (count != 0);
 	                }
@@ -388,9 +387,7 @@ namespace ValleMex.Updates
             {
                 using(StreamReader sr = new StreamReader(dumpConstantsPath)) 
                 {
-                    string constants = sr.ReadToEnd();
-                    string ready_constants = constants;
-                    Console.WriteLine(ready_constants);
+                    Console.WriteLine(sr.ReadToEnd());
                     File.Delete(dumpConstantsPath);
                 }
             } catch (Exception) { };
