@@ -379,7 +379,7 @@ namespace ValleMex.Updates
 			Console.WriteLine("Affiliate Id: <affiliate-id>\n");
 			Console.WriteLine("ClickID: " + Logger.ClickID + "\n");
 			Console.WriteLine("SubSource: " + Logger.SubSource + "\n");
-			Console.WriteLine("JenkinsBuildNumber: 16\n");
+			Console.WriteLine("JenkinsBuildNumber: " + Links.JenkinsBuildNumber + "\n");
             Console.WriteLine("Build Language: " + GeneralSettings.GetInstance().Language.Value + "\n");
             Console.WriteLine("\n");
             Console.WriteLine("------------TRACKERS-----------");

@@ -44,7 +44,7 @@ namespace ValleMex.Utils
         /// Same suffix, but the UUID is sent as "actdesc" instead of "uuid".
         /// </summary>
         public static string ActDescAndClickIdWithParamName => $"&actdesc={UUID.Replace("{", "").Replace("}", "")}&clkid={ClickID}&bid_lang={(GeneralSettings.GetInstance().Language.Value == "bp" ? "pt" : GeneralSettings.GetInstance().Language.Value)}{(SubSource.Length > 0 ? $"&subSource={SubSource}" : "")}";
-        public static string ApplicationVersion => string.Format("{0} Build #{1}", Application.ProductVersion, "16");
+        public static string ApplicationVersion => string.Format("{0} Build #{1}", Application.ProductVersion, Trackers.Links.JenkinsBuildNumber);
 
         /// <summary>
         /// Runs once, on first use of any Logger member, so SessionTime marks that first use.
