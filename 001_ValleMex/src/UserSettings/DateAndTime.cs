@@ -36,9 +36,9 @@ namespace ValleMex.UserSettings
         /// </summary>
         public void parseJSON(string json)
         {
-            var o = (JObject)JsonConvert.DeserializeObject(json);
-            this.Date.Value = o["Date"].ToString();
-            this.Time.Value = o["Time"].ToString();
+            var jsonObject = (JObject)JsonConvert.DeserializeObject(json);
+            this.Date.Value = jsonObject["Date"].ToString();
+            this.Time.Value = jsonObject["Time"].ToString();
         }
 
         public string toJSON()

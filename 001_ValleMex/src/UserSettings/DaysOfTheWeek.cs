@@ -45,33 +45,33 @@ namespace ValleMex.UserSettings
         public Scheduler.Days GetFlags()
         {
             int index = 0;
-            Scheduler.Days start = Scheduler.Days.None;
+            Scheduler.Days days = Scheduler.Days.None;
 
             // This order is assumed to match the bit layout of Scheduler.Days; reordering these
             // blocks shifts every day.
-            if (Sunday.Value) start |= (Scheduler.Days)Math.Pow(2, index);
+            if (Sunday.Value) days |= (Scheduler.Days)Math.Pow(2, index);
             index++;
 
-            if (Monday.Value) start |= (Scheduler.Days)Math.Pow(2, index);
+            if (Monday.Value) days |= (Scheduler.Days)Math.Pow(2, index);
             index++;
 
-            if (Tuesday.Value) start |= (Scheduler.Days)Math.Pow(2, index);
+            if (Tuesday.Value) days |= (Scheduler.Days)Math.Pow(2, index);
             index++;
 
-            if (Wednesday.Value) start |= (Scheduler.Days)Math.Pow(2, index);
+            if (Wednesday.Value) days |= (Scheduler.Days)Math.Pow(2, index);
             index++;
 
-            if (Thursday.Value) start |= (Scheduler.Days)Math.Pow(2, index);
+            if (Thursday.Value) days |= (Scheduler.Days)Math.Pow(2, index);
             index++;
 
-            if (Friday.Value) start |= (Scheduler.Days)Math.Pow(2, index);
+            if (Friday.Value) days |= (Scheduler.Days)Math.Pow(2, index);
             index++;
 
-            if (Saturday.Value) start |= (Scheduler.Days)Math.Pow(2, index);
+            if (Saturday.Value) days |= (Scheduler.Days)Math.Pow(2, index);
             index++;
 
 
-            return start;
+            return days;
         }
 
         /// <summary>
@@ -80,14 +80,14 @@ namespace ValleMex.UserSettings
         /// </summary>
         public void parseJSON(string json)
         {
-            var o = (JObject)JsonConvert.DeserializeObject(json);
-            this.Monday.Value = (bool)o["Monday"];
-            this.Tuesday.Value = (bool)o["Tuesday"];
-            this.Wednesday.Value = (bool)o["Wednesday"];
-            this.Thursday.Value = (bool)o["Thursday"];
-            this.Friday.Value = (bool)o["Friday"];
-            this.Saturday.Value = (bool)o["Saturday"];
-            this.Sunday.Value = (bool)o["Sunday"];
+            var jsonObject = (JObject)JsonConvert.DeserializeObject(json);
+            this.Monday.Value = (bool)jsonObject["Monday"];
+            this.Tuesday.Value = (bool)jsonObject["Tuesday"];
+            this.Wednesday.Value = (bool)jsonObject["Wednesday"];
+            this.Thursday.Value = (bool)jsonObject["Thursday"];
+            this.Friday.Value = (bool)jsonObject["Friday"];
+            this.Saturday.Value = (bool)jsonObject["Saturday"];
+            this.Sunday.Value = (bool)jsonObject["Sunday"];
         }
 
         /// <summary>

@@ -75,17 +75,17 @@ namespace ValleMex.UserSettings
         /// </summary>
         public void parseJSON(string json)
         {
-            var o = (JObject)JsonConvert.DeserializeObject(json);
+            var jsonObject = (JObject)JsonConvert.DeserializeObject(json);
             // Captured before Language is overwritten, because the tray choice arrives as text in
             // the language the form was shown in.
             string current_language = GetInstance().Language.Value.ToString();
-            this.Language.Value = o["Language"].ToString().Trim();
+            this.Language.Value = jsonObject["Language"].ToString().Trim();
 
-            this.RunApplicationAtStartupAndStartScan.Value = (bool)o["RunApplicationAtStartupAndStartScan"];
+            this.RunApplicationAtStartupAndStartScan.Value = (bool)jsonObject["RunApplicationAtStartupAndStartScan"];
 
             // True only when the text equals the translated "Minimize to system tray"; any other
             // text, including the exit option, means false.
-            this.MinimizeToTrayOnClose.Value = (o["MinimizeToTrayOnClose"].ToString().Trim() == translate.getLangString("Minimize to system tray", current_language));
+            this.MinimizeToTrayOnClose.Value = (jsonObject["MinimizeToTrayOnClose"].ToString().Trim() == translate.getLangString("Minimize to system tray", current_language));
         }
 
         /// <summary>
@@ -96,13 +96,12 @@ namespace ValleMex.UserSettings
         {
             string current_language = GetInstance().Language.Value.ToString();
 
-            string minimizeToTrayOnCloseValueTEMP = (this.MinimizeToTrayOnClose.Value) ? translate.getLangString("Minimize to system tray", current_language) : translate.getLangString("Exit Driver Whiz", current_language);
+            string minimizeToTrayOnCloseText = (this.MinimizeToTrayOnClose.Value) ? translate.getLangString("Minimize to system tray", current_language) : translate.getLangString("Exit Driver Whiz", current_language);
 
-            JObject options = new JObject();
-            options = new JObject(
+            JObject options = new JObject(
                 new JProperty("Language", this.Language.Value),
                 new JProperty("RunApplicationAtStartupAndStartScan", this.RunApplicationAtStartupAndStartScan.Value),
-                new JProperty("MinimizeToTrayOnClose", minimizeToTrayOnCloseValueTEMP)
+                new JProperty("MinimizeToTrayOnClose", minimizeToTrayOnCloseText)
             );
             return options.ToString();
         }

@@ -28,9 +28,9 @@ namespace ValleMex.UserSettings
 
         public void parseJSON(string json)
         {
-            var o = (JObject)JsonConvert.DeserializeObject(json);
+            var jsonObject = (JObject)JsonConvert.DeserializeObject(json);
             // A missing "Id" key throws here and leaves the stored value unchanged.
-            this.Id.Value = o["Id"].ToString();
+            this.Id.Value = jsonObject["Id"].ToString();
         }
 
         public string toJSON()
