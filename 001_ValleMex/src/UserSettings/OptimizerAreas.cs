@@ -56,46 +56,46 @@ namespace ValleMex.UserSettings
                 var i = 0;
 
                 if (ActiveX_and_COM.Value)
-                    sections |= (ScanSections) (int) (Math.Pow(2, i));
+                    sections |= (ScanSections) Math.Pow(2, i);
                 i++;
                 if (Application_Paths.Value)
-                    sections |= (ScanSections) (int) (Math.Pow(2, i));
+                    sections |= (ScanSections) Math.Pow(2, i);
                 i++;
                 if (Application_Settings.Value)
-                    sections |= (ScanSections) (int) (Math.Pow(2, i));
+                    sections |= (ScanSections) Math.Pow(2, i);
                 i++;
                 if (Explorer.Value)
-                    sections |= (ScanSections) (int) (Math.Pow(2, i));
+                    sections |= (ScanSections) Math.Pow(2, i);
                 i++;
                 if (File_Path_Reference.Value)
-                    sections |= (ScanSections) (int) (Math.Pow(2, i));
+                    sections |= (ScanSections) Math.Pow(2, i);
                 i++;
                 if (Fonts.Value)
-                    sections |= (ScanSections) (int) (Math.Pow(2, i));
+                    sections |= (ScanSections) Math.Pow(2, i);
                 i++;
                 if (Help_Files.Value)
-                    sections |= (ScanSections) (int) (Math.Pow(2, i));
+                    sections |= (ScanSections) Math.Pow(2, i);
                 i++;
                 if (Junk_Files.Value)
-                    sections |= (ScanSections) (int) (Math.Pow(2, i));
+                    sections |= (ScanSections) Math.Pow(2, i);
                 i++;
                 if (Recent_Docs.Value)
-                    sections |= (ScanSections) (int) (Math.Pow(2, i));
+                    sections |= (ScanSections) Math.Pow(2, i);
                 i++;
                 if (Shared_Dlls.Value)
-                    sections |= (ScanSections) (int) (Math.Pow(2, i));
+                    sections |= (ScanSections) Math.Pow(2, i);
                 i++;
                 if (Shell_Extensions.Value)
-                    sections |= (ScanSections) (int) (Math.Pow(2, i));
+                    sections |= (ScanSections) Math.Pow(2, i);
                 i++;
                 if (Shortcuts.Value)
-                    sections |= (ScanSections) (int) (Math.Pow(2, i));
+                    sections |= (ScanSections) Math.Pow(2, i);
                 i++;
                 if (Startup_Items.Value)
-                    sections |= (ScanSections) (int) (Math.Pow(2, i));
+                    sections |= (ScanSections) Math.Pow(2, i);
                 i++;
                 if (Uninstall_Entries.Value)
-                    sections |= (ScanSections) (int) (Math.Pow(2, i));
+                    sections |= (ScanSections) Math.Pow(2, i);
                 i++;
             }
             catch
