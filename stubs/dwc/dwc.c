@@ -1,6 +1,6 @@
 /*
  * Stand-in for dwc.dll, the maker's native driver scan library (DriverAgentAPI in
- * 002_ValleMex/src/DriverAgent/DriversScanner.cs), which can't be had here. Built as libdwc.so
+ * 002_ValleMex/src/DriverAgent/DriverAgentAPI.cs), which can't be had here. Built as libdwc.so
  * by 002_ValleMex/dwc.targets and mapped to "dwc.dll" by DriverScanner.dll.config.
  *
  * It lists this machine's PCI and USB devices and their bound drivers from sysfs, matches them by
