@@ -612,8 +612,7 @@ namespace ValleMex.Scanner
 
         private static void RunCommand(string command, string arguments, string folder)
         {
-            ProcessStartInfo startInfo = new ProcessStartInfo(command, arguments) { WorkingDirectory = folder, UseShellExecute = false };
-            using (Process process = Process.Start(startInfo))
+            using (Process process = Process.Start(new ProcessStartInfo(command, arguments) { WorkingDirectory = folder, UseShellExecute = false }))
             {
                 process.WaitForExit();
                 if (process.ExitCode != 0)

@@ -21,9 +21,8 @@ namespace ValleMex.Scanner
             string languageFile = Directory.GetCurrentDirectory() + "\\WebUI\\" +
                                   DriversScanner.Selected_language + "\\Language-" +
                                   DriversScanner.Selected_language + ".txt";
-            string[] statements = File.ReadAllLines(languageFile);
 
-            foreach (string statement in statements)
+            foreach (string statement in File.ReadAllLines(languageFile))
             {
                 // Splits on the first colon only, so "Key:a:b" gives key "Key" and value "a:b".
                 // Lines without a colon are skipped, and spaces are not trimmed.
