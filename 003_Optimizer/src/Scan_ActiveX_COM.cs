@@ -18,7 +18,7 @@ namespace Optimizer
             get { return ScanSections.ActiveXComObjects; }
         }
 
-        public BrokenItems ScanRX()
+        public BrokenItems Scan()
         {
             try
             {

@@ -15,7 +15,7 @@ namespace Optimizer
     {
         public override ScanSections Section { get { return ScanSections.ApplicationPaths; } }
 
-        public BrokenItems ScanRX()
+        public BrokenItems Scan()
         {
             try
             {

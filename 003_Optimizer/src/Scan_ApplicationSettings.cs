@@ -16,7 +16,7 @@ namespace Optimizer
 
         public override ScanSections Section { get { return ScanSections.ApplicationSettings; } }
 
-        public BrokenItems ScanRX()
+        public BrokenItems Scan()
         {
             try
             {

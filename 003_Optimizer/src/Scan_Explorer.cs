@@ -23,7 +23,7 @@ namespace Optimizer
         /// Always returns a problem collection, even after an exception, so callers never receive
         /// null.
         /// </summary>
-        public BrokenItems ScanRX()
+        public BrokenItems Scan()
         {
             try
             {

@@ -18,7 +18,7 @@ namespace Optimizer
             get { return ScanSections.FilePathReference; }
         }
 
-        public BrokenItems ScanRX()
+        public BrokenItems Scan()
         {
             try
             {

@@ -18,7 +18,7 @@ namespace Optimizer
             get { return ScanSections.RecentDocs; }
         }
 
-        public BrokenItems ScanRX()
+        public BrokenItems Scan()
         {
             try
             {

@@ -17,7 +17,7 @@ namespace Optimizer
             get { return ScanSections.SharedDLLs; }
         }
 
-        public BrokenItems ScanRX()
+        public BrokenItems Scan()
         {
             try
             {

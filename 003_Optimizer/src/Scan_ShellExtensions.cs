@@ -20,7 +20,7 @@ namespace Optimizer
             get { return ScanSections.ShellExtensions; }
         }
 
-        public BrokenItems ScanRX()
+        public BrokenItems Scan()
         {
             try
             {

@@ -19,7 +19,7 @@ namespace Optimizer
             get { return ScanSections.Shortcuts; }
         }
 
-        public BrokenItems ScanRX()
+        public BrokenItems Scan()
         {
             try
             {

@@ -24,7 +24,7 @@ namespace Optimizer
             get { return ScanSections.StartUpItems; }
         }
 
-        public BrokenItems ScanRX()
+        public BrokenItems Scan()
         {
             try
             {

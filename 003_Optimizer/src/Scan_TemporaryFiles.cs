@@ -16,7 +16,7 @@ namespace Optimizer
             get { return ScanSections.TemporaryFiles; }
         }
 
-        public BrokenItems ScanRX()
+        public BrokenItems Scan()
         {
             try
             {

@@ -59,59 +59,59 @@ namespace Optimizer
                 {
                     case "ActiveXCOM":
                         Scan_ActiveX_COM ActiveX_COM_OBJ = new Scan_ActiveX_COM();
-                        problems.AddRange(ActiveX_COM_OBJ.ScanRX());
+                        problems.AddRange(ActiveX_COM_OBJ.Scan());
                         break;
                     case "SharedDLLs":
                         Scan_SharedDLLs SharedDLLs_OBJ = new Scan_SharedDLLs();
-                        problems.AddRange(SharedDLLs_OBJ.ScanRX());
+                        problems.AddRange(SharedDLLs_OBJ.Scan());
                         break;
                     case "RecentDocs":
                         Scan_RecentDocs RecentDocs_OBJ = new Scan_RecentDocs();
-                        problems.AddRange(RecentDocs_OBJ.ScanRX());
+                        problems.AddRange(RecentDocs_OBJ.Scan());
                         break;
                     case "Shortcuts":
                         Scan_ShortcutScanner Shortcuts_OBJ = new Scan_ShortcutScanner();
-                        problems.AddRange(Shortcuts_OBJ.ScanRX());
+                        problems.AddRange(Shortcuts_OBJ.Scan());
                         break;
                     case "ApplicationPaths":
                         Scan_ApplicationPaths ApplicationPaths_OBJ = new Scan_ApplicationPaths();
-                        problems.AddRange(ApplicationPaths_OBJ.ScanRX());
+                        problems.AddRange(ApplicationPaths_OBJ.Scan());
                         break;
                     case "ApplicationSettings":
                         Scan_ApplicationSettings ApplicationSettings_OBJ = new Scan_ApplicationSettings();
-                        problems.AddRange(ApplicationSettings_OBJ.ScanRX());
+                        problems.AddRange(ApplicationSettings_OBJ.Scan());
                         break;
                     case "Explorer":
                         Scan_Explorer Explorer_OBJ = new Scan_Explorer();
-                        problems.AddRange(Explorer_OBJ.ScanRX());
+                        problems.AddRange(Explorer_OBJ.Scan());
                         break;
                     case "FilePathReference":
                         Scan_FilePathReference FilePathReference_OBJ = new Scan_FilePathReference();
-                        problems.AddRange(FilePathReference_OBJ.ScanRX());
+                        problems.AddRange(FilePathReference_OBJ.Scan());
                         break;
                     case "HelpFiles":
                         Scan_HelpFiles HelpFiles_OBJ = new Scan_HelpFiles();
-                        problems.AddRange(HelpFiles_OBJ.ScanRX());
+                        problems.AddRange(HelpFiles_OBJ.Scan());
                         break;
                     case "Fonts":
                         Scan_Fonts Fonts_OBJ = new Scan_Fonts();
-                        problems.AddRange(Fonts_OBJ.ScanRX());
+                        problems.AddRange(Fonts_OBJ.Scan());
                         break;
                     case "ShellExtensions":
                         Scan_ShellExtensions ShellExtensions_OBJ = new Scan_ShellExtensions();
-                        problems.AddRange(ShellExtensions_OBJ.ScanRX());
+                        problems.AddRange(ShellExtensions_OBJ.Scan());
                         break;
                     case "UninstallEntries":
                         Scan_UninstallEntries UninstallEntries_OBJ = new Scan_UninstallEntries();
-                        problems.AddRange(UninstallEntries_OBJ.ScanRX());
+                        problems.AddRange(UninstallEntries_OBJ.Scan());
                         break;
                     case "StartUpItems":
                         Scan_StartupItems StartUpItems_OBJ = new Scan_StartupItems();
-                        problems.AddRange(StartUpItems_OBJ.ScanRX());
+                        problems.AddRange(StartUpItems_OBJ.Scan());
                         break;
                     case "TemporaryFiles":
                         Scan_TemporaryFiles TemporaryFiles_OBJ = new Scan_TemporaryFiles();
-                        problems.AddRange(TemporaryFiles_OBJ.ScanRX());
+                        problems.AddRange(TemporaryFiles_OBJ.Scan());
                         break;
                 }
             }
