@@ -58,60 +58,46 @@ namespace Optimizer
                 switch (item)
                 {
                     case "ActiveXCOM":
-                        Scan_ActiveX_COM ActiveX_COM_OBJ = new Scan_ActiveX_COM();
-                        problems.AddRange(ActiveX_COM_OBJ.Scan());
+                        problems.AddRange(new Scan_ActiveX_COM().Scan());
                         break;
                     case "SharedDLLs":
-                        Scan_SharedDLLs SharedDLLs_OBJ = new Scan_SharedDLLs();
-                        problems.AddRange(SharedDLLs_OBJ.Scan());
+                        problems.AddRange(new Scan_SharedDLLs().Scan());
                         break;
                     case "RecentDocs":
-                        Scan_RecentDocs RecentDocs_OBJ = new Scan_RecentDocs();
-                        problems.AddRange(RecentDocs_OBJ.Scan());
+                        problems.AddRange(new Scan_RecentDocs().Scan());
                         break;
                     case "Shortcuts":
-                        Scan_ShortcutScanner Shortcuts_OBJ = new Scan_ShortcutScanner();
-                        problems.AddRange(Shortcuts_OBJ.Scan());
+                        problems.AddRange(new Scan_ShortcutScanner().Scan());
                         break;
                     case "ApplicationPaths":
-                        Scan_ApplicationPaths ApplicationPaths_OBJ = new Scan_ApplicationPaths();
-                        problems.AddRange(ApplicationPaths_OBJ.Scan());
+                        problems.AddRange(new Scan_ApplicationPaths().Scan());
                         break;
                     case "ApplicationSettings":
-                        Scan_ApplicationSettings ApplicationSettings_OBJ = new Scan_ApplicationSettings();
-                        problems.AddRange(ApplicationSettings_OBJ.Scan());
+                        problems.AddRange(new Scan_ApplicationSettings().Scan());
                         break;
                     case "Explorer":
-                        Scan_Explorer Explorer_OBJ = new Scan_Explorer();
-                        problems.AddRange(Explorer_OBJ.Scan());
+                        problems.AddRange(new Scan_Explorer().Scan());
                         break;
                     case "FilePathReference":
-                        Scan_FilePathReference FilePathReference_OBJ = new Scan_FilePathReference();
-                        problems.AddRange(FilePathReference_OBJ.Scan());
+                        problems.AddRange(new Scan_FilePathReference().Scan());
                         break;
                     case "HelpFiles":
-                        Scan_HelpFiles HelpFiles_OBJ = new Scan_HelpFiles();
-                        problems.AddRange(HelpFiles_OBJ.Scan());
+                        problems.AddRange(new Scan_HelpFiles().Scan());
                         break;
                     case "Fonts":
-                        Scan_Fonts Fonts_OBJ = new Scan_Fonts();
-                        problems.AddRange(Fonts_OBJ.Scan());
+                        problems.AddRange(new Scan_Fonts().Scan());
                         break;
                     case "ShellExtensions":
-                        Scan_ShellExtensions ShellExtensions_OBJ = new Scan_ShellExtensions();
-                        problems.AddRange(ShellExtensions_OBJ.Scan());
+                        problems.AddRange(new Scan_ShellExtensions().Scan());
                         break;
                     case "UninstallEntries":
-                        Scan_UninstallEntries UninstallEntries_OBJ = new Scan_UninstallEntries();
-                        problems.AddRange(UninstallEntries_OBJ.Scan());
+                        problems.AddRange(new Scan_UninstallEntries().Scan());
                         break;
                     case "StartUpItems":
-                        Scan_StartupItems StartUpItems_OBJ = new Scan_StartupItems();
-                        problems.AddRange(StartUpItems_OBJ.Scan());
+                        problems.AddRange(new Scan_StartupItems().Scan());
                         break;
                     case "TemporaryFiles":
-                        Scan_TemporaryFiles TemporaryFiles_OBJ = new Scan_TemporaryFiles();
-                        problems.AddRange(TemporaryFiles_OBJ.Scan());
+                        problems.AddRange(new Scan_TemporaryFiles().Scan());
                         break;
                 }
             }
@@ -185,11 +171,10 @@ namespace Optimizer
         /// Fixes the given problem list return by the scanner.
         /// This method fixes only the problems with 'true' fix flag.
         /// </summary>
-        /// <param name="FixProblem">Problems to be fixed</param>
-        public void FixError(BrokenItems FixProblem)
+        /// <param name="problems">Problems to be fixed</param>
+        public void FixError(BrokenItems problems)
         {
-            Optimizer.Fixer.Fixer FixParameter = new Optimizer.Fixer.Fixer();
-            FixParameter.Fix(FixProblem);
+            new Optimizer.Fixer.Fixer().Fix(problems);
         }
 
         public void CancelScanRequest()
