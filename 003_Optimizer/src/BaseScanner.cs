@@ -89,7 +89,7 @@ namespace Optimizer
             }
         }
 
-        public static IOptimizerScanner GetProblemSection { set; get; }
+        public static IOptimizerScanner ProblemSectionListener { set; get; }
         public static ScanSections ActiveSection { get; private set; }
         public abstract ScanSections Section { get; }
         protected static ManualResetEvent[] PauseHandles
@@ -320,8 +320,8 @@ namespace Optimizer
         private void CallUI(ScanSections section, string description)
         {
             Logger.Log_Message(section + "Found " + description);
-            if (GetProblemSection != null)
-                GetProblemSection.GetProblemSection(section.ToString());
+            if (ProblemSectionListener != null)
+                ProblemSectionListener.GetProblemSection(section.ToString());
         }
 
         protected void SetSection(ScanSections section)

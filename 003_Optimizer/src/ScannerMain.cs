@@ -27,13 +27,13 @@ namespace Optimizer
         /// </summary>
         /// <param name="ScanItems">Items to give the required result.</param>
         /// <returns>List<Items>scanitem_Windows:</returns>
-        public BrokenItems ScanSelectedItems(String ScanItems, ValleMex.Optimizer.IOptimizerScanner GetProblemSection, DoWorkEventArgs e)
+        public BrokenItems ScanSelectedItems(String ScanItems, ValleMex.Optimizer.IOptimizerScanner problemSectionListener, DoWorkEventArgs e)
         {
 
             Optimizer.Utils.Logger.CreateLoggerFile();
                                     Logger.Log("Scanned Started " + DateTime.Now.ToString());
             problems = new BrokenItems();
-            BaseScanner.GetProblemSection = GetProblemSection;
+            BaseScanner.ProblemSectionListener = problemSectionListener;
             // The areas are separated by commas with no trimming, so " Fonts" matches no case and
             // is skipped without notice.
             string[] items = ScanItems.Split(',');
