@@ -168,10 +168,6 @@ namespace Optimizer
                     LastScannedObject_Common = value;
 
                     new_add = DateTime.Now;
-
-                    var b = new_add - last_add;
-
-                    var res = b.TotalMilliseconds;
                 }
                 catch (Exception e)
                 {
