@@ -76,23 +76,23 @@ namespace Optimizer
 
                 // Each CLSID subkey has its own try, so one unreadable entry is logged and the
                 // rest are still scanned.
-                foreach (string key1 in clsidKey.GetSubKeyNames())
+                foreach (string clsid in clsidKey.GetSubKeyNames())
                 {
                     if (CancelScanRequested || ScanDurationExceeded)
                         break;
                     try
                     {
-                        RegistryKeyEx inprocServerKey = clsidKey.OpenSubKey(key1, false);
-                        if (inprocServerKey == null)
+                        RegistryKeyEx classKey = clsidKey.OpenSubKey(clsid, false);
+                        if (classKey == null)
                             continue;
 
                         // Set before the checks so pausing and scan counts happen once per CLSID.
-                        LastScannedObject = inprocServerKey.Name;
+                        LastScannedObject = classKey.Name;
 
-                        ScanAppIDInRegKey(inprocServerKey);
-                        ScanDefaultIconInRegKey(inprocServerKey);
-                        ScanSectorsInRegKey(inprocServerKey);
-                        inprocServerKey.Close();
+                        ScanAppIDInRegKey(classKey);
+                        ScanDefaultIconInRegKey(classKey);
+                        ScanServersInRegKey(classKey);
+                        classKey.Close();
                     }
                     catch (Exception ex)
                     {
@@ -127,12 +127,12 @@ namespace Optimizer
             }
         }
 
-        private void ScanSectorsInRegKey(RegistryKeyEx regKey)
+        private void ScanServersInRegKey(RegistryKeyEx regKey)
         {
             if (CancelScanRequested || ScanDurationExceeded)
                 return;
 
-            foreach (string key in AuxInnerScanner.InprocSectors)
+            foreach (string key in AuxInnerScanner.ServerKeyNames)
             {
                 // Cancel leaves only the loop, while the duration flag returns; since the method
                 // ends right after the loop, both stop the scan the same way.
@@ -213,8 +213,8 @@ namespace Optimizer
                         RegistryKeyEx appKey = regKey.OpenSubKey(key, false);
                         if (appKey == null)
                             continue;
-                        string dllPath = appKey.GetValue("AppID") as string;
-                        if (string.IsNullOrEmpty(dllPath))
+                        string appID = appKey.GetValue("AppID") as string;
+                        if (string.IsNullOrEmpty(appID))
                             continue;
                         appKey.Close();
                     }
@@ -244,11 +244,11 @@ namespace Optimizer
 
             try
             {
-                RegistryKeyEx clsidKey = Reg64Utils.OpenRegKey(baseKey, subKey, false);
-                if (clsidKey == null)
+                RegistryKeyEx classesKey = Reg64Utils.OpenRegKey(baseKey, subKey, false);
+                if (classesKey == null)
                     return;
 
-                foreach (string key1 in clsidKey.GetSubKeyNames())
+                foreach (string className in classesKey.GetSubKeyNames())
                 {
                     if (CancelScanRequested || ScanDurationExceeded)
                         break;
@@ -256,7 +256,7 @@ namespace Optimizer
                     {
                         // Indexing with [0] needs a non-empty name; registry subkey names are
                         // never empty.
-                        if (key1[0] != '.' && key1.Contains("*"))
+                        if (className[0] != '.' && className.Contains("*"))
                             continue;
                     }
                     catch (Exception ex)
@@ -264,7 +264,7 @@ namespace Optimizer
                         Logger.Report_Error(ex, "Scan_ActiveX_COM\nScanClasses");
                     }
                 }
-                clsidKey.Close();
+                classesKey.Close();
             }
             catch (Exception ex)
             {

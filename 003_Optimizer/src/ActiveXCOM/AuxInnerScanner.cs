@@ -14,7 +14,7 @@ namespace Optimizer.ActiveXCOM
     {
         public delegate void ScanDelegate(RegistryKey baseKey, string subKey);
 
-        public static string[] InprocSectors = { "InprocServer32", "InprocServer",
+        public static string[] ServerKeyNames = { "InprocServer32", "InprocServer",
                                                  "LocalServer32", "LocalServer",
                                                  "InprocHandler", "InprocHandler32"};
 
@@ -79,17 +79,17 @@ namespace Optimizer.ActiveXCOM
 
             try
             {
-                foreach (RegistryKeyEx clsids in AllClasses(@"AppID"))
+                foreach (RegistryKeyEx appIDs in AllClasses(@"AppID"))
                 {
-                    if (clsids == null)
+                    if (appIDs == null)
                         continue;
                     try
                     {
                         // A root with no subkeys cannot hold the AppID; the next root is checked.
-                        if (clsids.SubKeyCount < 1)
+                        if (appIDs.SubKeyCount < 1)
                             continue;
                         // The opened key is not closed; only its existence matters.
-                        RegistryKeyEx appKey = clsids.OpenSubKey(appID, false);
+                        RegistryKeyEx appKey = appIDs.OpenSubKey(appID, false);
                         if (appKey != null)
                             return true;
                     }
@@ -201,13 +201,13 @@ namespace Optimizer.ActiveXCOM
         /// </summary>
         public static bool InprocServerExists(RegistryKeyEx regKey)
         {
-            foreach (string server in InprocSectors)
-                if (inprocServerExists(regKey, server))
+            foreach (string server in ServerKeyNames)
+                if (ServerFileExists(regKey, server))
                     return true;
             return false;
         }
 
-        private static bool inprocServerExists(RegistryKeyEx regKey, string server)
+        private static bool ServerFileExists(RegistryKeyEx regKey, string server)
         {
             if (regKey == null)
                 return false;
