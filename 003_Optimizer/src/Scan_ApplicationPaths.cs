@@ -63,13 +63,13 @@ namespace Optimizer
 
                 // Under Installer\Folders the value names themselves are folder paths, so each
                 // name is tested as a directory.
-                foreach (var subKeyString in mainKey.GetValueNames())
+                foreach (var folderPath in mainKey.GetValueNames())
                 {
                     if (CancelScanRequested || ScanDurationExceeded) break;
                     try
                     {
-                        LastScannedObject = subKeyString;
-                        if (!FileUtils.DirectoryExists(subKeyString)) StoreInvalidValue(Section, SStrings.strInvalid_File, mainKey, subKeyString, false);
+                        LastScannedObject = folderPath;
+                        if (!FileUtils.DirectoryExists(folderPath)) StoreInvalidValue(Section, SStrings.strInvalid_File, mainKey, folderPath, false);
                     }
                     catch (Exception E) { Logger.Report_Error(E, "Scan_ApplicationPaths\nscanInstallFolders"); }
                 }
@@ -113,13 +113,13 @@ namespace Optimizer
 
                         // The default value holds the full file path. If that file exists, the
                         // entry is valid.
-                        var value1 = rKey.GetValue("") as String;
-                        if (!String.IsNullOrEmpty(value1) && FileUtils.FileExists(value1)) { rKey.Close(); continue; }
+                        var filePath = rKey.GetValue("") as String;
+                        if (!String.IsNullOrEmpty(filePath) && FileUtils.FileExists(filePath)) { rKey.Close(); continue; }
 
                         // Fallback: the key name is used as the file name inside the folder given
                         // by Path.
-                        var value2 = rKey.GetValue("Path") as String;
-                        if (!String.IsNullOrEmpty(value2) && FileUtils.FileExists(FileUtils.PathCombine(value2, keyString))) { rKey.Close(); continue; }
+                        var folder = rKey.GetValue("Path") as String;
+                        if (!String.IsNullOrEmpty(folder) && FileUtils.FileExists(FileUtils.PathCombine(folder, keyString))) { rKey.Close(); continue; }
 
                         // Reached only when neither check found a file. Missing or empty values
                         // count as not found.
