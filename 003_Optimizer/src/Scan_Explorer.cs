@@ -350,13 +350,13 @@ namespace Optimizer
 
             try
             {
-                ScanX(regKey, "HotIcon", OType.File);
+                ScanValue(regKey, "HotIcon", ValueKind.File);
 
-                ScanX(regKey, "Icon", OType.File);
+                ScanValue(regKey, "Icon", ValueKind.File);
 
-                ScanX(regKey, "Exec", OType.File);
+                ScanValue(regKey, "Exec", ValueKind.File);
 
-                ScanX(regKey, "ClsidExtension", OType.CLSID);
+                ScanValue(regKey, "ClsidExtension", ValueKind.CLSID);
             }
             catch (Exception ex)
             {
@@ -364,7 +364,7 @@ namespace Optimizer
             }
         }
 
-        private enum OType
+        private enum ValueKind
         {
             File,
             CLSID,
@@ -375,7 +375,7 @@ namespace Optimizer
         /// Missing, empty or non-string values are skipped. The AppID member has no case, so that
         /// type never stores a problem.
         /// </summary>
-        private void ScanX(RegistryKeyEx regKey, string valueName, OType type)
+        private void ScanValue(RegistryKeyEx regKey, string valueName, ValueKind type)
         {
             if (CancelScanRequested || ScanDurationExceeded)
                 return;
@@ -388,24 +388,24 @@ namespace Optimizer
 
             try
             {
-                string strX = regKey.GetValue(valueName) as string;
+                string valueData = regKey.GetValue(valueName) as string;
 
-                if (string.IsNullOrEmpty(strX))
+                if (string.IsNullOrEmpty(valueData))
                     return;
 
                 switch (type)
                 {
-                    case OType.CLSID:
+                    case ValueKind.CLSID:
                     
-                        if (!AuxInnerScanner.CLSIDExists(strX))
+                        if (!AuxInnerScanner.CLSIDExists(valueData))
                             StoreInvalidRegistryKey(Section, SStrings.strMissing_CLSID, regKey);
                     
                         break;
-                    case OType.File:
+                    case ValueKind.File:
 
                         // File values are checked as icon paths, which may carry an icon index
                         // after the file name.
-                        if (!FileUtils.IconExists(strX))
+                        if (!FileUtils.IconExists(valueData))
                             StoreInvalidRegistryKey(Section, SStrings.strInvalid_File, regKey);
 
                         break;
@@ -435,14 +435,14 @@ namespace Optimizer
                     return;
                 }
 
-                bool badParent1 = IEProgIDExists(regKey);
+                bool progIDExists = IEProgIDExists(regKey);
                 
-                bool badParent3 = IEAppExists(regKey); 
+                bool appExists = IEAppExists(regKey); 
 
                 /*********************************************************
                 * Broken if ALL such criteria are true
                 * */
-                if (!badParent1 && !badParent3)
+                if (!progIDExists && !appExists)
                     StoreInvalidRegistryKey(Section, SStrings.strInvalid_FileExt, regKey);
             }
             catch (Exception ex)
