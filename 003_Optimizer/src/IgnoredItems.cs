@@ -71,7 +71,7 @@ namespace Optimizer
         /// <param name="item">item to check</param>
         public bool Contains(BrokenItem item)
         {
-            bool itemExist = false;
+            bool itemExists = false;
 
             //Check whether the registry key is already in ignored list
             foreach (BrokenItem ignored in _problems)
@@ -88,21 +88,21 @@ namespace Optimizer
                             // the file name is not compared.
                             if (ignored.SubKey == item.SubKey)
                             {
-                                itemExist = true;
+                                itemExists = true;
                             }
                             break;
                         case BrokenItemType.RegistryKey:
                             // Registry keys match on Root, SubKey and ValueName.
                             if (ignored.Root == item.Root && ignored.SubKey == item.SubKey && ignored.ValueName == item.ValueName)
                             {
-                                itemExist = true;
+                                itemExists = true;
                             }
                             break;
                         case BrokenItemType.RegistryValue:
                             // Registry values match on Root, SubKey and ValueName.
                             if (ignored.Root == item.Root && ignored.SubKey == item.SubKey && ignored.ValueName == item.ValueName)
                             {
-                                itemExist = true;
+                                itemExists = true;
                             }
                             break;
                         // Temporary-file entries match on Description; any other type never
@@ -110,13 +110,13 @@ namespace Optimizer
                         case BrokenItemType.TemporaryFiles:
                             if (ignored.Description == item.Description)
                             {
-                                itemExist = true;
+                                itemExists = true;
                             }
                             break;
                     }
                 }        
             }
-            return itemExist;
+            return itemExists;
         }
     }
 }
