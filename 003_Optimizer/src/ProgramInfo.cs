@@ -38,18 +38,18 @@ namespace Optimizer
                 InstallSource = regKey.GetValue("InstallSource") as string;
 
                 // Convert.ToString turns a missing value into "", so the empty check covers absent
-                // values. A missing or non-numeric value leaves num at 0.
+                // values. A missing or non-numeric value leaves parsed at 0.
                 var value = Convert.ToString(regKey.GetValue("NoModify"));
 
-                var num = 0;
-                if (!String.IsNullOrEmpty(value)) { Int32.TryParse(value, out num); }
-                NoModify = num;
+                var parsed = 0;
+                if (!String.IsNullOrEmpty(value)) { Int32.TryParse(value, out parsed); }
+                NoModify = parsed;
 
-                // num is reset because a failed TryParse above may not leave it at 0 for the next
+                // parsed is reset because a failed TryParse above may not leave it at 0 for the next
                 // read.
-                num = 0; value = Convert.ToString(regKey.GetValue("NoRepair"));
-                if (!String.IsNullOrEmpty(value)) { Int32.TryParse(value, out num); }
-                NoRepair = num;
+                parsed = 0; value = Convert.ToString(regKey.GetValue("NoRepair"));
+                if (!String.IsNullOrEmpty(value)) { Int32.TryParse(value, out parsed); }
+                NoRepair = parsed;
 
                 // Only a value that parses to exactly 1 marks a system component. "0", "2" or text
                 // all give false.
@@ -57,8 +57,8 @@ namespace Optimizer
                 if (String.IsNullOrEmpty(sysComponent)) SystemComponent = false;
                 else
                 {
-                    var temp = 0; Int32.TryParse(sysComponent, out temp);
-                    SystemComponent = temp == 1 ? true : false;
+                    var systemComponent = 0; Int32.TryParse(sysComponent, out systemComponent);
+                    SystemComponent = systemComponent == 1 ? true : false;
                 }
 
                 // These casts unbox, so a value stored as anything other than a 32-bit integer
@@ -169,7 +169,7 @@ namespace Optimizer
         {
             var failed = true;
             RegistryKeyEx rkey = null;
-            var h = new GCHandle();
+            var handle = new GCHandle();
             try
             {
                 // Get program cache data. Key path: HKCU\Software\Microsoft\Windows\CurrentVersion\App Management\ARPCache
@@ -190,8 +190,8 @@ namespace Optimizer
 
                 // The array is pinned so the GC cannot move it while PtrToStructure copies from
                 // its address.
-                h = GCHandle.Alloc(regVal, GCHandleType.Pinned);
-                var p = h.AddrOfPinnedObject();
+                handle = GCHandle.Alloc(regVal, GCHandleType.Pinned);
+                var p = handle.AddrOfPinnedObject();
                 var cache = (SlowInfoCache)Marshal.PtrToStructure(p, typeof(SlowInfoCache));
 
                 SlowCache = true;
@@ -204,7 +204,7 @@ namespace Optimizer
                 if (cache.HasName == 1) { FileName = cache.Name; }
 
                 // Freed after the copy; the struct no longer depends on the array.
-                if (h.IsAllocated) h.Free();
+                if (handle.IsAllocated) handle.Free();
 
                 rkey.Close();
                 failed = false;
@@ -213,7 +213,7 @@ namespace Optimizer
             finally
             {
                 // A copy that threw still has its handle pinned and its key open.
-                if (h.IsAllocated) h.Free();
+                if (handle.IsAllocated) handle.Free();
                 if (rkey != null) rkey.Close();
                 // failed stays true on an exception or a missing key. It is cleared only after
                 // every cache field was copied.
