@@ -191,8 +191,7 @@ namespace Optimizer
                 // The array is pinned so the GC cannot move it while PtrToStructure copies from
                 // its address.
                 handle = GCHandle.Alloc(regVal, GCHandleType.Pinned);
-                var p = handle.AddrOfPinnedObject();
-                var cache = (SlowInfoCache)Marshal.PtrToStructure(p, typeof(SlowInfoCache));
+                var cache = (SlowInfoCache)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(SlowInfoCache));
 
                 SlowCache = true;
                 SlowInfoCacheRegKey = rkey.ToString();
