@@ -91,12 +91,12 @@ namespace Optimizer
         /// <summary>
         /// Adds a new entry for the section and SectionInfo pair
         /// </summary>
-        /// <param name="sections">Associated section to add</param>
-        private void Add(ScanSections sections)
+        /// <param name="section">Associated section to add</param>
+        private void Add(ScanSections section)
         {
             // Calling Add twice for the same section throws, because the dictionary keys must be
             // unique.
-            base.Add(sections, new SectionInfo(sections, true));
+            base.Add(section, new SectionInfo(section, true));
         }
 
         /// <summary>
