@@ -148,7 +148,7 @@ namespace Optimizer.Utils
         /// <summary>
         /// Worker for one default folder. The argument is object[] { handle index, folder, name }.
         /// Whatever happens, the finally block must signal this worker's handle, or WaitAll in
-        /// SearchPathM never returns.
+        /// SearchPathMultithreaded never returns.
         /// </summary>
         private static void search(object data)
         {
@@ -177,10 +177,10 @@ namespace Optimizer.Utils
                 string directory = objs[1].ToString();
                 if (string.IsNullOrEmpty(directory)) return;
 
-                string filePath = objs[2].ToString();
-                if (string.IsNullOrEmpty(filePath)) return;
+                string fileName = objs[2].ToString();
+                if (string.IsNullOrEmpty(fileName)) return;
 
-                result = SearchFiles(directory, filePath, true);
+                result = SearchFiles(directory, fileName, true);
                 if (result != null)
                 {
                     if (result.Count > 0)
@@ -204,10 +204,10 @@ namespace Optimizer.Utils
                     // Setting the cancel flag makes the other workers' recursive SearchFiles calls
                     // return null quickly.
                     Stop();
-                    // A match always writes FF. A last worker with nothing writes it only while no
+                    // A match always writes parallelResult. A last worker with nothing writes it only while no
                     // match has been written, so it cannot overwrite a found file.
-                    if (good) FF = result;
-                    else Interlocked.CompareExchange(ref FF, result, null);
+                    if (good) parallelResult = result;
+                    else Interlocked.CompareExchange(ref parallelResult, result, null);
                 }
                 WaitHandles[index].Set();
             }
@@ -215,12 +215,12 @@ namespace Optimizer.Utils
 
         private static ManualResetEvent[] WaitHandles;
         private static long threadBarrierCount;
-        private static List<string> FF;
+        private static List<string> parallelResult;
         /// <summary>
         /// Parallel version of SearchPath: one thread-pool item per default folder, waits for all
         /// of them, then caches the first match.
         /// </summary>
-        private static string SearchPathM(string complexFileName)
+        private static string SearchPathMultithreaded(string complexFileName)
         {
             if (CancelRequested) 
             {
@@ -229,15 +229,15 @@ namespace Optimizer.Utils
             if (string.IsNullOrEmpty(complexFileName)) return null;
             // Strips quotes, arguments and environment variables; an absolute result is returned
             // as is without checking that it exists.
-            string check = FileUtils.ExtractPath(complexFileName);
-            if (FileUtils.IsAbsolutePath(check))
+            string fileName = FileUtils.ExtractPath(complexFileName);
+            if (FileUtils.IsAbsolutePath(fileName))
             {
-                return check;
+                return fileName;
             }
 
             foreach (var file in FoundFiles)
             {
-                if (file.Name == check)
+                if (file.Name == fileName)
                 {
                     return file.Path;
                 }
@@ -250,14 +250,14 @@ namespace Optimizer.Utils
             // block.
             threadBarrierCount = defaultDirs.Length;
             current_handle_index = -1;
-            FF = null;
+            parallelResult = null;
             // Sets the shared deadline used by all workers' SearchFiles calls.
             start = DateTime.Now;
             for (int i = 0; i < defaultDirs.Length; i++)
             {
                 WaitHandles[i] = new ManualResetEvent(false);
                 
-                ThreadPool.QueueUserWorkItem(new WaitCallback(search), new object[] { i, defaultDirs[i], check });
+                ThreadPool.QueueUserWorkItem(new WaitCallback(search), new object[] { i, defaultDirs[i], fileName });
             }
 
             // Blocks until every worker has signalled. With five default folders this stays well
@@ -269,13 +269,13 @@ namespace Optimizer.Utils
             Reset();
 
 
-            var result = FF;
+            var result = parallelResult;
             if (result == null) return null;
             if (result.Count < 1) return null;
             string found = result[0];
-            // Caches even though FF came from a worker; repeat lookups of the same name skip the
+            // Caches even though parallelResult came from a worker; repeat lookups of the same name skip the
             // scan.
-            foundFiles.Add(new FileAndPath(check, found));
+            foundFiles.Add(new FileAndPath(fileName, found));
             return found;
         }
 
@@ -283,7 +283,7 @@ namespace Optimizer.Utils
         {
             if (useMultithreading)
             {
-                return SearchPathM(complexFileName);
+                return SearchPathMultithreaded(complexFileName);
             }
             else
             {
@@ -302,14 +302,14 @@ namespace Optimizer.Utils
                 return null;
             }
             if (string.IsNullOrEmpty(complexFileName)) return null;
-            string check = FileUtils.ExtractPath(complexFileName);
-            if (FileUtils.IsAbsolutePath(check))
+            string fileName = FileUtils.ExtractPath(complexFileName);
+            if (FileUtils.IsAbsolutePath(fileName))
             {
-                return check;
+                return fileName;
             }
             foreach (var file in FoundFiles)
             {
-                if (file.Name == check)
+                if (file.Name == fileName)
                 {
                     return file.Path;
                 }
@@ -321,11 +321,11 @@ namespace Optimizer.Utils
                     return null;
                 }
                 start = DateTime.Now;
-                var result = SearchFiles(defDir, check, true);
+                var result = SearchFiles(defDir, fileName, true);
                 if (result != null && result.Count >= 1)
                 {
                     string found = result[0];
-                    foundFiles.Add(new FileAndPath(check, found));
+                    foundFiles.Add(new FileAndPath(fileName, found));
                     return found;
                 }
             }
@@ -346,7 +346,7 @@ namespace Optimizer.Utils
             }
             // Checked on every recursion level, so a deep tree stops descending once limit_ms has
             // passed since start.
-            if (((TimeSpan)(DateTime.Now - start)).TotalMilliseconds > limit_ms) return null;
+            if ((DateTime.Now - start).TotalMilliseconds > limit_ms) return null;
 
             if (string.IsNullOrEmpty(root)) return null;
             if (patterns == null || patterns.Length < 1) return null;
@@ -422,7 +422,7 @@ namespace Optimizer.Utils
 
         /// <summary>
         /// Process-wide flag checked by every search step; Stop is also called internally by the
-        /// winning parallel worker, and SearchPathM clears it with Reset.
+        /// winning parallel worker, and SearchPathMultithreaded clears it with Reset.
         /// </summary>
         public static bool CancelRequested { get; private set; }
 
