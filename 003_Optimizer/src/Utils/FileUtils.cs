@@ -51,9 +51,9 @@ namespace Optimizer.Utils
             }
             if (string.IsNullOrEmpty(fPath)) return null;
             string check = null;
-            string cored = ExpandEnvironmentVariables(fPath);
-            if (string.IsNullOrEmpty(cored)) return null;
-            ExtractFileNameWithoutArguments(cored, out check);
+            string expanded = ExpandEnvironmentVariables(fPath);
+            if (string.IsNullOrEmpty(expanded)) return null;
+            ExtractFileNameWithoutArguments(expanded, out check);
             if (check == null || check.Length < 1) return null;
             // A value starting with '{' is treated as a GUID-like reference and returned without
             // the character check.
@@ -182,10 +182,10 @@ namespace Optimizer.Utils
 
                 // For "C:\\x.dll,-101" everything before the comma is the file. Text without a
                 // comma is split by the shell API instead.
-                int di = check.IndexOf(',');
-                if (di >= 0)
+                int commaIndex = check.IndexOf(',');
+                if (commaIndex >= 0)
                 {
-                    string iconFilePath = check.Substring(0, di).Trim();
+                    string iconFilePath = check.Substring(0, commaIndex).Trim();
                     if (string.IsNullOrEmpty(iconFilePath)) return true;
                     return FileUtils.FileExists(iconFilePath);
                 }
@@ -297,12 +297,12 @@ namespace Optimizer.Utils
                 path = FileSearcher.SearchPath(path,true);
                 return File.Exists(path);
             }
-            string old = "";
-            try { old = Path.GetFullPath(path); }
+            string candidate = "";
+            try { candidate = Path.GetFullPath(path); }
             catch { }
-            if (File.Exists(old))
+            if (File.Exists(candidate))
             {
-                path = old;
+                path = candidate;
                 return true;
             }
             // A path that already names an .exe is not retried with another extension appended.
@@ -310,19 +310,19 @@ namespace Optimizer.Utils
             {
                 return false;
             }
-            old = path + ".exe";
-            if (File.Exists(old))
+            candidate = path + ".exe";
+            if (File.Exists(candidate))
             {
-                path = old;
+                path = candidate;
                 return true;
             }
 
             try
             {
-                old = Path.GetFullPath(path + ".exe");
-                if (File.Exists(old))
+                candidate = Path.GetFullPath(path + ".exe");
+                if (File.Exists(candidate))
                 {
-                    path = old;
+                    path = candidate;
                     return true;
                 }
             }
@@ -334,16 +334,16 @@ namespace Optimizer.Utils
                 // it. The matched variant is not written back to path.
                 if (path.ToLower().Contains("system32") && Reg64Utils.Is64BitOS)
                 {
-                    old = path.ToLower().Replace("system32", "sysnative");
-                    if (File.Exists(old))
+                    candidate = path.ToLower().Replace("system32", "sysnative");
+                    if (File.Exists(candidate))
                     {
                         return true;
                     }
                 }
                 else if (path.ToLower().Contains("\\program files (x86)\\") && Reg64Utils.Is64BitOS)
                 {
-                    old = path.ToLower().Replace("\\program files (x86)\\", "\\program files\\");
-                    if (File.Exists(old))
+                    candidate = path.ToLower().Replace("\\program files (x86)\\", "\\program files\\");
+                    if (File.Exists(candidate))
                     {
                         return true;
                     }
@@ -362,21 +362,21 @@ namespace Optimizer.Utils
             if (string.IsNullOrEmpty(path1)) return null;
             try
             {
-                string p1 = RemoveInvalidCharacters2(path1);
+                string combined = RemoveInvalidCharactersAndQuotes(path1);
                 if (!string.IsNullOrEmpty(path2))
                 {
                     // If path1 already ends with path2 as its last segment, path1 is returned
                     // unchanged rather than appended twice.
-                    if (p1.ToLower().EndsWith("\\" + path2.ToLower())) return p1;
-                    p1 = Path.Combine(p1, RemoveInvalidCharacters2(path2));
+                    if (combined.ToLower().EndsWith("\\" + path2.ToLower())) return combined;
+                    combined = Path.Combine(combined, RemoveInvalidCharactersAndQuotes(path2));
                 }
-                return p1;
+                return combined;
             }
             catch (Exception ex) { Logger.Report_Error(ex,"FileUtils\nPathCombine", string.Format("p1 = {0} ; p2 = {1}", path1, string.IsNullOrEmpty(path2) ? "" : path2)); }
             return null;
         }
 
-        private static string RemoveInvalidCharacters2(string path)
+        private static string RemoveInvalidCharactersAndQuotes(string path)
         {
             if (CancelRequested)
             {
@@ -438,7 +438,7 @@ namespace Optimizer.Utils
             path = srcpath.Trim();
             int lidx;
             int fidx;
-            int idexs;
+            int spaceIndex;
             try
             {
                 while (true)
@@ -458,19 +458,19 @@ namespace Optimizer.Utils
                             path = p2.Substring(0, fidx - 1);
                             continue;
                         }
-                        idexs = path.IndexOf(' ', fidx + 1);
-                        if (idexs > 0)
+                        spaceIndex = path.IndexOf(' ', fidx + 1);
+                        if (spaceIndex > 0)
                         {
-                            path = path.Substring(0, idexs);
+                            path = path.Substring(0, spaceIndex);
                         }
                         return true;
                     }
                     path = p2.Substring(1);
 
-                    idexs = path.IndexOf(' ', path.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
-                    if (idexs > 0)
+                    spaceIndex = path.IndexOf(' ', path.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
+                    if (spaceIndex > 0)
                     {
-                        path = path.Substring(0, idexs);
+                        path = path.Substring(0, spaceIndex);
                     }
                     return true;
                 }
@@ -495,20 +495,20 @@ namespace Optimizer.Utils
                 return true;
             }
             int lidx;
-            string t1, t2;
+            string beforeDot, extension;
             string check;
             while (true)
             {
                 if (string.IsNullOrEmpty(path)) return false;
                 lidx = path.LastIndexOf('.');
                 if (lidx < 1) return false;
-                t1 = path.Substring(0, lidx);
-                t2 = path.Substring(lidx + 1);
-                string p1 = t1;
+                beforeDot = path.Substring(0, lidx);
+                extension = path.Substring(lidx + 1);
+                string p1 = beforeDot;
                 string p2 = p1;
                 path = p2;
 
-                check = t1;
+                check = beforeDot;
                 p1 = check;
                 p2 = p1;
                 path = p2;
@@ -538,19 +538,19 @@ namespace Optimizer.Utils
                     }
                 }
 
-                int rdx = t2.IndexOf(' ');
+                int rdx = extension.IndexOf(' ');
                 if (rdx > 0)
                 {
-                    t2 = t2.Substring(0, rdx);
+                    extension = extension.Substring(0, rdx);
                 }
 
-                if (t2.IndexOfAny(new char[] { '\\', '/' }) >= 0)
+                if (extension.IndexOfAny(new char[] { '\\', '/' }) >= 0)
                 {
                     continue;
                 }
                 break;
             }
-            path = path + '.' + t2;
+            path = path + '.' + extension;
             return true;
         }
 
@@ -570,14 +570,14 @@ namespace Optimizer.Utils
                 int idx = p2.IndexOf(':');
                 if (idx >= 0)
                 {
-                    int fidex = p2.IndexOf(' ');
-                    if (fidex >= 0)
+                    int firstSpace = p2.IndexOf(' ');
+                    if (firstSpace >= 0)
                     {
                         // A space before the first colon means the first token is not a drive
                         // path, so only that token is kept.
-                        if (fidex < idx)
+                        if (firstSpace < idx)
                         {
-                            p2 = p2.Substring(0, fidex);
+                            p2 = p2.Substring(0, firstSpace);
                             return p2;
                         }
                     }
@@ -631,28 +631,28 @@ namespace Optimizer.Utils
         private static bool IsFilePathInQuotes(string srcpath,ref string path)
         {
             int idxq1 = srcpath.IndexOf("\"");
-            bool r = false;
+            bool found = false;
             if (idxq1 >= 0)
             {
-                string t1 = srcpath.Substring(idxq1 + 1);
-                int ddx = t1.IndexOf(":");
+                string afterQuote = srcpath.Substring(idxq1 + 1);
+                int colonIndex = afterQuote.IndexOf(":");
                 int idxq2 = srcpath.Substring(idxq1 + 1).IndexOf("\"");
 
                 if (idxq2 >= 0)
                 {
-                    if (ddx >= 0)
+                    if (colonIndex >= 0)
                     {
-                        if (ddx < idxq2)
+                        if (colonIndex < idxq2)
                         {
                             // idxq2 is relative to the text after the opening quote, so it serves
                             // directly as the length.
                             path = srcpath.Substring(idxq1 + 1, idxq2);
-                            r = true;
+                            found = true;
                         }
                     }
                 }
             }
-            return r;
+            return found;
         }
 
         private static void ExtractFileNameWithoutArguments(string srcpath, out string path)
