@@ -253,8 +253,7 @@ namespace Optimizer.Utils
                                 }
                                 // Relative names are looked up through the folder search, which
                                 // can take up to the time limit per folder.
-                                string foundPath = FileSearcher.SearchPath(check,true);
-                                return !string.IsNullOrEmpty(foundPath);
+                                return !string.IsNullOrEmpty(FileSearcher.SearchPath(check,true));
                             }
                             
                             DriveUtils.ValidDriveType valid = DriveUtils.GetValidDriveType(check);
@@ -448,14 +447,13 @@ namespace Optimizer.Utils
                     if (lidx < 1) return true;
                     string t1 = path.Substring(0, lidx);
                     fidx = t1.LastIndexOfAny(new char[] { '\\', '/' });
-                    string p2 = t1;
-                    path = p2;
+                    path = t1;
                     if (fidx < 0) return true;
                     if (fidx > 1)
                     {
-                        if (p2[fidx - 1] == ' ')
+                        if (t1[fidx - 1] == ' ')
                         {
-                            path = p2.Substring(0, fidx - 1);
+                            path = t1.Substring(0, fidx - 1);
                             continue;
                         }
                         spaceIndex = path.IndexOf(' ', fidx + 1);
@@ -465,7 +463,7 @@ namespace Optimizer.Utils
                         }
                         return true;
                     }
-                    path = p2.Substring(1);
+                    path = t1.Substring(1);
 
                     spaceIndex = path.IndexOf(' ', path.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
                     if (spaceIndex > 0)
@@ -504,35 +502,27 @@ namespace Optimizer.Utils
                 if (lidx < 1) return false;
                 beforeDot = path.Substring(0, lidx);
                 extension = path.Substring(lidx + 1);
-                string p1 = beforeDot;
-                string p2 = p1;
-                path = p2;
+                path = beforeDot;
 
                 check = beforeDot;
-                p1 = check;
-                p2 = p1;
-                path = p2;
                 int idxD = check.LastIndexOfAny(new char[] { '\\', '/' });
                 if (idxD > 0)
                 {
                     check = check.Substring(idxD + 1);
                     if (idxD > 1)
                     {
-                        if (p2[idxD - 1] == ' ')
+                        if (beforeDot[idxD - 1] == ' ')
                         {
-                            path = p2.Substring(0, idxD - 1);
+                            path = beforeDot.Substring(0, idxD - 1);
                             continue;
                         }
                     }
                 }
 
                 int idx = check.IndexOf('.');
-                int chk;
                 if (idx >= 0)
                 {
-                    chk = check.IndexOf(' ', idx + 1);
-
-                    if (chk >= 0)
+                    if (check.IndexOf(' ', idx + 1) >= 0)
                     {
                         continue;
                     }
@@ -757,10 +747,8 @@ namespace Optimizer.Utils
             if (string.IsNullOrEmpty(path)) return false;
             string dir = path;
             string file = "";
-            int idx = 0;
-            int last = path.LastIndexOfAny(new char[] { '\\', '/' });
-            idx = last;
-            if (last >= 0)
+            int idx = path.LastIndexOfAny(new char[] { '\\', '/' });
+            if (idx >= 0)
             {
                 dir = path.Substring(0, idx);
                 if (idx >= 0)
@@ -859,9 +847,7 @@ namespace Optimizer.Utils
             {
                 // Low part cast through uint so a negative int is not sign-extended into the high
                 // 32 bits.
-                long hFT = (((long)fileTime.dwHighDateTime) << 32) + (uint)fileTime.dwLowDateTime;
-
-                dtResult = DateTime.FromFileTimeUtc(hFT);
+                dtResult = DateTime.FromFileTimeUtc((((long)fileTime.dwHighDateTime) << 32) + (uint)fileTime.dwLowDateTime);
             }
             catch { }
             return dtResult;
