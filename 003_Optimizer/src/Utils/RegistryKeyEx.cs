@@ -76,12 +76,12 @@ namespace Optimizer.Utils
                 key.SetValue(name, value);
         }
 
-        public void DeleteValue(string subKey, bool throwOnMissingValue = true)
+        public void DeleteValue(string name, bool throwOnMissingValue = true)
         {
-            if (subKey == null)
+            if (name == null)
                 return;
             else
-                key.DeleteValue(subKey, throwOnMissingValue);
+                key.DeleteValue(name, throwOnMissingValue);
         }
 
         public void DeleteSubKey(string subKey)
