@@ -37,8 +37,8 @@ namespace Optimizer.Fixer
         /// Static, so one cancel flag is shared by every Fixer instance, and Reset on any instance
         /// clears it for all of them.
         /// </summary>
-        private static Boolean cancelRequsted=false;
-        private static Boolean CancelRequested { get { return cancelRequsted;} }
+        private static Boolean cancelRequested=false;
+        private static Boolean CancelRequested { get { return cancelRequested;} }
 
         private BrokenItems files;
         private BrokenItems problems;
@@ -105,7 +105,7 @@ namespace Optimizer.Fixer
         /// </summary>
         public void Reset()
         {
-            Fixer.cancelRequsted = false;
+            Fixer.cancelRequested = false;
             this.TotalCountOfObjects = 0;
             this.countOfScannedObjects = 0;
             this.countOfFixedObjects = 0;
@@ -277,14 +277,14 @@ namespace Optimizer.Fixer
             // The statistics cover only the sections of items that are enabled for fixing. For
             // example, one enabled file item and one disabled registry item give the file section
             // alone.
-            ScanSections sec = ScanSections.None;
+            ScanSections sections = ScanSections.None;
             foreach (var item in items) {
                 if(item.FixEnabled)
-                    sec |= item.Section;
+                    sections |= item.Section;
             }
 
             this.problems = items;
-            statistics = new ScanStatistics(sec);
+            statistics = new ScanStatistics(sections);
             try { fix(); }
             catch { OnFixAborted(EventArgs.Empty); }
 
