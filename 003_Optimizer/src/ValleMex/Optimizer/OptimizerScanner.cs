@@ -54,7 +54,7 @@ namespace ValleMex.Optimizer
         private object _workMutex = new object();
         string Section = "";
         private string _logFile;
-        public ScannerMain sc = new ScannerMain();
+        public ScannerMain scannerMain = new ScannerMain();
 
         /// <summary>
         /// Starts at int.MinValue until SetScanProgress is called. Pause, resume and stop pass this
@@ -345,9 +345,9 @@ namespace ValleMex.Optimizer
             }
             _OptimizerScannerStatus = OptimizerScannerStatus.ScanningStopped;
 
-            var onScanStopped = ScanAborted;
-            if (onScanStopped != null)
-                onScanStopped(this, e);
+            var onScanAborted = ScanAborted;
+            if (onScanAborted != null)
+                onScanAborted(this, e);
         }
 
 
@@ -415,7 +415,7 @@ namespace ValleMex.Optimizer
             {
                 if (problems != null && problems.Count > 0)
                 {
-                    sc.FixError(problems);
+                    scannerMain.FixError(problems);
                 }
             }
         }
@@ -447,7 +447,7 @@ namespace ValleMex.Optimizer
                     problems = new BrokenItems();
 
                     IOptimizerScanner optimizerScannerInstance = new OptimizerScanner();
-                    problems = sc.ScanSelectedItems(GetSelectedScanAreas(), optimizerScannerInstance,e);
+                    problems = scannerMain.ScanSelectedItems(GetSelectedScanAreas(), optimizerScannerInstance,e);
                     // Old logs are pruned only after a scan succeeds. If an exception occurs
                     // earlier, this step is skipped.
                     _cleanupLogFiles();
@@ -802,10 +802,10 @@ namespace ValleMex.Optimizer
         /// Repairs the given items synchronously on the caller's thread through a new Fixer,
         /// without using the worker or raising fix events.
         /// </summary>
-        public void Fix(BrokenItems FixProblem)
+        public void Fix(BrokenItems problems)
         {
             Fixer f = new Fixer();
-            f.Fix(FixProblem);
+            f.Fix(problems);
         }
         #endregion
     }
