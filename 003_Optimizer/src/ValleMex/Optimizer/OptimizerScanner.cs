@@ -446,8 +446,7 @@ namespace ValleMex.Optimizer
                     
                     problems = new BrokenItems();
 
-                    IOptimizerScanner optimizerScannerInstance = new OptimizerScanner();
-                    problems = scannerMain.ScanSelectedItems(GetSelectedScanAreas(), optimizerScannerInstance,e);
+                    problems = scannerMain.ScanSelectedItems(GetSelectedScanAreas(), new OptimizerScanner(),e);
                     // Old logs are pruned only after a scan succeeds. If an exception occurs
                     // earlier, this step is skipped.
                     _cleanupLogFiles();
@@ -522,8 +521,7 @@ namespace ValleMex.Optimizer
                 Log("Optimizer Scan Pause At : " + DateTime.Now);
                 _OptimizerScannerStatus = OptimizerScannerStatus.ScanningPaused;
                 BaseScanner.Pause();
-                var e = new ProgressChangedEventArgs(optimizerProgressValue, _OptimizerScannerStatus);
-                OnScanProgressCallback(e);
+                OnScanProgressCallback(new ProgressChangedEventArgs(optimizerProgressValue, _OptimizerScannerStatus));
             }
         }
 
@@ -547,8 +545,7 @@ namespace ValleMex.Optimizer
                 Log("Optimizer Scan Stopped At : " + DateTime.Now);
                 _OptimizerScannerStatus = OptimizerScannerStatus.ScanningStopped;
                 BaseScanner.CancelAllScannersOperations();
-                var e = new ProgressChangedEventArgs(optimizerProgressValue, _OptimizerScannerStatus);
-                OnScanProgressCallback(e);
+                OnScanProgressCallback(new ProgressChangedEventArgs(optimizerProgressValue, _OptimizerScannerStatus));
                 _stopScanEvent.Set();
                 _pauseScanEvent.Set();
             }
@@ -578,8 +575,7 @@ namespace ValleMex.Optimizer
                 Log("Optimizer Scan Resumed At : " + DateTime.Now);
                 _OptimizerScannerStatus = OptimizerScannerStatus.Scannning;
                 BaseScanner.Resume();
-                var e = new ProgressChangedEventArgs(optimizerProgressValue, _OptimizerScannerStatus);
-                OnScanProgressCallback(e);
+                OnScanProgressCallback(new ProgressChangedEventArgs(optimizerProgressValue, _OptimizerScannerStatus));
             }
         }
 
@@ -804,8 +800,7 @@ namespace ValleMex.Optimizer
         /// </summary>
         public void Fix(BrokenItems problems)
         {
-            Fixer f = new Fixer();
-            f.Fix(problems);
+            new Fixer().Fix(problems);
         }
         #endregion
     }
