@@ -171,10 +171,10 @@ namespace Optimizer
         /// Fixes the given problem list return by the scanner.
         /// This method fixes only the problems with 'true' fix flag.
         /// </summary>
-        /// <param name="problems">Problems to be fixed</param>
-        public void FixError(BrokenItems problems)
+        /// <param name="problemsToFix">Problems to be fixed</param>
+        public void FixError(BrokenItems problemsToFix)
         {
-            new Optimizer.Fixer.Fixer().Fix(problems);
+            new Optimizer.Fixer.Fixer().Fix(problemsToFix);
         }
 
         public void CancelScanRequest()

@@ -798,9 +798,9 @@ namespace ValleMex.Optimizer
         /// Repairs the given items synchronously on the caller's thread through a new Fixer,
         /// without using the worker or raising fix events.
         /// </summary>
-        public void Fix(BrokenItems problems)
+        public void Fix(BrokenItems problemsToFix)
         {
-            new Fixer().Fix(problems);
+            new Fixer().Fix(problemsToFix);
         }
         #endregion
     }
