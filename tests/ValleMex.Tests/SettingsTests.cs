@@ -108,7 +108,7 @@ namespace ValleMex.Tests
                 Page(browser, "d.getElementById('IncludeUnplugged').checked = true; d.getElementById('IncludeSystemDevices').checked = false; d.getElementById('IncludeBrandedDriversOnly').checked = true; d.getElementById('DownloadFolder').value = '" + downloads + "'; d.getElementById('scanAreasSave').click()");
                 Assert.Equal("Scan Areas settings have been saved.", SettingsChild.Messages.Single());
                 var scanner = (Scanner.DriversScanner)typeof(SettingsPage).GetField("_scanner", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-                Assert.Equal("True|False|True|" + downloads, scanner.IncludeUnplugged + "|" + scanner.IncludeSystemDevices + "|" + scanner.IncludeBrandedDrivers + "|" + scanner.DownloadsFolder);
+                Assert.Equal("True|False|True|" + downloads, scanner.IncludeUnplugged + "|" + scanner.IncludeSystemDevices + "|" + scanner.IncludeBrandedDriversOnly + "|" + scanner.DownloadsFolder);
                 Assert.Equal("True|False|True|" + downloads, Stored("ScanAreas", "IncludeUnplugged") + "|" + Stored("ScanAreas", "IncludeSystemDevices") + "|" + Stored("ScanAreas", "IncludeBrandedDriversOnly") + "|" + Stored("ScanAreas", "DownloadFolder"));
 
                 // General tab: the run-at-startup box goes through ElementClicked to OnSettingsClick,

@@ -60,7 +60,7 @@ namespace ValleMex.Scanner
         public string DownloadsFolder { get; set; }
         public bool IncludeUnplugged { get; set; }
         public bool IncludeSystemDevices { get; set; }
-        public bool IncludeBrandedDrivers { get; set; }
+        public bool IncludeBrandedDriversOnly { get; set; }
         public string LicenseKey { get; set; }
         public bool IsSingleDeviceScan { get; set; }
 
@@ -213,7 +213,7 @@ namespace ValleMex.Scanner
             {
                 DriverAgentAPI.dwcSetScanOptions((IncludeUnplugged ? OptionIncludeUnplugged : 0) |
                                                  (IncludeSystemDevices ? OptionIncludeSystemDevices : 0) |
-                                                 (IncludeBrandedDrivers ? OptionBrandedDriversOnly : 0));
+                                                 (IncludeBrandedDriversOnly ? OptionBrandedDriversOnly : 0));
                 DriverAgentAPI.dwcInitialize(DatabaseFile);
                 DriverAgentAPI.dwcPerformScan(_scanCallback);
 

@@ -33,7 +33,7 @@ namespace ValleMex.UI.Pages
             _scanner.DownloadsFolder = ScanAreas.GetInstance().DownloadFolder.Value;
             _scanner.IncludeUnplugged = ScanAreas.GetInstance().IncludeUnplugged.Value;
             _scanner.IncludeSystemDevices = ScanAreas.GetInstance().IncludeSystemDevices.Value; 
-            _scanner.IncludeBrandedDrivers = ScanAreas.GetInstance().IncludeBrandedDriversOnly.Value;
+            _scanner.IncludeBrandedDriversOnly = ScanAreas.GetInstance().IncludeBrandedDriversOnly.Value;
 
             UpdateLicenceKeyInScanner();
         }
